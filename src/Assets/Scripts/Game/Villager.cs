@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[AddComponentMenu("Seven Mages/Game/Villager")]
+
+
+public class Villager : Enemy {
+}

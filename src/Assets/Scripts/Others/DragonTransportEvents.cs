@@ -1,0 +1,10 @@
+using UnityEngine;
+
+public class DragonTransportEvents : LevelDataDependent
+{
+    public void PlaySound(AnimationEvent animationEvent) {
+        if (LevelData != null && LevelData.DragonTransport != null) {
+            LevelData.DragonTransport.PlaySound(animationEvent);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+[AddComponentMenu ("Seven Mages/Game/Generic Summoner")]
+public class GenericSummoner : SummonerBase
+{
+}
