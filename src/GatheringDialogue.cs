@@ -24,7 +24,7 @@ public class GatheringDialogue : Dialogue
         for (var i = 0; i < LevelData.Players.Count; i++)
         {
             var player = LevelData.Players[i];
-            if (player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Unknown)
+            if (player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Hidden)
             {
                 continue;
             }

@@ -212,7 +212,7 @@ public partial class LevelData : MonoBehaviour {
 		return blockCharacters;
 	} // eo method GetBlockCharacters
 
-	public List<Attackable> GetBlockAttackables(BuildingBlock block, float height, bool includeHiddenEnemies, bool claimsOnly) {
+	public List<Attackable> GetBlockAttackables(BuildingBlock block, float height, bool includeHiddenEnemies = false, bool claimsOnly = false) {
 		List<Attackable> blockAttackables = new List<Attackable>();
 		if(block == null) {
 			return blockAttackables;
@@ -257,7 +257,7 @@ public partial class LevelData : MonoBehaviour {
 		}
 	} // eo method ShakeGroupsDown
 
-	public void UpdateHUD(bool forced) {
+	public void UpdateHUD(bool forced = false) {
 		for(int c=0; c<this.Huds.Count; c++) {
 			HUD hud = this.Huds[c];
 			hud.UpdateSlider(forced);

@@ -402,7 +402,7 @@ public class PlayerCharacter : Character
     public MemorizedAction                   PreviousAction                 = MemorizedAction.None;
 
     [HideInInspector]
-    public LevelData.AttackMode              PreviousAttackMode             = LevelData.AttackMode.Melee;
+    public LevelData.AttackMode              PreviousAttackMode             = LevelData.AttackMode.Physical;
 
     [HideInInspector]
     public bool                              PreviouslyDualWielding         = false;
@@ -821,7 +821,7 @@ public class PlayerCharacter : Character
         {
             InventoryItem item     = EquippedItems[i];
             
-            if (LevelDataDependent.LevelData.ActiveAttackMode == LevelData.AttackMode.Melee && item.Wearable == InventoryItem.Wearability.InOneHand && item.PersistentData.InHand != LevelDataDependent.LevelData.ActiveHand)
+            if (LevelDataDependent.LevelData.ActiveAttackMode == LevelData.AttackMode.Physical && item.Wearable == InventoryItem.Wearability.InOneHand && item.PersistentData.InHand != LevelDataDependent.LevelData.ActiveHand)
             {
                 continue;
             }
@@ -867,7 +867,7 @@ public class PlayerCharacter : Character
         {
             InventoryItem item     = EquippedItems[i];
 
-            if (LevelDataDependent.LevelData.ActiveAttackMode == LevelData.AttackMode.Melee && item.Wearable == InventoryItem.Wearability.InOneHand && item.PersistentData.InHand != LevelDataDependent.LevelData.ActiveHand)
+            if (LevelDataDependent.LevelData.ActiveAttackMode == LevelData.AttackMode.Physical && item.Wearable == InventoryItem.Wearability.InOneHand && item.PersistentData.InHand != LevelDataDependent.LevelData.ActiveHand)
             {
                 continue;
             }
@@ -1295,7 +1295,7 @@ public class PlayerCharacter : Character
 		{
 			LevelDataDependent.LevelData.PlayGuiSound(LevelDataDependent.LevelData.FoodSound);
 		}
-		else if (item.GetHealth() > 0 || item.GetEnergy() > 0 || item.Healing != Attack.Healable.None)
+		else if (item.GetHealth() > 0 || item.GetEnergy() > 0 || item.Healing != InventoryItem.HealingAbility.Nothing)
 		{
 			LevelDataDependent.LevelData.PlayGuiSound(LevelDataDependent.LevelData.DrinkSound);
 		}
@@ -2388,7 +2388,7 @@ public class PlayerCharacter : Character
             
             PersistentData.Health          -= ScheduledDamage;
             ScheduledDamage                = 0;
-            Hud.UpdateSlider();
+            Hud.UpdateSlider(false);
             
             Character fighter           = LevelDataDependent.LevelData.GetCurrentFighter();
 

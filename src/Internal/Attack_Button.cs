@@ -71,7 +71,7 @@ public class AttackButton : LongPressButton
         {
             switch (LevelData.ActiveAttackMode)
             {
-                case LevelData.AttackMode.Maneuver:
+                case LevelData.AttackMode.Physical:
                 default:
                     {
                         if (levelToUse < ManeuverLevelIcons.Count)

@@ -1392,7 +1392,7 @@ public class GlobalData : MonoBehaviour
 				if (targetPlayer)
 				{
 					// Equip the wearable
-					if (item.PersistentData.Equipped && item.Wearable != InventoryItem.Wearability.None)
+					if (item.PersistentData.Equipped && item.Wearable != InventoryItem.Wearability.NotWearable)
 					{
 						if (item.Wearable == InventoryItem.Wearability.InOneHand || item.Wearable == InventoryItem.Wearability.InBothHands)
 							LevelData.Inventory.EquipHandItem(item, targetPlayer, item.PersistentData.InHand);

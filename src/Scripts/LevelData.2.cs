@@ -39,7 +39,7 @@ public partial class LevelData : MonoBehaviour
 
         pathMap.Request.ItemsToExclude = myExludeList;
 
-        if (mode == PathFindingMode.BestRoute)
+        if (mode == PathFindingMode.BalancedRoute)
         {
             pathMap.HeuristicsFinished = false;
             ScoreNeighboursSync(pathMap.StartingBlock, null, pathMap, PathFindingMode.BalancedRoute, true);
@@ -132,14 +132,14 @@ public partial class LevelData : MonoBehaviour
 
                 if (mode != PathFindingMode.AnyRoute)
                 {
-                    if (!sameScoreFound || mode == PathFindingMode.BestRoute)
+                    if (!sameScoreFound || mode == PathFindingMode.BalancedRoute)
                     {
                         if (!sameScoreFound)
                         {
                             pathMap.ExcludedBlocks.Remove(parentBlock);
                         }
 
-                        if (mode == PathFindingMode.BestRoute)
+                        if (mode == PathFindingMode.BalancedRoute)
                         {
                             CheckAndReturnNeighbour(parentInfo.DistanceScore, cameFromBlock, GetNorthNeighbour(myNeighbour.FloorNumber, myNeighbour.GridX, myNeighbour.GridZ), pathMap);
                             CheckAndReturnNeighbour(parentInfo.DistanceScore, cameFromBlock, GetSouthNeighbour(myNeighbour.FloorNumber, myNeighbour.GridX, myNeighbour.GridZ), pathMap);
@@ -534,7 +534,7 @@ public partial class LevelData : MonoBehaviour
         return list;
     }
 
-    public void WaitForCharacterSelection(Attack attack, DialogueRow dialogueRow)
+    public void WaitForCharacterSelection(Attack attack, DialogueRow dialogueRow = null)
     {
         WaitingForCharacterSelection = true;
         AttackWaiting = attack;
@@ -877,7 +877,7 @@ public partial class LevelData : MonoBehaviour
             {
                 continue;
             }
-            if (environmentItem.Type != EnvironmentItem.ItemType.ItemOnFloor && environmentItem.Type != EnvironmentItem.ItemType.Train && environmentItem.Type != EnvironmentItem.ItemType.Character)
+            if (environmentItem.Type != EnvironmentItem.ItemType.ItemOnFloor && environmentItem.Type != EnvironmentItem.ItemType.ItemOnCeiling && environmentItem.Type != EnvironmentItem.ItemType.Character)
             {
                 continue;
             }

@@ -4,8 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using GameTypes;
-using SampleClassLibrary;
 using UnityEngine;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;
@@ -92,7 +90,7 @@ public partial class LevelData : MonoBehaviour
         for (int index = 0; index < Players.Count; index++)
         {
             PlayerCharacter player = Players[index];
-            if (player.PersistentData.Availability != GlobalData.PersistentPlayerData.AvailabilityTypes.Available)
+            if (player.PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available)
             {
                 continue;
             }
@@ -198,7 +196,7 @@ public partial class LevelData : MonoBehaviour
                 {
                     continue;
                 }
-                if (player.PersistentData.Availability != GlobalData.PersistentPlayerData.AvailabilityTypes.Available)
+                if (player.PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available)
                 {
                     continue;
                 }
@@ -540,7 +538,7 @@ public partial class LevelData : MonoBehaviour
         for (int i = 0; i < Players.Count; i++)
         {
             PlayerCharacter player = Players[i];
-            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == GlobalData.PersistentPlayerData.AvailabilityTypes.Available)
+            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available)
             {
                 alivePlayers.Add(player);
             }
@@ -557,7 +555,7 @@ public partial class LevelData : MonoBehaviour
         for (int i = 0; i < Players.Count; i++)
         {
             PlayerCharacter player = Players[i];
-            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == GlobalData.PersistentPlayerData.AvailabilityTypes.Available)
+            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available)
             {
                 nAlive++;
             }
@@ -574,7 +572,7 @@ public partial class LevelData : MonoBehaviour
         for (int i = 0; i < Players.Count; i++)
         {
             PlayerCharacter player = Players[i];
-            if (player && player.PersistentData.Availability == GlobalData.PersistentPlayerData.AvailabilityTypes.Available)
+            if (player && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available)
             {
                 nAvailable++;
             }
@@ -590,7 +588,7 @@ public partial class LevelData : MonoBehaviour
         for (int i = 0; i < Players.Count; i++)
         {
             PlayerCharacter player = Players[i];
-            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == GlobalData.PersistentPlayerData.AvailabilityTypes.Available &&
+            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available &&
                 player.PersistentData.PrefabPath.Contains("male_player"))
             {
                 ActivatePlayer(player);
@@ -600,7 +598,7 @@ public partial class LevelData : MonoBehaviour
         for (int i = 0; i < Players.Count; i++)
         {
             PlayerCharacter player = Players[i];
-            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == GlobalData.PersistentPlayerData.AvailabilityTypes.Available)
+            if (player && player.GetHealth() > 0 && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available)
             {
                 ActivatePlayer(player);
                 return;
@@ -787,7 +785,7 @@ public partial class LevelData : MonoBehaviour
     /// <summary>
     ///     Checks the gemstone cages of this group and updates its blood level.
     /// </summary>
-    public bool CheckGemstoneCages(int groupNumber, bool animate)
+    public bool CheckGemstoneCages(int groupNumber, bool animate = false)
     {
         // Blood Pool.
 

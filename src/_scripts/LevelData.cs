@@ -369,7 +369,7 @@ public partial class LevelData : MonoBehaviour
 		{
 			PlayerCharacter player = Players[i];
 
-			if (player.PersistentData.Availability != Availability.Active)
+			if (player.PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available)
 			{
 				continue;
 			}
@@ -415,7 +415,7 @@ public partial class LevelData : MonoBehaviour
 
 			if (!character
 				|| character.GetHealth() - character.ScheduledDamage <= 0
-				|| character is PlayerCharacter && ((PlayerCharacter)character).PersistentData.Availability != Availability.Active)
+				|| character is PlayerCharacter && ((PlayerCharacter)character).PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available)
 			{
 				continue;
 			}
@@ -870,7 +870,7 @@ public partial class LevelData : MonoBehaviour
 		GetCurrentFighter();
 	}
 
-	public void FinishTurn(float delay)
+	public void FinishTurn(float delay = 0f)
 	{
 		if (_finishingTurn)
 		{

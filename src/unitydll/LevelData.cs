@@ -161,7 +161,7 @@ public partial class LevelData : MonoBehaviour {
         );
     }
 
-    public IEnumerator PlayVideoAndTransfer(string videoName, Teleport.LevelExitData transferData, float delay, bool showCredits) {
+    public IEnumerator PlayVideoAndTransfer(string videoName, Teleport.LevelExitData transferData, float delay = 0f, bool showCredits = false) {
         yield return StartCoroutine(RealtimeWaitForSeconds(delay));
 
         // Used by HideVideo() if any to transfer/credits
@@ -598,7 +598,7 @@ public partial class LevelData : MonoBehaviour {
 
         for (int i = 1; i < count; ++i) {
             PlayerCharacter switchPlayer = GetPlayerByPortraitIndex(ActivePlayer.PersistentData.PortraitIndex + i);
-            if (switchPlayer && switchPlayer.PersistentData.Availability == AvailabilityType.Available && switchPlayer.GetHealth() > 0) {
+            if (switchPlayer && switchPlayer.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available && switchPlayer.GetHealth() > 0) {
                 switchPlayer.Hud.SingleClick();
                 break;
             }
@@ -621,7 +621,7 @@ public partial class LevelData : MonoBehaviour {
 
         for (int i = 1; i < count; ++i) {
             PlayerCharacter switchPlayer = GetPlayerByPortraitIndex(ActivePlayer.PersistentData.PortraitIndex - i);
-            if (switchPlayer && switchPlayer.PersistentData.Availability == AvailabilityType.Available && switchPlayer.GetHealth() > 0) {
+            if (switchPlayer && switchPlayer.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available && switchPlayer.GetHealth() > 0) {
                 switchPlayer.Hud.SingleClick();
                 break;
             }

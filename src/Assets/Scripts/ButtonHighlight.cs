@@ -49,7 +49,7 @@ public class ButtonHighlight : LevelDataDependent
 	
 	public void Default()
 	{
-		_relevantAlignment = (LevelData.ChoosingAttackLevel || LevelData.ConfirmingPassAllTurns || LevelData.ConfirmingKeepPlayingAll) ? (ResizeAndAlignButton.ButtonAlignment.Center) : (ResizeAndAlignButton.ButtonAlignment.Left);
+		_relevantAlignment = (LevelData.ChoosingAttackLevel || LevelData.ConfirmingPassAllTurns || LevelData.ConfirmingKeepPlayingAll) ? (ResizeAndAlignButton.ButtonAlignment.Contained) : (ResizeAndAlignButton.ButtonAlignment.BottomRight);
 
 		// attempt to use saved last submitted history button
 		if (LevelData.ActivePlayer) {

@@ -1740,6 +1740,17 @@ public class GroupControls : EnvironmentItem
 		CameraSmoothTools.AnimateRotation = true;
 	}
 	
+	public void TogglePostProcess(bool enable)
+	{
+		for (int i = 0; i < PostProcessScripts.Count; i++)
+		{
+			if (PostProcessScripts[i])
+			{
+				PostProcessScripts[i].enabled = enable;
+			}
+		}
+	}
+
 	private void AddToPostProcess<T>() where T : MonoBehaviour
 	{
 		foreach (var component in PerspectiveCamera.GetComponentsInChildren<T>( /* includeInactive */ false))

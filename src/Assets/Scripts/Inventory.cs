@@ -804,7 +804,7 @@ public class Inventory :
 					for (var playerIndex = 0; playerIndex < LevelData.Players.Count; ++playerIndex)
 					{
 						var player = LevelData.Players[playerIndex];
-						if (player.PersistentData.Availability != PlayerCharacter.Accessibility.Available)
+						if (player.PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available)
 						{
 							continue;
 						}
@@ -2281,6 +2281,15 @@ public class Inventory :
 			 screenCoordinates.x - _canvasTransform.sizeDelta.x / 2f,
 			_canvasTransform.sizeDelta.y / 2f - (Screen.height - screenCoordinates.y),
 			-500);
+	}
+
+	// Fractions of the parent, measured from its top-left corner.
+	private static void SetPercentageBounds(ref Rect bounds, Rect parent, float x, float y, float width, float height)
+	{
+		bounds = new Rect(
+			parent.x + parent.width * x,
+			parent.yMax - parent.height * (y + height),
+			parent.width * width, parent.height * height);
 	}
 
 	private Rect GetCellCoordinates(int x, int y)

@@ -94,7 +94,7 @@ public class InventoryItem : EnvironmentItem
     public float MagicalDefense = 0;
 
     public int MagicalAttack;
-    public Attack.ElementType MagicalElement = Attack.ElementType.Nothing;
+    public Attack.ElementType MagicalElement = Attack.ElementType.None;
 
     public int Health = 0;
     public int Energy = 0;
@@ -373,7 +373,7 @@ public class InventoryItem : EnvironmentItem
 
         for (int step = 1; step <= _teleportedThrowSteps; ++step)
         {
-            var block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * step * LevelData.StepLength));
+            var block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * step * LevelData.SquareSize));
             if (block)
             {
                 if (block.CanThrowThereFrom(recentBlock))
@@ -573,7 +573,7 @@ public class InventoryItem : EnvironmentItem
 
         for (int step = 1; step <= 4; ++step)
         {
-            var block = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * step * LevelData.StepLength));
+            var block = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * step * LevelData.SquareSize));
             if (block)
             {
                 if (block.CanThrowThereFrom(recentBlock))
@@ -589,7 +589,7 @@ public class InventoryItem : EnvironmentItem
 
                             if (teleport && teleport.Target)
                             {
-                                if (Mathf.Abs(teleport.transform.position.y - LevelData.GroupControls.transform.position.y) < LevelData.StepLength * 0.8f)
+                                if (Mathf.Abs(teleport.transform.position.y - LevelData.GroupControls.transform.position.y) < LevelData.SquareSize * 0.8f)
                                 {
                                     _teleportInWay = teleport;
                                     _teleportedThrowSteps = 4 - step;
@@ -787,8 +787,8 @@ public class InventoryItem : EnvironmentItem
                 PersistentData.Equipped = false;
                 LevelData.HeldItem = null;
 
-                float x = (environmentItem.GridX + 0.5f) * LevelData.StepLength;
-                float z = (environmentItem.GridZ + 0.5f) * LevelData.StepLength;
+                float x = (environmentItem.GridX + 0.5f) * LevelData.SquareSize;
+                float z = (environmentItem.GridZ + 0.5f) * LevelData.SquareSize;
 
                 bool inHalfRight, inHalfTop;
                 inHalfRight = hit.point.x > x;
@@ -827,19 +827,19 @@ public class InventoryItem : EnvironmentItem
                 {
                     if (inHalfRight && inHalfTop)
                     {
-                        scopedPosition = new Vector3(x + (LevelData.StepLength / 4.0f), floorHeight, z + (LevelData.StepLength / 4.0f));
+                        scopedPosition = new Vector3(x + (LevelData.SquareSize / 4.0f), floorHeight, z + (LevelData.SquareSize / 4.0f));
                     }
                     else if (inHalfRight && !inHalfTop)
                     {
-                        scopedPosition = new Vector3(x + (LevelData.StepLength / 4.0f), floorHeight, z - (LevelData.StepLength / 4.0f));
+                        scopedPosition = new Vector3(x + (LevelData.SquareSize / 4.0f), floorHeight, z - (LevelData.SquareSize / 4.0f));
                     }
                     else if (!inHalfRight && inHalfTop)
                     {
-                        scopedPosition = new Vector3(x - (LevelData.StepLength / 4.0f), floorHeight, z + (LevelData.StepLength / 4.0f));
+                        scopedPosition = new Vector3(x - (LevelData.SquareSize / 4.0f), floorHeight, z + (LevelData.SquareSize / 4.0f));
                     }
                     else
                     {
-                        scopedPosition = new Vector3(x - (LevelData.StepLength / 4.0f), floorHeight, z - (LevelData.StepLength / 4.0f));
+                        scopedPosition = new Vector3(x - (LevelData.SquareSize / 4.0f), floorHeight, z - (LevelData.SquareSize / 4.0f));
                     }
                 }
 
@@ -1137,7 +1137,7 @@ public class InventoryItem : EnvironmentItem
         if (MagicalAttack != 0)
         {
             if (!isFirst) stringBuilder.Append(", ");
-            if (MagicalElement != Attack.ElementType.Nothing)
+            if (MagicalElement != Attack.ElementType.None)
             {
                 stringBuilder.Append(LevelData.GetElementName(MagicalElement) + ": " + MagicalAttack);
             }

@@ -44,7 +44,7 @@ public class MagicalShot : Attack
           {
             AddObstructionIfPossible(allTargets, item);
           }
-          if (item.Direction == AnchoredItem.CompassDirection.Center)
+          if (item.Direction == AnchoredItem.CompassDirection.Middle)
           {
             _projectileTargetBlock = targetBlock; // the last point in the chain of (well-placed) environment items
           }

@@ -33,7 +33,7 @@ public class ThrowAndReturn : Attack {
                         AddObstructionIfPossible(result, obstruction);
                     }
 
-                    if (obstruction.Direction == BuildingBlock.BlockSides.Center) {
+                    if (obstruction.Direction == AnchoredItem.CompassDirection.Middle) {
                         _projectileTargetBlock = frontBlock;
                     }
                     break;
@@ -54,7 +54,7 @@ public class ThrowAndReturn : Attack {
 
         if (result.Count <= 0) {
             // If the loop above did not return a target, check for any obstruction onto the destination
-            List<Attackable> blockAttackables = LevelDataDependent.LevelData.GetBlockAttackables(_projectileTargetBlock, LevelDataDependent.LevelData.ActivePlayer.GetRealPosition().y, excludeInactive: false, excludeNotDamageable: false);
+            List<Attackable> blockAttackables = LevelDataDependent.LevelData.GetBlockAttackables(_projectileTargetBlock, LevelDataDependent.LevelData.ActivePlayer.GetRealPosition().y, false, false);
             for (int i = 0; i < blockAttackables.Count; ++i) {
                 Attackable blockAttackable = blockAttackables[i];
                 if (result.Contains(blockAttackable)) {

@@ -55,7 +55,7 @@ public class UnstoppableAttack : Attack {
 
         if (_blocksToAttack > 0) {
             // Ensure the player is the group that would face all other frontal enemies first
-            List<int> availableGroups = LevelDataDependent.LevelData.GetAvailableGroups(LevelDataDependent.LevelData.ActivePlayer, includeDuplicates: true);
+            List<int> availableGroups = LevelDataDependent.LevelData.GetAvailableGroups(LevelDataDependent.LevelData.ActivePlayer, true);
             LevelDataDependent.LevelData.ActivePlayer.PersistentData.GroupNumber = availableGroups[availableGroups.Count - 1];
             LevelDataDependent.LevelData.ShakeGroupsDown();
             LevelDataDependent.LevelData.ActivatePlayer(LevelDataDependent.LevelData.ActivePlayer);

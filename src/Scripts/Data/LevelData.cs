@@ -28,129 +28,15 @@ public partial class LevelData : MonoBehaviour
     public Merchant ActiveMerchant;
     private Transform _helperTransform;
     [HideInInspector]
-    public System.Random Random;
-    [HideInInspector]
-    public UnityRandom URand;
-    [HideInInspector]
-    public List<Attackable> Attackables;
-    [HideInInspector]
-    public List<Character> Characters;
-    [HideInInspector]
-    public List<PlayerCharacter> Players;
-    [HideInInspector]
-    public List<Enemy> Enemies;
-    [HideInInspector]
-    public List<InvisibleEnemy> InvisibleEnemies;
-    [HideInInspector]
-    public List<HUD> Huds;
-    [HideInInspector]
-    public List<ResizeAndAlignButton> Buttons;
-    [HideInInspector]
-    public List<AttackLevelButton> AttackLevelButtons;
-    [HideInInspector]
-    public List<Platform> Platforms;
-    [HideInInspector]
-    public List<Teleport> Teleports;
-    [HideInInspector]
-    public List<TrapDoor> Trapdoors;
-    [HideInInspector]
-    public List<EnvironmentItem> WeightedItems;
-    [HideInInspector]
-    public List<InventoryItem> InventoryItems;
-    [HideInInspector]
-    public List<Money> MoneyItems;
-    [HideInInspector]
-    public List<MusicPlayer> MusicPlayers;
-    [HideInInspector]
-    public List<PlayerPoint> PlayerPoints;
-    [HideInInspector]
-    public List<BreakableEnvironmentItem> BreakableItems;
-    [HideInInspector]
-    public List<Elevator> Elevators;
-    [HideInInspector]
-    public List<TrapWall> TrapWalls;
-    [HideInInspector]
-    public List<BuildingBlock> BuildingBlocks;
-    [HideInInspector]
-    public List<SmoothTools> AllItems;
-    [HideInInspector]
-    public List<EnvironmentItem> EnvironmentItems;
-    [HideInInspector]
-    public List<Buff> Buffs;
-    [HideInInspector]
-    public List<HelpArea> HelpAreas;
-    [HideInInspector]
-    public List<CallPoint> CallPoints;
-    [HideInInspector]
-    public List<BlockEffect> BlockEffects;
-    [HideInInspector]
-    public List<DirectionalStream> DirectionalStreams;
-    [HideInInspector]
-    public List<UnderwaterEffect> UnderwaterEffects;
-    [HideInInspector]
-    public List<EnvironmentEffect> EnvironmentEffects;
-    [HideInInspector]
-    public List<WatercourseSwitcher> WatercourseSwitchers;
-    [HideInInspector]
-    public List<EnvironmentItem> RoundActionReceivers;
-    [HideInInspector]
-    public List<BloodPool> BloodPools;
-    [HideInInspector]
-    public List<BloodSpikes> Spikes;
-    [HideInInspector]
-    public List<TempleBlood> TempleBloods;
-    [HideInInspector]
-    public List<ProjectedDoor> ProjectedDoors;
-    [HideInInspector]
-    public List<DoorProjector> DoorProjectors;
-    [HideInInspector]
-    public List<GemstoneCage> GemstoneCages;
-    [HideInInspector]
-    public List<GlowingSphereSpear> Spears;
-    [HideInInspector]
-    public List<EnemyPoint> EnemyPoints;
-    [HideInInspector]
-    public List<Bell> Bells;
-    [HideInInspector]
-    public List<MovableStructure> MovableStructures;
-    [HideInInspector]
-    public List<Civillian> Civillians;
-    [HideInInspector]
-    public List<SkyboxSwitcher> SkyboxSwitchers;
-    [HideInInspector]
-    public List<Dialogue> Dialogues;
-    [HideInInspector]
-    public List<int> CageGroups;
-    [HideInInspector]
-    public List<SceneLight> SceneLights;
-    [HideInInspector]
-    public List<AutomaticDoor> AutomaticDoors;
-    [HideInInspector]
-    public List<FrozenWall> FrozenWalls;
-    [HideInInspector]
-    public List<ClickableEnvironmentItem> ClickableEnvironmentItems;
-    [HideInInspector]
-    public List<Book> Books;
-    [HideInInspector]
     public Morighael Morighael;
-    [HideInInspector]
-    public List<LevelDataDependent> ManualUpdateReceivers;
-    [HideInInspector]
-    public List<LevelDataDependent> DelayedUpdateReceivers;
     [HideInInspector]
     public Image RightHandButtonImage;
     [HideInInspector]
     public Image LeftHandButtonImage;
     [HideInInspector]
     public InventoryItem HeldItem;
-    private bool _fightMode;
-    private bool _manualFightMode;
-    [HideInInspector]
-    public List<FightOrderEntry> FightOrderEntries;
     [HideInInspector]
     public int FightOrderIndex;
-    [HideInInspector]
-    public HashSet<PlayerCharacter> PaidForMusicThisRound;
     [HideInInspector]
     public Hand ActiveHand;
     [HideInInspector]
@@ -167,14 +53,6 @@ public partial class LevelData : MonoBehaviour
     public global::Attack.InstrumentType ActiveInstrumentType;
     [HideInInspector]
     public InventoryItem ActiveWeapon;
-    [HideInInspector]
-    public HashSet<string> StoryEvents;
-    [HideInInspector]
-    public List<string> DismissedTutorialRowIds;
-    [HideInInspector]
-    public List<string> FiredTutorialEvents;
-    [HideInInspector]
-    public List<string> HiddenTutorialEvents;
     private Attack _attackInProgress;
     [HideInInspector]
     public bool CastedInFightMode;
@@ -182,7 +60,6 @@ public partial class LevelData : MonoBehaviour
     public string PlayerName;
     [HideInInspector]
     public bool BossDefeated;
-    private long _money;
     private bool _visibilityUpdateScheduled;
     [HideInInspector]
     public bool WorldMapUnlocked;
@@ -213,8 +90,6 @@ public partial class LevelData : MonoBehaviour
     public Attack AttackWaiting;
     [HideInInspector]
     public DialogueRow DialogueRowWaiting;
-    [HideInInspector]
-    public List<AttackButton> AttackButtons;
     [NonSerialized]
     [HideInInspector]
     public GameObject ToolsEssentials;
@@ -271,7 +146,6 @@ public partial class LevelData : MonoBehaviour
     [HideInInspector]
     public Button ResumeMusicButton;
     private bool _fadeOk;
-    private float _targetFade;
     private bool _ambientOk;
     private float _targetAmbient;
     private bool _toastAlphaOk;
@@ -422,22 +296,11 @@ public partial class LevelData : MonoBehaviour
     [HideInInspector]
     public Watermill Watermill;
     private bool _finishingTurn;
-    private int _lastVisibleFloor;
     private bool _guiHidden;
     private bool _shouldUpdateSteps;
     [NonSerialized]
     [HideInInspector]
-    public List<int> ReversedWatercourses;
-    [NonSerialized]
-    [HideInInspector]
-    public Dictionary<int, int> BloodChannelLevels;
-    [NonSerialized]
-    [HideInInspector]
     public int LastEffectOrder;
-    [HideInInspector]
-    public float LevelCeilingHeight;
-    [HideInInspector]
-    public Dictionary<Vector3, List<Buff>> CachedLocalBuffs;
     private bool _fightCheckInProgress;
     [HideInInspector]
     public bool RichAnimationPlayedThisFight;
@@ -446,31 +309,15 @@ public partial class LevelData : MonoBehaviour
     [NonSerialized]
     [HideInInspector]
     public bool OriginalAmbientIntensitySet;
-    [NonSerialized]
-    [HideInInspector]
-    public float OriginalAmbientIntensity;
-    [HideInInspector]
-    public SettingsCanvas.UserSettings UserSettings;
     [HideInInspector]
     public Keel Keel;
     [HideInInspector]
     public ImageAnimator LogAnimator;
-    [NonSerialized]
-    [HideInInspector]
-    public float SpeedMultiplier;
     private bool _speedOk;
-    [NonSerialized]
-    [HideInInspector]
-    public float TargetSpeed;
     private bool _speedLocked;
-    private float _savedSpeed;
-    [NonSerialized]
-    [HideInInspector]
-    public float FadeSpeed;
     private RenderTexture _renderTexture;
     private Texture2D _fullScreenshot;
     private int _targetVisibleFloor;
-    private float _lastMemoryRelease;
     [HideInInspector]
     public GameObject VideoContainer;
     [HideInInspector]

@@ -202,7 +202,7 @@ public class Tutorial : LevelDataDependent
 				for (int i = 0; i < LevelData.Buttons.Count; i++)
 				{
 					ResizeAndAlignButton loopButton = LevelData.Buttons[i];
-					if (loopButton.Alignment == ResizeAndAlignButton.ButtonAlignment.BottomLeft && order == loopButton.Order)
+					if (loopButton.Alignment == ResizeAndAlignButton.ButtonAlignment.BottomRight && order == loopButton.Order)
 					{
 						button = loopButton;
 						break;
@@ -377,7 +377,7 @@ public class Tutorial : LevelDataDependent
 				return LevelData.InventoryShown && !LevelData.InventoryShownBySystem && LevelData.Inventory.Mode == Inventory.InventoryMode.Inventory;
 
 			case "stats":
-				return LevelData.InventoryShown && !LevelData.InventoryShownBySystem && LevelData.Inventory.Mode == Inventory.InventoryMode.Character &&
+				return LevelData.InventoryShown && !LevelData.InventoryShownBySystem && LevelData.Inventory.Mode == Inventory.InventoryMode.Inventory &&
 					!LevelData.Inventory.StatsButton.gameObject.activeSelf;
 
 			case "scene":

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 
-[AddComponentMenu("Seven Mages/Internal/Level Data", 1)]
 public partial class LevelData : MonoBehaviour
 {
 	[HideInInspector]
@@ -455,12 +454,6 @@ public partial class LevelData : MonoBehaviour
 		MoneyText.color = Color.white;
 	}
 
-    private bool _fadeOk;
-    private bool _ambientOk;
-    private bool _speedOk;
-    private bool _toastAlphaOk;
-    private bool _toastShown;
-    private float _toastRemainingTime;
 
 	protected void Update()
 	{
@@ -702,16 +695,9 @@ public partial class LevelData : MonoBehaviour
 
 	private float _lastMemoryRelease = -1000f;
 
-	public BuildingBlock[,,] BlockMap;
-	public bool[,,] BlockCacheMap;
 
-	public HashSet<string> DiscoveredSpells;
-	public HashSet<string> LocatedSpells;
-	public HashSet<string> LearnedSpells;
 
-    public Dictionary<string, int> DiscoveredEnemies;
 
-	public List<string> LogEntries;
 
 	private int _lastVisibleFloor = -1;
 
@@ -784,15 +770,12 @@ public partial class LevelData : MonoBehaviour
     public List<ClickableEnvironmentItem> ClickableEnvironmentItems = new List<ClickableEnvironmentItem>();
     public List<Book> Books = new List<Book>();
 
-	private bool _visibilityUpdateScheduled;
 
 	public List<LevelDataDependent> ManualUpdateReceivers = new List<LevelDataDependent>();
 	public List<LevelDataDependent> DelayedUpdateReceivers = new List<LevelDataDependent>();
 
-	public int CurrentFrameBatch = 0;
 
 	private float _targetFade = 1;
-	private float _targetAmbient;
 
 	public List<FightOrderEntry> FightOrderEntries = new List<FightOrderEntry>();
 
@@ -804,23 +787,14 @@ public partial class LevelData : MonoBehaviour
 	public List<string> HiddenTutorialEvents = new List<string>();
 
 	private long _money = 0;
-    private bool _unreadLog;
 
     private bool _fightMode = false;
     private bool _manualFightMode = false;
 
     public List<AttackButton> AttackButtons = new List<AttackButton>();
 
-    Attack _attackInProgress;
-    Keel _tiltedBy = null;
 
-	public int ManeuverXpBase;
-	public int MagicXpBase;
-	public int MusicXpBase;
 
-	public float ManeuverXpMultiplier;
-	public float MagicXpMultiplier;
-	public float MusicXpMultiplier;
 
 	[HideInInspector] public GameObject HudHandle;
 }

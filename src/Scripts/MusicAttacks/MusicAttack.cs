@@ -179,7 +179,7 @@ public abstract class MusicAttack : Attack
             var instrument = musicPlayer.Player.GetInstrumentType();
 
             // cannot use
-            if (instrument == InstrumentType.NotAssigned)
+            if (instrument == InstrumentType.None)
                 continue;
 
             // already calculated, act on known instruments
@@ -297,7 +297,7 @@ public abstract class MusicAttack : Attack
 
         // can player use keyboards etc?
         InventoryItem primaryWeapon = player.GetPrimaryWeapon();
-        return IsCompatibleWithInstrument(primaryWeapon == null ? InstrumentType.NotAssigned : primaryWeapon.InstrumentType);
+        return IsCompatibleWithInstrument(primaryWeapon == null ? InstrumentType.None : primaryWeapon.InstrumentType);
     }
 
     /// <summary>

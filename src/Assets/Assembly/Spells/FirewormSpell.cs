@@ -39,7 +39,7 @@ public class FirewormSpell : Attack
                     {
                         AddObstructionIfPossible(result, obstruction);
                     }
-                    if (obstruction.Direction == Direction.NONE)
+                    if (obstruction.Direction == AnchoredItem.CompassDirection.Middle)
                     {
                         _projectileTargetBlock = seekedBlock;
                     }

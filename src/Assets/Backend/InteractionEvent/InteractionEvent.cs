@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using SampleClassLibrary;
 
 /// <summary>
 /// Associates an EnvironmentItem with an action that will be invoked by some series of triggers. Think of it as a more

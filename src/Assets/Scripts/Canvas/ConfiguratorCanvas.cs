@@ -142,7 +142,7 @@ public class ConfiguratorCanvas : LevelDataDependent
 
 		Draggable.rectTransform.anchoredPosition3D = Vector3.one;
 		Draggable.rectTransform.anchoredPosition3D = Vector3.zero;
-        Draggable.CalculateBaseValues();
+        Draggable.CalculateBaseValues(false);
 
 		_genderSet = false;
 		_nameSet = false;

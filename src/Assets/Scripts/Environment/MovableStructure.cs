@@ -1,5 +1,5 @@
 using System.Collections;
-using GameSave;
+using static GameSave;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Rendering;

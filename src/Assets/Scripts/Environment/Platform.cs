@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GameSave;
+using static GameSave;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -72,7 +72,7 @@ public class Platform : EnvironmentItem
                 if (range < closestRange)
                     closestRange = range;
 
-                if (character.GetHealth () <= 0 || character is PlayerCharacter && ((PlayerCharacter)character).PersistentData.Availability != PlayerCharacter.AvailabilityState.Available)
+                if (character.GetHealth () <= 0 || character is PlayerCharacter && ((PlayerCharacter)character).PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available)
                     continue;
 
                 character.UpdateFutureCoordinates ();

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using GameSave;
+using static GameSave;
 using Newtonsoft.Json;
 using UnityEngine;
 

@@ -39,7 +39,7 @@ public class DragonPond : EnvironmentItem
             PlayerCharacter player = LevelData.Players[i];
 
             if (!player || !player.TargetTransform || (player.GetHealth() <= 0) ||
-                (player.PersistentData.Availability != PlayerCharacter.PetAvailability.Available))
+                (player.PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available))
             {
                 continue;
             }

@@ -101,7 +101,7 @@ public class DragonTransport : EnvironmentItem {
 				return false;
 			case State.Boarded:
 			case State.Landed:
-				var blockOnTheLeft = LevelData.GetBlockByCoordinates(LevelData.GroupControls.TargetTransform.TransformPoint((right ? Vector3.right : Vector3.left) * (BuildingBlock.SubdivisionMultiplier / 2)));
+				var blockOnTheLeft = LevelData.GetBlockByCoordinates(LevelData.GroupControls.TargetTransform.TransformPoint((right ? Vector3.right : Vector3.left) * (LevelData.SquareSize / 2)));
 				if (blockOnTheLeft != null && !blockOnTheLeft.IsAbbys) {
 					return true;
 				}
@@ -125,8 +125,8 @@ public class DragonTransport : EnvironmentItem {
 			return true;
 		}
 		else {
-			var blockOnTheLeft = LevelData.GetBlockByCoordinates(transform.TransformPoint((toright ? Vector3.right : Vector3.left) * (BuildingBlock.SubdivisionMultiplier / 2)));
-			var blockOnTheRight = LevelData.GetBlockByCoordinates(transform.TransformPoint((toright ? Vector3.left : Vector3.right) * (BuildingBlock.SubdivisionMultiplier / 2)));
+			var blockOnTheLeft = LevelData.GetBlockByCoordinates(transform.TransformPoint((toright ? Vector3.right : Vector3.left) * (LevelData.SquareSize / 2)));
+			var blockOnTheRight = LevelData.GetBlockByCoordinates(transform.TransformPoint((toright ? Vector3.left : Vector3.right) * (LevelData.SquareSize / 2)));
 			BindDragonOnFirstMove();
 			if ((blockOnTheLeft != null && !blockOnTheLeft.IsAbbys) || (blockOnTheRight != null && !blockOnTheRight.IsAbbys)) {
 				UnbindFromDragon();
@@ -134,10 +134,10 @@ public class DragonTransport : EnvironmentItem {
 				PersistentDragonExtras.DragonState = State.Landed;
 				SaveDragonState();
 			} else {
-				var headBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * (BuildingBlock.SubdivisionMultiplier / 2)));
-				var tailBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * (BuildingBlock.SubdivisionMultiplier / 2)));
-				var dragonRight = LevelData.GetBlockByCoordinates(transform.TransformPoint(((toright ? Vector3.right : Vector3.left) + Vector3.forward) * 1 * (BuildingBlock.SubdivisionMultiplier / 2)));
-				var dragonLeft = LevelData.GetBlockByCoordinates(transform.TransformPoint(((toright ? Vector3.left : Vector3.right) + Vector3.back) * 1 * (BuildingBlock.SubdivisionMultiplier / 2)));
+				var headBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * (LevelData.SquareSize / 2)));
+				var tailBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * (LevelData.SquareSize / 2)));
+				var dragonRight = LevelData.GetBlockByCoordinates(transform.TransformPoint(((toright ? Vector3.right : Vector3.left) + Vector3.forward) * 1 * (LevelData.SquareSize / 2)));
+				var dragonLeft = LevelData.GetBlockByCoordinates(transform.TransformPoint(((toright ? Vector3.left : Vector3.right) + Vector3.back) * 1 * (LevelData.SquareSize / 2)));
 				if ((dragonRight != null && !dragonRight.IsAbbys) 
 					|| (dragonLeft != null && !dragonLeft.IsAbbys) 
 					|| (headBlock != null && !headBlock.IsAbbys) 
@@ -151,7 +151,7 @@ public class DragonTransport : EnvironmentItem {
 					LevelData.GroupControls.DoBounceRotationEffect(toright);
 					return false;
 				}
-				if (_animator != null && LevelData.UserSettings.Movement == SettingsCanvas.UserSettings.MovementSpeed.Animate) {
+				if (_animator != null && LevelData.UserSettings.Movement == SettingsCanvas.UserSettings.MovementSpeed.Slow) {
 					if (_animator.GetCurrentAnimatorStateInfo(0).shortNameHash == _animIdle) {
 						_animator.SetTrigger(toright ? _animRight : _animLeft);
 					}
@@ -172,19 +172,19 @@ public class DragonTransport : EnvironmentItem {
 		BindDragonOnFirstMove();
 
 		BuildingBlock targetForward = targetBlock;
-		var targetTargetForward = LevelData.GetBlockByCoordinates(targetBlock.transform.TransformPoint(dir * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var targetTargetForward = LevelData.GetBlockByCoordinates(targetBlock.transform.TransformPoint(dir * (LevelData.SquareSize / 2)));
 		var targetUnder = LevelData.GetBlockByCoordinates(transform.position);
-		var targetForwardSide = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint((-LevelData.GroupControls.transform.right + dir) * (BuildingBlock.SubdivisionMultiplier / 2)));
-		var targetForwardSide2 = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint((LevelData.GroupControls.transform.right + dir) * (BuildingBlock.SubdivisionMultiplier / 2)));
-		var targetForwardLeft = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint(-LevelData.GroupControls.transform.right * (BuildingBlock.SubdivisionMultiplier / 2)));
-		var targetForwardRight = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint(LevelData.GroupControls.transform.right * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var targetForwardSide = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint((-LevelData.GroupControls.transform.right + dir) * (LevelData.SquareSize / 2)));
+		var targetForwardSide2 = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint((LevelData.GroupControls.transform.right + dir) * (LevelData.SquareSize / 2)));
+		var targetForwardLeft = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint(-LevelData.GroupControls.transform.right * (LevelData.SquareSize / 2)));
+		var targetForwardRight = LevelData.GetBlockByCoordinates(targetForward.transform.TransformPoint(LevelData.GroupControls.transform.right * (LevelData.SquareSize / 2)));
 
-		var targetHead = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * (BuildingBlock.SubdivisionMultiplier / 2)));
-		var targetTail = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var targetHead = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * (LevelData.SquareSize / 2)));
+		var targetTail = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * (LevelData.SquareSize / 2)));
 
-		var dragonTail = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var dragonTail = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * (LevelData.SquareSize / 2)));
 
-		var dragonLeft = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var dragonLeft = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * (LevelData.SquareSize / 2)));
 
 		PersistentDragonExtras.IsMovingBlockMembers = false;
 		switch (PersistentDragonExtras.DragonState) {
@@ -218,7 +218,7 @@ public class DragonTransport : EnvironmentItem {
 							return false;
 						}
 					}
-					if (_animator != null && LevelData.UserSettings.Movement == SettingsCanvas.UserSettings.MovementSpeed.Animate) {
+					if (_animator != null && LevelData.UserSettings.Movement == SettingsCanvas.UserSettings.MovementSpeed.Slow) {
 						if (_animator.GetCurrentAnimatorStateInfo(0).shortNameHash == _animIdle) {
 							if (dragonTail == targetForward) {
 								_animator.SetTrigger(_animMove);
@@ -253,7 +253,7 @@ public class DragonTransport : EnvironmentItem {
 				PersistentDragonExtras.DragonState = State.Flying;
 			}
 			PersistentDragonExtras.IsMovingBlockMembers = true;
-			if (_animator != null && LevelData.UserSettings.Movement == SettingsCanvas.UserSettings.MovementSpeed.Animate) {
+			if (_animator != null && LevelData.UserSettings.Movement == SettingsCanvas.UserSettings.MovementSpeed.Slow) {
 				if (_animator.GetCurrentAnimatorStateInfo(0).shortNameHash == _animIdle) {
 					if (dragonTail == targetForward) {
 						_animator.SetTrigger(_animMove);
@@ -347,8 +347,8 @@ public class DragonTransport : EnvironmentItem {
 	}
 
 	void ClaimHeadAndTail() {
-		var head = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * (BuildingBlock.SubdivisionMultiplier / 2)));
-		var tail = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var head = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * (LevelData.SquareSize / 2)));
+		var tail = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * (LevelData.SquareSize / 2)));
 		if (head != null) {
 			head.ClaimBy(this);
 		}
@@ -358,8 +358,8 @@ public class DragonTransport : EnvironmentItem {
 	}
 
 	void UnclaimHeadAndTail() {
-		var head = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * (BuildingBlock.SubdivisionMultiplier / 2)));
-		var tail = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var head = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * (LevelData.SquareSize / 2)));
+		var tail = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * (LevelData.SquareSize / 2)));
 		if (head != null) {
 			head.Unclaim(this);
 		}

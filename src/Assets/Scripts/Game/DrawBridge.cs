@@ -28,7 +28,7 @@ public class DrawBridge : Door {
 	}
 
 	void SwitchTrapdoor(bool trapdoorOpen) {
-		var blockOnTheRight = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * (BuildingBlock.SubdivisionMultiplier / 2)));
+		var blockOnTheRight = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * (LevelData.SquareSize / 2)));
 		if (blockOnTheRight != null && blockOnTheRight.GetChildOfType<TrapDoor>() != null) {
 			blockOnTheRight.GetChildOfType<TrapDoor>().IsOpenOrMoved = !trapdoorOpen;
 		}

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Assets.Data.ModelClasses;
 using UnityEngine;
 
 [AddComponentMenu("Seven Mages/Internal/Single Shot", 1)]

@@ -9,7 +9,7 @@ public class Berserk : MusicAttack
 	public override float GetAttackNumberMultiplier(PlayerCharacter player)
 	{
 		// Get all multipliers and return the sum of them.
-		var result = 1 + GetTotalMultiplier(player);
+		var result = 1 + GetTotalMultiplier(player, true);
 		return result;
 	}
 }

@@ -9,7 +9,7 @@ public class Genius : MusicAttack
 	public override float GetExperienceMultiplier(PlayerCharacter player)
 	{
 		// Get all multipliers and return the sum of them.
-		var result = 1 + GetTotalMultiplier(player);
+		var result = 1 + GetTotalMultiplier(player, true);
 		return result;
 	}
 }

@@ -46,7 +46,7 @@ public class Looter : MusicAttack
 	public override float GetLootMultiplier(Enemy enemy)
 	{
 		// Get all multipliers and return the sum of them.
-		var result = 1 + GetTotalMultiplier(enemy);
+		var result = 1 + GetTotalMultiplier(enemy, true);
 		return result;
 	}
 }

@@ -9,7 +9,7 @@ public class MagicDefense : MusicAttack
 	public override float GetMagicalDefenseIncrement(PlayerCharacter player)
 	{
 		// Get all multipliers and return the sum of them.
-		var result = GetTotalMultiplier(player);
+		var result = GetTotalMultiplier(player, true);
 		return result;
 	}
 }

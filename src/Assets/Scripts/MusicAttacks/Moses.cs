@@ -152,7 +152,7 @@ public class Moses : MusicAttack
 		// Refresh all current obstructions.
 		foreach (var enemy in LevelData.Enemies)
 		{
-			enemy.LandOrTakeOff();
+			enemy.LandOrTakeOff(null, null);
 		}
 		
 		// Since the walls cross the statistics/targeting area, we delay it until the framework is updated.

@@ -82,11 +82,11 @@ public class WanderingShot : Attack
 				{
 					// We test this in a cheap way.
 					// The AI is the only one to actually locate the path properly (performance issues though).
-					LevelData.FindPath(previousBlock, nextBlock, Projectile.PathMap, LevelData.PathFindingMode.Shift, new BuildingBlock.ObstructionRequest {
+					LevelData.FindPath(previousBlock, nextBlock, Projectile.PathMap, LevelData.PathFindingMode.AnyRoute, new BuildingBlock.ObstructionRequest {
 					    Requester = this,
 					    ThrowingObstructions = true,
 					    DelayBasicObstructions = true
-					}, includeClimbingBlocks: true, includeWaterBlocks: false, actionPoints: 6);
+					}, true, false, 6);
 					
 					if (Projectile.PathMap.PathFound)
 					{

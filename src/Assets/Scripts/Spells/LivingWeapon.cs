@@ -28,7 +28,7 @@ public class LivingWeapon : Attack
             AddObstructionIfPossible(allTargets, obstructingItem);
           }
 
-          if (obstructingItem.Direction == EnvironmentItem.ItemDirection.NoDirection)
+          if (obstructingItem.Direction == EnvironmentItem.CompassDirection.Middle)
           {
             _projectileTargetBlock = blockInDirection;
           }

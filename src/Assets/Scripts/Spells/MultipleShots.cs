@@ -40,7 +40,7 @@ public class MultipleShots : Attack
           }
           else
           {
-            if (obstructingItem.Direction == EnvironmentItem.ItemDirection.NoDirection)
+            if (obstructingItem.Direction == EnvironmentItem.CompassDirection.Middle)
             {
               _projectileTargetBlock = blockInDirection;
               break;

@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using AdditionalInformation;
 
 [AddComponentMenu("Seven Mages/Internal/Map", 1)]
 public class Map : LevelDataDependent
@@ -250,7 +249,7 @@ public class Map : LevelDataDependent
 					}
 					else
 					{
-						if (SelectedDraggable.PersistentData.Type == MapDraggable.DraggableType.Custom || SelectedDraggable.PersistentData.Type == MapDraggable.DraggableType.AddNote)
+						if (SelectedDraggable.PersistentData.Type == MapDraggable.DraggableType.Group || SelectedDraggable.PersistentData.Type == MapDraggable.DraggableType.AddNote)
 						{
 							SelectedDraggable.rectTransform.anchoredPosition3D = _originalDragPosition + currentPosition - _pointerDownPosition;
 						}
@@ -285,7 +284,7 @@ public class Map : LevelDataDependent
 
 				if (HoveringDelete && _lastSelectedDraggable)
 				{
-					if(_lastSelectedDraggable.PersistentData.Type != MapDraggable.DraggableType.Custom && _lastSelectedDraggable.PersistentData.Type != MapDraggable.DraggableType.AddNote)
+					if(_lastSelectedDraggable.PersistentData.Type != MapDraggable.DraggableType.Group && _lastSelectedDraggable.PersistentData.Type != MapDraggable.DraggableType.AddNote)
 					{
 						DeleteNote(_lastSelectedDraggable);
 					}
@@ -867,7 +866,7 @@ public class Map : LevelDataDependent
 			_lastDraggablePosition = (Input.mousePosition - new Vector3(Screen.width / 2f, Screen.height / 2f, 0) - SquaresCanvas.anchoredPosition3D) / SquaresCanvas.localScale.x;
 		}
 
-		if(SelectedDraggable.PersistentData.Type == MapDraggable.DraggableType.Custom)
+		if(SelectedDraggable.PersistentData.Type == MapDraggable.DraggableType.Group)
 		{
 			if(WorldMode)
 			{
@@ -1109,7 +1108,7 @@ public class Map : LevelDataDependent
 			BuildingBlock block = LevelData.GetBlockByAnchor(startAnchor.FloorNumber, currentPathBlock.GridX, currentPathBlock.GridZ);
 			BuildingBlock nextBlock = LevelData.GetBlockByAnchor(startAnchor.FloorNumber, pathBlock.GridX, pathBlock.GridZ);
 
-			if(currentPathBlock.DesiredDirection != AnchoredItem.Anchor.MovementDirection.None)
+			if(currentPathBlock.DesiredDirection != AnchoredItem.CompassDirection.Middle)
 			{
 				targetAngle = currentPathBlock.GetDesiredRotation();
 			}

@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using SettingsCanvas;
+using static SettingsCanvas;
 using UnityEngine;
 using UnityEngine.UI;
 using Random = System.Random;

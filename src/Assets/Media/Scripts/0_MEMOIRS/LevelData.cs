@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using FSPro;
 using Google2u;
-using LitJson;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -92,7 +90,7 @@ public partial class LevelData : MonoBehaviour {
 				}
 				break;
 			case AttackMode.Music:
-				availableAttacks.AddRange(SpellsController.GetMusicSpellsForInstrumentType(ActiveWeapon == null ? Attack.InstrumentType.NO_INSTRUMENT : ActiveWeapon.InstrumentType));
+				availableAttacks.AddRange(SpellsController.GetMusicSpellsForInstrumentType(ActiveWeapon == null ? Attack.InstrumentType.None : ActiveWeapon.InstrumentType));
 				break;
 		}
 
@@ -429,7 +427,7 @@ public partial class LevelData : MonoBehaviour {
 	public bool HasMoreGroups () {
 		for (int i = 0; i < Players.Count; ++i) {
 			PlayerCharacter player = Players[i];
-			if (player.PersistentData.GroupNumber > 0 && player.PersistentData.Availability == PlayerCharacter.AvailabilityStatus.Available && (player.GetHealth() - player.ScheduledDamage > 0)) {
+			if (player.PersistentData.GroupNumber > 0 && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available && (player.GetHealth() - player.ScheduledDamage > 0)) {
 				return true;
 			}
 		}
@@ -536,10 +534,10 @@ public partial class LevelData : MonoBehaviour {
 
 		for (int i = 0; i < ActivePlayer.EquippedItems.Length; ++i) {
 			InventoryItem item = ActivePlayer.EquippedItems[i];
-			if (item.InstrumentType == Attack.InstrumentType.NO_INSTRUMENT && desiredAttackMode == AttackMode.Music) {
+			if (item.InstrumentType == Attack.InstrumentType.None && desiredAttackMode == AttackMode.Music) {
 				continue;
 			}
-			if (item.WeaponType == Attack.WeaponType.NO_WEAPON && desiredAttackMode == AttackMode.Physical) {
+			if (item.WeaponType == Attack.WeaponType.None && desiredAttackMode == AttackMode.Physical) {
 				continue;
 			}
 			if (item.Wearable != InventoryItem.Wearability.InOneHand && item.Wearable != InventoryItem.Wearability.InBothHands) {
@@ -691,7 +689,7 @@ public partial class LevelData : MonoBehaviour {
 		excludedItems.Add(pathMap.LookingFor as EnvironmentItem);
 
 		if (pathMap.Owner is Enemy) {
-			List<Character> blockCharacters = GetBlockCharacters(pathMap.TargetBlock);
+			List<Character> blockCharacters = GetBlockCharacters(pathMap.TargetBlock, pathMap.Request.Requester);
 			for (int i = 0; i < blockCharacters.Count; ++i) {
 				Character blockCharacter = blockCharacters[i];
 				excludedItems.Add(blockCharacter);

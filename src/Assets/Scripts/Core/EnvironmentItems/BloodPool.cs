@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using UnityEngine;
-using SimpleJSON;
 using System;
 
 [AddComponentMenu("Seven Mages/Game/Blood Pool")]

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using SimpleJSON;
 using System;
 
 [AddComponentMenu("Seven Mages/Game/Blood Spikes")]

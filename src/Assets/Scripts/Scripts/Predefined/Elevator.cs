@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Collections;
-using AlvaNex.Data;
 
 /// <summary>
 /// Elevator class, handles the special animations and players coming/going to/from an elevator.

@@ -121,7 +121,7 @@ public class Keel : BreakableEnvironmentItem
 			return;
 
 		// Don't listen for interactions at distances more than 1.35 blocks away.
-		if (Vector3.Distance(LevelData.GroupControls.transform.position, transform.position) > BuildingBlock.BlockSize.x * 1.35f)
+		if (Vector3.Distance(LevelData.GroupControls.transform.position, transform.position) > LevelData.SquareSize * 1.35f)
 			return;
 
 		InventoryItem.LastActionTime = Time.realtimeSinceStartup;

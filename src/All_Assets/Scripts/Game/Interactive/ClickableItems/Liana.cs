@@ -99,12 +99,12 @@ public class Liana : ClickableEnvironmentItem {
 		if (_connectedBlocks.Count < 2) {
 			_connectedBlocks.Clear();
 			
-			var leftBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * BuildingBlock.BlockSize.x));
+			var leftBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * LevelData.SquareSize));
 			if (leftBlock) {
 				_connectedBlocks.Add(leftBlock);
 			}
 
-			var rightBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * BuildingBlock.BlockSize.x));
+			var rightBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * LevelData.SquareSize));
 			if (rightBlock) {
 				_connectedBlocks.Add(rightBlock);
 			}

@@ -1,4 +1,3 @@
-using PersistentData;
 using UnityEngine;
 
 [AddComponentMenu("Seven Mages/Internal/Big shield maneuver")]

@@ -1,4 +1,3 @@
-using PersistentData;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Collections;

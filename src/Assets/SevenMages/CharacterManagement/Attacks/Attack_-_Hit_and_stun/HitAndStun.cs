@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using PersistentData;
 using UnityEngine;
 
 [AddComponentMenu("Seven Mages/Internal/Hit and stun")]

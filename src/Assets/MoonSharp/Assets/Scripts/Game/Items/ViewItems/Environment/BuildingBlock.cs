@@ -594,7 +594,7 @@ public class BuildingBlock : AnchoredItem
                     }
                     if (claimer is PlayerCharacter)
                     {
-                        if (!request.IncludePlayers || (claimer as PlayerCharacter).PersistentData.Availability != PlayerCharacter.CharacterAvailability.Available || (request.ThrowingObstructions && !request.WalkingObstructions && ClaimedBy.Count <= 4))
+                        if (!request.IncludePlayers || (claimer as PlayerCharacter).PersistentData.Availability != PlayerCharacter.PlayerAvailability.Available || (request.ThrowingObstructions && !request.WalkingObstructions && ClaimedBy.Count <= 4))
                         {
                             continue;
                         }
@@ -655,7 +655,7 @@ public class BuildingBlock : AnchoredItem
                     }
                     PlayerCharacter player = character as PlayerCharacter;
                     Enemy enemy = character as Enemy;
-                    if (player && player.PersistentData.Availability == PlayerCharacter.CharacterAvailability.Available && request.IncludePlayers)
+                    if (player && player.PersistentData.Availability == PlayerCharacter.PlayerAvailability.Available && request.IncludePlayers)
                     {
                         if (!request.ThrowingObstructions || request.WalkingObstructions || blockCharacters.Count > 4)
                         {
@@ -1048,7 +1048,7 @@ public class BuildingBlock : AnchoredItem
         return toReturn;
     }
 
-    public Vector3 GetCenterPosition(bool elevate, MonoBehaviour requester)
+    public Vector3 GetCenterPosition(bool elevate = false, MonoBehaviour requester = null)
     {
         CheckFloorColliders();
         float yPos = FloorNumber * LevelDataDependent.LevelData.FloorDistance;

@@ -30,7 +30,7 @@ public class EnergyDrain : Attack
                 });
                 if (obstruction)
                 {
-                    if (obstruction.Direction == Direction.North)
+                    if (obstruction.Direction == AnchoredItem.CompassDirection.Middle)
                     {
                         _projectileSourceBlock = ahead;
                     }

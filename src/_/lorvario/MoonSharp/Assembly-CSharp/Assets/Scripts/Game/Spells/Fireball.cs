@@ -33,7 +33,7 @@ public class Fireball : Attack
                     {
                         AddObstructionIfPossible(result, obstruction);
                     }
-                    if (obstruction.Direction == Direction.North)
+                    if (obstruction.Direction == AnchoredItem.CompassDirection.Middle)
                     {
                         _projectileTargetBlock = ahead;
                     }
@@ -64,7 +64,7 @@ public class Fireball : Attack
 
         if (result.Count <= 0)
         {
-            WallItem wallItem = _projectileTargetBlock.CheckWallItems(LevelData.AngleToDirection(LevelData.GroupControls.transform.rotation.eulerAngles.y), new BuildingBlock.ObstructionRequest()
+            EnvironmentItem wallItem = _projectileTargetBlock.CheckWallItems(LevelData.AngleToDirection(LevelData.GroupControls.transform.rotation.eulerAngles.y), new BuildingBlock.ObstructionRequest()
             {
                 Requester = this,
                 WalkingObstructions = true,

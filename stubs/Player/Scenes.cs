@@ -1,0 +1,431 @@
+// Stand-in for the Unity player: the scenes and Resources prefabs the code loads, with just the objects, components and inspector values the scripts look up.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+public static class Scenes
+{
+    public const string Starter = "Starter", Menu = "MainMenu", Preloader = "Preloader", Crypt = "Crypt";
+    public const float FloorDistance = 100f;
+
+    // The levels the player can build: their entry point and the blocks around it (floor, x, z; the point stands on the first).
+    public static readonly Dictionary<string, KeyValuePair<string, int[]>> Levels = new Dictionary<string, KeyValuePair<string, int[]>>
+    {
+        [Crypt] = new KeyValuePair<string, int[]>("crypt_from_town", new[] { 0, 10, 10 }),
+    };
+
+    // Job objects a test places in a level as the level scene would hold them: called inside the build with the level's name and root.
+    public static Action<string, Transform> LevelExtras;
+
+    public static void Register()
+    {
+        EngineHost.RegisterScene(0, Starter, BuildStarter);
+        EngineHost.RegisterScene(1, Menu, BuildMenu);
+        EngineHost.RegisterScene(2, Preloader, () => { });
+        var index = 3;
+        foreach (var level in Levels.Keys.ToList())
+        {
+            var name = level;
+            EngineHost.RegisterScene(index++, name, () => BuildLevel(name));
+        }
+        RegisterPrefabs();
+    }
+
+    // Scene 0 and the frames until the main menu shows its buttons.
+    public static MainMenuCanvas Start()
+    {
+        Register();
+        EngineHost.LoadFirstScene();
+        for (var i = 0; i < 300 && !(Find("Menu") && Find("Menu").activeInHierarchy); i++)
+            EngineHost.Frame();
+        return UnityEngine.Object.FindObjectOfType<MainMenuCanvas>();
+    }
+
+    // The game's own path into a level: New Game, a character in the configurator, Submit, the intro skipped, the transfer.
+    public static PlayerCharacter StartLevel(string level = Crypt, bool male = true, string playerName = "Hero", int difficulty = 1)
+    {
+        var menu = Start();
+        menu.ChooseDifficulty();
+        menu.NewGame(difficulty);
+        EngineHost.Frames(3);
+        var configurator = menu.ConfiguratorCanvas;
+        configurator.ToggleGender(male);
+        configurator.NameInput.text = playerName;
+        configurator.NameInput.onEndEdit.Invoke(playerName);
+        configurator.Draggable.CalculateBaseValues(true);
+        var levelData = LevelDataDependent.LevelData;
+        if (level == Crypt)
+        {
+            configurator.Submit();
+        }
+        else
+        {
+            levelData.StartCoroutine(levelData.PlayVideoAndTransfer(null, new Teleport.LevelExitData { TargetLevelName = level, TargetPointName = Levels[level].Key }));
+        }
+        EngineHost.Frames(3);
+        if (levelData && levelData.VideoContainer && levelData.VideoContainer.activeSelf)
+            levelData.HideVideo();
+        for (var i = 0; i < 300 && (Application.loadedLevelName != level || GlobalData.Instance.IsTransfering || GlobalData.Instance.IsLoading); i++)
+            EngineHost.Frame();
+        EngineHost.Frames(5);
+        return LevelDataDependent.LevelData ? LevelDataDependent.LevelData.ActivePlayer : null;
+    }
+
+    public static GameObject Find(string name) => GameObject.Find(name);
+
+    // ---- scenes ----
+
+    static void BuildStarter()
+    {
+        var starter = new GameObject("Starter");
+        var canvas = Canvas("Canvas", starter.transform);
+        Img("Background", canvas);
+        var text = Txt("BottomText", canvas, "");
+        Stretch(text.rectTransform, 0, 0, 1, 0.2f);
+        text.gameObject.AddComponent<Outline>();
+        starter.AddComponent<Starter>();
+    }
+
+    static void BuildMenu()
+    {
+        var levelData = Tools();
+
+        var global = new GameObject("GlobalData");
+        var loading = Canvas("LoadingCanvas", global.transform);
+        Img("Background", loading);
+        var graph = Ui("Graph", loading);
+        Stretch(Txt("Text", graph, "").rectTransform, 0, 0.6f, 1, 1);
+        Img("Image", graph);
+        global.AddComponent<GlobalData>();
+
+        var menuObject = Canvas("MainMenuCanvas", null);
+        Img("Background", menuObject);
+        Img("Logo", menuObject);
+        var main = menuObject.gameObject.AddComponent<MainMenuCanvas>();
+        main.LogoCz = Spr("logo_cz");
+        main.LogoInternational = Spr("logo_international");
+        var menu = Ui("Menu", menuObject);
+        Stack(Btn("NewGame", menu, "New game", main.ChooseDifficulty), Btn("Continue", menu, "Continue", main.Continue), Btn("Load", menu, "Load game", main.LoadGame));
+        var difficulty = Ui("Difficulty", menuObject);
+        Stack(Btn("Easy", difficulty, "Easy", () => main.NewGame(0)), Btn("Normal", difficulty, "Normal", () => main.NewGame(1)), Btn("Hard", difficulty, "Hard", () => main.NewGame(2)));
+        var version = Txt("Version", menuObject, "");
+        Smooth(version.gameObject);
+        Smooth(Btn("Settings", menuObject, null, main.Settings).gameObject);
+        Smooth(Btn("Credits", menuObject, null, main.Credits).gameObject);
+        Smooth(Btn("Forum", menuObject, null, main.Forum).gameObject);
+        Smooth(Btn("Shop", menuObject, null, main.Shop).gameObject);
+        Smooth(Btn("LanguageSelector", menuObject, null, main.SelectLanguage).gameObject);
+        foreach (var code in new[] { "en", "cs", "pl", "ru", "ja", "de" })
+        {
+            var button = Btn("Language" + code.ToUpperInvariant(), menuObject, null, () => levelData.ChangeLanguage(code));
+            button.image.sprite = Spr("flag_" + code);
+            Smooth(button.gameObject);
+        }
+
+        var configuratorObject = Canvas("ConfiguratorCanvas", null);
+        Img("Background", configuratorObject);
+        var configurator = configuratorObject.gameObject.AddComponent<ConfiguratorCanvas>();
+        configurator.BasicFrame = Spr("gui_frame_basic");
+        configurator.FocusedFrame = Spr("gui_frame_focused");
+        var wheel = Img("Configurator", configuratorObject).rectTransform;
+        var draggable = Img("Draggable", wheel).gameObject;
+        draggable.AddComponent<GraphicRaycaster>();
+        draggable.AddComponent<ConfiguratorDraggable>();
+        var nameField = Img("Name", configuratorObject).gameObject;
+        var placeholder = Txt("Placeholder", nameField.transform, "");
+        var input = nameField.AddComponent<InputField>();
+        input.textComponent = Txt("Text", nameField.transform, "");
+        Stretch(placeholder.rectTransform, 0, 0, 1, 1);
+        Stretch(input.textComponent.rectTransform, 0, 0, 1, 1);
+        var stats = Ui("Stats", configuratorObject);
+        Txt("Titles", stats, "");
+        Txt("Values", stats, "");
+        foreach (var male in new[] { true, false })
+        {
+            var gender = Btn(male ? "Male" : "Female", configuratorObject, null, () => configurator.ToggleGender(male));
+            Img("Portrait", gender.transform).sprite = Spr(male ? "portrait_male_player" : "portrait_female_player");
+            Img("Frame", gender.transform);
+        }
+        Btn("Submit", configuratorObject, "Confirm", configurator.Submit);
+        Btn("Help", configuratorObject, null, levelData.ShowLibrary);
+    }
+
+    static void BuildLevel(string level)
+    {
+        Tools();
+        var root = new GameObject(level).transform;
+        var point = Levels[level];
+        int floor = point.Value[0], x = point.Value[1], z = point.Value[2];
+        for (var dx = -1; dx <= 1; dx++)
+            for (var dz = -1; dz <= 1; dz++)
+                Block(root, floor, x + dx, z + dz);
+        var entry = new GameObject(point.Key);
+        entry.transform.SetParent(Block(root, floor, x, z), false);
+        entry.AddComponent<PlayerPoint>().Name = point.Key;
+        if (LevelExtras != null)
+            LevelExtras(level, root);
+    }
+
+    // A floor block as the level editor lays it out: named by its anchor, centred on its square, with its floor item and collider.
+    public static Transform Block(Transform root, int floor, int x, int z)
+    {
+        var name = "[" + floor + "][" + x + "; " + z + "]";
+        var existing = root.Find(name);
+        if (existing)
+            return existing;
+        var block = new GameObject(name);
+        block.transform.SetParent(root, false);
+        block.transform.position = new Vector3((x + 0.5f) * LevelData.SquareSize, floor * FloorDistance, (z + 0.5f) * LevelData.SquareSize);
+        block.isStatic = true;
+        var floorObject = new GameObject("Floor");
+        floorObject.isStatic = true;
+        floorObject.transform.SetParent(block.transform, false);
+        var collider = floorObject.AddComponent<BoxCollider>();
+        collider.center = new Vector3(0, -0.05f, 0);
+        collider.size = new Vector3(LevelData.SquareSize, 0.1f, LevelData.SquareSize);
+        floorObject.AddComponent<EnvironmentItem>().Type = EnvironmentItem.ItemType.Floor;
+        block.AddComponent<BuildingBlock>().PersistentData = new BuildingBlock.PersistentBlockData();
+        return block.transform;
+    }
+
+    // The tools set every level scene holds (the ToolsEssentials prefab): LevelData first, then what it looks up by name and type.
+    static LevelData Tools()
+    {
+        var tools = new GameObject("ToolsEssentials").transform;
+        var levelData = Obj("LevelData", tools).AddComponent<LevelData>();
+        levelData.FloorDistance = FloorDistance;
+        levelData.PlaceholderSprite = Spr("gui_placeholder");
+        levelData.EmptySprite = Spr("gui_empty");
+        levelData.LeftHandSprite = Spr("gui_left_hand");
+        levelData.RightHandSprite = Spr("gui_right_hand");
+        levelData.Level1Sprite = Spr("gui_level_1");
+        levelData.Level2Sprite = Spr("gui_level_2");
+        levelData.Level3Sprite = Spr("gui_level_3");
+
+        var uiCamera = Obj("UiCamera", tools);
+        uiCamera.AddComponent<Camera>().orthographic = true;
+        uiCamera.AddComponent<AudioListener>();
+        Obj("UiCameraOverlay", tools).AddComponent<Camera>().orthographic = true;
+        var events = Obj("EventSystem", tools);
+        events.AddComponent<EventSystem>();
+        events.AddComponent<StandaloneInputModule>();
+        events.AddComponent<TouchInputModule>();
+
+        var group = Obj("GroupControls", tools);
+        var eye = Obj("Main Camera", group.transform);
+        eye.tag = "MainCamera";
+        eye.transform.localPosition = new Vector3(0, 1.6f, 0);
+        eye.AddComponent<Camera>();
+        eye.AddComponent<SmoothTools>();
+        eye.AddComponent<AudioSource>();
+        eye.AddComponent<FovAnimator>();
+        eye.AddComponent<DollyZoom>();
+        group.AddComponent<GroupControls>();
+
+        var hud = Canvas("HudCanvas", tools);
+        hud.gameObject.AddComponent<Image>().color = Color.black;
+        Stretch(Ui("HudContainer", hud), 0, 0, 1, 1);
+        var highlight = Img("ButtonHighlight", hud).gameObject;
+        Smooth(highlight);
+        highlight.AddComponent<ButtonHighlight>();
+        Ui("ContainedButtons", hud);
+        Ui("ControlArrows", hud).gameObject.AddComponent<GridLayoutGroup>();
+        Img("Symbol", Ui("RightHandButton", hud));
+        Img("Symbol", Ui("LeftHandButton", hud));
+        Btn("MenuButton", hud, null, levelData.ShowMenu);
+        Btn("CloseButton", hud, null, levelData.CloseAll);
+        Btn("ResumeMusic", hud, null, levelData.ResumeMusic);
+        var money = Ui("MoneyBox", hud);
+        Img("Icon", money);
+        Txt("Amount", money, "0");
+        Txt("FightOrderText", hud, "");
+
+        var top = Canvas("TopCanvas", tools);
+        Txt("Text", Img("ToastFrame", top).rectTransform, "");
+        var flash = Img("FlashMessageFrame", top);
+        Smooth(flash.gameObject);
+        Txt("Text", flash.rectTransform, "");
+        Txt("Text", Img("AutoSaveIndicator", top).rectTransform, "");
+
+        var background = Canvas("BackgroundCanvas", tools);
+        foreach (var side in new[] { "Left", "Right", "Top", "Bottom" })
+            Img(side, background);
+        background.gameObject.AddComponent<BackgroundCanvas>();
+
+        var ingame = Canvas("IngameMenu", tools);
+        var panel = Img("Panel", ingame);
+        var column = Ui("Buttons", panel.rectTransform);
+        column.gameObject.AddComponent<VerticalLayoutGroup>();
+        Stack(Btn("Save", column, "", levelData.ShowSave), Btn("Load", column, "", levelData.ShowLoad),
+            Btn("Settings", column, "", levelData.ShowSettings), Btn("MainMenu", column, "", levelData.ShowMainMenu));
+        Stretch(Txt("Title", ingame, "").rectTransform, 0, 0.8f, 1, 0.9f);
+        ingame.gameObject.AddComponent<IngameMenu>();
+
+        var video = Canvas("FullscreenVideo", tools);
+        var player = Obj("VideoManager", video);
+        player.AddComponent<MediaPlayerCtrl>();
+        video.gameObject.AddComponent<MediaPlayerFullScreenCtrl>().m_objVideo = player;
+        Btn("Skip", video, null, levelData.HideVideo);
+        Stretch(Txt("Subtitles", video, "").rectTransform, 0, 0, 1, 0.2f);
+
+        var tutorial = Obj("Tutorial", tools);
+        var tip = Img("Panel", tutorial.transform);
+        Txt("Text", tip.rectTransform, "");
+        Smooth(Img("Touch", tip.rectTransform).gameObject);
+        Img("Arrow", tutorial.transform);
+        tutorial.AddComponent<Tutorial>();
+        return levelData;
+    }
+
+    // ---- Resources prefabs ----
+
+    static void RegisterPrefabs()
+    {
+        EngineHost.RegisterPrefab("specific_attack_button", () =>
+        {
+            var button = Img("specific_attack_button", null).gameObject;
+            Img("Level", button.transform);
+            Smooth(button);
+            var align = button.AddComponent<ResizeAndAlignButton>();
+            align.Visibility = ResizeAndAlignButton.ButtonVisibility.AttackSelection;
+            align.Alignment = ResizeAndAlignButton.ButtonAlignment.BottomRight;
+            button.AddComponent<AttackButton>();
+            return button;
+        });
+        EngineHost.RegisterPrefab("attack_level_button", () =>
+        {
+            var button = Img("attack_level_button", null).gameObject;
+            Smooth(button);
+            var align = button.AddComponent<ResizeAndAlignButton>();
+            align.Visibility = ResizeAndAlignButton.ButtonVisibility.AttackLevelSelection;
+            align.Alignment = ResizeAndAlignButton.ButtonAlignment.Contained;
+            button.AddComponent<AttackLevelButton>();
+            return button;
+        });
+        EngineHost.RegisterPrefab("hud_slider", () =>
+        {
+            var slider = Ui("hud_slider", null);
+            var area = Ui("Handle Slide Area", slider);
+            Smooth(area.gameObject);
+            var handle = Img("Handle", area).rectTransform;
+            Txt("Turns", handle, "");
+            Smooth(Img("Highlight", handle).gameObject);
+            var portrait = Img("Portrait", area).rectTransform;
+            Ui("IconsContainer", portrait);
+            var blood = Ui("Blood", portrait);
+            Smooth(blood.gameObject);
+            Img("Image", blood);
+            Smooth(Txt("Text", blood, "").gameObject);
+            Img("Drop", portrait);
+            Img("Health", area);
+            Img("Energy", area);
+            Ui("StopMusic", area);
+            slider.gameObject.AddComponent<Slider>();
+            var hud = slider.gameObject.AddComponent<HUD>();
+            hud.BasicFrame = Spr("gui_portrait_frame");
+            hud.FocusedFrame = Spr("gui_portrait_frame_focused");
+            return slider.gameObject;
+        });
+        EngineHost.RegisterPrefab("hud_icon", () =>
+        {
+            var icon = Img("hud_icon", null).gameObject.AddComponent<HudIcon>();
+            foreach (var field in typeof(HudIcon).GetFields().Where(f => f.FieldType == typeof(Sprite)))
+                field.SetValue(icon, Spr("gui_icon_" + field.Name.Replace("Icon", "").ToLowerInvariant()));
+            return icon.gameObject;
+        });
+        foreach (var male in new[] { true, false })
+        {
+            var path = male ? "player_male_player" : "player_female_player";
+            EngineHost.RegisterPrefab(path, () =>
+            {
+                var body = new GameObject(path);
+                var player = body.AddComponent<PlayerCharacter>();
+                player.PersistentData = new PlayerCharacter.PersistentPlayerData { PrefabPath = path };
+                player.Gender = male ? PlayerCharacter.CharacterGender.Male : PlayerCharacter.CharacterGender.Female;
+                player.Portrait = Spr("portrait_" + path);
+                return body;
+            });
+        }
+    }
+
+    // ---- building helpers ----
+
+    static GameObject Obj(string name, Transform parent)
+    {
+        var go = new GameObject(name);
+        if (parent)
+            go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    static RectTransform Ui(string name, Transform parent)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        if (parent)
+            go.transform.SetParent(parent, false);
+        return (RectTransform)go.transform;
+    }
+
+    // A screen-space canvas: its rect is the screen, so world positions under it are pixels.
+    static RectTransform Canvas(string name, Transform parent)
+    {
+        var rect = Ui(name, parent);
+        rect.gameObject.AddComponent<UnityEngine.Canvas>();
+        rect.sizeDelta = new Vector2(Screen.width, Screen.height);
+        rect.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+        return rect;
+    }
+
+    static Image Img(string name, Transform parent)
+    {
+        var image = Ui(name, parent).gameObject.AddComponent<Image>();
+        return image;
+    }
+
+    static Text Txt(string name, Transform parent, string text)
+    {
+        var label = Ui(name, parent).gameObject.AddComponent<Text>();
+        label.text = text;
+        return label;
+    }
+
+    static Button Btn(string name, Transform parent, string label, UnityAction onClick)
+    {
+        var image = Img(name, parent);
+        var button = image.gameObject.AddComponent<Button>();
+        button.targetGraphic = image;
+        button.onClick.AddListener(onClick);
+        if (label != null)
+            Stretch(Txt("Text", image.rectTransform, label).rectTransform, 0, 0, 1, 1);
+        return button;
+    }
+
+    static void Smooth(GameObject go) => go.AddComponent<SmoothToolsUi>();
+
+    static void Stretch(RectTransform rect, float minX, float minY, float maxX, float maxY)
+    {
+        rect.anchorMin = new Vector2(minX, minY);
+        rect.anchorMax = new Vector2(maxX, maxY);
+        rect.sizeDelta = Vector2.zero;
+        rect.anchoredPosition = Vector2.zero;
+    }
+
+    // Rows from the top, as the vertical layout group places them.
+    static void Stack(params Component[] rows)
+    {
+        for (var i = 0; i < rows.Length; i++)
+            Stretch((RectTransform)rows[i].transform, 0, 1f - (i + 1f) / rows.Length, 1, 1f - (float)i / rows.Length);
+    }
+
+    static Sprite Spr(string name)
+    {
+        var texture = new Texture2D(2, 2) { name = name };
+        var sprite = Sprite.Create(texture, new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+        sprite.name = name;
+        return sprite;
+    }
+}
