@@ -60,7 +60,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static bool GetButton(string buttonName) => Button(held, buttonName);
         public static bool GetButtonDown(string buttonName) => Button(down, buttonName);
-        public static bool GetButtonUp(string buttonName) => Button(up, buttonName);
         static bool Button(HashSet<string> set, string name) =>
             set.Contains("B" + name) || buttonKeys.TryGetValue(name, out var keys) && keys.Any(k => set.Contains("K" + k));
 
@@ -71,7 +70,6 @@ namespace UnityEngine
             {
                 case "Horizontal": return Dir(KeyCode.RightArrow, KeyCode.D) - Dir(KeyCode.LeftArrow, KeyCode.A);
                 case "Vertical": return Dir(KeyCode.UpArrow, KeyCode.W) - Dir(KeyCode.DownArrow, KeyCode.S);
-                case "Mouse ScrollWheel": return mouseScrollDelta.y * .1f;
             }
             return 0;
         }
