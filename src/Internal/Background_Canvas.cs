@@ -35,22 +35,22 @@ public class BackgroundCanvas : LevelDataDependent
 
         if (_leftImage == null)
         {
-            _leftImage = RectTransform.FindChild("Left").GetComponentInChildren<Image>();
+            _leftImage = RectTransform.FindChild("Left").GetComponentInChildren<Image>(true);
         }
 
         if (_rightImage == null)
         {
-            _rightImage = RectTransform.FindChild("Right").GetComponentInChildren<Image>();
+            _rightImage = RectTransform.FindChild("Right").GetComponentInChildren<Image>(true);
         }
 
         if (_topImage == null)
         {
-            _topImage = RectTransform.FindChild("Top").GetComponentInChildren<Image>();
+            _topImage = RectTransform.FindChild("Top").GetComponentInChildren<Image>(true);
         }
 
         if (_bottomImage == null)
         {
-            _bottomImage = RectTransform.FindChild("Bottom").GetComponentInChildren<Image>();
+            _bottomImage = RectTransform.FindChild("Bottom").GetComponentInChildren<Image>(true);
         }
     }
 

@@ -12,10 +12,17 @@ public static class Scenes
     public const string Starter = "Starter", Menu = "MainMenu", Preloader = "Preloader", Crypt = "Crypt";
     public const float FloorDistance = 100f;
 
-    // The levels the player can build: their entry point and the blocks around it (floor, x, z; the point stands on the first).
+    // The levels the player builds: the name of their entry point and its square (floor, x, z), floor blocks around it.
     public static readonly Dictionary<string, KeyValuePair<string, int[]>> Levels = new Dictionary<string, KeyValuePair<string, int[]>>
     {
         [Crypt] = new KeyValuePair<string, int[]>("crypt_from_town", new[] { 0, 10, 10 }),
+    };
+
+    // The canvases' sorting order as the scenes set it: a later canvas draws over an earlier one.
+    public static readonly Dictionary<string, int> CanvasOrder = new Dictionary<string, int>
+    {
+        ["Canvas"] = 0, ["BackgroundCanvas"] = 10, ["HudCanvas"] = 20, ["MainMenuCanvas"] = 30, ["ConfiguratorCanvas"] = 30,
+        ["IngameMenu"] = 40, ["FullscreenVideo"] = 50, ["TopCanvas"] = 60, ["LoadingCanvas"] = 70,
     };
 
     // Job objects a test places in a level as the level scene would hold them: called inside the build with the level's name and root.
@@ -23,14 +30,14 @@ public static class Scenes
 
     public static void Register()
     {
-        EngineHost.RegisterScene(0, Starter, BuildStarter);
-        EngineHost.RegisterScene(1, Menu, BuildMenu);
+        EngineHost.RegisterScene(0, Starter, () => Load(BuildStarter));
+        EngineHost.RegisterScene(1, Menu, () => Load(BuildMenu));
         EngineHost.RegisterScene(2, Preloader, () => { });
         var index = 3;
         foreach (var level in Levels.Keys.ToList())
         {
             var name = level;
-            EngineHost.RegisterScene(index++, name, () => BuildLevel(name));
+            EngineHost.RegisterScene(index++, name, () => Load(() => BuildLevel(name)));
         }
         RegisterPrefabs();
     }
@@ -40,12 +47,13 @@ public static class Scenes
     {
         Register();
         EngineHost.LoadFirstScene();
-        for (var i = 0; i < 300 && !(Find("Menu") && Find("Menu").activeInHierarchy); i++)
+        for (var i = 0; i < 300 && !GameObject.Find("Menu"); i++)
             EngineHost.Frame();
         return UnityEngine.Object.FindObjectOfType<MainMenuCanvas>();
     }
 
-    // The game's own path into a level: New Game, a character in the configurator, Submit, the intro skipped, the transfer.
+    // The game's own path into a level: New Game, a character in the configurator (the knob dragged), Submit, the intro skipped,
+    // the transfer to the Crypt; another level is then reached through GlobalData.TransferBy like any exit.
     public static PlayerCharacter StartLevel(string level = Crypt, bool male = true, string playerName = "Hero", int difficulty = 1)
     {
         var menu = Start();
@@ -57,35 +65,36 @@ public static class Scenes
         configurator.NameInput.text = playerName;
         configurator.NameInput.onEndEdit.Invoke(playerName);
         configurator.Draggable.CalculateBaseValues(true);
-        var levelData = LevelDataDependent.LevelData;
-        if (level == Crypt)
-        {
-            configurator.Submit();
-        }
-        else
-        {
-            levelData.StartCoroutine(levelData.PlayVideoAndTransfer(null, new Teleport.LevelExitData { TargetLevelName = level, TargetPointName = Levels[level].Key }));
-        }
+        configurator.Submit();
         EngineHost.Frames(3);
+        var levelData = LevelDataDependent.LevelData;
         if (levelData && levelData.VideoContainer && levelData.VideoContainer.activeSelf)
             levelData.HideVideo();
-        for (var i = 0; i < 300 && (Application.loadedLevelName != level || GlobalData.Instance.IsTransfering || GlobalData.Instance.IsLoading); i++)
-            EngineHost.Frame();
-        EngineHost.Frames(5);
+        Arrive(Crypt);
+        if (level != Crypt)
+        {
+            GlobalData.Instance.TransferBy(new Teleport.LevelExitData { TargetLevelName = level, TargetPointName = Levels[level].Key }, Vector3.zero);
+            Arrive(level);
+        }
         return LevelDataDependent.LevelData ? LevelDataDependent.LevelData.ActivePlayer : null;
     }
 
-    public static GameObject Find(string name) => GameObject.Find(name);
+    static void Arrive(string level)
+    {
+        for (var i = 0; i < 600 && (Application.loadedLevelName != level || GlobalData.Instance.IsTransfering || GlobalData.Instance.IsLoading); i++)
+            EngineHost.Frame();
+        EngineHost.Frames(5);
+    }
 
     // ---- scenes ----
 
     static void BuildStarter()
     {
-        var starter = new GameObject("Starter");
+        var starter = Obj("Starter", null);
         var canvas = Canvas("Canvas", starter.transform);
         Img("Background", canvas);
         var text = Txt("BottomText", canvas, "");
-        Stretch(text.rectTransform, 0, 0, 1, 0.2f);
+        Full(text);
         text.gameObject.AddComponent<Outline>();
         starter.AddComponent<Starter>();
     }
@@ -94,37 +103,13 @@ public static class Scenes
     {
         var levelData = Tools();
 
-        var global = new GameObject("GlobalData");
+        var global = Obj("GlobalData", null);
         var loading = Canvas("LoadingCanvas", global.transform);
         Img("Background", loading);
         var graph = Ui("Graph", loading);
         Stretch(Txt("Text", graph, "").rectTransform, 0, 0.6f, 1, 1);
         Img("Image", graph);
         global.AddComponent<GlobalData>();
-
-        var menuObject = Canvas("MainMenuCanvas", null);
-        Img("Background", menuObject);
-        Img("Logo", menuObject);
-        var main = menuObject.gameObject.AddComponent<MainMenuCanvas>();
-        main.LogoCz = Spr("logo_cz");
-        main.LogoInternational = Spr("logo_international");
-        var menu = Ui("Menu", menuObject);
-        Stack(Btn("NewGame", menu, "New game", main.ChooseDifficulty), Btn("Continue", menu, "Continue", main.Continue), Btn("Load", menu, "Load game", main.LoadGame));
-        var difficulty = Ui("Difficulty", menuObject);
-        Stack(Btn("Easy", difficulty, "Easy", () => main.NewGame(0)), Btn("Normal", difficulty, "Normal", () => main.NewGame(1)), Btn("Hard", difficulty, "Hard", () => main.NewGame(2)));
-        var version = Txt("Version", menuObject, "");
-        Smooth(version.gameObject);
-        Smooth(Btn("Settings", menuObject, null, main.Settings).gameObject);
-        Smooth(Btn("Credits", menuObject, null, main.Credits).gameObject);
-        Smooth(Btn("Forum", menuObject, null, main.Forum).gameObject);
-        Smooth(Btn("Shop", menuObject, null, main.Shop).gameObject);
-        Smooth(Btn("LanguageSelector", menuObject, null, main.SelectLanguage).gameObject);
-        foreach (var code in new[] { "en", "cs", "pl", "ru", "ja", "de" })
-        {
-            var button = Btn("Language" + code.ToUpperInvariant(), menuObject, null, () => levelData.ChangeLanguage(code));
-            button.image.sprite = Spr("flag_" + code);
-            Smooth(button.gameObject);
-        }
 
         var configuratorObject = Canvas("ConfiguratorCanvas", null);
         Img("Background", configuratorObject);
@@ -142,29 +127,52 @@ public static class Scenes
         Stretch(placeholder.rectTransform, 0, 0, 1, 1);
         Stretch(input.textComponent.rectTransform, 0, 0, 1, 1);
         var stats = Ui("Stats", configuratorObject);
-        Txt("Titles", stats, "");
-        Txt("Values", stats, "");
+        Full(Txt("Titles", stats, ""));
+        Full(Txt("Values", stats, ""));
         foreach (var male in new[] { true, false })
         {
             var gender = Btn(male ? "Male" : "Female", configuratorObject, null, () => configurator.ToggleGender(male));
-            Img("Portrait", gender.transform).sprite = Spr(male ? "portrait_male_player" : "portrait_female_player");
+            Full(Img("Portrait", gender.transform)).sprite = Spr(male ? "portrait_male_player" : "portrait_female_player");
             Img("Frame", gender.transform);
         }
         Btn("Submit", configuratorObject, "Confirm", configurator.Submit);
         Btn("Help", configuratorObject, null, levelData.ShowLibrary);
+
+        var menuObject = Canvas("MainMenuCanvas", null);
+        Img("Background", menuObject);
+        Img("Logo", menuObject);
+        var main = menuObject.gameObject.AddComponent<MainMenuCanvas>();
+        main.LogoCz = Spr("logo_cz");
+        main.LogoInternational = Spr("logo_international");
+        var menu = Full(Ui("Menu", menuObject));
+        Stack(Btn("NewGame", menu, "New game", main.ChooseDifficulty), Btn("Continue", menu, "Continue", main.Continue), Btn("Load", menu, "Load game", main.LoadGame));
+        var difficulty = Full(Ui("Difficulty", menuObject));
+        Stack(Btn("Easy", difficulty, "Easy", () => main.NewGame(0)), Btn("Normal", difficulty, "Normal", () => main.NewGame(1)), Btn("Hard", difficulty, "Hard", () => main.NewGame(2)));
+        var version = Txt("Version", menuObject, "");
+        Smooth(version.gameObject);
+        Smooth(Btn("Settings", menuObject, null, main.Settings).gameObject);
+        Smooth(Btn("Credits", menuObject, null, main.Credits).gameObject);
+        Smooth(Btn("Forum", menuObject, null, main.Forum).gameObject);
+        Smooth(Btn("Shop", menuObject, null, main.Shop).gameObject);
+        Smooth(Btn("LanguageSelector", menuObject, null, main.SelectLanguage).gameObject);
+        foreach (var code in new[] { "en", "cs", "pl", "ru", "ja", "de" })
+        {
+            var button = Btn("Language" + code.ToUpperInvariant(), menuObject, null, () => levelData.ChangeLanguage(code));
+            button.image.sprite = Spr("flag_" + code);
+            Smooth(button.gameObject);
+        }
     }
 
     static void BuildLevel(string level)
     {
         Tools();
-        var root = new GameObject(level).transform;
+        var root = Obj(level, null).transform;
         var point = Levels[level];
         int floor = point.Value[0], x = point.Value[1], z = point.Value[2];
         for (var dx = -1; dx <= 1; dx++)
             for (var dz = -1; dz <= 1; dz++)
                 Block(root, floor, x + dx, z + dz);
-        var entry = new GameObject(point.Key);
-        entry.transform.SetParent(Block(root, floor, x, z), false);
+        var entry = Obj(point.Key, Block(root, floor, x, z));
         entry.AddComponent<PlayerPoint>().Name = point.Key;
         if (LevelExtras != null)
             LevelExtras(level, root);
@@ -177,25 +185,23 @@ public static class Scenes
         var existing = root.Find(name);
         if (existing)
             return existing;
-        var block = new GameObject(name);
-        block.transform.SetParent(root, false);
+        var block = Obj(name, root);
         block.transform.position = new Vector3((x + 0.5f) * LevelData.SquareSize, floor * FloorDistance, (z + 0.5f) * LevelData.SquareSize);
         block.isStatic = true;
-        var floorObject = new GameObject("Floor");
+        var floorObject = Obj("Floor", block.transform);
         floorObject.isStatic = true;
-        floorObject.transform.SetParent(block.transform, false);
         var collider = floorObject.AddComponent<BoxCollider>();
         collider.center = new Vector3(0, -0.05f, 0);
         collider.size = new Vector3(LevelData.SquareSize, 0.1f, LevelData.SquareSize);
         floorObject.AddComponent<EnvironmentItem>().Type = EnvironmentItem.ItemType.Floor;
-        block.AddComponent<BuildingBlock>().PersistentData = new BuildingBlock.PersistentBlockData();
+        block.AddComponent<BuildingBlock>();
         return block.transform;
     }
 
     // The tools set every level scene holds (the ToolsEssentials prefab): LevelData first, then what it looks up by name and type.
     static LevelData Tools()
     {
-        var tools = new GameObject("ToolsEssentials").transform;
+        var tools = Obj("ToolsEssentials", null).transform;
         var levelData = Obj("LevelData", tools).AddComponent<LevelData>();
         levelData.FloorDistance = FloorDistance;
         levelData.PlaceholderSprite = Spr("gui_placeholder");
@@ -220,7 +226,7 @@ public static class Scenes
         eye.tag = "MainCamera";
         eye.transform.localPosition = new Vector3(0, 1.6f, 0);
         eye.AddComponent<Camera>();
-        eye.AddComponent<SmoothTools>();
+        eye.AddComponent<CameraCollision>();
         eye.AddComponent<AudioSource>();
         eye.AddComponent<FovAnimator>();
         eye.AddComponent<DollyZoom>();
@@ -228,7 +234,7 @@ public static class Scenes
 
         var hud = Canvas("HudCanvas", tools);
         hud.gameObject.AddComponent<Image>().color = Color.black;
-        Stretch(Ui("HudContainer", hud), 0, 0, 1, 1);
+        Full(Ui("HudContainer", hud));
         var highlight = Img("ButtonHighlight", hud).gameObject;
         Smooth(highlight);
         highlight.AddComponent<ButtonHighlight>();
@@ -240,16 +246,15 @@ public static class Scenes
         Btn("CloseButton", hud, null, levelData.CloseAll);
         Btn("ResumeMusic", hud, null, levelData.ResumeMusic);
         var money = Ui("MoneyBox", hud);
-        Img("Icon", money);
-        Txt("Amount", money, "0");
+        Full(Img("Icon", money));
+        Full(Txt("Amount", money, "0"));
         Txt("FightOrderText", hud, "");
 
         var top = Canvas("TopCanvas", tools);
-        Txt("Text", Img("ToastFrame", top).rectTransform, "");
-        var flash = Img("FlashMessageFrame", top);
-        Smooth(flash.gameObject);
-        Txt("Text", flash.rectTransform, "");
-        Txt("Text", Img("AutoSaveIndicator", top).rectTransform, "");
+        Full(Txt("Text", Full(Img("ToastFrame", top)).rectTransform, ""));
+        var flash = Fading(Img("FlashMessageFrame", top));
+        flash.SyncedItems.Add(Fading(Txt("Text", flash.transform, "")));
+        Full(Txt("Text", Full(Img("AutoSaveIndicator", top)).rectTransform, ""));
 
         var background = Canvas("BackgroundCanvas", tools);
         foreach (var side in new[] { "Left", "Right", "Top", "Bottom" })
@@ -258,7 +263,7 @@ public static class Scenes
 
         var ingame = Canvas("IngameMenu", tools);
         var panel = Img("Panel", ingame);
-        var column = Ui("Buttons", panel.rectTransform);
+        var column = Full(Ui("Buttons", panel.rectTransform));
         column.gameObject.AddComponent<VerticalLayoutGroup>();
         Stack(Btn("Save", column, "", levelData.ShowSave), Btn("Load", column, "", levelData.ShowLoad),
             Btn("Settings", column, "", levelData.ShowSettings), Btn("MainMenu", column, "", levelData.ShowMainMenu));
@@ -266,7 +271,8 @@ public static class Scenes
         ingame.gameObject.AddComponent<IngameMenu>();
 
         var video = Canvas("FullscreenVideo", tools);
-        var player = Obj("VideoManager", video);
+        var player = Full(Img("VideoManager", video)).gameObject;
+        player.GetComponent<Image>().color = Color.black;
         player.AddComponent<MediaPlayerCtrl>();
         video.gameObject.AddComponent<MediaPlayerFullScreenCtrl>().m_objVideo = player;
         Btn("Skip", video, null, levelData.HideVideo);
@@ -274,7 +280,7 @@ public static class Scenes
 
         var tutorial = Obj("Tutorial", tools);
         var tip = Img("Panel", tutorial.transform);
-        Txt("Text", tip.rectTransform, "");
+        Full(Txt("Text", tip.rectTransform, ""));
         Smooth(Img("Touch", tip.rectTransform).gameObject);
         Img("Arrow", tutorial.transform);
         tutorial.AddComponent<Tutorial>();
@@ -285,7 +291,7 @@ public static class Scenes
 
     static void RegisterPrefabs()
     {
-        EngineHost.RegisterPrefab("specific_attack_button", () =>
+        Prefab("specific_attack_button", () =>
         {
             var button = Img("specific_attack_button", null).gameObject;
             Img("Level", button.transform);
@@ -296,7 +302,7 @@ public static class Scenes
             button.AddComponent<AttackButton>();
             return button;
         });
-        EngineHost.RegisterPrefab("attack_level_button", () =>
+        Prefab("attack_level_button", () =>
         {
             var button = Img("attack_level_button", null).gameObject;
             Smooth(button);
@@ -306,15 +312,15 @@ public static class Scenes
             button.AddComponent<AttackLevelButton>();
             return button;
         });
-        EngineHost.RegisterPrefab("hud_slider", () =>
+        Prefab("hud_slider", () =>
         {
             var slider = Ui("hud_slider", null);
             var area = Ui("Handle Slide Area", slider);
             Smooth(area.gameObject);
             var handle = Img("Handle", area).rectTransform;
-            Txt("Turns", handle, "");
-            Smooth(Img("Highlight", handle).gameObject);
-            var portrait = Img("Portrait", area).rectTransform;
+            Full(Txt("Turns", handle, ""));
+            Smooth(Full(Img("Highlight", handle)).gameObject);
+            var portrait = Full(Img("Portrait", area)).rectTransform;
             Ui("IconsContainer", portrait);
             var blood = Ui("Blood", portrait);
             Smooth(blood.gameObject);
@@ -330,7 +336,7 @@ public static class Scenes
             hud.FocusedFrame = Spr("gui_portrait_frame_focused");
             return slider.gameObject;
         });
-        EngineHost.RegisterPrefab("hud_icon", () =>
+        Prefab("hud_icon", () =>
         {
             var icon = Img("hud_icon", null).gameObject.AddComponent<HudIcon>();
             foreach (var field in typeof(HudIcon).GetFields().Where(f => f.FieldType == typeof(Sprite)))
@@ -340,11 +346,11 @@ public static class Scenes
         foreach (var male in new[] { true, false })
         {
             var path = male ? "player_male_player" : "player_female_player";
-            EngineHost.RegisterPrefab(path, () =>
+            Prefab(path, () =>
             {
-                var body = new GameObject(path);
+                var body = Obj(path, null);
                 var player = body.AddComponent<PlayerCharacter>();
-                player.PersistentData = new PlayerCharacter.PersistentPlayerData { PrefabPath = path };
+                player.PersistentData.PrefabPath = path;
                 player.Gender = male ? PlayerCharacter.CharacterGender.Male : PlayerCharacter.CharacterGender.Female;
                 player.Portrait = Spr("portrait_" + path);
                 return body;
@@ -354,9 +360,45 @@ public static class Scenes
 
     // ---- building helpers ----
 
+    static readonly List<GameObject> made = new List<GameObject>();
+
+    // A scene or prefab as it was saved: the smooth UI elements hold the references their CheckDependencies found in the editor.
+    static void Load(Action build)
+    {
+        made.Clear();
+        build();
+        foreach (var go in made.ToList())
+            foreach (var smooth in go.GetComponents<SmoothToolsUi>())
+                Saved(smooth);
+        made.Clear();
+    }
+
+    static void Saved(SmoothToolsUi smooth)
+    {
+        smooth.RectTransform = smooth.GetComponent<RectTransform>();
+        smooth.TargetPosition = smooth.RectTransform.anchoredPosition3D;
+        smooth.TargetScale = smooth.RectTransform.localScale;
+        smooth.Graphic = smooth.GetComponent<Graphic>();
+        if (smooth.Graphic)
+            smooth.CurrentFade = smooth.TargetFade = smooth.Graphic.color.a;
+        smooth.Outline = smooth.GetComponent<Outline>();
+        smooth.Canvas = smooth.GetComponent<Canvas>();
+    }
+
+    static void Prefab(string path, Func<GameObject> build)
+    {
+        EngineHost.RegisterPrefab(path, () =>
+        {
+            GameObject prefab = null;
+            Load(() => prefab = build());
+            return prefab;
+        });
+    }
+
     static GameObject Obj(string name, Transform parent)
     {
         var go = new GameObject(name);
+        made.Add(go);
         if (parent)
             go.transform.SetParent(parent, false);
         return go;
@@ -365,6 +407,7 @@ public static class Scenes
     static RectTransform Ui(string name, Transform parent)
     {
         var go = new GameObject(name, typeof(RectTransform));
+        made.Add(go);
         if (parent)
             go.transform.SetParent(parent, false);
         return (RectTransform)go.transform;
@@ -405,6 +448,20 @@ public static class Scenes
     }
 
     static void Smooth(GameObject go) => go.AddComponent<SmoothToolsUi>();
+
+    // An element that fades with its smooth tools (a flash message and its text).
+    static SmoothToolsUi Fading(Graphic graphic)
+    {
+        var smooth = graphic.gameObject.AddComponent<SmoothToolsUi>();
+        smooth.SmoothingEnabled = smooth.AnimateFade = true;
+        return smooth;
+    }
+
+    static T Full<T>(T element) where T : Component
+    {
+        Stretch((RectTransform)element.transform, 0, 0, 1, 1);
+        return element;
+    }
 
     static void Stretch(RectTransform rect, float minX, float minY, float maxX, float maxY)
     {

@@ -339,9 +339,9 @@ public partial class LevelData : MonoBehaviour
     [HideInInspector]
     public bool PurchaseBlocked;
     [HideInInspector]
-    public List<PausedMusicEntry> PausedMusicPlayers;
+    public List<PausedMusicEntry> PausedMusicPlayers = new List<PausedMusicEntry>();
     [HideInInspector]
-    private List<MusicAttack> CachedMusicAttacks;
+    private List<MusicAttack> CachedMusicAttacks = new List<MusicAttack>();
     [HideInInspector]
     public int LastEnemyExpensiveBatch;
     [HideInInspector]

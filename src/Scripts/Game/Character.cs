@@ -10,6 +10,7 @@ public abstract class Character : Attackable
 	public override void OnEnable()
 	{
 		base.OnEnable();
+		InitTransforms();
 		if (!LevelData.Characters.Contains(this))
 		{
 			LevelData.Characters.Add(this);

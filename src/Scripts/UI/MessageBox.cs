@@ -84,7 +84,7 @@ public class MessageBox : LevelDataDependent
     {
         GameObject boxObject = new GameObject(boxName, typeof(RectTransform));
         T box = boxObject.AddComponent<T>();
-        GameObject canvas = LevelData.HudCanvas ? LevelData.HudCanvas : LevelData.TopCanvas;
+        GameObject canvas = LevelData.HudCanvas && LevelData.HudCanvas.activeInHierarchy ? LevelData.HudCanvas : LevelData.TopCanvas;
         RectTransform rectTransform = (RectTransform)boxObject.transform;
         if (canvas)
         {

@@ -46,6 +46,7 @@ namespace UnityEngine
                     foreach (var t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
                         if (t != null && GetComponent(t) == null) AddComponent(t);
             var c = (Component)Activator.CreateInstance(type, true);
+            Object.InitSerialized(c);
             Attach(c);
             if (c is Behaviour b) EngineHost.Sync(this, b);
             return c;
@@ -94,7 +95,8 @@ namespace UnityEngine
             bool found = false;
             foreach (var b in gos.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>().ToList()))
             {
-                var m = EngineHost.FindMethod(b.GetType(), methodName, 0) ?? EngineHost.FindMethod(b.GetType(), methodName, 1);
+                var m = value != null ? EngineHost.FindMethod(b.GetType(), methodName, 1) ?? EngineHost.FindMethod(b.GetType(), methodName, 0)
+                    : EngineHost.FindMethod(b.GetType(), methodName, 0) ?? EngineHost.FindMethod(b.GetType(), methodName, 1);
                 if (m == null || !b) continue;
                 found = true;
                 var ps = m.GetParameters();

@@ -100,6 +100,24 @@ namespace UnityEngine
             if (from is Behaviour b) ((Behaviour)to).enabledValue = b.enabledValue;
         }
 
+        // Unity's serializer leaves no serialized field null: strings, arrays, lists and [Serializable] classes start empty.
+        internal static void InitSerialized(object o, int depth = 0)
+        {
+            if (depth > 6 || o.GetType().Namespace?.StartsWith("UnityEngine") == true) return;
+            for (var t = o.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var ft = f.FieldType;
+                    if (f.GetValue(o) != null || f.IsInitOnly || (f.IsPublic ? f.IsDefined(typeof(NonSerializedAttribute), false) : !f.IsDefined(typeof(SerializeField), true))
+                        || !Serializable(ft) || ft.IsValueType || typeof(Object).IsAssignableFrom(ft)) continue;
+                    object v = ft == typeof(string) ? "" : ft.IsArray ? Array.CreateInstance(ft.GetElementType(), 0)
+                        : ft.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null ? Activator.CreateInstance(ft, true) : null;
+                    if (v == null) continue;
+                    f.SetValue(o, v);
+                    if (!ft.IsArray && !ft.IsGenericType && ft != typeof(string)) InitSerialized(v, depth + 1);
+                }
+        }
+
         static bool Serializable(Type t) => t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
             || t.IsArray && Serializable(t.GetElementType())
             || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0])
