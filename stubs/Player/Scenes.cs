@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 
-public static class Scenes
+public static partial class Scenes
 {
     public const string Starter = "Starter", Menu = "MainMenu", Preloader = "Preloader", Crypt = "Crypt";
     public const float FloorDistance = 100f;
@@ -284,8 +284,24 @@ public static class Scenes
         Smooth(Img("Touch", tip.rectTransform).gameObject);
         Img("Arrow", tutorial.transform);
         tutorial.AddComponent<Tutorial>();
+        MenuTools(levelData, tools);
+        SaveLoadTools(levelData, tools);
+        PurchaseTools(levelData, tools);
+        InventoryTools(levelData, tools);
+        FightTools(levelData, tools);
+        DialogueTools(levelData, tools);
+        MapTools(levelData, tools);
         return levelData;
     }
+
+    // The rest of the level's tools set, one file each (Scenes.<Area>.cs).
+    static partial void MenuTools(LevelData levelData, Transform tools);
+    static partial void SaveLoadTools(LevelData levelData, Transform tools);
+    static partial void PurchaseTools(LevelData levelData, Transform tools);
+    static partial void InventoryTools(LevelData levelData, Transform tools);
+    static partial void FightTools(LevelData levelData, Transform tools);
+    static partial void DialogueTools(LevelData levelData, Transform tools);
+    static partial void MapTools(LevelData levelData, Transform tools);
 
     // ---- Resources prefabs ----
 
