@@ -145,9 +145,9 @@ public static partial class Scenes
         main.LogoCz = Spr("logo_cz");
         main.LogoInternational = Spr("logo_international");
         var menu = Full(Ui("Menu", menuObject));
-        Stack(Btn("NewGame", menu, "New game", main.ChooseDifficulty), Btn("Continue", menu, "Continue", main.Continue), Btn("Load", menu, "Load game", main.LoadGame));
+        Stack(Btn("NewGame", menu, levelData.GetText("new_game"), main.ChooseDifficulty), Btn("Continue", menu, levelData.GetText("continue_game"), main.Continue), Btn("Load", menu, levelData.GetText("load"), main.LoadGame));
         var difficulty = Full(Ui("Difficulty", menuObject));
-        Stack(Btn("Easy", difficulty, "Easy", () => main.NewGame(0)), Btn("Normal", difficulty, "Normal", () => main.NewGame(1)), Btn("Hard", difficulty, "Hard", () => main.NewGame(2)));
+        Stack(Btn("Easy", difficulty, levelData.GetText("settings_easy"), () => main.NewGame(0)), Btn("Normal", difficulty, levelData.GetText("settings_normal"), () => main.NewGame(1)), Btn("Hard", difficulty, levelData.GetText("settings_hard"), () => main.NewGame(2)));
         var version = Txt("Version", menuObject, "");
         Smooth(version.gameObject);
         Smooth(Btn("Settings", menuObject, null, main.Settings).gameObject);
