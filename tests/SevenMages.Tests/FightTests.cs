@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -7,30 +9,57 @@ public class FightTests : GameTest
 {
     static LevelData Level => LevelDataDependent.LevelData;
 
-    // An undead as the Crypt holds it: on the block before the party, facing it, its animator in the controller's Idle state.
-    static Enemy PlaceEnemy(Transform root)
+    // An undead as the Crypt holds it: on the block before the party, facing it.
+    static Enemy PlaceEnemy(Transform root) => Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
+
+    static void Until(Func<bool> done, int frames = 900)
     {
-        var body = new GameObject("npc_undead");
-        body.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
-        body.transform.rotation = Quaternion.Euler(0, 180, 0);
-        var animator = body.AddComponent<Animator>();
-        animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "npc_undead" };
-        animator.Play("Idle");
-        var enemy = body.AddComponent<Enemy>();
-        enemy.DisplayName = enemy.PersistentData.PrefabPath = "npc_undead";
-        enemy.PersistentData.Health = enemy.PersistentData.MaxHealth = 20;
-        return enemy;
+        for (var i = 0; i < frames && !done(); i++)
+            EngineHost.Frame();
+        Assert.True(done());
     }
 
-    // The damage label every enemy instantiates (gui_enemy_blood): its icon and its number.
-    static void RegisterBlood() => EngineHost.RegisterPrefab("gui_enemy_blood", () =>
+    static void Click(string name) => Program.Click(GameObject.Find(name));
+
+    // The turn button as a tap holds it: pressed and released at once.
+    static void EndTurn()
     {
-        var blood = new GameObject("gui_enemy_blood", typeof(RectTransform));
-        blood.AddComponent<SmoothToolsUi>();
-        new GameObject("Image", typeof(RectTransform), typeof(Image)).transform.SetParent(blood.transform, false);
-        new GameObject("Text", typeof(RectTransform), typeof(Text)).transform.SetParent(blood.transform, false);
-        return blood;
-    });
+        var button = GameObject.Find("EndTurn");
+        button.SendMessage("PointerDown");
+        button.SendMessage("PointerUp");
+    }
+
+    static bool PlayersTurn(PlayerCharacter player) => Level.GetCurrentFighter() == player && Level.GroupControls.FightButtonsEnabled && !Level.AttackInProgress;
+
+    static string SaveFile => Path.Combine(Application.persistentDataPath, "11.sav");
+
+    [Fact]
+    public void EnemyNoticesThePartyFightsInSpeedOrderAndItsDeathEndsTheFightWithTheFlashAndAutosave()
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) => enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 12), "npc_undead", 180);
+        var player = Scenes.StartLevel();
+        Until(() => Level.FlashMessageText.text == "Fight!");
+        Assert.True(Level.FightMode);
+        var order = Level.FightOrderEntries;
+        Assert.Equal(new Character[] { player, enemy }.OrderBy(c => c.name), order.Select(e => e.Fighter).OrderBy(c => c.name));
+        Assert.True(order[0].Score >= order[1].Score);
+        Assert.Same(order[0].Fighter, Level.GetCurrentFighter());
+        var health = player.GetHealth();
+        Until(() =>
+        {
+            if (PlayersTurn(player) && enemy.GridZ == 12) EndTurn();
+            return PlayersTurn(player) && enemy.GridZ == 11 && player.GetHealth() < health;
+        });
+        File.Delete(SaveFile);
+        enemy.PersistentData.Health = 1;
+        Click("Maneuver");
+        Until(() => !Level.FightMode);
+        Assert.False(enemy);
+        Assert.Equal("The fight is over", Level.FlashMessageText.text);
+        Assert.Empty(Level.FightOrderEntries);
+        Until(() => File.Exists(SaveFile));
+    }
 
     [Fact]
     public void LevelLoadWiresTheHudAttackButtonsAndMoney()
@@ -50,7 +79,6 @@ public class FightTests : GameTest
     [Fact]
     public void EnemyTakesThePlayersScheduledDamageAndDiesAtZeroAndACrateBreaks()
     {
-        RegisterBlood();
         Enemy enemy = null;
         BreakableEnvironmentItem crate = null;
         Scenes.LevelExtras = (level, root) =>
@@ -89,28 +117,11 @@ public class FightTests : GameTest
     [Fact]
     public void PlayerPunchesTheAdjacentEnemyInAFightAndTheTurnPasses()
     {
-        RegisterBlood();
-        // The bare-hand maneuver the spells controller names (values are the lead's to confirm in the prefab builders).
-        EngineHost.RegisterPrefab("maneuver_punch", () =>
-        {
-            var punch = new GameObject("maneuver_punch").AddComponent<BasicPhysicalAttack>();
-            punch.DisplayName = "maneuver_punch";
-            punch.EnergyConsumption = new[] { 1, 2, 3 };
-            return punch.gameObject;
-        });
         Enemy enemy = null;
         Scenes.LevelExtras = (level, root) =>
         {
             var levelData = GameObject.Find("LevelData").GetComponent<LevelData>();
             levelData.URand = new UnityRandom(1); // with this seed the player opens the fight
-            // ToolsEssentials parts the stand-in tools lack: the maneuver animator under the group and the spells controller.
-            var animator = new GameObject("animation_physical_maneuvers");
-            animator.transform.SetParent(GameObject.Find("GroupControls").transform, false);
-            animator.AddComponent<ManeuverAnimator>();
-            new GameObject("Bone001").transform.SetParent(animator.transform, false);
-            var spells = new GameObject("SpellsController");
-            spells.transform.SetParent(levelData.transform.parent, false);
-            spells.AddComponent<SpellsController>().HandManeuverName = "maneuver_punch";
             enemy = PlaceEnemy(root);
         };
         var player = Scenes.StartLevel();

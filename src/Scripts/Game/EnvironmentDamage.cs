@@ -59,9 +59,14 @@ public class EnvironmentDamage : LevelDataDependent
             }
         }
 
+        if (IsUnderwater && player.IsInDrySpot())
+        {
+            return false;
+        }
+
         if (!ignoreProtectiveBlocks)
         {
-            BuildingBlock block = LevelData.GetBlockByCoordinates(player.GetRealPosition());
+            BuildingBlock block = LevelData.GetBlockByCoordinates(player.TargetTransform.position);
             if (block && block.IsProtective)
             {
                 return false;

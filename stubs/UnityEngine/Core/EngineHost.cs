@@ -276,6 +276,7 @@ namespace UnityEngine
             RunStarts();
             Broadcast("Update");
             Resume(0);
+            foreach (var b in behaviours.ToArray()) if (b.live && b is Animator animator) animator.Tick(Time.deltaTime);
             RunInvokes();
             Broadcast("LateUpdate");
             inEndOfFrame = true;
@@ -304,6 +305,12 @@ namespace UnityEngine
         public static void SetScroll(Vector2 delta) => Input.mouseScrollDelta = delta;
         public static void SetTouches(params Touch[] touches) => Input.touches = touches;
         public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
+        // The application sent to the background (paused) or back: OnApplicationPause on every active script.
+        public static void ApplicationPause(bool paused)
+        {
+            foreach (var b in behaviours.ToArray())
+                if (b.live && b is MonoBehaviour) { var m = FindMethod(b.GetType(), "OnApplicationPause", 1); if (m != null) Call(b, m, new object[] { paused }); }
+        }
 
         // ---- reset ----
         public static void Reset() => Reset(false);

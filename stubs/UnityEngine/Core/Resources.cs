@@ -34,7 +34,8 @@ namespace UnityEngine
             {
                 if (!cache.TryGetValue(path, out var o) || !o)
                     using (EngineHost.Defer()) { o = factory(); EngineHost.MakeAsset(o); cache[path] = o; }
-                return Match(o, type);
+                var found = Match(o, type);
+                if (found || type != typeof(TextAsset)) return found;
             }
             if (type == typeof(TextAsset) || type == typeof(Object))
             {

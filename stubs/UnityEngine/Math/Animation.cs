@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Animation, AnimationState, AnimationClip, AnimationEvent, Animator (nothing is posed; play state follows the clock).
+// Stand-in for the Unity engine: Animation, AnimationState, AnimationClip, AnimationEvent, Animator and its controller (nothing is posed; play state follows the clock).
 using System.Collections;
 using System.Collections.Generic;
 
@@ -17,6 +17,9 @@ namespace UnityEngine
 
     public class AnimationEvent
     {
+        public float time, floatParameter;
+        public string functionName, stringParameter;
+        public int intParameter;
         public Object objectReferenceParameter;
     }
 
@@ -97,24 +100,43 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() { CheckQueue(); return _states.ToArray().GetEnumerator(); }
     }
 
+    // The controller asset: its states (a clip each: length, loop, events, the root motion it carries; the state it exits to, itself to stay),
+    // the default state, and the transitions a trigger takes (from one state, or from any when From is null).
     public class RuntimeAnimatorController : Object
     {
+        public class State { public string Name, Exit; public float Length = 1f; public bool Loop; public Vector3 Move; public float Turn; public AnimationEvent[] Events = new AnimationEvent[0]; }
+        public class Transition { public string From, Trigger, To; }
+        public List<State> States = new List<State>();
+        public List<Transition> Transitions = new List<Transition>();
+        public string DefaultState;
+        public State AddState(string name, float length = 1f, bool loop = false, params AnimationEvent[] events)
+        {
+            var s = new State { Name = name, Length = length, Loop = loop, Events = events };
+            States.Add(s); if (DefaultState == null) DefaultState = name;
+            return s;
+        }
+        public void AddTransition(string trigger, string to, string from = null) => Transitions.Add(new Transition { From = from, Trigger = trigger, To = to });
+        internal State Find(int hash) => States.Find(s => Animator.StringToHash(s.Name) == hash || Animator.StringToHash("Base Layer." + s.Name) == hash);
     }
 
     public struct AnimatorStateInfo
     {
-        public int fullPathHash, shortNameHash;
+        public int fullPathHash, shortNameHash, nameHash;
+        public float normalizedTime, length;
+        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
     }
 
-    // Holder: triggers and parameters are kept; the current state is the one last given to Play.
+    // Runs its controller after Update: enters the default state, a set trigger takes its transition, a state that does not loop
+    // returns to its exit state when its length has passed; events go to the object's scripts as their time passes; root motion moves the object.
     public class Animator : Behaviour
     {
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1f;
         public bool applyRootMotion;
         public AnimatorCullingMode cullingMode;
-        readonly HashSet<int> _triggers = new HashSet<int>(), _states = new HashSet<int>();
-        AnimatorStateInfo _current;
+        HashSet<int> _triggers = new HashSet<int>();
+        RuntimeAnimatorController.State _state;
+        float _time;
 
         public static int StringToHash(string name)
         {
@@ -122,16 +144,56 @@ namespace UnityEngine
             foreach (var b in System.Text.Encoding.UTF8.GetBytes(name)) { c ^= b; for (int k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320u & (uint)-(int)(c & 1)); }
             return (int)~c;
         }
+        void OnEnable() { _state = null; _triggers = new HashSet<int>(); }
         public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
         public void SetTrigger(int id) => _triggers.Add(id);
         public void ResetTrigger(string name) => _triggers.Remove(StringToHash(name));
-        public void Play(string stateName, int layer = -1)
+        public void Play(string stateName, int layer = -1) { var s = runtimeAnimatorController ? runtimeAnimatorController.Find(StringToHash(stateName)) : null; if (s != null) Enter(s); }
+        public bool HasState(int layerIndex, int stateID) => runtimeAnimatorController && runtimeAnimatorController.Find(stateID) != null;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
-            var full = stateName.Contains(".") ? stateName : "Base Layer." + stateName;
-            _current = new AnimatorStateInfo { fullPathHash = StringToHash(full), shortNameHash = StringToHash(full.Substring(full.LastIndexOf('.') + 1)) };
-            _states.Add(_current.fullPathHash); _states.Add(_current.shortNameHash);
+            Begin();
+            if (_state == null) return default;
+            int full = StringToHash("Base Layer." + _state.Name);
+            return new AnimatorStateInfo { fullPathHash = full, nameHash = full, shortNameHash = StringToHash(_state.Name), length = _state.Length, normalizedTime = _state.Length > 0 ? _time / _state.Length : 0f };
         }
-        public bool HasState(int layerIndex, int stateID) => _states.Contains(stateID);
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => _current;
+        void Begin() { if (_state == null && runtimeAnimatorController) Enter(runtimeAnimatorController.States.Find(s => s.Name == runtimeAnimatorController.DefaultState)); }
+        void Enter(RuntimeAnimatorController.State s) { _state = s; _time = 0f; }
+
+        internal void Tick(float deltaTime)
+        {
+            Begin();
+            if (_state == null) return;
+            var t = runtimeAnimatorController.Transitions.Find(x => (x.From == null || x.From == _state.Name) && _triggers.Contains(StringToHash(x.Trigger)));
+            if (t != null) { _triggers.Remove(StringToHash(t.Trigger)); Enter(runtimeAnimatorController.Find(StringToHash(t.To))); }
+            var s = _state; float from = _time, to = _time + deltaTime * speed, length = System.Math.Max(s.Length, 1e-4f);
+            if (!s.Loop) to = System.Math.Min(to, length);
+            _time = to;
+            if (applyRootMotion && (s.Move != Vector3.zero || s.Turn != 0f))
+            {
+                var part = (to - from) / length;
+                transform.position += transform.rotation * (s.Move * part);
+                transform.rotation = transform.rotation * Quaternion.Euler(0f, s.Turn * part, 0f);
+            }
+            for (var cycle = Mathf.Floor(from / length) * length; cycle <= to && (s.Loop || cycle == 0f); cycle += length)
+                foreach (var e in s.Events)
+                    if (to > from && cycle + e.time >= from && (cycle + e.time < to || !s.Loop && to >= length && e.time <= to)) Send(e);
+            if (_state == s && !s.Loop && to >= length && s.Exit != s.Name) Enter(runtimeAnimatorController.States.Find(x => x.Name == (s.Exit ?? runtimeAnimatorController.DefaultState)));
+        }
+
+        void Send(AnimationEvent e)
+        {
+            var found = false;
+            foreach (var b in gameObject.GetComponents<MonoBehaviour>())
+            {
+                var m = EngineHost.FindMethod(b.GetType(), e.functionName, 1) ?? EngineHost.FindMethod(b.GetType(), e.functionName, 0);
+                if (m == null || !b) continue;
+                found = true;
+                var p = m.GetParameters();
+                var type = p.Length == 0 ? null : p[0].ParameterType;
+                EngineHost.Call(b, m, type == null ? null : new[] { type == typeof(AnimationEvent) ? e : type == typeof(int) ? e.intParameter : type == typeof(float) ? e.floatParameter : type == typeof(string) ? e.stringParameter : (object)e.objectReferenceParameter });
+            }
+            if (!found) Debug.LogError("'" + name + "' AnimationEvent '" + e.functionName + "' has no receiver!");
+        }
     }
 }
