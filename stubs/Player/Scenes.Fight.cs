@@ -82,8 +82,7 @@ public static partial class Scenes
             .GetComponent<ResizeAndAlignButton>().AdditionalCondition = ResizeAndAlignButton.InteractibilityCondition.HasInstrument;
         FightButton("Spell", hud, ResizeAndAlignButton.ButtonVisibility.ActiveFighterOnly, 3, "button_spell", () => levelData.HandSelection((int)LevelData.AttackMode.Magic))
             .GetComponent<ResizeAndAlignButton>().AdditionalCondition = ResizeAndAlignButton.InteractibilityCondition.NotWerewolf;
-        FightButton("Maneuver", hud, ResizeAndAlignButton.ButtonVisibility.ActiveFighterOnly, 4, "button_maneuver", () => levelData.HandSelection((int)LevelData.AttackMode.Physical))
-            .GetComponent<ResizeAndAlignButton>().AdditionalCondition = ResizeAndAlignButton.InteractibilityCondition.CanAttackPhysically;
+        FightButton("Maneuver", hud, ResizeAndAlignButton.ButtonVisibility.ActiveFighterOnly, 4, "button_maneuver", () => levelData.HandSelection((int)LevelData.AttackMode.Physical));
         FightButton("ManualFight", hud, ResizeAndAlignButton.ButtonVisibility.BasePeaceOnly, 0, "button_manual_fight", () => levelData.GroupControls.EnterManualFightMode());
         foreach (var hand in new[] { LevelData.Hand.Right, LevelData.Hand.Left })
         {

@@ -73,9 +73,9 @@ public static partial class Scenes
         });
         Item<InventoryItem>("item_backpack", InventoryItem.Wearability.Baggage, 25, i => i.InventoryExpansion = 2);
         Item<InventoryItem>("item_bread", InventoryItem.Wearability.NotWearable, 2, i => { i.Consumable = true; i.Satiation = 30; });
-        Item<InventoryItem>("item_healing_potion", InventoryItem.Wearability.NotWearable, 10, i => { i.Consumable = true; i.Health = 40; });
+        Item<InventoryItem>("item_healing_potion", InventoryItem.Wearability.NotWearable, 10, i => { i.Consumable = true; i.Health = 20; });
         Item<InventoryItem>("item_antidote", InventoryItem.Wearability.NotWearable, 15, i => { i.Consumable = true; i.Healing = InventoryItem.HealingAbility.Poison; });
-        Item<SpellRune>("item_rune_fireball", InventoryItem.Wearability.NotWearable, 80, i => i.AttachedSpell = Resources.Load<Attack>("fire_fireball"));
+        Item<SpellRune>("item_rune_ignition", InventoryItem.Wearability.NotWearable, 80, i => i.AttachedSpell = Resources.Load<Attack>("fire_ignition"));
         Item<SlaverHorn>("item_slaver_horn", InventoryItem.Wearability.NotWearable, 100, i =>
         {
             i.Consumable = i.RetainOnConsume = true;

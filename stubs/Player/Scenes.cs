@@ -234,6 +234,16 @@ public static partial class Scenes
 
         var hud = Canvas("HudCanvas", tools);
         hud.gameObject.AddComponent<Image>().color = Color.black;
+        // The world behind the HUD: the pointer over it is in the background (GroupControls.IsMouseOverHUD false).
+        var world = Full(Img("Background", hud));
+        world.color = new Color(0, 0, 0, 0);
+        var trigger = world.gameObject.AddComponent<EventTrigger>();
+        foreach (var inBackground in new[] { true, false })
+        {
+            var entry = new EventTrigger.Entry { eventID = inBackground ? EventTriggerType.PointerEnter : EventTriggerType.PointerExit };
+            entry.callback.AddListener(data => group.GetComponent<GroupControls>().ChangeMouseInBackground(inBackground));
+            trigger.triggers.Add(entry);
+        }
         Full(Ui("HudContainer", hud));
         var highlight = Img("ButtonHighlight", hud).gameObject;
         Smooth(highlight);

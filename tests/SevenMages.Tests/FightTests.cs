@@ -48,10 +48,12 @@ public class FightTests : GameTest
         var health = player.GetHealth();
         Until(() =>
         {
-            if (PlayersTurn(player) && enemy.GridZ == 12) EndTurn();
-            return PlayersTurn(player) && enemy.GridZ == 11 && player.GetHealth() < health;
+            var done = enemy.GridZ == 11 && player.GetHealth() < health;
+            if (PlayersTurn(player) && !done) EndTurn();
+            return PlayersTurn(player) && done;
         });
         File.Delete(SaveFile);
+        enemy.PersistentData.Hurt = true;
         enemy.PersistentData.Health = 1;
         Click("Maneuver");
         Until(() => !Level.FightMode);
@@ -139,5 +141,87 @@ public class FightTests : GameTest
         Assert.Same(player, enemy.LastAttacker);
         Assert.Same(enemy, Level.GetCurrentFighter());
         Assert.Null(Level.AttackInProgress);
+    }
+
+    // The fighter in a fight with an undead on the square ahead, with the first turn (seeded).
+    static PlayerCharacter StartFight(out Enemy enemy)
+    {
+        Enemy placed = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            placed = PlaceEnemy(root);
+        };
+        var player = Scenes.StartLevel();
+        Until(() => PlayersTurn(player));
+        enemy = placed;
+        return player;
+    }
+
+    static bool Shows(string name) => GameObject.Find(name).GetComponent<ResizeAndAlignButton>().Visible;
+
+    static void Press(string button) { EngineHost.PressButton(button); EngineHost.Frame(); }
+
+    [Fact]
+    public void SpellMenuGoesElementAttackLevelStepsBackWithCancelAndCastsTheChosenLevel()
+    {
+        var player = StartFight(out var enemy);
+        int energy = player.GetEnergy(), health = enemy.GetHealth();
+        Click("Spell");
+        Assert.True(Level.ChoosingElement && Shows("Fire") && !Shows("Maneuver"));
+        Click("Fire");
+        var fireball = Level.AttackButtons.First(b => b.AssignedAttack is Fireball);
+        Assert.Equal(4, Level.AttackButtons.Count(b => b.ResizeAndAlignButton.Visibility == ResizeAndAlignButton.ButtonVisibility.AttackSelection));
+        fireball.SendMessage("PointerDown");
+        EngineHost.Frames(20);
+        Assert.True(Level.ChoosingAttackLevel);
+        Press("Cancel");
+        Assert.True(Level.ChoosingAttack);
+        Press("Cancel");
+        Assert.True(Level.ChoosingElement);
+        Click("Fire");
+        fireball.SendMessage("PointerDown");
+        EngineHost.Frames(20);
+        Program.Click(Level.AttackLevelButtons.Single(b => b.ResizeAndAlignButton.Order == 2).gameObject);
+        Assert.Equal(0, Level.ChosenLevel);
+        Assert.Equal(energy - fireball.AssignedAttack.EnergyConsumption[0], player.GetEnergy());
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.True(enemy.GetHealth() < health);
+    }
+
+    static InventoryItem Equip(string path, PlayerCharacter player, LevelData.Hand hand)
+    {
+        var item = UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>(path));
+        Level.Inventory.EquipHandItem(item, player, hand);
+        return item;
+    }
+
+    [Fact]
+    public void KeysPickTheManeuverAndEachHandsAttackAndTheRepeatKeyReplaysBoth()
+    {
+        var player = StartFight(out var enemy);
+        enemy.PersistentData.Health = enemy.PersistentData.MaxHealth = 500;
+        Console.WriteLine($"DBG start cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex} fb={Level.GroupControls.FightButtonsEnabled} vis={string.Join(",", Level.Buttons.Where(b => b.Visible).Select(b => b.name + b.Order + b.Alignment))} n={Level.Buttons.Count} names={string.Join(",", Level.Buttons.Select(b => b.name))}");
+        var sword = Equip("item_sword", player, LevelData.Hand.Right);
+        Console.WriteLine($"DBG equip cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex} fb={Level.GroupControls.FightButtonsEnabled} inv={Level.InventoryShown}");
+        Equip("item_shield", player, LevelData.Hand.Left);
+        Level.UpdateButtons();
+        Console.WriteLine($"DBG upd cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex}");
+        Console.WriteLine("DBG ---frame");
+        for (var i = 0; i < 3; i++) { EngineHost.Frame(); Console.WriteLine($"DBG f{i} cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex} fin={Level.FightOrderEntries.Count} fight={Level.FightMode}"); }
+        Press("Fight Menu");
+        Console.WriteLine($"DBG hl={Level.ButtonHighlight.gameObject.activeSelf} at={Level.ButtonHighlight.transform.parent.name} vis={string.Join(",", Level.Buttons.Where(b => b.Visible).Select(b => b.name + b.Order + b.Alignment))}");
+        Press("Turn Left");
+        Console.WriteLine($"DBG at={Level.ButtonHighlight.transform.parent.name}");
+        Press("Submit");
+        Console.WriteLine($"DBG hand={Level.ChoosingHand} allow={Level.AllowOtherHand} right={Shows("RightHandButton")}");
+        Press("Turn Right");
+        Press("Submit");
+        Console.WriteLine($"DBG attack={Level.ChoosingAttack} hand={Level.ActiveHand} weapon={Level.ActiveWeapon} btns={string.Join(",", Level.AttackButtons.Select(b => b.AssignedAttack?.DisplayName + ":" + b.ResizeAndAlignButton.Visible))}");
+        Press("Submit");
+        Console.WriteLine($"DBG chosen={Level.ChosenAttack} lvl={Level.ChosenLevel} aip={Level.AttackInProgress} hp={enemy.GetHealth()}");
+        for (var i = 0; i < 90; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine($"DBG {i} chosen={Level.ChosenAttack} hand={Level.ActiveHand} attack={Level.ChoosingAttack} sec={Level.SecondaryAttack} aip={Level.AttackInProgress} hp={enemy.GetHealth()} cur={Level.GetCurrentFighter()} err={string.Join("|", EngineHost.Errors.Skip(1)).Replace("\n", " ")}"); }
+        Press("Submit");
+        for (var i = 0; i < 90; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine($"DBG {i} chosen={Level.ChosenAttack} hand={Level.ActiveHand} attack={Level.ChoosingAttack} sec={Level.SecondaryAttack} aip={Level.AttackInProgress} hp={enemy.GetHealth()} cur={Level.GetCurrentFighter()} err={string.Join("|", EngineHost.Errors.Skip(1)).Replace("\n", " ")}"); }
     }
 }

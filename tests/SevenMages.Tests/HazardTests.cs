@@ -23,21 +23,18 @@ public class HazardTests : GameTest
         return player;
     }
 
-    // One step of the party (outside a fight each step is a round): forth to [0][10; 11] and back.
-    int _steps;
-    void Step(int count = 1)
-    {
-        for (var i = 0; i < count; i++, _steps++)
-        {
-            EngineHost.PressKey(_steps % 2 == 0 ? KeyCode.W : KeyCode.S);
-            EngineHost.Frames(30);
-        }
-    }
-
+    // A step of the party (outside a fight each step is a round); Step goes forth to [0][10; 11] and back.
     static void Go(KeyCode key)
     {
         EngineHost.PressKey(key);
         EngineHost.Frames(30);
+    }
+
+    int _steps;
+    void Step(int count = 1)
+    {
+        for (var i = 0; i < count; i++)
+            Go(_steps++ % 2 == 0 ? KeyCode.W : KeyCode.S);
     }
 
     // An item prefab as the project holds it (its name is its text key).
@@ -82,12 +79,13 @@ public class HazardTests : GameTest
         return siege;
     }
 
-    // The level's own fire (or frost, or water), on its root.
-    static EnvironmentDamage Hazard(Transform root)
+    // The level's own fire (or water), on its root.
+    static EnvironmentDamage Hazard(Transform root, bool underwater = false)
     {
         var hazard = new GameObject("EnvironmentDamage").AddComponent<EnvironmentDamage>();
         hazard.transform.SetParent(root, false);
-        hazard.IsBurning = true;
+        hazard.IsBurning = !underwater;
+        hazard.IsUnderwater = underwater;
         return hazard;
     }
 
@@ -174,6 +172,22 @@ public class HazardTests : GameTest
         Step(2);
         Assert.Equal(health - 5, player.GetHealth());
         Assert.DoesNotContain(HudIcon.IconType.Burning, Icons(player));
+        Assert.Empty(EngineHost.Errors);
+    }
+
+    [Fact]
+    public void UnderWaterTheDrySpotOfTheMosesMelodyKeepsThePartyFromDrowning()
+    {
+        EngineHost.RegisterPrefab("tools_music_player", () => new GameObject("tools_music_player", typeof(AudioSource), typeof(FadeVolume), typeof(MusicPlayer)));
+        var player = Start(root => Hazard(root, true));
+        var moses = Level.SpellsController.GetAttackByName("music_moses");
+        moses.SupportedInstruments = new[] { Attack.InstrumentType.None };
+        Level.ChosenLevel = 0;
+        Assert.True(moses.UseBy(player));
+        var health = player.GetHealth();
+        Step(2);
+        Assert.Equal(health, player.GetHealth());
+        Assert.DoesNotContain(HudIcon.IconType.Drowning, Icons(player));
         Assert.Empty(EngineHost.Errors);
     }
 
@@ -392,9 +406,7 @@ public class HazardTests : GameTest
         ParticleSystem bubbles = null;
         Start(root =>
         {
-            var water = Hazard(root);
-            water.IsBurning = false;
-            water.IsUnderwater = true;
+            Hazard(root, true);
             var effect = Put<UnderwaterEffect>(root, 10, 16, "underwater_bubbles");
             bubbles = new GameObject("Bubbles").AddComponent<ParticleSystem>();
             bubbles.transform.SetParent(effect.transform, false);
@@ -436,7 +448,7 @@ public class HazardTests : GameTest
             mill.InterferenceSound = new AudioClip { name = "sound_watermill" };
             mill.PersistentData.Health = mill.PersistentData.MaxHealth = 10;
         });
-        var song = new GameObject("music_recovery").AddComponent<Recovery>();
+        var song = Level.SpellsController.GetAttackByName("music_recovery");
         song.SupportedInstruments = new[] { Attack.InstrumentType.None };
         Assert.True(mill.AudioSource.isPlaying);
         Assert.False(song.CanUse(player, 0));
@@ -476,30 +488,6 @@ public class HazardTests : GameTest
         Assert.Contains("lean", Level.HiddenTutorialEvents);
         Step();
         Assert.DoesNotContain("lean", Level.HiddenTutorialEvents);
-        Assert.Empty(EngineHost.Errors);
-    }
-
-    [Fact]
-    public void UnderWaterTheDrySpotOfTheMosesMelodyKeepsThePartyFromDrowning()
-    {
-        EngineHost.RegisterPrefab("tools_music_player", () => new GameObject("tools_music_player", typeof(AudioSource), typeof(FadeVolume), typeof(MusicPlayer)));
-        var flute = ItemPrefab<InventoryItem>("item_flute", InventoryItem.Wearability.InOneHand);
-        flute.InstrumentType = Attack.InstrumentType.Woodwind;
-        var player = Start(root =>
-        {
-            var water = Hazard(root);
-            water.IsBurning = false;
-            water.IsUnderwater = true;
-        });
-        Level.Inventory.EquipHandItem(UnityEngine.Object.Instantiate(flute), player);
-        Level.ChosenLevel = 0;
-        var m = (MusicAttack)Level.SpellsController.GetAttackByName("music_moses");
-        var dbg = ($"DBG eq {string.Join(",", player.EquippedItems.Select(i => i.name + ":" + i.InstrumentType + ":" + i.Wearable + ":" + i.PersistentData.InHand))} prim {player.GetPrimaryWeapon()} energy {player.GetEnergy()} inst {string.Join(",", m.SupportedInstruments)} can {m.CanUse(player, 0)} errs {EngineHost.Errors.Count} {string.Join("|", EngineHost.Errors.Select(e => e.Split('\n')[0] + e.Split('\n')[1]))}");
-        Assert.True(Level.SpellsController.GetAttackByName("music_moses").UseBy(player), dbg);
-        var health = player.GetHealth();
-        Step(2);
-        Assert.Equal(health, player.GetHealth());
-        Assert.DoesNotContain(HudIcon.IconType.Drowning, Icons(player));
         Assert.Empty(EngineHost.Errors);
     }
 }

@@ -61,6 +61,13 @@ public class InventoryTests : GameTest
         return new Vector2(overlay.x + overlay.width * (rightHand ? 0.3f : 0.6f), overlay.y + overlay.height / 2);
     }
 
+    // A tap on the portrait as its pointer events reach the HUD.
+    static void Portrait(PlayerCharacter player)
+    {
+        player.Hud.SendMessage("PointerDown");
+        player.Hud.SendMessage("PointerUp");
+    }
+
     static void AssertNoErrors() => Assert.True(EngineHost.Errors.Count == 0, string.Join("\n", EngineHost.Errors.Take(3)));
 
     [Fact]
@@ -92,8 +99,8 @@ public class InventoryTests : GameTest
         var backpack = Give("item_backpack", mage);
         var sword = Give("item_sword", mage);
         var shield = Give("item_shield", mage);
-        mage.Hud.SingleClick();
-        mage.Hud.SingleClick();
+        Portrait(mage);
+        Portrait(mage);
         Assert.True(Level.InventoryShown);
         Assert.Same(mage, Level.ActivePlayer);
 
@@ -117,6 +124,69 @@ public class InventoryTests : GameTest
         Assert.Equal(new[] { 4, 2 }, new[] { bread.PersistentData.InventoryX, bread.PersistentData.InventoryY });
         Drag(Cell(1, 0), Cell(4, 2));
         Assert.Equal(new[] { 4, 2, 1, 0 }, new[] { potion.PersistentData.InventoryX, potion.PersistentData.InventoryY, bread.PersistentData.InventoryX, bread.PersistentData.InventoryY });
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void EatingDrinkingAndAnAntidoteRestoreTheEatersStatsAndCureThePoison()
+    {
+        var player = Scenes.StartLevel();
+        player.PersistentData.Satiation = 5;
+        player.PersistentData.Health = 5;
+        var illness = new GameObject("buff_magical_illness").AddComponent<MagicalIllnessBuff>();
+        illness.AssignedTarget = player;
+        var bread = Give("item_bread", player);
+        Give("item_healing_potion", player);
+        Give("item_antidote", player);
+        Portrait(player);
+        Drag(Cell(0, 0), Body());
+        Assert.Equal(35, player.GetSatiation());
+        Assert.False(bread);
+        Drag(Cell(1, 0), Body());
+        Assert.Equal(25, player.GetHealth());
+        Drag(Cell(2, 0), Body());
+        EngineHost.Frame();
+        Assert.False(illness);
+        Assert.Empty(Bag.GetItemsForOwner(player.UniqueObjectId));
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void ARuneTeachesItsSpellAndIsUsedUp()
+    {
+        var player = Scenes.StartLevel();
+        var rune = Give("item_rune_ignition", player);
+        Portrait(player);
+        Assert.DoesNotContain("fire_ignition", Level.LearnedSpells);
+        Drag(Cell(0, 0), Body());
+        Assert.Contains("fire_ignition", Level.LearnedSpells);
+        Assert.Contains(Level.GetText("fire_ignition"), Level.ToastText.text);
+        Assert.False(rune);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void TheSlaverHornSummonsAMinionAtTheCallPointsSpawnPoints()
+    {
+        Scenes.LevelExtras = (level, root) =>
+        {
+            var spawn = new GameObject("spawn").AddComponent<SpawnPoint>();
+            spawn.transform.SetParent(Scenes.Block(root, 0, 11, 11), false);
+            var call = new GameObject("call_point").AddComponent<CallPoint>();
+            call.transform.SetParent(Scenes.Block(root, 0, 10, 10), false);
+            call.AssignedSpawnPoints.Add(spawn);
+        };
+        var player = Scenes.StartLevel();
+        var horn = Give("item_slaver_horn", player);
+        Portrait(player);
+        Drag(Cell(0, 0), Body());
+        Assert.False(Level.InventoryShown);
+        EngineHost.Frames(40);
+        var dog = Assert.Single(Level.Enemies);
+        Assert.Equal("npc_dog", dog.PersistentData.PrefabPath);
+        Assert.Same(Level.GetBlockByCoordinates(new Vector3(11.5f, 0, 11.5f) * LevelData.SquareSize), Level.GetBlockByCoordinates(dog.transform.position));
+        Assert.True(horn);
+        Assert.Equal(player.UniqueObjectId, horn.PersistentData.OwnerId);
         AssertNoErrors();
     }
 }

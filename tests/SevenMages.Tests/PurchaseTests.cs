@@ -44,7 +44,6 @@ public class PurchaseTests : GameTest
             Program.Click(GameObject.Find("BuyLevel"));
             Arrive(Bones);
             Assert.Equal(Bones, Application.loadedLevelName);
-            foreach (var e in EngineHost.Errors) System.Console.WriteLine("ERR " + e);
         }
         finally
         {
@@ -56,6 +55,7 @@ public class PurchaseTests : GameTest
     [Fact]
     public void IntroShowsTheSubtitlesOfItsSrtAtTheirTimes()
     {
+        // The intro's voiceover (the subtitles follow its time), as long as the stand-in video.
         EngineHost.RegisterResource("intro_en_male", () => new AudioClip { length = 5f });
         var menu = Scenes.Start();
         menu.ChooseDifficulty();

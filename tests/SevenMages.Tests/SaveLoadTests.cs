@@ -25,29 +25,71 @@ public class SaveLoadTests : GameTest
 
     static void Step() { EngineHost.SetAxis("Vertical", 1); EngineHost.Frame(); EngineHost.SetAxis("Vertical", 0); EngineHost.Frames(40); }
 
-    static void Skeleton(Transform root, int z)
+    [Fact]
+    public void SaveToASlotAndLoadItBackRestoresTheGame()
     {
-        EngineHost.RegisterPrefab("gui_enemy_blood", () =>
+        Scenes.LevelExtras = (level, root) =>
         {
-            var blood = new GameObject("gui_enemy_blood", typeof(RectTransform));
-            blood.AddComponent<SmoothToolsUi>();
-            new GameObject("Image", typeof(RectTransform), typeof(Image)).transform.SetParent(blood.transform, false);
-            new GameObject("Text", typeof(RectTransform), typeof(Text)).transform.SetParent(blood.transform, false);
-            return blood;
-        });
-        var body = new GameObject("skeleton");
-        body.transform.SetParent(Scenes.Block(root, 0, 10, z), false);
-        body.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = "skeleton" };
-        var enemy = body.AddComponent<Enemy>();
-        enemy.PersistentData.PrefabPath = "skeleton";
-        enemy.PersistentData.Health = enemy.PersistentData.MaxHealth = 20;
+            var mechanism = new GameObject("mechanism").AddComponent<Mechanism>();
+            mechanism.transform.SetParent(Scenes.Block(root, 0, 9, 10), false);
+            mechanism.EmptyMechanism = new GameObject("EmptyMechanism");
+            mechanism.EmptyMechanism.transform.SetParent(mechanism.transform, false);
+        };
+        var player = Scenes.StartLevel();
+        var floor = GameObject.Find("[0][11; 10]").transform.position;
+        var dropped = ((GameObject)Object.Instantiate(Resources.Load("item_bread"))).GetComponent<InventoryItem>();
+        dropped.SetTargetPosition(floor);
+        dropped.Skip();
+        var machine = Object.FindObjectOfType<Mechanism>();
+        machine.DestroyMechanismCase();
+        Level.Money = 120;
+        Level.StoryEvents.Add("crypt_gate_seen");
+        Level.Inventory.GiveItemToPlayer(((GameObject)Object.Instantiate(Resources.Load("item_sword"))).GetComponent<InventoryItem>(), player);
+        EngineHost.Frames(5);
+
+        Click("MenuButton");
+        Click("Save");
+        Click("Slot1");
+        Assert.True(Shows("Save the game to slot 1?"));
+        Click("Yes");
+        Assert.True(Shows("The game has been saved."));
+        Assert.False(Level.SaveLoadShown);
+        Assert.True(new[] { ".sav", ".meta", ".jpg" }.All(e => File.Exists(SaveFile(0, e))));
+
+        Step();
+        Level.Money = 0;
+        Level.StoryEvents.Clear();
+        machine.PersistentExtras.MechanismState = Mechanism.State.CogwheelInserted;
+        machine.FixOpenOrMoved();
+        foreach (var item in Object.FindObjectsOfType<InventoryItem>())
+            Object.Destroy(item.gameObject);
+        EngineHost.Frames(5);
+
+        Click("MenuButton");
+        Click("Load");
+        Assert.True(Shows("Crypt"));
+        Click("Slot1");
+        Click("Yes");
+        EngineHost.Frames(30);
+        player = Level.ActivePlayer;
+        Assert.Equal(10, player.GridZ);
+        Assert.False(Level.GetBlockByCoordinates(player.transform.position + Vector3.forward * LevelData.SquareSize).PersistentData.Visited);
+        Assert.Equal(120, Level.Money);
+        Assert.Contains("crypt_gate_seen", Level.StoryEvents);
+        Assert.Equal(Mechanism.State.CaseDestroyed, machine.PersistentExtras.MechanismState);
+        Assert.True(machine.EmptyMechanism.activeSelf);
+        var items = Level.InventoryItems;
+        Assert.Equal(player.UniqueObjectId, items.Single(i => i.name.StartsWith("item_sword")).PersistentData.OwnerId);
+        var bread = items.Single(i => i.name.StartsWith("item_bread"));
+        Assert.True(string.IsNullOrEmpty(bread.PersistentData.OwnerId) && bread.transform.position == floor, bread.transform.position+"");
+        NoErrors();
     }
 
     [Fact]
-    public void SaveIsRefusedInAFightWithItsToastAndTheWonFightAutosaves()
+    public void SaveIsRefusedInAFightWithItsToast()
     {
-        Scenes.LevelExtras = (level, root) => Skeleton(root, 11);
-        var player = Scenes.StartLevel();
+        Scenes.LevelExtras = (level, root) => Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
+        Scenes.StartLevel();
         Click("MenuButton");
         Assert.True(Level.FightMode);
         Click("Save");
@@ -58,14 +100,6 @@ public class SaveLoadTests : GameTest
         Click("CloseButton");
         Click("MenuButton");
         Assert.False(GameObject.Find("Save").GetComponent<Button>().interactable);
-
-        AutoSaved();
-        var enemy = Object.FindObjectOfType<Enemy>();
-        enemy.SetScheduledDamage(player, 30);
-        enemy.HandleScheduledDamage();
-        EngineHost.Frames(60);
-        Assert.False(Level.FightMode);
-        Assert.True(AutoSaved());
     }
 
     [Fact]

@@ -116,6 +116,20 @@ namespace UnityEngine.EventSystems
         }
     }
 
+    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1 }
+
+    // The scene's pointer hooks: each entry's callback runs when its event reaches the object.
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    {
+        [Serializable] public class TriggerEvent : Events.UnityEvent<BaseEventData> { }
+        [Serializable] public class Entry { public EventTriggerType eventID; public TriggerEvent callback = new TriggerEvent(); }
+
+        public List<Entry> triggers { get; set; } = new List<Entry>();
+        void Execute(EventTriggerType id, BaseEventData eventData) { foreach (var entry in triggers) if (entry.eventID == id) entry.callback.Invoke(eventData); }
+        public virtual void OnPointerEnter(PointerEventData eventData) { Execute(EventTriggerType.PointerEnter, eventData); }
+        public virtual void OnPointerExit(PointerEventData eventData) { Execute(EventTriggerType.PointerExit, eventData); }
+    }
+
     public abstract class BaseRaycaster : UIBehaviour { }
     public abstract class BaseInputModule : UIBehaviour { }
 

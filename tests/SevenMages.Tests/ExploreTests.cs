@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+using Image = UnityEngine.UI.Image;
+
+public class ExploreTests : GameTest
+{
+    readonly ITestOutputHelper _out;
+    public ExploreTests(ITestOutputHelper o) { _out = o; }
+    static LevelData Level => LevelDataDependent.LevelData;
+    static GroupControls Group => Level.GroupControls;
+
+    // The party starts on [0][10; 10] facing +z (north), the blocks [9..11][9..11] around it.
+    static PlayerCharacter Start(Action<Transform> extras = null)
+    {
+        Scenes.LevelExtras = (level, root) => extras?.Invoke(root);
+        var player = Scenes.StartLevel();
+        EngineHost.Errors.Clear();
+        return player;
+    }
+
+    static void Key(KeyCode key, int frames = 30) { EngineHost.PressKey(key); EngineHost.Frames(frames); }
+    static void Button(string name, int frames = 30) { EngineHost.PressButton(name); EngineHost.Frames(frames); }
+    static Vector2 Square => new Vector2(Mathf.Floor(Group.transform.position.x / LevelData.SquareSize), Mathf.Floor(Group.transform.position.z / LevelData.SquareSize));
+
+    [Fact]
+    public void KeysMoveTurnAndBounceOnTheGrid()
+    {
+        Start();
+        var compass = GameObject.Find("Compass").transform;
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Button("Turn Right");
+        Assert.Equal(90f, Group.transform.eulerAngles.y, 1);
+        Assert.Equal(0f, compass.Find("West").GetComponent<SmoothToolsUi>().TargetFade);
+        Assert.Equal(1f, compass.Find("North").GetComponent<SmoothToolsUi>().TargetFade);
+        Key(KeyCode.D);
+        Assert.Equal(new Vector2(10, 10), Square);
+        Key(KeyCode.W);
+        Key(KeyCode.W, 10);
+        Assert.Equal(new Vector2(11, 10), Square);
+        EngineHost.Frames(20);
+        Assert.Equal(new Vector3(11.5f, 0, 10.5f) * LevelData.SquareSize, Group.transform.position);
+        Assert.False(Group.MovementLocked);
+        Key(KeyCode.S);
+        Assert.Equal(new Vector2(10, 10), Square);
+        Assert.Empty(EngineHost.Errors);
+    }
+
+    [Fact]
+    public void LeanLooksDownAndBack()
+    {
+        Start();
+        var eye = Group.GetComponentInChildren<Camera>().transform;
+        EngineHost.SetScroll(new Vector2(0, 1));
+        EngineHost.Frames(30);
+        Assert.Equal(GroupControls.HeadState.Floor, Group.CurrentHeadState);
+        Assert.Equal(50f, eye.localEulerAngles.x, 0);
+        Button("Lean");
+        Assert.Equal(GroupControls.HeadState.Straight, Group.CurrentHeadState);
+        Assert.Equal(4f, eye.localEulerAngles.x, 0);
+    }
+
+    // Pointer events as the event system routes them to the object's handlers.
+    static void Pointer<T>(GameObject go, UnityEngine.EventSystems.ExecuteEvents.EventFunction<T> handler) where T : UnityEngine.EventSystems.IEventSystemHandler =>
+        UnityEngine.EventSystems.ExecuteEvents.ExecuteHierarchy(go, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = go.transform.position }, handler);
+    static void Click(string name) { Program.Click(GameObject.Find(name)); EngineHost.Frames(5); }
+    static MapSquare MapSquareAt(int x, int z) => Level.Map.SquaresCanvas.GetComponentsInChildren<MapSquare>().Single(s => s.AssignedBlock.GridX == x && s.AssignedBlock.GridZ == z);
+
+    // The group draggable dropped on a map square or a world sector.
+    static void Drop(GameObject target)
+    {
+        var group = GameObject.Find("Map/Group");
+        Pointer(group, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        Pointer(target, UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
+        Pointer(group, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        EngineHost.Frames(30);
+    }
+
+    static void Type(string text)
+    {
+        Level.Map.MapInput.InputField.text = text;
+        Key(KeyCode.Return, 5);
+    }
+
+    [Fact]
+    public void MinimapFollowsTheAutomap()
+    {
+        Start();
+        var minimap = GameObject.Find("Minimap").GetComponent<Minimap>();
+        Image Cell(int dx, int dz) => minimap.transform.GetChild((4 + dx) * 9 + 4 + dz).GetComponent<UnityEngine.UI.Image>();
+        Assert.Equal(minimap.GroupArrow, Cell(0, 0).sprite);
+        Assert.Equal(minimap.EmptySquare, Cell(0, 1).sprite);
+        Assert.Equal(Level.EmptySprite, Cell(0, -1).sprite);
+        Button("Turn Right");
+        Button("Turn Right");
+        Assert.Equal(180f, Cell(0, 0).rectTransform.eulerAngles.z, 1);
+        Assert.Equal(minimap.EmptySquare, Cell(0, -1).sprite);
+        Assert.Equal(Level.EmptySprite, Cell(0, 3).sprite);
+    }
+
+    [Fact]
+    public void MapScreenFloorsPanAndZoom()
+    {
+        Start(root => Scenes.Block(root, 1, 10, 10));
+        Level.WorldMapUnlocked = true;
+        Button("Map");
+        var map = Level.Map;
+        Assert.True(Level.MapShown);
+        Assert.Equal(4, map.SquaresCanvas.GetComponentsInChildren<MapSquare>().Length);
+        Assert.Equal(-MapSquareAt(10, 10).Square.rectTransform.anchoredPosition3D * map.SquaresCanvas.localScale.x, map.SquaresCanvas.anchoredPosition3D);
+        var groundTitle = map.Title.text;
+        Click("Upstairs");
+        Assert.Equal(1, map.CurrentFloorNumber);
+        Assert.NotEqual(groundTitle, map.Title.text);
+        Assert.Empty(map.SquaresCanvas.GetComponentsInChildren<MapSquare>());
+        Click("Downstairs");
+        Click("Downstairs");
+        Assert.Equal(0, map.CurrentFloorNumber);
+        var scale = map.SquaresCanvas.localScale.x;
+        EngineHost.SetScroll(new Vector2(0, -1));
+        EngineHost.Frame();
+        Assert.Equal(scale / 1.15f, map.SquaresCanvas.localScale.x, 3);
+        var position = map.SquaresCanvas.anchoredPosition3D;
+        Key(KeyCode.D, 1);
+        Assert.True(map.SquaresCanvas.anchoredPosition3D.x < position.x);
+        Assert.Equal(new Vector2(10, 10), Square);
+        Click("Switch");
+        Assert.True(map.WorldMode);
+        Assert.True(map.WorldCanvas.Find(Scenes.Crypt).GetComponent<MapWorldSector>());
+        Key(KeyCode.Escape, 5);
+        Assert.False(Level.MapShown);
+    }
+
+    [Fact]
+    public void MapNotesAddedEditedDeleted()
+    {
+        Start();
+        Button("Map");
+        var addNote = GameObject.Find("Map/AddNote");
+        Pointer(addNote, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        Pointer(addNote, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        Assert.True(Level.Map.MapInput.gameObject.activeSelf);
+        Type("Lever here");
+        var note = Level.Map.SquaresCanvas.GetComponentsInChildren<MapDraggable>().Single();
+        Assert.Equal("Lever here", note.GetComponent<UnityEngine.UI.Text>().text);
+        Assert.Contains(note.PersistentData, Level.GetFloorMap(Scenes.Crypt, 0).Notes);
+        Pointer(note.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        EngineHost.SetMouse(Vector3.zero, true);
+        EngineHost.Frame();
+        EngineHost.SetMouse(new Vector3(0, 300, 0), true);
+        EngineHost.Frame();
+        Assert.True(Level.Map.DeleteArea.gameObject.activeSelf);
+        Pointer(Level.Map.DeleteArea.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
+        EngineHost.SetMouse(new Vector3(0, 300, 0), false);
+        Pointer(note.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        EngineHost.Frames(2);
+        Assert.False(note);
+        Assert.Empty(Level.GetFloorMap(Scenes.Crypt, 0).Notes);
+    }
+
+    [Fact]
+    public void FastTravelToAVisitedSquare()
+    {
+        Start();
+        Key(KeyCode.W);
+        Key(KeyCode.S);
+        Button("Map");
+        Drop(MapSquareAt(11, 11).gameObject);
+        Assert.Equal(Level.GetText("map_block_not_visited"), Level.ToastText.text);
+        Drop(MapSquareAt(10, 11).gameObject);
+        Assert.False(Level.MapShown);
+        Assert.Equal(new Vector2(10, 11), Square);
+    }
+}
