@@ -62,20 +62,21 @@ public static partial class Scenes
         Prefab("inventory_cell", () => Corner(Img("inventory_cell", null).rectTransform).gameObject);
         Prefab("stock_item_label", () => Corner(Txt("stock_item_label", null, "").rectTransform).gameObject);
 
-        Item<InventoryItem>("item_sword", InventoryItem.Wearability.InOneHand, 30, i => { i.WeaponType = Attack.WeaponType.Blades; i.MinAttack = 3; i.MaxAttack = 5; });
-        Item<InventoryItem>("item_shield", InventoryItem.Wearability.InOneHand, 20, i => { i.WeaponType = Attack.WeaponType.Shields; i.MinPhysicalDefense = 2; i.MaxPhysicalDefense = 3; });
+        Item<InventoryItem>("item_sword", InventoryItem.Wearability.InOneHand, 30, i => { i.WeaponType = Attack.WeaponType.Blades; i.MinAttack = 3; i.MaxAttack = 5; }, "item_sword_onehanded");
+        Item<InventoryItem>("item_shield", InventoryItem.Wearability.InOneHand, 20, i => { i.WeaponType = Attack.WeaponType.Shields; i.MinPhysicalDefense = 2; i.MaxPhysicalDefense = 3; }, "item_shield_round");
         Item<InventoryItem>("item_halberd", InventoryItem.Wearability.InBothHands, 50, i => { i.WeaponType = Attack.WeaponType.Pikes; i.MinAttack = 5; i.MaxAttack = 9; i.RequiredStrength = 12; });
         Item<InventoryItem>("item_leather_armor", InventoryItem.Wearability.ArmorFull, 40, i =>
         {
             i.MinPhysicalDefense = 2;
             i.MaxPhysicalDefense = 4;
             i.MaleWearableMesh = i.FemaleWearableMesh = WearableMesh("wear_leather_armor");
-        });
-        Item<InventoryItem>("item_backpack", InventoryItem.Wearability.Baggage, 25, i => i.InventoryExpansion = 2);
-        Item<InventoryItem>("item_bread", InventoryItem.Wearability.NotWearable, 2, i => { i.Consumable = true; i.Satiation = 30; });
-        Item<InventoryItem>("item_healing_potion", InventoryItem.Wearability.NotWearable, 10, i => { i.Consumable = true; i.Health = 20; });
+        }, "item_armor_leather");
+        Item<InventoryItem>("item_backpack", InventoryItem.Wearability.Baggage, 25, i => i.InventoryExpansion = 2, "item_bag_backpack");
+        Item<InventoryItem>("item_bread", InventoryItem.Wearability.NotWearable, 2, i => { i.Consumable = true; i.Satiation = 30; }, "item_food_small");
+        Item<InventoryItem>("item_healing_potion", InventoryItem.Wearability.NotWearable, 10, i => { i.Consumable = true; i.Health = 20; }, "item_potion_health");
         Item<InventoryItem>("item_antidote", InventoryItem.Wearability.NotWearable, 15, i => { i.Consumable = true; i.Healing = InventoryItem.HealingAbility.Poison; });
-        Item<SpellRune>("item_rune_ignition", InventoryItem.Wearability.NotWearable, 80, i => i.AttachedSpell = Resources.Load<Attack>("fire_ignition"));
+        Item<InventoryItem>("item_sign_board", InventoryItem.Wearability.NotWearable, 5, null, "item_guidepost_detatched");
+        Item<SpellRune>("item_rune_ignition", InventoryItem.Wearability.NotWearable, 80, i => i.AttachedSpell = Resources.Load<Attack>("fire_ignition"), "item_spell");
         Item<SlaverHorn>("item_slaver_horn", InventoryItem.Wearability.NotWearable, 100, i =>
         {
             i.Consumable = i.RetainOnConsume = true;
@@ -84,17 +85,18 @@ public static partial class Scenes
         });
     }
 
-    // An item as its prefab holds it: its collider (what a tap hits in the world), icon, names, place on the body and price.
-    static void Item<T>(string path, InventoryItem.Wearability wearable, int price, System.Action<T> values) where T : InventoryItem => Prefab(path, () =>
+    // An item as its prefab holds it: its collider (what a tap hits in the world), icon, path and name (a text key, the path by default), place on the body and price.
+    static void Item<T>(string path, InventoryItem.Wearability wearable, int price, System.Action<T> values = null, string name = null) where T : InventoryItem => Prefab(path, () =>
     {
         var body = Obj(path, null);
         body.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.2f, 0.5f);
         var item = body.AddComponent<T>();
-        item.DisplayName = item.PersistentData.PrefabPath = path;
+        item.PersistentData.PrefabPath = path;
+        item.DisplayName = name ?? path;
         item.InventoryIcon = Resources.Load<Texture2D>("icon_" + path);
         item.Wearable = wearable;
         item.BasePrice = price;
-        values(item);
+        values?.Invoke(item);
         return body;
     });
 

@@ -301,6 +301,7 @@ public static partial class Scenes
         FightTools(levelData, tools);
         DialogueTools(levelData, tools);
         MapTools(levelData, tools);
+        MusicTools(levelData, tools);
         return levelData;
     }
 
@@ -312,6 +313,7 @@ public static partial class Scenes
     static partial void FightTools(LevelData levelData, Transform tools);
     static partial void DialogueTools(LevelData levelData, Transform tools);
     static partial void MapTools(LevelData levelData, Transform tools);
+    static partial void MusicTools(LevelData levelData, Transform tools);
 
     // ---- Resources prefabs ----
 
@@ -375,6 +377,8 @@ public static partial class Scenes
             Prefab(path, () =>
             {
                 var body = Obj(path, null);
+                Obj("Bip001 R Hand", body.transform);
+                Obj("Bip001 L Hand", body.transform);
                 var player = body.AddComponent<PlayerCharacter>();
                 player.PersistentData.PrefabPath = path;
                 player.Gender = male ? PlayerCharacter.CharacterGender.Male : PlayerCharacter.CharacterGender.Female;

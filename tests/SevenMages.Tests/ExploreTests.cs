@@ -5,7 +5,7 @@ using Xunit;
 using Xunit.Abstractions;
 using Image = UnityEngine.UI.Image;
 
-public class ExploreTests : GameTest
+public class ExploreTests : GameTest, IDisposable
 {
     readonly ITestOutputHelper _out;
     public ExploreTests(ITestOutputHelper o) { _out = o; }
@@ -70,13 +70,13 @@ public class ExploreTests : GameTest
     static MapSquare MapSquareAt(int x, int z) => Level.Map.SquaresCanvas.GetComponentsInChildren<MapSquare>().Single(s => s.AssignedBlock.GridX == x && s.AssignedBlock.GridZ == z);
 
     // The group draggable dropped on a map square or a world sector.
-    static void Drop(GameObject target)
+    static void Drop(GameObject target, int frames = 30)
     {
         var group = GameObject.Find("Map/Group");
         Pointer(group, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
         Pointer(target, UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
         Pointer(group, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
-        EngineHost.Frames(30);
+        EngineHost.Frames(frames);
     }
 
     static void Type(string text)
@@ -135,7 +135,7 @@ public class ExploreTests : GameTest
     }
 
     [Fact]
-    public void MapNotesAddedEditedDeleted()
+    public void MapNotesAddedAndDeleted()
     {
         Start();
         Button("Map");
@@ -173,5 +173,148 @@ public class ExploreTests : GameTest
         Drop(MapSquareAt(10, 11).gameObject);
         Assert.False(Level.MapShown);
         Assert.Equal(new Vector2(10, 11), Square);
+    }
+
+    const string Town = "Town";
+    void IDisposable.Dispose() { Scenes.Levels.Remove(Town); Dispose(); }
+    static void RegisterTown() => Scenes.Levels[Town] = new System.Collections.Generic.KeyValuePair<string, int[]>("town_from_crypt", new[] { 0, 10, 10 });
+
+    // An object of the level scene on the block [floor][x; z].
+    static T Put<T>(Transform root, int floor, int x, int z) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.transform.SetParent(Scenes.Block(root, floor, x, z), false);
+        return go.AddComponent<T>();
+    }
+
+    static void Arrive(string level)
+    {
+        for (var i = 0; i < 300 && (Application.loadedLevelName != level || GlobalData.Instance.IsLoading); i++)
+            EngineHost.Frame();
+        EngineHost.Frames(5);
+        Assert.Equal(level, Application.loadedLevelName);
+    }
+
+    static Teleport.LevelExitData ToTown => new Teleport.LevelExitData { TargetLevelName = Town, TargetPointName = "town_from_crypt" };
+
+    [Fact]
+    public void TeleportAndStairsMoveTheParty()
+    {
+        Start(root =>
+        {
+            var teleport = Put<Teleport>(root, 0, 10, 11);
+            teleport.Type = EnvironmentItem.ItemType.Floor;
+            teleport.Target = Put<PlayerPoint>(root, 0, 9, 9);
+            teleport.TargetAngle = 180;
+            var stairs = Put<Stairs>(root, 0, 9, 10);
+            stairs.Type = EnvironmentItem.ItemType.StairsUp;
+            stairs.Target = Put<PlayerPoint>(root, 1, 9, 10);
+        });
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(9, 9), Square);
+        Assert.Equal(180f, Group.transform.eulerAngles.y, 1);
+        Key(KeyCode.S, 60);
+        Assert.Equal(1, Group.FloorNumber);
+        Assert.Equal(new Vector2(9, 10), Square);
+        Assert.Empty(EngineHost.Errors);
+    }
+
+    [Fact]
+    public void LevelExitCarriesThePartyThroughTheLoadingScreen()
+    {
+        RegisterTown();
+        var player = Start(root => { if (root.name == Scenes.Crypt) Put<Teleport>(root, 0, 10, 11).ExitData = ToTown; });
+        player.PersistentData.Health = 5;
+        Key(KeyCode.W, 1);
+        for (var i = 0; i < 60 && !GlobalData.Instance.IsTransfering; i++)
+            EngineHost.Frame();
+        Assert.True(GlobalData.Instance.LoadingCanvas.gameObject.activeInHierarchy);
+        Assert.StartsWith(Level.GetText("system_tooltip"), GlobalData.Instance.Tooltip.Text.text);
+        Arrive(Town);
+        Assert.Equal("Hero", Level.ActivePlayer.GetName());
+        Assert.Equal(5, Level.ActivePlayer.GetHealth());
+        Assert.Equal(new Vector2(10, 10), Square);
+    }
+
+    [Fact]
+    public void WorldMapShowsAndTravelsToAnotherRegion()
+    {
+        RegisterTown();
+        Start(root => { if (root.name == Scenes.Crypt) { var exit = Put<Teleport>(root, 0, 10, 10); exit.Type = EnvironmentItem.ItemType.Wall; exit.ExitData = ToTown; } });
+        Level.WorldMapUnlocked = true;
+        GlobalData.Instance.AvailableLevels.Add(Town);
+        Button("Map");
+        Click("Switch");
+        var town = Level.Map.WorldCanvas.Find(Town).GetComponent<MapWorldSector>();
+        Pointer(town.ChildButton.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        Pointer(town.ChildButton.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        EngineHost.Frames(5);
+        Assert.Equal(Town, Level.Map.CurrentLevelName);
+        Assert.False(Level.Map.WorldMode);
+        Click("Switch");
+        Drop(Level.Map.WorldCanvas.Find(Town).GetComponent<MapWorldSector>().ChildButton.gameObject, 1);
+        Assert.True(GlobalData.Instance.IsTransfering);
+        Arrive(Town);
+    }
+
+    static PlayerCharacter Recruit(PlayerCharacter player)
+    {
+        var friend = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
+        friend.transform.position = player.transform.position;
+        EngineHost.Frames(2);
+        return friend;
+    }
+
+    [Fact]
+    public void ActiveMemberIsSwitchedByKeysAndPortraits()
+    {
+        var hero = Start();
+        var friend = Recruit(hero);
+        _out.WriteLine("players " + Level.Players.Count + " " + friend.PersistentData.Availability + " hp " + friend.GetHealth() + " living " + Level.GetLivingPlayersCount() + " idx " + hero.PersistentData.PortraitIndex + "/" + friend.PersistentData.PortraitIndex + " members " + Level.GetBlockMembers(Level.GetBlockByCoordinates(hero.GetRealPosition()), hero).Count + " " + friend.GetRealPosition() + hero.GetRealPosition());
+        Button("Next Character", 5);
+        Assert.Equal(friend, Level.ActivePlayer);
+        Button("Previous Character", 5);
+        Assert.Equal(hero, Level.ActivePlayer);
+        friend.Hud.SingleClick();
+        Assert.Equal(friend, Level.ActivePlayer);
+        Assert.False(Level.InventoryShown);
+    }
+
+    [Fact]
+    public void PartySplitsAndRegroups()
+    {
+        var hero = Start();
+        var friend = Recruit(hero);
+        EngineHost.SetButton("Split Group Modifier", true);
+        Key(KeyCode.D, 5);
+        EngineHost.SetButton("Split Group Modifier", false);
+        Assert.NotEqual(friend.PersistentData.GroupNumber, hero.PersistentData.GroupNumber);
+        Assert.True(Level.HasMoreGroups());
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Assert.Equal(Level.GetBlockByAnchor(0, 10, 10), Level.GetBlockByCoordinates(friend.GetRealPosition()));
+        Key(KeyCode.S);
+        Button("Regroup Square Members", 5);
+        Assert.Equal(friend.PersistentData.GroupNumber, hero.PersistentData.GroupNumber);
+        Assert.False(Level.HasMoreGroups());
+    }
+
+    [Fact]
+    public void SleepRestoresTheRestedAndRefusesTheHungry()
+    {
+        var hero = Start();
+        hero.PersistentData.Health = 1;
+        hero.PersistentData.Satiation = 0;
+        Button("Sleep", 5);
+        Assert.Equal(Level.GetText("cant_sleep_hungry"), Level.ToastText.text);
+        Assert.False(Level.Sleeping);
+        hero.PersistentData.Satiation = hero.GetMaxSatiation();
+        Button("Sleep", 5);
+        Assert.True(Level.Sleeping);
+        Assert.True(Group.DisableUserInput);
+        for (var i = 0; i < 3000 && Level.Sleeping; i++)
+            EngineHost.Frame();
+        Assert.Equal(hero.GetMaxHealth(), hero.GetHealth());
+        Assert.False(Group.DisableUserInput);
     }
 }

@@ -29,7 +29,8 @@ public class FightTests : GameTest
         button.SendMessage("PointerUp");
     }
 
-    static bool PlayersTurn(PlayerCharacter player) => Level.GetCurrentFighter() == player && Level.GroupControls.FightButtonsEnabled && !Level.AttackInProgress;
+    // The player's turn as the HUD shows it: the turn button is up.
+    static bool PlayersTurn(PlayerCharacter player) => Level.GetCurrentFighter() == player && Shows("EndTurn");
 
     static string SaveFile => Path.Combine(Application.persistentDataPath, "11.sav");
 
@@ -160,7 +161,7 @@ public class FightTests : GameTest
 
     static bool Shows(string name) => GameObject.Find(name).GetComponent<ResizeAndAlignButton>().Visible;
 
-    static void Press(string button) { EngineHost.PressButton(button); EngineHost.Frame(); }
+    static void Press(string button) { EngineHost.PressButton(button); EngineHost.Frames(2); }
 
     [Fact]
     public void SpellMenuGoesElementAttackLevelStepsBackWithCancelAndCastsTheChosenLevel()
@@ -197,31 +198,66 @@ public class FightTests : GameTest
     }
 
     [Fact]
-    public void KeysPickTheManeuverAndEachHandsAttackAndTheRepeatKeyReplaysBoth()
+    public void KeysPickTheManeuverThenEachHandsAttackAndTheRepeatKeyReplaysBoth()
     {
         var player = StartFight(out var enemy);
         enemy.PersistentData.Health = enemy.PersistentData.MaxHealth = 500;
-        Console.WriteLine($"DBG start cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex} fb={Level.GroupControls.FightButtonsEnabled} vis={string.Join(",", Level.Buttons.Where(b => b.Visible).Select(b => b.name + b.Order + b.Alignment))} n={Level.Buttons.Count} names={string.Join(",", Level.Buttons.Select(b => b.name))}");
-        var sword = Equip("item_sword", player, LevelData.Hand.Right);
-        Console.WriteLine($"DBG equip cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex} fb={Level.GroupControls.FightButtonsEnabled} inv={Level.InventoryShown}");
+        Equip("item_sword", player, LevelData.Hand.Right);
         Equip("item_shield", player, LevelData.Hand.Left);
-        Level.UpdateButtons();
-        Console.WriteLine($"DBG upd cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex}");
-        Console.WriteLine("DBG ---frame");
-        for (var i = 0; i < 3; i++) { EngineHost.Frame(); Console.WriteLine($"DBG f{i} cur={Level.GetCurrentFighter()} idx={Level.FightOrderIndex} fin={Level.FightOrderEntries.Count} fight={Level.FightMode}"); }
+        Until(() => Level.GetCurrentFighter() == enemy); // changing weapons took the turn
+        Until(() => PlayersTurn(player));
         Press("Fight Menu");
-        Console.WriteLine($"DBG hl={Level.ButtonHighlight.gameObject.activeSelf} at={Level.ButtonHighlight.transform.parent.name} vis={string.Join(",", Level.Buttons.Where(b => b.Visible).Select(b => b.name + b.Order + b.Alignment))}");
-        Press("Turn Left");
-        Console.WriteLine($"DBG at={Level.ButtonHighlight.transform.parent.name}");
+        EngineHost.Frame();
+        Press("Turn Left"); // from the first highlight (Spell) to Maneuver
         Press("Submit");
-        Console.WriteLine($"DBG hand={Level.ChoosingHand} allow={Level.AllowOtherHand} right={Shows("RightHandButton")}");
+        Assert.True(Level.ChoosingHand && Shows("RightHandButton") && Shows("LeftHandButton"));
         Press("Turn Right");
         Press("Submit");
-        Console.WriteLine($"DBG attack={Level.ChoosingAttack} hand={Level.ActiveHand} weapon={Level.ActiveWeapon} btns={string.Join(",", Level.AttackButtons.Select(b => b.AssignedAttack?.DisplayName + ":" + b.ResizeAndAlignButton.Visible))}");
+        Assert.Equal(LevelData.Hand.Right, Level.ActiveHand);
+        Assert.Equal(5, Level.AttackButtons.Count(b => b.ResizeAndAlignButton.Visible));
         Press("Submit");
-        Console.WriteLine($"DBG chosen={Level.ChosenAttack} lvl={Level.ChosenLevel} aip={Level.AttackInProgress} hp={enemy.GetHealth()}");
-        for (var i = 0; i < 90; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine($"DBG {i} chosen={Level.ChosenAttack} hand={Level.ActiveHand} attack={Level.ChoosingAttack} sec={Level.SecondaryAttack} aip={Level.AttackInProgress} hp={enemy.GetHealth()} cur={Level.GetCurrentFighter()} err={string.Join("|", EngineHost.Errors.Skip(1)).Replace("\n", " ")}"); }
+        var slash = Level.ChosenAttack;
+        Assert.Equal("maneuver_basic_slash", slash.DisplayName);
+        Until(() => Level.SecondaryAttack && Level.ChoosingAttack);
+        Assert.Equal(LevelData.Hand.Left, Level.ActiveHand);
         Press("Submit");
-        for (var i = 0; i < 90; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine($"DBG {i} chosen={Level.ChosenAttack} hand={Level.ActiveHand} attack={Level.ChoosingAttack} sec={Level.SecondaryAttack} aip={Level.AttackInProgress} hp={enemy.GetHealth()} cur={Level.GetCurrentFighter()} err={string.Join("|", EngineHost.Errors.Skip(1)).Replace("\n", " ")}"); }
+        var shield = Level.ChosenAttack;
+        Assert.Equal("maneuver_big_shield", shield.DisplayName);
+
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Until(() => PlayersTurn(player));
+        int energy = player.GetEnergy(), health = enemy.GetHealth();
+        Press("Repeat Previous Turn");
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.Equal(energy - slash.EnergyConsumption[2] - shield.EnergyConsumption[2], player.GetEnergy());
+        Assert.True(enemy.GetHealth() < health);
+    }
+
+    static int SquareZ(Character character) => Level.GetBlockByCoordinates(character.GetRealPosition()).GridZ;
+
+    [Fact]
+    public void TapEndsTheTurnMovingSpendsTurnsAndALongPressConfirmsPassingTheRest()
+    {
+        var player = StartFight(out var enemy);
+        player.PersistentData.Speed = 45; // three turns a round from the next round on
+        EndTurn();
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Until(() => PlayersTurn(player));
+        Assert.Equal(3, Level.GetCurrentFighterSteps());
+        Click("Move");
+        Assert.True(Shows("EndTurn") && !Shows("Maneuver"));
+        EngineHost.SetAxis("Vertical", -1);
+        EngineHost.Frame();
+        EngineHost.SetAxis("Vertical", 0);
+        Until(() => SquareZ(player) == 9);
+        Assert.Equal(2, Level.GetCurrentFighterSteps());
+        EndTurn(); // a tap while moving keeps the turns left
+        Assert.True(PlayersTurn(player) && Shows("Maneuver"));
+        GameObject.Find("EndTurn").SendMessage("PointerDown");
+        EngineHost.Frames(20);
+        Assert.True(Level.ConfirmingPassAllTurns && Shows("PassAllTurns"));
+        Click("PassAllTurns");
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.DoesNotContain(player, Level.FightOrderEntries.Skip(Level.FightOrderIndex).Select(e => e.Fighter));
     }
 }

@@ -178,7 +178,6 @@ public class HazardTests : GameTest
     [Fact]
     public void UnderWaterTheDrySpotOfTheMosesMelodyKeepsThePartyFromDrowning()
     {
-        EngineHost.RegisterPrefab("tools_music_player", () => new GameObject("tools_music_player", typeof(AudioSource), typeof(FadeVolume), typeof(MusicPlayer)));
         var player = Start(root => Hazard(root, true));
         var moses = Level.SpellsController.GetAttackByName("music_moses");
         moses.SupportedInstruments = new[] { Attack.InstrumentType.None };

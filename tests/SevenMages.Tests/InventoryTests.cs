@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -8,9 +9,11 @@ public class InventoryTests : GameTest
     static LevelData Level => LevelDataDependent.LevelData;
     static Inventory Bag => Level.Inventory;
 
+    // An item given as the game's own spawns give one (a chest, a preset): a new instance with its own id.
     static InventoryItem Give(string path, PlayerCharacter player)
     {
         var item = Object.Instantiate(Resources.Load<InventoryItem>(path));
+        item.UniqueObjectId = System.Guid.NewGuid().ToString();
         Bag.GiveItemToPlayer(item, player);
         return item;
     }
@@ -40,6 +43,7 @@ public class InventoryTests : GameTest
     // A drag as Inventory.ManualUpdate reads it: pressed on one point, moved past the threshold, released on the other.
     static void Drag(Vector2 from, Vector2 to)
     {
+        Hover(false, from);
         EngineHost.SetMouse(from, true);
         EngineHost.Frame();
         EngineHost.SetMouse(to, true);
@@ -54,11 +58,51 @@ public class InventoryTests : GameTest
         return new Vector2(bounds.x + bounds.width / 6 * (x + 0.5f), bounds.yMax - bounds.height / 6 * (y + 0.5f));
     }
 
+    // A merchant's stock cell on the overlay: its two columns under two rows kept for the portrait.
+    static Vector2 Stock(int x, int y)
+    {
+        Rect overlay = Bag.OverlayBounds, bounds = Bag.InventoryBounds;
+        float width = bounds.width / 6, height = bounds.height / 6;
+        return new Vector2(overlay.x + overlay.width * 0.075f + width * (x % 2 + 0.5f), overlay.yMax - height * (y + 2.5f));
+    }
+
+    static void Click(string path)
+    {
+        Program.Click(GameObject.Find(path));
+        EngineHost.Frame();
+    }
+
     // The character drawn on the overlay: its left half takes a one-handed item into the right hand.
     static Vector2 Body(bool rightHand = false)
     {
         var overlay = Bag.OverlayBounds;
         return new Vector2(overlay.x + overlay.width * (rightHand ? 0.3f : 0.6f), overlay.y + overlay.height / 2);
+    }
+
+    // A portrait on the inventory's left strip, as GetPortraitByCoordinates counts them.
+    static Vector2 PortraitPoint(PlayerCharacter player)
+    {
+        var content = Bag.ContentBounds;
+        return new Vector2((content.xMin + Bag.InventoryBounds.xMin) / 2, Screen.height - content.yMin - content.height * (player.PersistentData.PortraitIndex + 0.5f) / 7);
+    }
+
+    // The pointer entering or leaving the world behind the HUD (GroupControls.IsMouseOverHUD).
+    static void Hover(bool world, Vector2 point)
+    {
+        var data = new PointerEventData(EventSystem.current) { position = point };
+        var background = GameObject.Find("HudCanvas/Background");
+        if (world)
+            ExecuteEvents.Execute(background, data, ExecuteEvents.pointerEnterHandler);
+        else
+            ExecuteEvents.Execute(background, data, ExecuteEvents.pointerExitHandler);
+    }
+
+    // A tap on the world (a press and its release the frame after), then frames for what it starts.
+    static void Tap(Vector3 point, int frames = 30)
+    {
+        Hover(true, point);
+        EngineHost.ClickMouse(point);
+        EngineHost.Frames(frames);
     }
 
     // A tap on the portrait as its pointer events reach the HUD.
@@ -68,7 +112,7 @@ public class InventoryTests : GameTest
         player.Hud.SendMessage("PointerUp");
     }
 
-    static void AssertNoErrors() => Assert.True(EngineHost.Errors.Count == 0, string.Join("\n", EngineHost.Errors.Take(3)));
+    static void AssertNoErrors() { System.IO.File.AppendAllLines("/tmp/inv-errors.txt", EngineHost.Errors); Assert.True(EngineHost.Errors.Count == 0, string.Join("\n", EngineHost.Errors.Take(3))); }
 
     [Fact]
     public void KeyOpensTheInventoryWithTheModelThatTurnsAndThePortraitClosesIt()
@@ -188,5 +232,171 @@ public class InventoryTests : GameTest
         Assert.True(horn);
         Assert.Equal(player.UniqueObjectId, horn.PersistentData.OwnerId);
         AssertNoErrors();
+    }
+
+    [Fact]
+    public void AnItemGoesToAMemberOnTheSameSquareByItsPortraitOrFromTheHand()
+    {
+        var player = Scenes.StartLevel();
+        var mage = Recruit();
+        var bread = Give("item_bread", player);
+        var sword = Give("item_sword", player);
+        Portrait(player);
+        Drag(Cell(0, 0), PortraitPoint(mage));
+        Assert.Equal(mage.UniqueObjectId, bread.PersistentData.OwnerId);
+        Assert.Equal(new[] { 0, 0 }, new[] { bread.PersistentData.InventoryX, bread.PersistentData.InventoryY });
+
+        Drag(Cell(1, 0), PortraitPoint(player));
+        Assert.Same(sword, Level.HeldItem);
+        Assert.False(Level.InventoryShown);
+        Portrait(mage);
+        EngineHost.Frames(60);
+        Assert.Null(Level.HeldItem);
+        Assert.Equal(mage.UniqueObjectId, sword.PersistentData.OwnerId);
+        Assert.Same(sword, Bag.GetPlayerItemIfAvailable(mage, "item_sword"));
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void ItemsArePickedUpHeldPutDownAndThrownInTheWorld()
+    {
+        InventoryItem sword = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            for (var z = 12; z <= 15; z++)
+                Scenes.Block(root, 0, 10, z);
+            sword = Object.Instantiate(Resources.Load<InventoryItem>("item_sword"));
+            sword.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
+        };
+        var player = Scenes.StartLevel();
+        EngineHost.Errors.Clear();
+        Tap(Program.ScreenPoint(sword.gameObject));
+        Assert.Equal(player.UniqueObjectId, sword.PersistentData.OwnerId);
+        Assert.Same(sword, Bag.GetItemByCell(0, 0));
+
+        Portrait(player);
+        Drag(Cell(0, 0), PortraitPoint(player));
+        Assert.Same(sword, Level.HeldItem);
+        Assert.Null(sword.PersistentData.OwnerId);
+        Tap(Program.ScreenPoint(Level.GetBlockByCoordinates(new Vector3(10.5f, 0, 11.5f) * LevelData.SquareSize).transform.Find("Floor").gameObject));
+        Assert.Null(Level.HeldItem);
+        Assert.Equal(11, Level.GetBlockByCoordinates(sword.TargetTransform.position).GridZ);
+
+        Tap(Program.ScreenPoint(sword.gameObject));
+        Portrait(player);
+        Drag(Cell(0, 0), PortraitPoint(player));
+        Tap(new Vector3(Screen.width / 2f, Screen.height * 0.8f));
+        Assert.Null(Level.HeldItem);
+        Assert.Null(sword.PersistentData.OwnerId);
+        Assert.Equal(14, Level.GetBlockByCoordinates(sword.TargetTransform.position).GridZ);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void AFullInventoryDropsTheItemAndAHeldItemFixesTheSignItIsUsedOn()
+    {
+        BrokenSign sign = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            var body = new GameObject("broken_sign");
+            body.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
+            body.AddComponent<BoxCollider>().center = Vector3.up;
+            var board = new GameObject("board");
+            board.transform.SetParent(body.transform, false);
+            board.SetActive(false);
+            sign = body.AddComponent<BrokenSign>();
+            sign.InnerMesh = board;
+            sign.RequiredItem = Resources.Load<InventoryItem>("item_sign_board");
+        };
+        var player = Scenes.StartLevel();
+        EngineHost.Errors.Clear();
+        var plank = Give("item_sign_board", player);
+        for (var i = 0; i < 5; i++)
+            Give("item_bread", player);
+        var dropped = Give("item_bread", player);
+        Assert.Null(dropped.PersistentData.OwnerId);
+        Assert.Equal(Level.GetText("inventory_full"), Level.ToastText.text);
+        EngineHost.Frames(30);
+        Assert.Same(Level.GetBlockByCoordinates(player.GetRealPosition()), Level.GetBlockByCoordinates(dropped.transform.position));
+
+        Portrait(player);
+        Drag(Cell(0, 0), PortraitPoint(player));
+        Assert.Same(plank, Level.HeldItem);
+        Tap(Program.ScreenPoint(sign.gameObject));
+        Assert.True(sign.IsOpenOrMoved);
+        Assert.True(sign.InnerMesh.activeSelf);
+        Assert.False(plank);
+        AssertNoErrors();
+    }
+
+    static readonly string[] Goods = { "item_sword", "item_bread", "item_shield", "item_halberd", "item_leather_armor", "item_backpack",
+        "item_healing_potion", "item_antidote", "item_rune_ignition" };
+
+    static Merchant PlaceMerchant(Transform root)
+    {
+        var body = new GameObject("npc_merchant");
+        body.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
+        body.transform.rotation = Quaternion.Euler(0, 180, 0);
+        body.AddComponent<BoxCollider>().center = Vector3.up;
+        var merchant = body.AddComponent<Merchant>();
+        merchant.UniqueObjectId = "crypt_merchant";
+        merchant.Charisma = 10;
+        foreach (var path in Goods)
+            merchant.Goods.Add(new Merchant.MerchantItem { ItemPrefab = Resources.Load<InventoryItem>(path), AlwaysInStock = true, MaximumAmount = path == "item_bread" ? 4 : -1 });
+        return merchant;
+    }
+
+    [Fact]
+    public void AMerchantSellsAndBuysAtCharismaPricesWithConfirmationAndPagesAndKeepsItsStock()
+    {
+        Merchant merchant = null;
+        Scenes.LevelExtras = (level, root) => merchant = PlaceMerchant(root);
+        var player = Scenes.StartLevel();
+        EngineHost.Errors.Clear();
+        player.PersistentData.Charisma = 10;
+        Level.Money = 60;
+        Tap(Program.ScreenPoint(merchant.gameObject));
+        Assert.True(Level.InventoryShown);
+        Assert.Equal(Inventory.InventoryMode.Merchant, Bag.Mode);
+        Assert.Equal("1/2", GameObject.Find("MerchantOverlay/PageNumber").GetComponent<Text>().text);
+        Click("MerchantOverlay/NextPage");
+        Assert.Equal("2/2", GameObject.Find("MerchantOverlay/PageNumber").GetComponent<Text>().text);
+        Click("MerchantOverlay/PrevPage");
+        Assert.Equal("1/2", GameObject.Find("MerchantOverlay/PageNumber").GetComponent<Text>().text);
+
+        Drag(Stock(0, 0), Cell(0, 0));
+        Assert.NotNull(Level.ActiveMessageBox);
+        Click("MessageBox/Yes");
+        Assert.Equal(10, Level.Money); // 30 * (1 + 2 * (10 / 10 - 0.5) / 1.5)
+        var sword = Bag.GetPlayerItemIfAvailable(player, "item_sword");
+        Assert.NotNull(sword);
+
+        Drag(Stock(0, 0), Cell(1, 0));
+        Assert.Equal(MessageBoxButtons.OK, Level.ActiveMessageBox.Buttons);
+        Click("MessageBox/OK");
+        Assert.Equal(10, Level.Money);
+        Assert.Single(Bag.GetPlayerItemsIfAvailable(player, "item_sword"));
+
+        var bread = merchant.FindStockItem(Resources.Load<InventoryItem>("item_bread"), false, true);
+        var stock = bread.PersistentData.Amount;
+        Drag(Stock(0, 1), Cell(1, 0));
+        Click("MessageBox/Yes");
+        Assert.Equal(stock - 1, bread.PersistentData.Amount);
+        Assert.Equal(7, Level.Money);
+
+        Drag(Cell(0, 0), Stock(1, 1));
+        Click("MessageBox/Yes");
+        Assert.Equal(24, Level.Money); // 30 * (1/3 + 4 * (10 / 10 - 0.5) / 9)
+        Assert.False(sword);
+        Assert.Null(Bag.GetPlayerItemIfAvailable(player, "item_sword"));
+        AssertNoErrors();
+
+        EngineHost.PressButton("Quick Save");
+        EngineHost.Frames(10);
+        Drag(Stock(0, 1), Cell(2, 0));
+        Click("MessageBox/Yes");
+        EngineHost.PressButton("Quick Load");
+        EngineHost.Frames(60);
+        Assert.Equal(stock - 1, merchant.FindStockItem(Resources.Load<InventoryItem>("item_bread"), false, true).PersistentData.Amount);
     }
 }

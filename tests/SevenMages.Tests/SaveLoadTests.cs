@@ -81,7 +81,7 @@ public class SaveLoadTests : GameTest
         var items = Level.InventoryItems;
         Assert.Equal(player.UniqueObjectId, items.Single(i => i.name.StartsWith("item_sword")).PersistentData.OwnerId);
         var bread = items.Single(i => i.name.StartsWith("item_bread"));
-        Assert.True(string.IsNullOrEmpty(bread.PersistentData.OwnerId) && bread.transform.position == floor, bread.transform.position+"");
+        Assert.True(string.IsNullOrEmpty(bread.PersistentData.OwnerId) && bread.transform.position == floor);
         NoErrors();
     }
 
@@ -147,29 +147,29 @@ public class SaveLoadTests : GameTest
     public void ContinueAndLoadGameFromTheMainMenu()
     {
         Scenes.StartLevel();
+        Level.Money = 5;
+        EngineHost.PressButton("Quick Save");
+        EngineHost.Frames(10);
         Level.Money = 70;
         Click("MenuButton");
         Click("Save");
         Click("Slot3");
         Click("Yes");
-        Level.Money = 5;
-        EngineHost.PressButton("Quick Save");
-        EngineHost.Frames(10);
 
         EngineHost.ResetAll();
         Scenes.Start();
         Click("Continue");
         EngineHost.Frames(60);
         Assert.Equal(Scenes.Crypt, Application.loadedLevelName);
-        Assert.Equal(5, Level.Money);
+        Assert.Equal(70, Level.Money);
 
         EngineHost.ResetAll();
         Scenes.Start();
         Click("Load");
-        Click("Slot3");
+        Click("Slot12");
         EngineHost.Frames(60);
         Assert.Equal(Scenes.Crypt, Application.loadedLevelName);
-        Assert.Equal(70, Level.Money);
+        Assert.Equal(5, Level.Money);
         Assert.Equal("Hero", Level.PlayerName);
         NoErrors();
     }

@@ -198,4 +198,16 @@ public class StoryTests : GameTest
         Assert.Equal(index + 2, Level.UserSettings.TooltipIndex);
         Assert.Empty(EngineHost.Errors);
     }
+
+    [Fact]
+    public void Explore()
+    {
+        Scenes.Register();
+        EngineHost.LoadFirstScene();
+        for (var i = 0; i < 100; i++) { EngineHost.Frame(); if (EngineHost.Errors.Count > 0) break; }
+        System.Console.WriteLine("LEVEL " + Application.loadedLevelName);
+        var t = Object.FindObjectOfType<Tutorial>();
+        System.Console.WriteLine("TUT " + t + " panel " + t?.transform.Find("Panel") + " touch " + t?.transform.Find("Panel")?.GetComponentInChildren<SmoothToolsUi>(true) + " rt " + t?.transform.Find("Panel")?.GetComponentInChildren<SmoothToolsUi>(true)?.RectTransform);
+        foreach (var e in EngineHost.Errors) System.Console.WriteLine("E " + e);
+    }
 }
