@@ -95,6 +95,20 @@ public class Attack : LevelDataDependent
         }
 
         player.PersistentData.Energy -= EnergyConsumption[LevelData.ChosenLevel];
+
+        // Using an attack trains the mastery of its weapon, element or instrument: the level's base experience, more for a higher level.
+        if (SupportedWeapon != WeaponType.None)
+        {
+            player.GatherWeaponExperience(SupportedWeapon, Mathf.RoundToInt(LevelData.ManeuverXpBase + LevelData.ManeuverXpMultiplier * LevelData.ChosenLevel));
+        }
+        if (Element != ElementType.None)
+        {
+            player.GatherElementExperience(Element, Mathf.RoundToInt(LevelData.MagicXpBase + LevelData.MagicXpMultiplier * LevelData.ChosenLevel));
+        }
+        if (SupportedInstruments.Length > 0 && player.GetInstrumentType() != InstrumentType.None)
+        {
+            player.GatherInstrumentExperience(player.GetInstrumentType(), Mathf.RoundToInt(LevelData.MusicXpBase + LevelData.MusicXpMultiplier * LevelData.ChosenLevel));
+        }
         return true;
     }
 

@@ -73,7 +73,15 @@ public static class Program
                 Act(parts.Count > 2 ? arg : null, go => go.SendMessage(parts[2], parts.Count > 3 ? string.Join(" ", parts.Skip(3)) : null));
                 break;
             case "tap":
-                Act(all.Trim('"'), go => EngineHost.ClickMouse(ScreenPoint(go)));
+                Act(all.Trim('"'), go =>
+                {
+                    // The pointer over the level's background, not over the HUD, as a person taps the world.
+                    var point = ScreenPoint(go);
+                    var background = GameObject.Find("HudCanvas/Background");
+                    if (background)
+                        ExecuteEvents.Execute(background, new PointerEventData(EventSystem.current) { position = point }, ExecuteEvents.pointerEnterHandler);
+                    EngineHost.ClickMouse(point);
+                });
                 break;
             case "key":
                 EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true));

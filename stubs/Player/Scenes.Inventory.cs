@@ -62,6 +62,7 @@ public static partial class Scenes
         Prefab("inventory_cell", () => Corner(Img("inventory_cell", null).rectTransform).gameObject);
         Prefab("stock_item_label", () => Corner(Txt("stock_item_label", null, "").rectTransform).gameObject);
 
+        var leather = WearableMesh("wear_leather_armor");
         Item<InventoryItem>("item_sword", InventoryItem.Wearability.InOneHand, 30, i => { i.WeaponType = Attack.WeaponType.Blades; i.MinAttack = 3; i.MaxAttack = 5; }, "item_sword_onehanded");
         Item<InventoryItem>("item_shield", InventoryItem.Wearability.InOneHand, 20, i => { i.WeaponType = Attack.WeaponType.Shields; i.MinPhysicalDefense = 2; i.MaxPhysicalDefense = 3; }, "item_shield_round");
         Item<InventoryItem>("item_halberd", InventoryItem.Wearability.InBothHands, 50, i => { i.WeaponType = Attack.WeaponType.Pikes; i.MinAttack = 5; i.MaxAttack = 9; i.RequiredStrength = 12; });
@@ -69,7 +70,7 @@ public static partial class Scenes
         {
             i.MinPhysicalDefense = 2;
             i.MaxPhysicalDefense = 4;
-            i.MaleWearableMesh = i.FemaleWearableMesh = WearableMesh("wear_leather_armor");
+            i.MaleWearableMesh = i.FemaleWearableMesh = leather;
         }, "item_armor_leather");
         Item<InventoryItem>("item_backpack", InventoryItem.Wearability.Baggage, 25, i => i.InventoryExpansion = 2, "item_bag_backpack");
         Item<InventoryItem>("item_bread", InventoryItem.Wearability.NotWearable, 2, i => { i.Consumable = true; i.Satiation = 30; }, "item_food_small");

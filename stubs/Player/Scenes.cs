@@ -395,12 +395,14 @@ public static partial class Scenes
     // A scene or prefab as it was saved: the smooth UI elements hold the references their CheckDependencies found in the editor.
     static void Load(Action build)
     {
+        var outer = made.ToList();
         made.Clear();
         build();
         foreach (var go in made.ToList())
             foreach (var smooth in go.GetComponents<SmoothToolsUi>())
                 Saved(smooth);
         made.Clear();
+        made.AddRange(outer);
     }
 
     static void Saved(SmoothToolsUi smooth)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -372,6 +371,42 @@ public class ClickableTests : GameTest
         Tap(fire, 90);
         Assert.False(held);
         Assert.Contains(Level.InventoryItems, i => i.PersistentData.PrefabPath == "iron_bar_hot" && i.PersistentData.OwnerId == Level.ActivePlayer.UniqueObjectId);
+        NoErrors();
+    }
+
+    [Fact]
+    public void DispenserThrowsOutANewItem()
+    {
+        Dispenser dispenser = null;
+        var apple = Prefab<InventoryItem>("apple");
+        Start(root =>
+        {
+            dispenser = Put<Dispenser>(root, 10, 11);
+            dispenser.ItemPrefab = apple;
+        });
+        Tap(dispenser, 60);
+        var thrown = Level.InventoryItems.Single(i => i.PersistentData.PrefabPath == "apple");
+        Assert.True(string.IsNullOrEmpty(thrown.PersistentData.OwnerId));
+        Assert.NotNull(Level.GetBlockByCoordinates(thrown.transform.position));
+        NoErrors();
+    }
+
+    [Fact]
+    public void MoneyTappedGoesToThePurseWithItsLabel()
+    {
+        Money money = null;
+        Start(root =>
+        {
+            money = Put<Money>(root, 10, 11);
+            money.PersistentData.MoneyValue = 25;
+            money.PersistentData.LooterMultiplier = 2;
+        });
+        var before = Level.Money;
+        var label = money.GetComponentInChildren<UnityEngine.UI.Text>();
+        Assert.Equal(string.Format(Level.GetText("money_template"), 50), label.text);
+        Tap(money);
+        Assert.Equal(before + 50, Level.Money);
+        Assert.False(money);
         NoErrors();
     }
 }

@@ -2,13 +2,11 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
+using UnityEngine.EventSystems;
 using Image = UnityEngine.UI.Image;
 
 public class ExploreTests : GameTest, IDisposable
 {
-    readonly ITestOutputHelper _out;
-    public ExploreTests(ITestOutputHelper o) { _out = o; }
     static LevelData Level => LevelDataDependent.LevelData;
     static GroupControls Group => Level.GroupControls;
 
@@ -64,8 +62,8 @@ public class ExploreTests : GameTest, IDisposable
     }
 
     // Pointer events as the event system routes them to the object's handlers.
-    static void Pointer<T>(GameObject go, UnityEngine.EventSystems.ExecuteEvents.EventFunction<T> handler) where T : UnityEngine.EventSystems.IEventSystemHandler =>
-        UnityEngine.EventSystems.ExecuteEvents.ExecuteHierarchy(go, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = go.transform.position }, handler);
+    static void Pointer<T>(GameObject go, ExecuteEvents.EventFunction<T> handler) where T : IEventSystemHandler =>
+        ExecuteEvents.ExecuteHierarchy(go, new PointerEventData(EventSystem.current) { position = go.transform.position }, handler);
     static void Click(string name) { Program.Click(GameObject.Find(name)); EngineHost.Frames(5); }
     static MapSquare MapSquareAt(int x, int z) => Level.Map.SquaresCanvas.GetComponentsInChildren<MapSquare>().Single(s => s.AssignedBlock.GridX == x && s.AssignedBlock.GridZ == z);
 
@@ -73,9 +71,9 @@ public class ExploreTests : GameTest, IDisposable
     static void Drop(GameObject target, int frames = 30)
     {
         var group = GameObject.Find("Map/Group");
-        Pointer(group, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
-        Pointer(target, UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
-        Pointer(group, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        Pointer(group, ExecuteEvents.pointerDownHandler);
+        Pointer(target, ExecuteEvents.pointerEnterHandler);
+        Pointer(group, ExecuteEvents.pointerUpHandler);
         EngineHost.Frames(frames);
     }
 
@@ -140,22 +138,22 @@ public class ExploreTests : GameTest, IDisposable
         Start();
         Button("Map");
         var addNote = GameObject.Find("Map/AddNote");
-        Pointer(addNote, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
-        Pointer(addNote, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        Pointer(addNote, ExecuteEvents.pointerDownHandler);
+        Pointer(addNote, ExecuteEvents.pointerUpHandler);
         Assert.True(Level.Map.MapInput.gameObject.activeSelf);
         Type("Lever here");
         var note = Level.Map.SquaresCanvas.GetComponentsInChildren<MapDraggable>().Single();
         Assert.Equal("Lever here", note.GetComponent<UnityEngine.UI.Text>().text);
         Assert.Contains(note.PersistentData, Level.GetFloorMap(Scenes.Crypt, 0).Notes);
-        Pointer(note.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        Pointer(note.gameObject, ExecuteEvents.pointerDownHandler);
         EngineHost.SetMouse(Vector3.zero, true);
         EngineHost.Frame();
         EngineHost.SetMouse(new Vector3(0, 300, 0), true);
         EngineHost.Frame();
         Assert.True(Level.Map.DeleteArea.gameObject.activeSelf);
-        Pointer(Level.Map.DeleteArea.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
+        Pointer(Level.Map.DeleteArea.gameObject, ExecuteEvents.pointerEnterHandler);
         EngineHost.SetMouse(new Vector3(0, 300, 0), false);
-        Pointer(note.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        Pointer(note.gameObject, ExecuteEvents.pointerUpHandler);
         EngineHost.Frames(2);
         Assert.False(note);
         Assert.Empty(Level.GetFloorMap(Scenes.Crypt, 0).Notes);
@@ -176,8 +174,9 @@ public class ExploreTests : GameTest, IDisposable
     }
 
     const string Town = "Town";
-    void IDisposable.Dispose() { Scenes.Levels.Remove(Town); Dispose(); }
-    static void RegisterTown() => Scenes.Levels[Town] = new System.Collections.Generic.KeyValuePair<string, int[]>("town_from_crypt", new[] { 0, 10, 10 });
+    const string Tower = "Tower";
+    void IDisposable.Dispose() { Scenes.Levels.Remove(Town); Scenes.Levels.Remove(Tower); Dispose(); }
+    static void Register(string level, string point, int floor) => Scenes.Levels[level] = new System.Collections.Generic.KeyValuePair<string, int[]>(point, new[] { floor, 10, 10 });
 
     // An object of the level scene on the block [floor][x; z].
     static T Put<T>(Transform root, int floor, int x, int z) where T : Component
@@ -222,7 +221,7 @@ public class ExploreTests : GameTest, IDisposable
     [Fact]
     public void LevelExitCarriesThePartyThroughTheLoadingScreen()
     {
-        RegisterTown();
+        Register(Town, "town_from_crypt", 0);
         var player = Start(root => { if (root.name == Scenes.Crypt) Put<Teleport>(root, 0, 10, 11).ExitData = ToTown; });
         player.PersistentData.Health = 5;
         Key(KeyCode.W, 1);
@@ -239,15 +238,15 @@ public class ExploreTests : GameTest, IDisposable
     [Fact]
     public void WorldMapShowsAndTravelsToAnotherRegion()
     {
-        RegisterTown();
+        Register(Town, "town_from_crypt", 0);
         Start(root => { if (root.name == Scenes.Crypt) { var exit = Put<Teleport>(root, 0, 10, 10); exit.Type = EnvironmentItem.ItemType.Wall; exit.ExitData = ToTown; } });
         Level.WorldMapUnlocked = true;
         GlobalData.Instance.AvailableLevels.Add(Town);
         Button("Map");
         Click("Switch");
         var town = Level.Map.WorldCanvas.Find(Town).GetComponent<MapWorldSector>();
-        Pointer(town.ChildButton.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
-        Pointer(town.ChildButton.gameObject, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        Pointer(town.ChildButton.gameObject, ExecuteEvents.pointerDownHandler);
+        Pointer(town.ChildButton.gameObject, ExecuteEvents.pointerUpHandler);
         EngineHost.Frames(5);
         Assert.Equal(Town, Level.Map.CurrentLevelName);
         Assert.False(Level.Map.WorldMode);
@@ -257,10 +256,19 @@ public class ExploreTests : GameTest, IDisposable
         Arrive(Town);
     }
 
+    // A companion as a dialogue recruits one: its prefab at the active player's square and group.
     static PlayerCharacter Recruit(PlayerCharacter player)
     {
-        var friend = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
-        friend.transform.position = player.transform.position;
+        EngineHost.RegisterPrefab("player_mage", () =>
+        {
+            var mage = new GameObject("player_mage").AddComponent<PlayerCharacter>();
+            mage.PersistentData.PrefabPath = mage.PersistentData.DisplayName = "player_mage";
+            return mage.gameObject;
+        });
+        var friend = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_mage"));
+        friend.transform.position = player.GetRealPosition();
+        friend.transform.rotation = player.GetRealRotation();
+        friend.OnEnable();
         EngineHost.Frames(2);
         return friend;
     }
@@ -270,7 +278,6 @@ public class ExploreTests : GameTest, IDisposable
     {
         var hero = Start();
         var friend = Recruit(hero);
-        _out.WriteLine("players " + Level.Players.Count + " " + friend.PersistentData.Availability + " hp " + friend.GetHealth() + " living " + Level.GetLivingPlayersCount() + " idx " + hero.PersistentData.PortraitIndex + "/" + friend.PersistentData.PortraitIndex + " members " + Level.GetBlockMembers(Level.GetBlockByCoordinates(hero.GetRealPosition()), hero).Count + " " + friend.GetRealPosition() + hero.GetRealPosition());
         Button("Next Character", 5);
         Assert.Equal(friend, Level.ActivePlayer);
         Button("Previous Character", 5);
@@ -315,6 +322,201 @@ public class ExploreTests : GameTest, IDisposable
         for (var i = 0; i < 3000 && Level.Sleeping; i++)
             EngineHost.Frame();
         Assert.Equal(hero.GetMaxHealth(), hero.GetHealth());
+        Assert.False(Group.DisableUserInput);
+    }
+
+    static System.Collections.Generic.List<InteractionEvent.NamedFlag> Flags(params InteractionEvent.NamedFlag[] flags) => flags.ToList();
+
+    [Fact]
+    public void ConditionalTeleportFollowsItsFlags()
+    {
+        ConditionalTeleport teleport = null;
+        Start(root =>
+        {
+            teleport = Put<ConditionalTeleport>(root, 0, 10, 11);
+            teleport.Type = EnvironmentItem.ItemType.Floor;
+            teleport.ConditionalTargets = new System.Collections.Generic.List<ConditionalTeleport.ConditionalTarget>
+            {
+                new ConditionalTeleport.ConditionalTarget { Target = Put<PlayerPoint>(root, 0, 9, 9), RequiredFlags = Flags(InteractionEvent.NamedFlag.Flag1), ForbiddenFlags = Flags(), TargetAngle = 0 },
+                new ConditionalTeleport.ConditionalTarget { Target = Put<PlayerPoint>(root, 0, 11, 9), RequiredFlags = Flags(), ForbiddenFlags = Flags(), TargetAngle = 0 },
+            };
+        });
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(11, 9), Square);
+        teleport.SetFlag(InteractionEvent.NamedFlag.Flag1);
+        Key(KeyCode.W);
+        Key(KeyCode.A);
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(9, 9), Square);
+    }
+
+    // A trap door of the upper floor (the party arrives on [1][10; 10] of a tower) drops onto the block under it.
+    [Fact]
+    public void OpenTrapDoorDropsThePartyWithImpactDamage()
+    {
+        Register(Tower, "tower_top", 1);
+        Scenes.LevelExtras = (level, root) =>
+        {
+            if (level != Tower)
+                return;
+            Scenes.Block(root, 0, 10, 11);
+            var trapdoor = Put<TrapDoor>(root, 1, 10, 11);
+            trapdoor.Type = EnvironmentItem.ItemType.Floor;
+            trapdoor.DamageOnImpact = 3;
+            trapdoor.IsOpenOrMoved = true;
+        };
+        var hero = Scenes.StartLevel(Tower);
+        hero.PersistentData.Health = 20;
+        Key(KeyCode.W, 90);
+        Assert.Equal(0, Group.FloorNumber);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Assert.Equal(17, hero.GetHealth());
+        Assert.False(Group.DisableUserInput);
+    }
+
+    [Fact]
+    public void TombIsPushedUntilSomethingStopsIt()
+    {
+        MovableTomb tomb = null;
+        Start(root =>
+        {
+            Scenes.Block(root, 0, 10, 12);
+            tomb = Put<MovableTomb>(root, 0, 10, 11);
+            tomb.Type = EnvironmentItem.ItemType.ItemOnFloor;
+        });
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Assert.Equal(Level.GetBlockByAnchor(0, 10, 12), Level.GetBlockByCoordinates(tomb.transform.position));
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Assert.Equal(Level.GetBlockByAnchor(0, 10, 12), Level.GetBlockByCoordinates(tomb.transform.position));
+    }
+
+    // A stream on the party's square turns any step into the stream's flow; where it flows nowhere, the step bounces back.
+    [Fact]
+    public void DirectionalStreamCarriesTheParty()
+    {
+        Start(root =>
+        {
+            Put<DirectionalStream>(root, 0, 10, 10).transform.rotation = Quaternion.Euler(0, 90, 0);
+            Put<DirectionalStream>(root, 0, 11, 10).transform.rotation = Quaternion.Euler(0, 90, 0);
+        });
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(11, 10), Square);
+        Key(KeyCode.A);
+        Assert.Equal(new Vector2(11, 10), Square);
+    }
+
+    // A tree the party walks into falls over the chasm ahead and becomes its bridge.
+    [Fact]
+    public void FallingTreeFallsWhenWalkedInto()
+    {
+        FallingTree tree = null;
+        Start(root =>
+        {
+            tree = Put<FallingTree>(root, 0, 10, 11);
+            tree.Type = EnvironmentItem.ItemType.ItemOnFloor;
+            var animation = tree.gameObject.AddComponent<Animation>();
+            animation.AddClip(new AnimationClip { name = "Fall" }, "Fall");
+        });
+        Key(KeyCode.W, 60);
+        Assert.True(tree.IsOpenOrMoved);
+        Assert.Equal(new Vector2(10, 10), Square);
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 11), Square);
+    }
+
+    // The first step into the swamp sinks the party to the waist; the next one through it swallows the party, hurt, to the swamp's exit.
+    [Fact]
+    public void SwampSinksThenSwallowsTheParty()
+    {
+        var hero = Start(root =>
+        {
+            var exit = Put<PlayerPoint>(root, 0, 11, 9);
+            foreach (var z in new[] { 11, 12 })
+            {
+                var swamp = Put<Swamp>(root, 0, 10, z);
+                swamp.Type = EnvironmentItem.ItemType.Floor;
+                swamp.Target = exit;
+                swamp.DamageOnImpact = 2;
+                swamp.IsOpenOrMoved = true;
+            }
+        });
+        hero.PersistentData.Health = 20;
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Assert.True(hero.PersistentData.HalfDrowned);
+        Assert.Equal(20, hero.GetHealth());
+        Key(KeyCode.W, 90);
+        Assert.Equal(new Vector2(11, 9), Square);
+        Assert.Equal(18, hero.GetHealth());
+        Assert.False(hero.PersistentData.HalfDrowned);
+    }
+
+    // A tap as the player makes it: the pointer over the world behind the HUD, pressed at the object's screen position.
+    static void Tap(Component item, int frames = 60)
+    {
+        var point = Program.ScreenPoint(item.gameObject);
+        ExecuteEvents.Execute(GameObject.Find("HudCanvas/Background"), new PointerEventData(EventSystem.current) { position = point }, ExecuteEvents.pointerEnterHandler);
+        EngineHost.ClickMouse(point);
+        EngineHost.Frames(frames);
+    }
+
+    // The liana over the chasm ahead swings the party from its near side to its far side.
+    [Fact]
+    public void LianaSwingsThePartyAcross()
+    {
+        Liana liana = null;
+        Start(root =>
+        {
+            Scenes.Block(root, 0, 10, 12);
+            liana = Put<Liana>(root, 0, 10, 11);
+            liana.transform.rotation = Quaternion.Euler(0, 90, 0);
+            var box = liana.gameObject.AddComponent<BoxCollider>();
+            box.center = Vector3.up;
+            var animation = liana.gameObject.AddComponent<Animation>();
+            foreach (var way in new[] { "Way1", "Way2" })
+                animation.AddClip(new AnimationClip { name = way }, way);
+            new GameObject("Cam_point").transform.SetParent(liana.transform, false);
+        });
+        Tap(liana, 90);
+        Assert.Equal(new Vector2(10, 12), Square);
+        Assert.False(Group.DisableUserInput);
+    }
+
+    // A flowing waterfall washes the party onto its left bank; from there a step into it crosses to its right bank.
+    [Fact]
+    public void WaterfallWashesThePartyAside()
+    {
+        Start(root =>
+        {
+            Scenes.Block(root, 0, 9, 11);
+            Scenes.Block(root, 0, 11, 11);
+            var waterfall = Put<Waterfall>(root, 0, 10, 11);
+            waterfall.Type = EnvironmentItem.ItemType.Floor;
+            waterfall.IsOpenOrMoved = true;
+        });
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(9, 11), Square);
+        Key(KeyCode.D, 60);
+        Assert.Equal(new Vector2(11, 11), Square);
+        Assert.False(Group.DisableUserInput);
+    }
+
+    // A working rocket jump throws the party up to its target on the floor above.
+    [Fact]
+    public void RocketJumpThrowsThePartyUp()
+    {
+        Start(root =>
+        {
+            var jump = Put<RocketJump>(root, 0, 10, 11);
+            jump.Type = EnvironmentItem.ItemType.Floor;
+            jump.Target = Put<PlayerPoint>(root, 1, 10, 11);
+            jump.IsOpenOrMoved = true;
+        });
+        Key(KeyCode.W, 90);
+        Assert.Equal(1, Group.FloorNumber);
+        Assert.Equal(new Vector2(10, 11), Square);
         Assert.False(Group.DisableUserInput);
     }
 }

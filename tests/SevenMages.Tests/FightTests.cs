@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -30,7 +31,14 @@ public class FightTests : GameTest
     }
 
     // The player's turn as the HUD shows it: the turn button is up.
-    static bool PlayersTurn(PlayerCharacter player) => Level.GetCurrentFighter() == player && Shows("EndTurn");
+    static bool PlayersTurn(PlayerCharacter player) => (player ? Level.GetCurrentFighter() == player : Level.GetCurrentFighter() is PlayerCharacter) && Shows("EndTurn");
+
+    // Turns go by until an enemy's comes: the player's own turns are ended with the turn button.
+    static void UntilEnemysTurn(Func<bool> also = null) => Until(() =>
+    {
+        if (PlayersTurn(null)) EndTurn();
+        return Level.GetCurrentFighter() is Enemy && (also == null || also());
+    });
 
     static string SaveFile => Path.Combine(Application.persistentDataPath, "11.sav");
 
@@ -259,5 +267,120 @@ public class FightTests : GameTest
         Click("PassAllTurns");
         Until(() => Level.GetCurrentFighter() == enemy);
         Assert.DoesNotContain(player, Level.FightOrderEntries.Skip(Level.FightOrderIndex).Select(e => e.Fighter));
+    }
+
+    [Fact]
+    public void ManualFightPunchWakesAPassiveEnemyAndFastForwardHoldsForEnemyTurns()
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            enemy = PlaceEnemy(root);
+            enemy.PersistentData.Passive = true;
+        };
+        var player = Scenes.StartLevel();
+        EngineHost.Frames(30);
+        Assert.False(Level.FightMode);
+        Click("ManualFight");
+        Assert.True(Level.ManualFightMode && Shows("Maneuver"));
+        Click("Maneuver");
+        Until(() => Level.FightMode && !Level.ManualFightMode);
+        Assert.False(enemy.PersistentData.Passive);
+        UntilEnemysTurn(() => Shows("FastForward"));
+        Click("FastForward");
+        Until(() => Time.timeScale == 2f && Shows("StandardSpeed"));
+        Until(() => PlayersTurn(player) && Time.timeScale == 1f);
+        UntilEnemysTurn(() => Shows("StandardSpeed"));
+        Click("StandardSpeed");
+        Until(() => Time.timeScale == 1f && Shows("FastForward"));
+    }
+
+    // An undead that hits for 10, waiting until the party is ready.
+    static Enemy PlaceHitter(Transform root)
+    {
+        GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+        var enemy = PlaceEnemy(root);
+        enemy.MinAttack = enemy.MaxAttack = 10;
+        enemy.PersistentData.Passive = true;
+        return enemy;
+    }
+
+    [Fact]
+    public void HardEnemiesHitTwiceAsHardAndAFallenMemberDropsItsItemsForTheOtherGroupToTakeOver()
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) => enemy = PlaceHitter(root);
+        var player = Scenes.StartLevel(difficulty: 2);
+        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
+        mage.transform.position = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, 10, 9).position;
+        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
+        mage.OnEnable();
+        var sword = Equip("item_sword", player, LevelData.Hand.Right);
+        player.PersistentData.Speed = 0;
+        enemy.PersistentData.Passive = false;
+        UntilEnemysTurn();
+        var health = player.PersistentData.Health = 2 * (10 - player.GetMinPhysicalDefense()) + 1; // the enemy's raw hit doubled, and 1
+        Until(() => player.GetHealth() < health);
+        Assert.Equal(1, player.GetHealth());
+        UntilEnemysTurn(() => !player.gameObject.activeSelf);
+        Assert.Equal(0, player.GetHealth());
+        Assert.Null(sword.transform.parent);
+        Assert.False(sword.PersistentData.Equipped);
+        Assert.Same(mage, Level.ActivePlayer);
+        Assert.Equal(mage.PersistentData.GroupNumber, Level.GetActiveGroup());
+    }
+
+    [Fact]
+    public void TheLastMemberFallingIsGameOverAndLoadingTheAutosaveUndoesIt()
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) => enemy = PlaceHitter(root);
+        var player = Scenes.StartLevel();
+        Until(() => File.Exists(SaveFile));
+        player.PersistentData.Health = 1;
+        enemy.PersistentData.Passive = false;
+        Until(() =>
+        {
+            if (PlayersTurn(null)) EndTurn();
+            return !Level.HudContainer.gameObject.activeSelf;
+        });
+        Assert.Equal(0, Level.GetLivingPlayersCount());
+        Assert.Equal("Game over", Level.FlashMessageText.text);
+        Assert.Equal(1f, Level.FlashMessageSmoothTools.TargetFade);
+        Press("Quick Load");
+        Until(() => !GlobalData.Instance.IsLoading && Level.GetLivingPlayersCount() > 0);
+        EngineHost.Frames(5);
+        Assert.True(Level.ActivePlayer.GetHealth() > 1);
+        Assert.True(Level.HudContainer.gameObject.activeSelf);
+        Assert.Equal(0f, Level.FlashMessageSmoothTools.TargetFade);
+    }
+
+    [Fact]
+    public void TheFoeSeenInAFightEntersTheBestiaryAndItsDeathSharesItsExperienceAndThrowsItsLoot()
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            enemy = PlaceHitter(root);
+            enemy.ItemDrops = new List<EnvironmentItem> { Resources.Load<InventoryItem>("item_bread") };
+        };
+        var player = Scenes.StartLevel();
+        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
+        mage.transform.position = player.GetRealPosition();
+        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber;
+        mage.OnEnable();
+        Assert.Equal(-1, Level.GetEnemyDiscovery("npc_undead"));
+        enemy.PersistentData.Passive = false;
+        Until(() => PlayersTurn(player));
+        Assert.Equal(0, Level.GetEnemyDiscovery("npc_undead"));
+        int experience = player.GetExperience(), mageExperience = mage.GetExperience();
+        enemy.PersistentData.Hurt = true;
+        enemy.PersistentData.Health = 1;
+        Click("Maneuver");
+        Until(() => !enemy);
+        Assert.Equal(experience + enemy.ExperienceDrop / 2, player.GetExperience());
+        Assert.Equal(mageExperience + enemy.ExperienceDrop / 2, mage.GetExperience());
+        Until(() => UnityEngine.Object.FindObjectsOfType<InventoryItem>().Any(i => i.name.StartsWith("item_bread") && Level.GetBlockByCoordinates(i.transform.position)?.GridZ == 11));
     }
 }

@@ -9,6 +9,15 @@ public class InventoryTests : GameTest
     static LevelData Level => LevelDataDependent.LevelData;
     static Inventory Bag => Level.Inventory;
 
+    // The Crypt reached by the game's start path, with the job's objects placed in it; what the start logged is the start's own (StartTests).
+    static PlayerCharacter Start(System.Action<Transform> extras = null)
+    {
+        Scenes.LevelExtras = (level, root) => extras?.Invoke(root);
+        var player = Scenes.StartLevel();
+        EngineHost.Errors.Clear();
+        return player;
+    }
+
     // An item given as the game's own spawns give one (a chest, a preset): a new instance with its own id.
     static InventoryItem Give(string path, PlayerCharacter player)
     {
@@ -19,24 +28,24 @@ public class InventoryTests : GameTest
     }
 
     // A party member as a dialogue's #addchar recruits one: the prefab (with its hand bones) at the active player's square and group.
-    static PlayerCharacter Recruit()
+    static PlayerCharacter Recruit(string path, params string[] equipment)
     {
-        EngineHost.RegisterPrefab("player_mage", () =>
+        EngineHost.RegisterPrefab(path, () =>
         {
-            var body = new GameObject("player_mage");
+            var body = new GameObject(path);
             foreach (var bone in new[] { "Bip001 R Hand", "Bip001 L Hand" })
                 new GameObject(bone).transform.SetParent(body.transform, false);
             var mage = body.AddComponent<PlayerCharacter>();
-            mage.PersistentData.PrefabPath = mage.PersistentData.DisplayName = "player_mage";
-            mage.Gender = PlayerCharacter.CharacterGender.Female;
+            mage.PersistentData.PrefabPath = mage.PersistentData.DisplayName = path;
+            mage.PresetEquipment.AddRange(equipment.Select(Resources.Load<InventoryItem>));
             return body;
         });
-        var recruit = Object.Instantiate(Resources.Load<PlayerCharacter>("player_mage"));
+        var recruit = Object.Instantiate(Resources.Load<PlayerCharacter>(path));
         recruit.transform.position = Level.ActivePlayer.GetRealPosition();
         recruit.transform.rotation = Level.ActivePlayer.GetRealRotation();
         recruit.PersistentData.GroupNumber = Level.ActivePlayer.PersistentData.GroupNumber;
         recruit.OnEnable();
-        EngineHost.Frames(2);
+        EngineHost.Frames(3);
         return recruit;
     }
 
@@ -117,7 +126,7 @@ public class InventoryTests : GameTest
     [Fact]
     public void KeyOpensTheInventoryWithTheModelThatTurnsAndThePortraitClosesIt()
     {
-        var player = Scenes.StartLevel();
+        var player = Start();
         Assert.False(Bag.gameObject.activeSelf);
         EngineHost.PressButton("Inventory");
         EngineHost.Frames(2);
@@ -137,8 +146,8 @@ public class InventoryTests : GameTest
     [Fact]
     public void DragsEquipArmourAndBagHoldWeaponsAndMoveAndSwapItems()
     {
-        Scenes.StartLevel();
-        var mage = Recruit();
+        Start();
+        var mage = Recruit("player_female_lucias");
         var armor = Give("item_leather_armor", mage);
         var backpack = Give("item_backpack", mage);
         var sword = Give("item_sword", mage);
@@ -174,7 +183,7 @@ public class InventoryTests : GameTest
     [Fact]
     public void EatingDrinkingAndAnAntidoteRestoreTheEatersStatsAndCureThePoison()
     {
-        var player = Scenes.StartLevel();
+        var player = Start();
         player.PersistentData.Satiation = 5;
         player.PersistentData.Health = 5;
         var illness = new GameObject("buff_magical_illness").AddComponent<MagicalIllnessBuff>();
@@ -198,7 +207,7 @@ public class InventoryTests : GameTest
     [Fact]
     public void ARuneTeachesItsSpellAndIsUsedUp()
     {
-        var player = Scenes.StartLevel();
+        var player = Start();
         var rune = Give("item_rune_ignition", player);
         Portrait(player);
         Assert.DoesNotContain("fire_ignition", Level.LearnedSpells);
@@ -212,15 +221,14 @@ public class InventoryTests : GameTest
     [Fact]
     public void TheSlaverHornSummonsAMinionAtTheCallPointsSpawnPoints()
     {
-        Scenes.LevelExtras = (level, root) =>
+        var player = Start(root =>
         {
             var spawn = new GameObject("spawn").AddComponent<SpawnPoint>();
             spawn.transform.SetParent(Scenes.Block(root, 0, 11, 11), false);
             var call = new GameObject("call_point").AddComponent<CallPoint>();
             call.transform.SetParent(Scenes.Block(root, 0, 10, 10), false);
             call.AssignedSpawnPoints.Add(spawn);
-        };
-        var player = Scenes.StartLevel();
+        });
         var horn = Give("item_slaver_horn", player);
         Portrait(player);
         Drag(Cell(0, 0), Body());
@@ -237,8 +245,8 @@ public class InventoryTests : GameTest
     [Fact]
     public void AnItemGoesToAMemberOnTheSameSquareByItsPortraitOrFromTheHand()
     {
-        var player = Scenes.StartLevel();
-        var mage = Recruit();
+        var player = Start();
+        var mage = Recruit("player_female_lucias");
         var bread = Give("item_bread", player);
         var sword = Give("item_sword", player);
         Portrait(player);
@@ -261,15 +269,13 @@ public class InventoryTests : GameTest
     public void ItemsArePickedUpHeldPutDownAndThrownInTheWorld()
     {
         InventoryItem sword = null;
-        Scenes.LevelExtras = (level, root) =>
+        var player = Start(root =>
         {
             for (var z = 12; z <= 15; z++)
                 Scenes.Block(root, 0, 10, z);
             sword = Object.Instantiate(Resources.Load<InventoryItem>("item_sword"));
             sword.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
-        };
-        var player = Scenes.StartLevel();
-        EngineHost.Errors.Clear();
+        });
         Tap(Program.ScreenPoint(sword.gameObject));
         Assert.Equal(player.UniqueObjectId, sword.PersistentData.OwnerId);
         Assert.Same(sword, Bag.GetItemByCell(0, 0));
@@ -296,7 +302,7 @@ public class InventoryTests : GameTest
     public void AFullInventoryDropsTheItemAndAHeldItemFixesTheSignItIsUsedOn()
     {
         BrokenSign sign = null;
-        Scenes.LevelExtras = (level, root) =>
+        var player = Start(root =>
         {
             var body = new GameObject("broken_sign");
             body.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
@@ -307,9 +313,7 @@ public class InventoryTests : GameTest
             sign = body.AddComponent<BrokenSign>();
             sign.InnerMesh = board;
             sign.RequiredItem = Resources.Load<InventoryItem>("item_sign_board");
-        };
-        var player = Scenes.StartLevel();
-        EngineHost.Errors.Clear();
+        });
         var plank = Give("item_sign_board", player);
         for (var i = 0; i < 5; i++)
             Give("item_bread", player);
@@ -350,9 +354,7 @@ public class InventoryTests : GameTest
     public void AMerchantSellsAndBuysAtCharismaPricesWithConfirmationAndPagesAndKeepsItsStock()
     {
         Merchant merchant = null;
-        Scenes.LevelExtras = (level, root) => merchant = PlaceMerchant(root);
-        var player = Scenes.StartLevel();
-        EngineHost.Errors.Clear();
+        var player = Start(root => merchant = PlaceMerchant(root));
         player.PersistentData.Charisma = 10;
         Level.Money = 60;
         Tap(Program.ScreenPoint(merchant.gameObject));
@@ -391,12 +393,107 @@ public class InventoryTests : GameTest
         Assert.Null(Bag.GetPlayerItemIfAvailable(player, "item_sword"));
         AssertNoErrors();
 
+        Click("CloseButton");
         EngineHost.PressButton("Quick Save");
         EngineHost.Frames(10);
+        Tap(Program.ScreenPoint(merchant.gameObject));
         Drag(Stock(0, 1), Cell(2, 0));
         Click("MessageBox/Yes");
+        Assert.Equal(stock - 2, bread.PersistentData.Amount);
+        Click("CloseButton");
         EngineHost.PressButton("Quick Load");
-        EngineHost.Frames(60);
+        EngineHost.Frames(30);
         Assert.Equal(stock - 1, merchant.FindStockItem(Resources.Load<InventoryItem>("item_bread"), false, true).PersistentData.Amount);
+    }
+
+    // A long press on the portrait: the member's manual fight mode, its fight buttons open.
+    static void LongPress(PlayerCharacter player)
+    {
+        player.Hud.SendMessage("PointerDown");
+        EngineHost.Frames(20);
+        player.Hud.SendMessage("PointerUp");
+    }
+
+    // An attack button of the chosen kind, as its pointer events reach it.
+    static void Use(string name)
+    {
+        var button = Level.AttackButtons.First(b => b.AssignedAttack && b.AssignedAttack.DisplayName == name);
+        button.SendMessage("PointerDown");
+        button.SendMessage("PointerUp");
+        EngineHost.Frames(60);
+    }
+
+    [Fact]
+    public void ClothesAndTheHeldWeaponShowOnTheModelsAndAttacksTrainTheirMastery()
+    {
+        WearItems villager = null;
+        Start(root =>
+        {
+            villager = new GameObject("npc_villager").AddComponent<WearItems>();
+            villager.transform.SetParent(Scenes.Block(root, 0, 9, 10), false);
+            villager.SkinnedItems = new[] { Resources.Load<GameObject>("wear_leather_armor") };
+        });
+        var clothes = villager.transform.Find("wear_leather_armor").GetComponent<SkinnedMeshRenderer>();
+        Assert.StartsWith("wear_leather_armor", clothes.sharedMaterials[0].name);
+        Assert.False(clothes.transform.GetChild(0).gameObject.activeSelf);
+
+        var mage = Recruit("player_female_lucias", "item_sword", "item_leather_armor");
+        var armor = mage.SelectEquipment(InventoryItem.Wearability.ArmorFull);
+        Assert.Same(mage.transform, armor.WearableInstance.transform.parent);
+        Assert.NotNull(armor.WearableInstance.GetComponent<SkinnedMeshRenderer>());
+        mage.PersistentData.GatheredWeaponExperience[Attack.WeaponType.Blades] = 9;
+        LongPress(mage);
+        Click("Maneuver");
+        var bone = Level.ManeuverAnimator.Bone;
+        var slash = Level.AttackButtons.First(b => b.AssignedAttack && b.AssignedAttack.DisplayName == "maneuver_basic_slash");
+        slash.SendMessage("PointerDown");
+        slash.SendMessage("PointerUp");
+        Assert.Equal("item_sword", bone.GetComponentInChildren<InventoryItem>().PersistentData.PrefabPath);
+        EngineHost.Frames(60);
+        Assert.Equal(0, bone.childCount);
+        Assert.Equal(1, mage.GetWeaponBonus(Attack.WeaponType.Blades)); // 9 + 1 + 0.5 * level 3 (index 2)
+
+        LongPress(mage);
+        Click("Spell");
+        Click("Fire");
+        Use("fire_fireball");
+        Assert.Equal("5/10", mage.GetElementBonusRequirements(Attack.ElementType.Fire)); // 3 + 1 * 2
+        var bard = Recruit("player_male_hoyt", "item_drum_bohdran");
+        LongPress(bard);
+        Click("Music");
+        Use("music_heal");
+        Assert.Equal("8/10", bard.GetInstrumentBonusRequirements(Attack.InstrumentType.Percussion)); // 5 + 1.5 * 2
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void ExperienceLevelsUpAndTheTalentsGoToTheStatsOnTheCharacteristicsPanel()
+    {
+        var player = Start();
+        player.AddExperience(60);
+        Assert.Equal(2, player.PersistentData.Level);
+        Assert.Equal(5, player.PersistentData.Talents);
+        int strength = player.GetStrength(), speed = player.GetSpeed(), magic = player.GetMagic(), charisma = player.GetCharisma();
+        int health = player.GetMaxHealth();
+        Portrait(player);
+        Click("CharacterOverlay/StatsButton");
+        var values = GameObject.Find("CharsPanel/ValuesLeft").GetComponent<Text>();
+        Assert.StartsWith("2\n60/120", values.text);
+        Click("CharsPanel/LevelUpButton");
+        Assert.True(GameObject.Find("CharsPanel/Talents"));
+        Click("CharsPanel/Talents/AddStrength");
+        Click("CharsPanel/Talents/AddSpeed");
+        Click("CharsPanel/Talents/AddMagic");
+        Click("CharsPanel/Talents/AddCharisma");
+        Assert.Equal(new[] { strength + 1, speed + 1, magic + 1, charisma + 1 }, new[] { player.GetStrength(), player.GetSpeed(), player.GetMagic(), player.GetCharisma() });
+        Assert.Equal(health + 2, player.GetHealth());
+        Click("CharsPanel/Talents/AddStrength");
+        Assert.Equal(0, player.PersistentData.Talents);
+        Assert.Null(GameObject.Find("CharsPanel/Talents"));
+        Assert.Null(GameObject.Find("CharsPanel/LevelUpButton"));
+        Assert.EndsWith("\n0", values.text);
+        Click("CharacterOverlay/InventoryButton");
+        Assert.Null(GameObject.Find("CharsPanel"));
+        AssertNoErrors();
     }
 }

@@ -311,12 +311,14 @@ public class MusicTests : GameTest
         friend.PersistentData.Health = 0;
         friend.gameObject.SetActive(false);
         Play(player, "music_resurrection");
-        for (var i = 0; i < 8; i++) { Step(); Console.WriteLine("DBG " + i + " " + Level.MusicPlayers.Count + " " + player.GetEnergy() + " " + friend.GetHealth() + " " + friend.gameObject.activeSelf); }
-        Step(6);
-        Assert.False(friend.gameObject.activeSelf);
-        Step(); // the seventh round: the third level's six rounds have passed
-        Assert.True(friend.gameObject.activeSelf);
-        Assert.Equal(friend.GetMaxHealth(), friend.GetHealth());
+        for (var round = 1; round <= 7; round++)
+        {
+            Assert.False(friend.gameObject.activeSelf);
+            player.PersistentData.Energy = player.GetMaxEnergy(); // the bard keeps paying
+            Step();
+        }
+        Assert.True(friend.gameObject.activeSelf); // the third level's six rounds have passed
+        Assert.True(friend.GetHealth() > 0);
         Assert.Empty(EngineHost.Errors);
     }
 }

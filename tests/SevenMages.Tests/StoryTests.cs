@@ -87,9 +87,7 @@ public class StoryTests : GameTest
         Frames(300, () => GlobalData.Instance.IsTransfering);
         Arrive();
         Assert.Equal(Scenes.Crypt, Application.loadedLevelName);
-        System.Console.WriteLine("ERRS " + string.Join("\n", EngineHost.Errors));
-        System.Console.WriteLine("DLG " + string.Join(",", Level.Dialogues.Select(d => d.name + d.gameObject.activeInHierarchy + d.PersistentData.Destroyed)) + " spec " + GlobalData.Instance.GetLevelSpecifics("Crypt").GetDialogueData("InnkeeperIn").Destroyed);
-        Assert.Empty(Level.Dialogues.Where(d => d && d.gameObject.activeInHierarchy));
+        Assert.False(Assert.Single(Level.Dialogues).gameObject.activeSelf);
         Assert.Empty(EngineHost.Errors);
     }
 
@@ -197,17 +195,5 @@ public class StoryTests : GameTest
         }
         Assert.Equal(index + 2, Level.UserSettings.TooltipIndex);
         Assert.Empty(EngineHost.Errors);
-    }
-
-    [Fact]
-    public void Explore()
-    {
-        Scenes.Register();
-        EngineHost.LoadFirstScene();
-        for (var i = 0; i < 100; i++) { EngineHost.Frame(); if (EngineHost.Errors.Count > 0) break; }
-        System.Console.WriteLine("LEVEL " + Application.loadedLevelName);
-        var t = Object.FindObjectOfType<Tutorial>();
-        System.Console.WriteLine("TUT " + t + " panel " + t?.transform.Find("Panel") + " touch " + t?.transform.Find("Panel")?.GetComponentInChildren<SmoothToolsUi>(true) + " rt " + t?.transform.Find("Panel")?.GetComponentInChildren<SmoothToolsUi>(true)?.RectTransform);
-        foreach (var e in EngineHost.Errors) System.Console.WriteLine("E " + e);
     }
 }

@@ -29,9 +29,10 @@ namespace UnityEngine
             unscaledDeltaTime = dt; unscaledTime += dt; realtimeSinceStartup += dt;
             deltaTime = dt * timeScale; time += deltaTime;
         }
+        // The process's clock (realtimeSinceStartup) runs on: the game's statics stamped with it outlive an engine reset.
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = fixedTimeValue = levelLoadTime = 0;
+            time = deltaTime = unscaledTime = unscaledDeltaTime = fixedTimeValue = levelLoadTime = 0;
             frameCount = 0; timeScale = 1f; fixedDeltaTime = .02f;
         }
     }
