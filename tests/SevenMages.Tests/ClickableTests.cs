@@ -32,6 +32,13 @@ public class ClickableTests : GameTest
         return lever;
     }
 
+    static T Child<T>(Component parent) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.transform.SetParent(parent.transform, false);
+        return go.AddComponent<T>();
+    }
+
     static InteractionEvent Event(EnvironmentItem target, Action action = Action.Toggle) => new InteractionEvent { Target = target, Action = action };
 
     static void Start(Action<Transform> extras)
@@ -74,6 +81,15 @@ public class ClickableTests : GameTest
     static T Hold<T>(T prefab) where T : InventoryItem
     {
         var item = UnityEngine.Object.Instantiate(prefab);
+        Level.Inventory.PrepareItemToMoveAround(item);
+        EngineHost.Frames(2);
+        return item;
+    }
+
+    // The item of that kind the party carries, taken into the hand.
+    static InventoryItem Take(string path)
+    {
+        var item = Level.InventoryItems.Single(i => i.PersistentData.PrefabPath == path && i.PersistentData.OwnerId == Level.ActivePlayer.UniqueObjectId);
         Level.Inventory.PrepareItemToMoveAround(item);
         EngineHost.Frames(2);
         return item;
@@ -407,6 +423,248 @@ public class ClickableTests : GameTest
         Tap(money);
         Assert.Equal(before + 50, Level.Money);
         Assert.False(money);
+        NoErrors();
+    }
+
+    [Fact]
+    public void FishInTheFountainReversesItsWatercourseForItsRounds()
+    {
+        FishFountain fountain = null; WaterStream stream = null;
+        var fish = Prefab<InventoryItem>("fish");
+        Start(root =>
+        {
+            fountain = Put<FishFountain>(root, 10, 11);
+            fountain.RequiredItem = fish;
+            fountain.Mode = FishFountain.FountainMode.ReversingFirth;
+            fountain.SwitchBackInRounds = 2;
+            Child<WatercourseSwitcher>(fountain).Group = 3;
+            stream = Put<WaterStream>(root, 11, 11);
+            stream.StreamGroup = 3;
+        });
+        var held = Hold(fish);
+        Tap(fountain, 90);
+        Assert.True(stream.Reversed);
+        Assert.Contains(3, Level.ReversedWatercourses);
+        Assert.False(held);
+        Go(KeyCode.S);
+        Assert.True(stream.Reversed);
+        Go(KeyCode.W);
+        Assert.False(stream.Reversed || Level.ReversedWatercourses.Contains(3));
+        NoErrors();
+    }
+
+    [Fact]
+    public void MirrorOnItsHookTurnsTheProjectorsLightToTheOtherDoor()
+    {
+        MirrorHook hook = null; ProjectedDoor direct = null, reflected = null;
+        var mirror = Prefab<InventoryItem>("mirror");
+        Start(root =>
+        {
+            direct = Put<ProjectedDoor>(root, 12, 12);
+            reflected = Put<ProjectedDoor>(root, 8, 12);
+            reflected.Group = 1;
+            hook = Put<MirrorHook>(root, 10, 10, -0.6f, 1.2f);
+            hook.RequiredItem = mirror;
+            hook.LinkedDoor = reflected;
+            var projector = Put<DoorProjector>(root, 10, 9);
+            projector.LinkedDoor = direct;
+            projector.LinkedHook = hook;
+        });
+        Assert.True(direct.PersistentExtras.Projected && !reflected.PersistentExtras.Projected);
+        var held = Hold(mirror);
+        Tap(hook);
+        Assert.True(hook.IsOpenOrMoved && reflected.PersistentExtras.Projected && !direct.PersistentExtras.Projected);
+        Assert.False(held);
+        Tap(hook);
+        Assert.True(direct.PersistentExtras.Projected && !reflected.PersistentExtras.Projected);
+        Assert.Contains(Level.InventoryItems, i => i.PersistentData.PrefabPath == "mirror" && i.PersistentData.OwnerId == Level.ActivePlayer.UniqueObjectId);
+        NoErrors();
+    }
+
+    [Fact]
+    public void KeelRepairedWithItsToolDrivesItsEvents()
+    {
+        Keel keel = null; Door door = null;
+        var hammer = Prefab<InventoryItem>("hammer");
+        Start(root =>
+        {
+            door = Put<Door>(root, 12, 12);
+            keel = Put<Keel>(root, 10, 11);
+            keel.RepairToolItem = hammer;
+            keel.PersistentData.Health = 0;
+            keel.OriginalMesh = new GameObject("keel_original");
+            keel.RepairedMesh = new GameObject("keel_repaired");
+            keel.RepairedEvents.Add(Event(door, Action.OpenOrMove));
+        });
+        Tap(keel);
+        Assert.False(keel.PersistentData.Fixed || door.IsOpenOrMoved);
+        var held = Hold(hammer);
+        Tap(keel);
+        Assert.True(keel.PersistentData.Fixed && keel.GetHealth() == 1 && door.IsOpenOrMoved);
+        Assert.False(held);
+        Assert.NotNull(keel.transform.Find("keel_repaired(Clone)"));
+        NoErrors();
+    }
+
+    [Fact]
+    public void GemstoneFromThePedestalClosesTheOpenCageAndDrainsItsGroup()
+    {
+        GemstonePedestal pedestal = null; GemstoneCage cage = null;
+        var gem = Prefab<InventoryItem>("gemstone");
+        Start(root =>
+        {
+            pedestal = Put<GemstonePedestal>(root, 10, 10, -0.6f, 1.2f);
+            pedestal.RequiredItem = gem;
+            cage = Put<GemstoneCage>(root, 10, 10, 0.6f, 1.2f);
+            cage.RequiredItem = gem;
+            cage.Group = 2;
+            cage.IsOpenOrMoved = true;
+            cage.gameObject.AddComponent<Animation>();
+            cage.PickAnimation.Clip = new AnimationClip();
+        });
+        Assert.Equal(int.MaxValue, Level.GetBloodChannelLevel(2));
+        Tap(pedestal, 90);
+        Assert.True(pedestal.IsOpenOrMoved);
+        var taken = Take("gemstone");
+        Tap(cage, 300);
+        Assert.False(cage.IsOpenOrMoved || taken);
+        Assert.Equal(0, Level.GetBloodChannelLevel(2));
+        NoErrors();
+    }
+
+    [Fact]
+    public void GlacierMeltsUnderTheHotItemAndRefreezesAfterItsRounds()
+    {
+        Glacier glacier = null;
+        var hot = Prefab<InventoryItem>("iron_bar_hot");
+        var cooled = Prefab<InventoryItem>("iron_bar");
+        Start(root =>
+        {
+            glacier = Put<Glacier>(root, 10, 11);
+            glacier.WalkThrough = false;
+            glacier.RequiredItem = hot;
+            glacier.CooledItem = cooled;
+            glacier.MeltedRounds = 2;
+        });
+        var held = Hold(hot);
+        EngineHost.Frames(30); // the glacier takes taps 3 s apart, counted from the clock's start
+        Tap(glacier, 90);
+        Console.WriteLine("DBG " + Level.ManualUpdateReceivers.Contains(glacier) + " " + glacier.RequiredItem.PersistentData.PrefabPath + " " + Level.HeldItem.PersistentData.PrefabPath + " " + Level.OverlayShown + " " + Level.FightMode + " " + Vector3.Distance(Level.GroupControls.PerspectiveCamera.transform.parent.position, glacier.transform.position));
+        Assert.True(glacier.IsOpenOrMoved && glacier.WalkThrough);
+        Assert.False(held);
+        Assert.Contains(Level.InventoryItems, i => i.PersistentData.PrefabPath == "iron_bar" && i.PersistentData.OwnerId == Level.ActivePlayer.UniqueObjectId);
+        Go(KeyCode.S);
+        Assert.True(glacier.IsOpenOrMoved);
+        Go(KeyCode.W);
+        Assert.False(glacier.IsOpenOrMoved || glacier.WalkThrough);
+        Assert.Equal(glacier.GetMaxHealth(), glacier.GetHealth());
+        NoErrors();
+    }
+
+    [Fact]
+    public void PlantsSphereLightsTheSpearAndThePlantRegrowsAfterItsRounds()
+    {
+        GlowingSpherePlant plant = null; GlowingSphereSpear spear = null;
+        var sphere = Prefab<InventoryItem>("glowing_sphere");
+        Start(root =>
+        {
+            plant = Put<GlowingSpherePlant>(root, 10, 10, -0.6f, 1.2f);
+            plant.SpherePrefab = sphere;
+            plant.RegrowTime = 2;
+            plant.InnerSphere = Child<SmoothTools>(plant);
+            spear = Put<GlowingSphereSpear>(root, 10, 10, 0.6f, 1.2f);
+            spear.RequiredItem = sphere;
+            spear.InnerSphere = new GameObject("Sphere");
+            spear.InnerSphere.transform.SetParent(spear.transform, false);
+        });
+        Assert.False(spear.InnerSphere.activeSelf);
+        Tap(plant, 60);
+        Tap(plant, 60);
+        var picked = Take("glowing_sphere");
+        Tap(spear);
+        Assert.True(spear.IsOpenOrMoved && spear.InnerSphere.activeSelf);
+        Assert.False(picked);
+        Go(KeyCode.S);
+        Go(KeyCode.W);
+        Tap(plant, 60);
+        Assert.Single(Level.InventoryItems, i => i.PersistentData.PrefabPath == "glowing_sphere");
+        NoErrors();
+    }
+
+    [Fact]
+    public void GravesOpenWithTheirLinkedGravesAndBlockWhenOpen()
+    {
+        Graves graves = null, linked = null;
+        Start(root =>
+        {
+            graves = Put<Graves>(root, 10, 10, -0.6f, 1.2f);
+            linked = Put<Graves>(root, 11, 11);
+            graves.LinkedGraves = linked;
+            foreach (var tomb in new[] { graves, linked })
+            {
+                tomb.gameObject.AddComponent<Animation>();
+                tomb.OpenAnimations.Add(new AnimationEntry { Clip = new AnimationClip() });
+                tomb.CloseAnimations.Add(new AnimationEntry { Clip = new AnimationClip() });
+            }
+        });
+        Tap(graves, 10);
+        Assert.True(graves.IsOpenOrMoved && linked.IsOpenOrMoved && graves.Animation.isPlaying);
+        Tap(graves, 60);
+        Assert.True(graves.IsOpenOrMoved && linked.IsBlocking());
+        Tap(graves);
+        Assert.False(graves.IsOpenOrMoved || linked.IsOpenOrMoved || linked.IsBlocking());
+        NoErrors();
+    }
+
+    [Fact]
+    public void CarouselWithItsDiamondOpensWhatItsEyesFaceAsItTurns()
+    {
+        Carousel carousel = null; Door right = null, ahead = null;
+        var diamond = Prefab<InventoryItem>("diamond");
+        Start(root =>
+        {
+            carousel = Put<Carousel>(root, 10, 11);
+            carousel.RequiredItem = diamond;
+            carousel.gameObject.AddComponent<Animation>();
+            carousel.Animations = Enumerable.Range(0, 4).Select(i => new AnimationEntry { Clip = new AnimationClip() }).ToList();
+            carousel.Diamonds = Enumerable.Range(0, 4).Select(i => Child<Transform>(carousel).gameObject).ToList();
+            carousel.LinkedItems.Add(right = Put<Door>(root, 11, 11));
+            carousel.LinkedItems.Add(ahead = Put<Door>(root, 10, 12));
+        });
+        var held = Hold(diamond);
+        Tap(carousel);
+        Assert.False(held);
+        Assert.Equal(2, carousel.PersistentExtras.EyesVectorOffset);
+        Assert.True(carousel.Diamonds[2].activeSelf);
+        Assert.False(right.IsOpenOrMoved || ahead.IsOpenOrMoved);
+        Tap(carousel, 90);
+        Assert.True(right.IsOpenOrMoved && !ahead.IsOpenOrMoved);
+        Tap(carousel, 90);
+        Assert.True(ahead.IsOpenOrMoved && !right.IsOpenOrMoved);
+        NoErrors();
+    }
+
+    [Fact]
+    public void TreeWithAllItsPolesClosesTheTrapDoorBesideIt()
+    {
+        TreeWithHoles tree = null; TrapDoor trap = null;
+        var pole = Prefab<InventoryItem>("pole");
+        Start(root =>
+        {
+            tree = Put<TreeWithHoles>(root, 10, 11);
+            tree.RequiredItem = pole;
+            tree.InsertedPoles.AddRange(Enumerable.Range(0, 2).Select(i => Child<Transform>(tree).gameObject));
+            trap = Put<TrapDoor>(root, 11, 11);
+            trap.IsOpenOrMoved = true;
+        });
+        var held = Hold(pole);
+        Tap(tree);
+        Assert.False(held);
+        Assert.True(tree.InsertedPoles[0].activeSelf && !tree.InsertedPoles[1].activeSelf && trap.IsOpenOrMoved);
+        Hold(pole);
+        Tap(tree);
+        Assert.True(tree.InsertedPoles[1].activeSelf);
+        Assert.False(trap.IsOpenOrMoved);
         NoErrors();
     }
 }

@@ -519,4 +519,145 @@ public class ExploreTests : GameTest, IDisposable
         Assert.Equal(new Vector2(10, 11), Square);
         Assert.False(Group.DisableUserInput);
     }
+
+    // A remote teleport is no floor trap: stepped on it does nothing; as the wall ahead it takes the party, blind and still, to its target.
+    [Fact]
+    public void RemoteTeleportTakesThePartyFromTheWallAhead()
+    {
+        Start(root =>
+        {
+            Scenes.Block(root, 0, 10, 12);
+            var floor = Put<RemoteTeleport>(root, 0, 10, 11);
+            floor.Type = EnvironmentItem.ItemType.Floor;
+            floor.Target = Put<PlayerPoint>(root, 0, 11, 9);
+            var wall = Put<RemoteTeleport>(root, 0, 10, 11);
+            wall.Type = EnvironmentItem.ItemType.Wall;
+            wall.WalkThrough = false;
+            wall.transform.rotation = Quaternion.Euler(0, 90, 0);
+            wall.Target = Put<PlayerPoint>(root, 0, 9, 9);
+        });
+        Key(KeyCode.W, 60);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Key(KeyCode.W, 5);
+        Assert.True(Group.DisableUserInput);
+        EngineHost.Frames(60);
+        Assert.Equal(new Vector2(9, 9), Square);
+        Assert.False(Group.DisableUserInput);
+    }
+
+    // Water streams flow only under water, each way its switcher turned them.
+    [Fact]
+    public void WaterStreamCarriesThePartyUnderWater()
+    {
+        WaterStream stream = null;
+        Start(root =>
+        {
+            stream = Put<WaterStream>(root, 0, 10, 10);
+            stream.transform.rotation = Quaternion.Euler(0, 90, 0);
+        });
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Key(KeyCode.S);
+        new GameObject("Water").AddComponent<EnvironmentDamage>().IsUnderwater = true;
+        stream.Reversed = true;
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(9, 10), Square);
+    }
+
+    // A lever on the wall ahead of the party's square [floor][10; 10], its down events as the inspector lists them.
+    static Lever PutLever(Transform root, int floor, params InteractionEvent[] down)
+    {
+        var lever = Put<Lever>(root, floor, 10, 10);
+        lever.transform.localPosition = new Vector3(-0.6f, 0, 1.2f);
+        var box = lever.gameObject.AddComponent<BoxCollider>();
+        box.center = Vector3.up;
+        box.size = Vector3.one * 0.5f;
+        lever.LeverDownEvents.AddRange(down);
+        return lever;
+    }
+
+    static Elevator PutElevator(Transform root, int floor)
+    {
+        var elevator = Put<Elevator>(root, floor, 10, 10);
+        elevator.Type = EnvironmentItem.ItemType.Floor;
+        elevator.gameObject.AddComponent<Animation>();
+        elevator.LeavingAnimation = new AnimationEntry { Clip = new AnimationClip() };
+        elevator.ReturningAnimation = new AnimationEntry { Clip = new AnimationClip() };
+        return elevator;
+    }
+
+    // The lever below sends the elevator up with the party; the lever above calls it back down with them.
+    [Fact]
+    public void ElevatorCarriesThePartyUpAndBack()
+    {
+        Lever down = null, up = null;
+        Start(root =>
+        {
+            var lower = PutElevator(root, 0);
+            var upper = PutElevator(root, 1);
+            lower.LinkedElevator = upper;
+            upper.LinkedElevator = lower;
+            down = PutLever(root, 0, new InteractionEvent { Target = lower, Action = InteractionEvent.EventAction.OpenOrMove });
+            up = PutLever(root, 1, new InteractionEvent { Target = lower, Action = InteractionEvent.EventAction.CloseOrReturn });
+        });
+        Tap(down, 120);
+        Assert.Equal(1, Group.FloorNumber);
+        Assert.Equal(new Vector2(10, 10), Square);
+        Tap(up, 120);
+        Assert.Equal(0, Group.FloorNumber);
+        Assert.False(Group.DisableUserInput);
+    }
+
+    // The dragon lies at the chasm's edge [10; 11..12]: the party boards it, flies one square, lands by the far bank and steps off.
+    [Fact]
+    public void DragonFliesThePartyOverTheChasm()
+    {
+        DragonTransport dragon = null;
+        Start(root =>
+        {
+            foreach (var (x, z) in new[] { (10, 11), (10, 12), (9, 12), (11, 12) })
+                Scenes.Block(root, 0, x, z).GetComponent<BuildingBlock>().IsAbbys = true;
+            Scenes.Block(root, 0, 10, 13);
+            dragon = Put<DragonTransport>(root, 0, 10, 10);
+            dragon.PersistentDragonExtras = new DragonTransport.PersistentDragonTransportExtras();
+            dragon.transform.localPosition = new Vector3(0, 0, LevelData.SquareSize / 2);
+        });
+        Key(KeyCode.W, 60);
+        Assert.Equal(DragonTransport.State.Flying, dragon.DragonState);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Button("Turn Left");
+        Assert.Equal(0f, Group.transform.eulerAngles.y, 1);
+        Key(KeyCode.W, 60);
+        Assert.Equal(DragonTransport.State.Landed, dragon.DragonState);
+        Key(KeyCode.W, 60);
+        Assert.Equal(DragonTransport.State.Unboarded, dragon.DragonState);
+        Assert.Equal(new Vector2(10, 13), Square);
+    }
+
+    // The lever lowers the drawbridge over the chasm square [10; 11]: its trap door closes and the way north opens.
+    [Fact]
+    public void DrawBridgeLoweredByItsLeverIsCrossed()
+    {
+        DrawBridge bridge = null; TrapDoor chasm = null; Lever lever = null;
+        Start(root =>
+        {
+            Scenes.Block(root, 0, 10, 12);
+            chasm = Put<TrapDoor>(root, 0, 10, 11);
+            chasm.Type = EnvironmentItem.ItemType.Floor;
+            chasm.IsOpenOrMoved = true;
+            bridge = Put<DrawBridge>(root, 0, 10, 11);
+            bridge.Type = EnvironmentItem.ItemType.Door;
+            bridge.WalkThrough = false;
+            bridge.transform.rotation = Quaternion.Euler(0, 90, 0);
+            bridge.gameObject.AddComponent<Animation>();
+            bridge.OpenAnimation = new AnimationEntry { Clip = new AnimationClip() };
+            bridge.CloseAnimation = new AnimationEntry();
+            lever = PutLever(root, 0, new InteractionEvent { Target = bridge, Action = InteractionEvent.EventAction.Toggle });
+        });
+        Tap(lever, 90);
+        Assert.False(chasm.IsOpenOrMoved);
+        Key(KeyCode.W);
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 12), Square);
+    }
 }

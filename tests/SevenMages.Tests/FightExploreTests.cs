@@ -3,13 +3,6 @@ using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
 
-class Hook : System.IO.TextWriter
-{
-    readonly System.IO.TextWriter _o; readonly ITestOutputHelper _h;
-    public Hook(System.IO.TextWriter o, ITestOutputHelper h) { _o = o; _h = h; }
-    public override System.Text.Encoding Encoding => _o.Encoding;
-    public override void WriteLine(string v) { _o.WriteLine(v); if (v != null && v.Contains("Cannot return")) _h.WriteLine(System.Environment.StackTrace); }
-}
 public class FightExploreTests : GameTest
 {
     readonly ITestOutputHelper _out;
@@ -22,23 +15,17 @@ public class FightExploreTests : GameTest
         Enemy enemy = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 12), "npc_undead", 180);
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 11, 11), "npc_undead", 270);
         };
-        var orig = System.Console.Out;
-        System.Console.SetOut(new Hook(orig, _out));
         var player = Scenes.StartLevel();
-        System.Console.SetOut(orig);
-        _out.WriteLine("errors: " + string.Join("\n", EngineHost.Errors));
-        for (var i = 0; i < 10; i++) EngineHost.Frame();
-        var end = GameObject.Find("EndTurn");
-        _out.WriteLine("endturn " + end + " visible=" + end.GetComponent<ResizeAndAlignButton>().Visible);
-        end.SendMessage("PointerDown"); end.SendMessage("PointerUp");
-        for (var i = 0; i < 400; i++)
+        for (var i = 0; i < 300; i++)
         {
+            if (Level.GetCurrentFighter() == player && GameObject.Find("EndTurn").GetComponent<ResizeAndAlignButton>().Visible) { GameObject.Find("EndTurn").SendMessage("PointerDown"); GameObject.Find("EndTurn").SendMessage("PointerUp"); }
             EngineHost.Frame();
             var st = enemy ? enemy.EnemyAnimator.GetCurrentAnimatorStateInfo(0) : default;
-            if (i % 5 == 0) _out.WriteLine($"{i} fight={Level.FightMode} cur={Level.GetCurrentFighter()} order={string.Join(",", Level.FightOrderEntries.Select(e => e.Fighter.name + ":" + e.Score))} idx={Level.FightOrderIndex} enemy={(enemy ? enemy.transform.position + " " + enemy.transform.eulerAngles.y + " st=" + enemy.GetStateName(st.fullPathHash) + " hp=" + enemy.GetHealth() + " aip=" + enemy.ActionInProgress : "dead")} player hp={player.GetHealth()} fb={Level.GroupControls.FightButtonsEnabled} flash={Level.FlashMessageText.text}");
+            if (i % 3 == 0) _out.WriteLine($"{i} fight={Level.FightMode} cur={Level.GetCurrentFighter()} enemy={enemy.transform.position} {enemy.transform.eulerAngles.y:F0} st={enemy.GetStateName(st.fullPathHash)} aip={enemy.ActionInProgress} used={enemy.FightActionUsed} tgt={enemy.FightTarget} smooth={enemy.SmoothingEnabled} php={player.GetHealth()} grid={enemy.GridX},{enemy.GridZ} p={player.GridX},{player.GridZ}");
         }
-        _out.WriteLine("errors: " + string.Join("\n", EngineHost.Errors));
+        _out.WriteLine("errors: " + string.Join("\n", EngineHost.Errors.Skip(1)));
     }
 }

@@ -40,6 +40,12 @@ public class FightTests : GameTest
         return Level.GetCurrentFighter() is Enemy && (also == null || also());
     });
 
+    static void UntilTurnOf(PlayerCharacter player) => Until(() =>
+    {
+        if (PlayersTurn(null) && Level.GetCurrentFighter() != player) EndTurn();
+        return PlayersTurn(player);
+    });
+
     static string SaveFile => Path.Combine(Application.persistentDataPath, "11.sav");
 
     [Fact]
@@ -372,7 +378,7 @@ public class FightTests : GameTest
         mage.OnEnable();
         Assert.Equal(-1, Level.GetEnemyDiscovery("npc_undead"));
         enemy.PersistentData.Passive = false;
-        Until(() => PlayersTurn(player));
+        UntilTurnOf(player);
         Assert.Equal(0, Level.GetEnemyDiscovery("npc_undead"));
         int experience = player.GetExperience(), mageExperience = mage.GetExperience();
         enemy.PersistentData.Hurt = true;
@@ -382,5 +388,121 @@ public class FightTests : GameTest
         Assert.Equal(experience + enemy.ExperienceDrop / 2, player.GetExperience());
         Assert.Equal(mageExperience + enemy.ExperienceDrop / 2, mage.GetExperience());
         Until(() => UnityEngine.Object.FindObjectsOfType<InventoryItem>().Any(i => i.name.StartsWith("item_bread") && Level.GetBlockByCoordinates(i.transform.position)?.GridZ == 11));
+    }
+
+    [Fact]
+    public void AnEnemyOffTheLineFindsItsWayWalkingAndTurningToStrike()
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 11, 11), "npc_undead", 270);
+        };
+        var player = Scenes.StartLevel();
+        var health = player.GetHealth();
+        UntilEnemysTurn(() => player.GetHealth() < health);
+        var square = Level.GetBlockByCoordinates(enemy.transform.position);
+        Assert.True(square.GridX == 10 && square.GridZ == 11 || square.GridX == 11 && square.GridZ == 10);
+        Assert.Equal(Level.TargetAngleOf(enemy, player), Mathf.RoundToInt(enemy.transform.eulerAngles.y) % 360);
+    }
+
+    // An enemy of a kind on the square ahead of the party, facing it; the party moves first (seeded).
+    static T StartWith<T>(string path, out PlayerCharacter player, Action<T> setup = null) where T : Enemy
+    {
+        T enemy = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            enemy = Scenes.Enemy<T>(Scenes.Block(root, 0, 10, 11), path, 180);
+            setup?.Invoke(enemy);
+        };
+        player = Scenes.StartLevel();
+        return enemy;
+    }
+
+    [Fact]
+    public void AMountainPigsBlowPushesThePartyBackASquare()
+    {
+        StartWith<MountainPig>("npc_mountain_pig", out var player);
+        var health = player.GetHealth();
+        UntilEnemysTurn(() => player.GetHealth() < health);
+        Until(() => SquareZ(player) == 9);
+    }
+
+    [Fact]
+    public void WildMagesHitThroughTheirProjectileAndTheDrainHealsTheMage()
+    {
+        WildMageDrain drain = null;
+        var mage = StartWith<WildMageProjectile>("npc_wild_mage_fire", out var player, m =>
+        {
+            drain = Scenes.Enemy<WildMageDrain>(Scenes.Block(m.transform.parent.parent, 0, 9, 10), "npc_wild_mage_water", 90);
+            drain.PersistentData.Hurt = true;
+            drain.PersistentData.Health = 5;
+            drain.MagicalAttack = 8;
+        });
+        var health = player.GetHealth();
+        UntilEnemysTurn(() => Level.GetCurrentFighter() == mage && UnityEngine.Object.FindObjectsOfType<Projectile>().Length > 0);
+        Assert.Equal(health, player.GetHealth());
+        Until(() => player.GetHealth() < health);
+        UntilEnemysTurn(() => Level.GetCurrentFighter() == drain && drain.GetHealth() > 5);
+        Assert.Equal(13, drain.GetHealth());
+    }
+
+    [Fact]
+    public void ASummonerCallsItsMinionsOntoFreeSquaresAndIntoTheFightOrder()
+    {
+        GenericSummoner summoner = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            summoner = Scenes.Enemy<GenericSummoner>(Scenes.Block(root, 0, 10, 12), "npc_summoner", 180);
+        };
+        Scenes.StartLevel();
+        UntilEnemysTurn(() => summoner.AttachedMinions.Count > 0 && !summoner.SummonInProgress);
+        var minion = summoner.AttachedMinions[0];
+        Assert.Equal("npc_undead", minion.PersistentData.PrefabPath);
+        Assert.Contains(minion, Level.FightOrderEntries.Select(e => e.Fighter));
+        Assert.Single(Level.GetBlockCharacters(Level.GetBlockByCoordinates(minion.transform.position), minion));
+    }
+
+    [Fact]
+    public void ATrollCrawlsOutToStrikeAndDigsInEndingTheFightWhenThePartyStepsAway()
+    {
+        var troll = StartWith<Troll>("npc_troll", out var player);
+        Assert.False(troll.IsGroundBound);
+        var health = player.GetHealth();
+        UntilEnemysTurn(() => player.GetHealth() < health);
+        Assert.True(troll.IsGroundBound);
+        UntilTurnOf(player);
+        Click("Move");
+        EngineHost.SetAxis("Vertical", -1);
+        EngineHost.Frame();
+        EngineHost.SetAxis("Vertical", 0);
+        Until(() => !Level.FightMode);
+        Assert.False(troll.IsGroundBound);
+        Assert.Equal("CrawlIn", troll.GetStateName(troll.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash));
+    }
+
+    [Fact]
+    public void AFrozenBeastStruckInItsIceBreaksOutIntoAFightInBulletTime()
+    {
+        var beast = StartWith<FrozenBeast>("npc_frozen_beast", out var player, b =>
+        {
+            b.PersistentData.Hidden = true;
+            var ice = new GameObject("ice").AddComponent<FrozenWall>(); // the wall ahead, the beast frozen in it
+            ice.transform.SetParent(b.transform.parent, false);
+            ice.transform.rotation = Quaternion.Euler(0, 90, 0);
+            ice.Type = EnvironmentItem.ItemType.Wall;
+        });
+        EngineHost.Frames(30);
+        Assert.False(Level.FightMode);
+        Click("ManualFight");
+        Click("Maneuver");
+        Until(() => Level.FightMode);
+        Assert.False(beast.PersistentData.Hidden);
+        Assert.Equal(0.05f, Level.TargetSpeed);
+        Until(() => beast.GetStateName(beast.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash) == "Unhide");
+        Until(() => Level.TargetSpeed >= 1f);
     }
 }

@@ -88,6 +88,13 @@ public class InventoryTests : GameTest
         return new Vector2(overlay.x + overlay.width * (rightHand ? 0.3f : 0.6f), overlay.y + overlay.height / 2);
     }
 
+    // An equipment slot on the character, placed as FixPositions places it (fractions of the character area from its top left).
+    static Vector2 Slot(float x, float y)
+    {
+        Rect overlay = Bag.OverlayBounds, bounds = Bag.InventoryBounds;
+        return new Vector2(overlay.x + overlay.width * (0.055f + 0.77f * x) + bounds.width / 12, overlay.yMax - overlay.height * (0.065f + 0.92f * y) + bounds.height / 12);
+    }
+
     // A portrait on the inventory's left strip, as GetPortraitByCoordinates counts them.
     static Vector2 PortraitPoint(PlayerCharacter player)
     {
@@ -171,12 +178,26 @@ public class InventoryTests : GameTest
         Assert.Equal(LevelData.Hand.Left, shield.PersistentData.InHand);
         Assert.Same(sword, mage.GetPrimaryWeapon());
 
+        var halberd = Give("item_halberd", mage);
+        Drag(Cell(0, 0), Body());
+        Assert.False(halberd.PersistentData.Equipped);
+        Assert.Same(halberd, Bag.GetItemByCell(0, 0));
+        Click("CharacterOverlay/ToggleOverlaysButton");
+        Assert.False(armor.InventoryIconInstance.gameObject.activeSelf);
+        Assert.True(backpack.InventoryIconInstance.gameObject.activeSelf);
+        Click("CharacterOverlay/ToggleOverlaysButton");
+        defense = mage.GetMaxPhysicalDefense();
+        Drag(Slot(0.2775f, 0.395f), Cell(5, 2));
+        Assert.False(armor.PersistentData.Equipped);
+        Assert.Same(armor, Bag.GetItemByCell(5, 2));
+        Assert.Equal(defense - 4, mage.GetMaxPhysicalDefense());
+
         var bread = Give("item_bread", mage);
-        var potion = Give("item_healing_potion", mage);
-        Drag(Cell(0, 0), Cell(4, 2));
-        Assert.Equal(new[] { 4, 2 }, new[] { bread.PersistentData.InventoryX, bread.PersistentData.InventoryY });
         Drag(Cell(1, 0), Cell(4, 2));
-        Assert.Equal(new[] { 4, 2, 1, 0 }, new[] { potion.PersistentData.InventoryX, potion.PersistentData.InventoryY, bread.PersistentData.InventoryX, bread.PersistentData.InventoryY });
+        Assert.Same(bread, Bag.GetItemByCell(4, 2));
+        Drag(Cell(0, 0), Cell(4, 2));
+        Assert.Same(halberd, Bag.GetItemByCell(4, 2));
+        Assert.Same(bread, Bag.GetItemByCell(0, 0));
         AssertNoErrors();
     }
 
@@ -470,15 +491,16 @@ public class InventoryTests : GameTest
     public void ExperienceLevelsUpAndTheTalentsGoToTheStatsOnTheCharacteristicsPanel()
     {
         var player = Start();
+        var talents = player.PersistentData.Talents;
         player.AddExperience(60);
         Assert.Equal(2, player.PersistentData.Level);
-        Assert.Equal(5, player.PersistentData.Talents);
+        Assert.Equal(talents + 5, player.PersistentData.Talents);
         int strength = player.GetStrength(), speed = player.GetSpeed(), magic = player.GetMagic(), charisma = player.GetCharisma();
         int health = player.GetMaxHealth();
         Portrait(player);
         Click("CharacterOverlay/StatsButton");
         var values = GameObject.Find("CharsPanel/ValuesLeft").GetComponent<Text>();
-        Assert.StartsWith("2\n60/120", values.text);
+        Assert.StartsWith("2\n" + player.GetExperience() + "/120", values.text);
         Click("CharsPanel/LevelUpButton");
         Assert.True(GameObject.Find("CharsPanel/Talents"));
         Click("CharsPanel/Talents/AddStrength");
@@ -487,7 +509,8 @@ public class InventoryTests : GameTest
         Click("CharsPanel/Talents/AddCharisma");
         Assert.Equal(new[] { strength + 1, speed + 1, magic + 1, charisma + 1 }, new[] { player.GetStrength(), player.GetSpeed(), player.GetMagic(), player.GetCharisma() });
         Assert.Equal(health + 2, player.GetHealth());
-        Click("CharsPanel/Talents/AddStrength");
+        for (var i = talents + 1; i > 0; i--)
+            Click("CharsPanel/Talents/AddStrength");
         Assert.Equal(0, player.PersistentData.Talents);
         Assert.Null(GameObject.Find("CharsPanel/Talents"));
         Assert.Null(GameObject.Find("CharsPanel/LevelUpButton"));

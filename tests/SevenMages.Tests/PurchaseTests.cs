@@ -13,8 +13,8 @@ public class PurchaseTests : GameTest
             EngineHost.Frame();
     }
 
-    [Fact]
-    public void ExitIntoAPaidLevelOpensThePurchaseScreenUntilTheLevelIsBought()
+    // The Crypt with an exit into the paid Bones in front of the hero, who steps onto it.
+    static LevelData OntoTheExitToBones()
     {
         Scenes.Levels[Bones] = new KeyValuePair<string, int[]>("bones_from_crypt", new[] { 0, 10, 10 });
         Scenes.LevelExtras = (level, root) =>
@@ -25,14 +25,29 @@ public class PurchaseTests : GameTest
             exit.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
             exit.ExitData = new Teleport.LevelExitData { TargetLevelName = Bones, TargetPointName = "bones_from_crypt" };
         };
+        Scenes.StartLevel();
+        var levelData = LevelDataDependent.LevelData;
+        EngineHost.PressKey(KeyCode.W);
+        EngineHost.Frames(60);
+        Assert.Equal(Scenes.Crypt, Application.loadedLevelName);
+        Assert.True(levelData.PurchaseShown && levelData.PurchaseCanvas.gameObject.activeInHierarchy);
+        return levelData;
+    }
+
+    static PurchaseCanvas OpenShop()
+    {
+        Scenes.Start();
+        Program.Click(GameObject.Find("Shop"));
+        EngineHost.Frames(3);
+        return LevelDataDependent.LevelData.PurchaseCanvas;
+    }
+
+    [Fact]
+    public void ExitIntoAPaidLevelOpensThePurchaseScreenUntilTheLevelIsBought()
+    {
         try
         {
-            Scenes.StartLevel();
-            var levelData = LevelDataDependent.LevelData;
-            EngineHost.PressKey(KeyCode.W);
-            EngineHost.Frames(60);
-            Assert.Equal(Scenes.Crypt, Application.loadedLevelName);
-            Assert.True(levelData.PurchaseShown && levelData.PurchaseCanvas.gameObject.activeInHierarchy);
+            var levelData = OntoTheExitToBones();
 
             Program.Click(GameObject.Find("BuyLevel"));
             EngineHost.Frames(60);
@@ -49,6 +64,83 @@ public class PurchaseTests : GameTest
         {
             Billing.MarkPurchasedForTest("bones", false);
             Scenes.Levels.Remove(Bones);
+        }
+    }
+
+    [Fact]
+    public void AfterThePurchaseScreenIsClosedTheExitUnderfootStaysQuietTillTheHeroMoves()
+    {
+        try
+        {
+            var levelData = OntoTheExitToBones();
+            Program.Click(GameObject.Find("CloseButton"));
+            EngineHost.Frames(10);
+            EngineHost.PressButton("Inventory");
+            EngineHost.Frames(10);
+            Program.Click(GameObject.Find("CloseButton"));
+            EngineHost.Frames(30);
+            Assert.False(levelData.PurchaseShown || levelData.InventoryShown);
+            Assert.False(levelData.GroupControls.DisableUserInput);
+            EngineHost.PressKey(KeyCode.S);
+            EngineHost.Frames(60);
+            EngineHost.PressKey(KeyCode.W);
+            EngineHost.Frames(60);
+            Assert.Equal(Scenes.Crypt, Application.loadedLevelName);
+            Assert.True(levelData.PurchaseShown);
+        }
+        finally
+        {
+            Scenes.Levels.Remove(Bones);
+        }
+    }
+
+    [Fact]
+    public void ShopFromTheMainMenuOffersTheFullGameWithItsPriceWhileItsButtonBeckons()
+    {
+        var menu = Scenes.Start();
+        var beckon = menu.ShopButton.GetComponent<SmoothToolsUi>();
+        for (var i = 0; i < 150 && beckon.TargetScale.x < 1.1f; i++)
+            EngineHost.Frame();
+        Assert.True(beckon.TargetScale.x > 1.1f);
+
+        Program.Click(GameObject.Find("Shop"));
+        EngineHost.Frames(3);
+        var shop = LevelDataDependent.LevelData.PurchaseCanvas;
+        Assert.True(shop.gameObject.activeInHierarchy && !menu.gameObject.activeSelf);
+        Assert.Equal("Buy the full game ($9.99)", shop.BuyFullGameText.text);
+        Assert.False(shop.BuyLevelButton.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void RestoreWithNothingBoughtLeavesTheShopUpAndTheGameLocked()
+    {
+        var shop = OpenShop();
+        Program.Click(GameObject.Find("RestorePurchases"));
+        EngineHost.Frames(60);
+        Assert.False(shop.InRestore);
+        Assert.True(LevelDataDependent.LevelData.PurchaseShown && shop.gameObject.activeInHierarchy);
+        Assert.False(GlobalData.Instance.IsProductPurchased("fullgame"));
+    }
+
+    [Fact]
+    public void BuyingTheFullGameInTheShopClosesItHidesTheShopButtonAndIsRemembered()
+    {
+        try
+        {
+            var shop = OpenShop();
+            Billing.MarkPurchasedForTest("fullgame");
+            Program.Click(GameObject.Find("BuyFullGame"));
+            EngineHost.Frames(60);
+            var levelData = LevelDataDependent.LevelData;
+            Assert.False(levelData.PurchaseShown || shop.gameObject.activeInHierarchy);
+            Assert.True(levelData.MainMenuCanvas.gameObject.activeSelf);
+            Assert.False(levelData.MainMenuCanvas.ShopButton.gameObject.activeSelf);
+            Billing.MarkPurchasedForTest("fullgame", false);
+            Assert.True(GlobalData.Instance.IsProductPurchased("fullgame"));
+        }
+        finally
+        {
+            Billing.MarkPurchasedForTest("fullgame", false);
         }
     }
 

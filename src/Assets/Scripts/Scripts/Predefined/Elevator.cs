@@ -368,7 +368,7 @@ public class Elevator : Teleport
 
             LinkedElevator.WalkThrough = false;
             LinkedElevator.IsOpenOrMoved = true;
-            StartCoroutine(WaitForTeleport(0, blockMembers));
+            StartCoroutine(LinkedElevator.WaitForTeleport(0, blockMembers));
         }
 
         // Fix dependencies

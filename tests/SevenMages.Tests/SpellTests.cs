@@ -1,0 +1,243 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class SpellTests : GameTest
+{
+    static LevelData Level => LevelDataDependent.LevelData;
+
+    static void Until(Func<bool> done, int frames = 900)
+    {
+        for (var i = 0; i < frames && !done(); i++)
+            EngineHost.Frame();
+        Assert.True(done());
+    }
+
+    static void Click(string name) { Program.Click(GameObject.Find(name)); EngineHost.Frame(); }
+
+    static void Press(Component target) { target.SendMessage("PointerDown"); target.SendMessage("PointerUp"); }
+
+    static bool PlayersTurn(PlayerCharacter player) => Level.GetCurrentFighter() == player && Level.GroupControls.FightButtonsEnabled;
+
+    // Rounds go by, the player's turns ended with the turn button, until done.
+    static void Rounds(PlayerCharacter player, Func<bool> done) => Until(() =>
+    {
+        if (done()) return true;
+        if (PlayersTurn(player)) Press(GameObject.Find("EndTurn").transform);
+        return false;
+    }, 6000);
+
+    // A fight with a harmless undead of 200 health on the square ahead, on the player's turn (seeded).
+    static PlayerCharacter Fight(out Enemy enemy)
+    {
+        Enemy placed = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Scenes.Block(root, 0, 10, 12);
+            placed = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
+            placed.PersistentData.Health = placed.PersistentData.MaxHealth = 200;
+            placed.MinAttack = placed.MaxAttack = 0;
+        };
+        var player = Scenes.StartLevel();
+        player.PersistentData.Energy = player.GetMaxEnergy();
+        Until(() => PlayersTurn(player));
+        enemy = placed;
+        return player;
+    }
+
+    // The action menu: Spell, the element, a tap on the spell's button (its highest level the energy allows).
+    static T Cast<T>(Attack.ElementType element) where T : Attack
+    {
+        Click("Spell");
+        Click(element.ToString());
+        var button = Level.AttackButtons.First(b => b.AssignedAttack is T);
+        Press(button);
+        EngineHost.Frame();
+        return (T)button.AssignedAttack;
+    }
+
+    // A square of the minimap, by its grid coordinates around the group.
+    static void Square(int x, int z)
+    {
+        var centre = Level.GetBlockByCoordinates(Level.GroupControls.transform.position);
+        var map = UnityEngine.Object.FindObjectOfType<Minimap>().transform;
+        Program.Click(map.GetChild(map.childCount - 81 + (x - centre.GridX + Minimap.Distance) * 9 + z - centre.GridZ + Minimap.Distance).gameObject);
+        EngineHost.Frame();
+    }
+
+    static T Buff<T>() where T : Buff => Assert.Single(Level.Buffs.OfType<T>());
+
+    [Fact]
+    public void MagicalShotAndEnergyDrainHitTheEnemyAheadAndTheDrainRefillsTheCaster()
+    {
+        var player = Fight(out var enemy);
+        var shot = Cast<MagicalShot>(Attack.ElementType.Mind);
+        var damage = shot.MagicalAttack[Level.ChosenLevel];
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.Equal(200 - damage, enemy.GetHealth());
+        Until(() => PlayersTurn(player));
+        player.PersistentData.Energy = 30;
+        var drain = Cast<EnergyDrain>(Attack.ElementType.Water);
+        int level = Level.ChosenLevel, spent = 30 - drain.EnergyConsumption[level];
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.Equal(200 - damage - drain.DamageCaused[level], enemy.GetHealth());
+        Assert.Equal(Mathf.Min(player.GetMaxEnergy(), spent + drain.EnergyGained[level]), player.GetEnergy());
+    }
+
+    [Fact]
+    public void StormStrikesTheSquareChosenOnTheMinimap()
+    {
+        var player = Fight(out var enemy);
+        var storm = Cast<Storm>(Attack.ElementType.Air);
+        Assert.True(Level.WaitingForBlockSelection);
+        Square(10, 11);
+        Assert.False(Level.WaitingForBlockSelection);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.Equal(200 - storm.MagicalAttack[Level.ChosenLevel], enemy.GetHealth());
+    }
+
+    [Fact]
+    public void MagicalWallRisesOnTheEdgeAheadWithTheLevelsHealth()
+    {
+        var player = Fight(out var enemy);
+        var wall = Cast<MagicalWall>(Attack.ElementType.Earth);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var raised = Assert.Single(UnityEngine.Object.FindObjectsOfType<BreakableEnvironmentItem>());
+        Assert.Equal(wall.WallHealth[Level.ChosenLevel], raised.GetHealth());
+        Assert.Equal(AnchoredItem.CompassDirection.North, raised.Direction);
+        Assert.Same(Level.GetBlockByCoordinates(player.GetRealPosition()), raised.ParentBlock);
+    }
+
+    [Fact]
+    public void WebTrapHoldsTheNearestEnemyForItsTurnsAndControlMakesItFriendly()
+    {
+        var player = Fight(out var enemy);
+        var web = Cast<WebTrapSpell>(Attack.ElementType.Earth);
+        Square(10, 12);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var trap = Buff<WebTrapBuff>();
+        Assert.Same(enemy, trap.AssignedTarget);
+        var turns = trap.PersistentData.RemainingRounds;
+        Assert.Equal(web.ValidForTurns[Level.ChosenLevel], turns);
+        Assert.True(enemy.IsStunned());
+        Until(() => PlayersTurn(player));
+        Assert.True(trap.PersistentData.RemainingRounds < turns);
+        Rounds(player, () => !trap);
+        Assert.False(enemy.IsStunned());
+
+        Until(() => PlayersTurn(player));
+        player.PersistentData.Energy = player.GetMaxEnergy();
+        var control = Cast<ControlSpell>(Attack.ElementType.Mind);
+        Square(10, 11);
+        var buff = Buff<ControlBuff>();
+        Assert.Equal(control.ValidForRounds[Level.ChosenLevel], buff.PersistentData.RemainingRounds);
+        Assert.True(enemy.IsFriendly(player));
+    }
+
+    [Fact]
+    public void ABlockSpellWithNoEnemyToTakeSaysItFailedAndASpellBeyondTheEnergyIsRefused()
+    {
+        var player = Scenes.StartLevel();
+        Click("ManualFight");
+        player.PersistentData.Energy = player.GetMaxEnergy();
+        Cast<WebTrapSpell>(Attack.ElementType.Earth);
+        Square(10, 11);
+        EngineHost.Frames(5);
+        Assert.Equal(Level.GetText("dialogue_spell_failed"), Level.ToastText.text);
+        Assert.Empty(Level.Buffs);
+
+        EngineHost.Frames(120);
+        player.PersistentData.Energy = 2;
+        var storm = Cast<Storm>(Attack.ElementType.Air);
+        Assert.False(Level.WaitingForBlockSelection);
+        Assert.Equal(2, player.GetEnergy());
+    }
+
+    [Fact]
+    public void InvisibilityHidesTheChosenPlayerAndRaisesItsDefenceUntilItsRoundsRunOut()
+    {
+        var player = Fight(out var enemy);
+        int min = player.GetMinPhysicalDefense();
+        var spell = Cast<InvisibilitySpell>(Attack.ElementType.Air);
+        Assert.True(Level.WaitingForCharacterSelection);
+        Press(player.Hud);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var buff = Buff<InvisibilityBuff>();
+        Assert.Same(player, buff.AssignedTarget);
+        Assert.Equal(spell.ValidForRounds[Level.ChosenLevel], buff.PersistentData.RemainingRounds);
+        Assert.True(player.IsInvisible());
+        Assert.Equal(min + spell.PhysicalDefenseBoost[Level.ChosenLevel], player.GetMinPhysicalDefense());
+        Rounds(player, () => !buff);
+        Assert.False(player.IsInvisible());
+        Assert.Equal(min, player.GetMinPhysicalDefense());
+    }
+    [Fact]
+    public void MagicalIllnessHurtsTheEnemyEveryRoundAndFrozenBloodSlowsItUntilItsRoundsRunOut()
+    {
+        var player = Fight(out var enemy);
+        var illness = Cast<MagicalIllnessSpell>(Attack.ElementType.Water);
+        Square(10, 12);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var sick = Buff<MagicalIllnessBuff>();
+        var damage = illness.MagicalAttack[Level.ChosenLevel];
+        Assert.Same(enemy, sick.AssignedTarget);
+        long round = Level.RoundCounter;
+        var health = enemy.GetHealth();
+        Rounds(player, () => Level.RoundCounter == round + 2 && PlayersTurn(player));
+        Assert.Equal(health - 2 * damage, enemy.GetHealth());
+        UnityEngine.Object.DestroyImmediate(sick.gameObject);
+        player.PersistentData.Energy = player.GetMaxEnergy();
+        var frozen = Cast<FrozenBloodSpell>(Attack.ElementType.Water);
+        Square(10, 11);
+        var buff = Buff<FrozenBloodBuff>();
+        Assert.Equal(frozen.ValidForRounds[Level.ChosenLevel] + player.GetElementBonus(Attack.ElementType.Water, false), buff.PersistentData.RemainingRounds);
+        Assert.Equal(0.5f, enemy.EnemySpeed);
+        Rounds(player, () => !buff);
+        Assert.Equal(1f, enemy.EnemySpeed);
+    }
+    [Fact]
+    public void IgnitionBurnsTheNeighbouringSquaresForARound()
+    {
+        var player = Fight(out var enemy);
+        var ignition = Cast<IgnitionSpell>(Attack.ElementType.Fire);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var buff = Buff<IgnitionBuff>();
+        Assert.Contains(Level.GetBlockByCoordinates(enemy.GetRealPosition()), buff.AffectedBlocks);
+        Assert.Equal(200 - ignition.MagicalAttack[Level.ChosenLevel], enemy.GetHealth());
+        Rounds(player, () => !buff);
+        Assert.Equal(200 - ignition.MagicalAttack[Level.ChosenLevel], enemy.GetHealth());
+    }
+
+    [Fact]
+    public void ThreeFirewormsOnTheEnemysSquareExplodeTogether()
+    {
+        var player = Fight(out var enemy);
+        var total = 0;
+        for (var worms = 1; worms <= 3; worms++)
+        {
+            player.PersistentData.Energy = player.GetMaxEnergy();
+            Cast<FirewormSpell>(Attack.ElementType.Fire);
+            total += Level.Buffs.OfType<FirewormBuff>().Last().PersistentExtras.MagicalAttack;
+            Until(() => Level.GetCurrentFighter() == enemy);
+            Assert.Equal(worms % 3, Level.Buffs.OfType<FirewormBuff>().Count());
+            Until(() => PlayersTurn(player));
+        }
+        Assert.Equal(200 - total, enemy.GetHealth());
+    }
+    [Fact]
+    public void AutomappingMapsTheSquaresInItsRange()
+    {
+        Transform far = null;
+        Scenes.LevelExtras = (level, root) => far = Scenes.Block(root, 0, 10, 7);
+        var player = Scenes.StartLevel();
+        Click("ManualFight");
+        player.PersistentData.Energy = player.GetMaxEnergy();
+        var block = far.GetComponent<BuildingBlock>();
+        Assert.False(block.PersistentData.Mapped);
+        Cast<Automapping>(Attack.ElementType.Mind);
+        Until(() => !Level.AttackInProgress);
+        Assert.True(block.PersistentData.Mapped);
+    }
+}
