@@ -547,9 +547,8 @@ public class ClickableTests : GameTest
             glacier.MeltedRounds = 2;
         });
         var held = Hold(hot);
-        EngineHost.Frames(30); // the glacier takes taps 3 s apart, counted from the clock's start
+        EngineHost.Frames(90); // the glacier takes taps 3 s apart, counted from the clock's start
         Tap(glacier, 90);
-        Console.WriteLine("DBG " + Level.ManualUpdateReceivers.Contains(glacier) + " " + glacier.RequiredItem.PersistentData.PrefabPath + " " + Level.HeldItem.PersistentData.PrefabPath + " " + Level.OverlayShown + " " + Level.FightMode + " " + Vector3.Distance(Level.GroupControls.PerspectiveCamera.transform.parent.position, glacier.transform.position));
         Assert.True(glacier.IsOpenOrMoved && glacier.WalkThrough);
         Assert.False(held);
         Assert.Contains(Level.InventoryItems, i => i.PersistentData.PrefabPath == "iron_bar" && i.PersistentData.OwnerId == Level.ActivePlayer.UniqueObjectId);

@@ -492,8 +492,9 @@ public class FightTests : GameTest
             b.PersistentData.Hidden = true;
             var ice = new GameObject("ice").AddComponent<FrozenWall>(); // the wall ahead, the beast frozen in it
             ice.transform.SetParent(b.transform.parent, false);
-            ice.transform.rotation = Quaternion.Euler(0, 90, 0);
+            ice.transform.rotation = Quaternion.Euler(0, 270, 0);
             ice.Type = EnvironmentItem.ItemType.Wall;
+            ice.WalkThrough = ice.ThrowThrough = false;
         });
         EngineHost.Frames(30);
         Assert.False(Level.FightMode);

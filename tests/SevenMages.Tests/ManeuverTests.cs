@@ -116,8 +116,8 @@ public class ManeuverTests : GameTest
         var e = Fight("item_sword", Attack.WeaponType.Blunt, (10, 11), (9, 10), (10, 9), (11, 10));
         Assert.IsType<Bump>(Use("maneuver_bump", 2, 0, Level.SpellsController.GetBluntManeuvers));
         TurnPasses();
-        Assert.True(Hurt(e[0]));
-        Assert.Equal((10, 12), Square(e[0]));
+        Assert.Equal((10, 14), Square(e[0])); // three squares at the highest level; a bump hurts only by magic
+        Assert.False(Hurt(e[0]));
 
         Assert.IsType<HitAndStun>(Use("maneuver_hit_and_stun", 2, 270));
         TurnPasses();
@@ -169,6 +169,7 @@ public class ManeuverTests : GameTest
     {
         var e = Fight("item_halberd", Attack.WeaponType.Bows, (10, 13), (12, 10), (13, 10), (7, 10), (10, 9));
         Assert.IsType<SingleShot>(Use("maneuver_single_shot", 0, 0, Level.SpellsController.GetBowsManeuvers));
+        for (var i = 0; i < 100; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine("DBG " + Level.GroupControls.transform.rotation.eulerAngles.y + " " + string.Join(",", e.Select(x => x.GetHealth() + "@" + Square(x))) + " " + Level.AttackInProgress+ " " + Level.GetCurrentFighter() + " " + UnityEngine.Object.FindObjectOfType<Projectile>()?.transform.position); }
         TurnPasses();
         Assert.True(Hurt(e[0]) && !Hurt(e[1]));
 
