@@ -168,6 +168,8 @@ public static partial class Scenes
         if (kind == "Music")
             attack.SupportedInstruments = new[] { (Attack.InstrumentType)(index % 5 + 1) };
         Fill(attack, name);
+        if (attack is Summoning summoning)
+            summoning.SummonPaths.AddRange(new[] { "npc_dog", "npc_undead", "npc_halfgiant" });
         return attack.gameObject;
     }
 
@@ -228,6 +230,11 @@ public static partial class Scenes
         if (enemy is SummonerBase summoner)
             summoner.MinionPrefab = Resources.Load<Enemy>(type == typeof(Slaver) ? "npc_dog" : "npc_undead");
         Fill(enemy, path);
+        if (enemy is InvisibleEnemy invisible)
+        {
+            (invisible.BodyMesh = Obj("Body", body.transform).AddComponent<SkinnedMeshRenderer>()).sharedMaterials = new[] { invisible.VisibleBodyMaterial };
+            (invisible.WeaponMesh = Obj("Weapon", body.transform).AddComponent<SkinnedMeshRenderer>()).sharedMaterials = new[] { invisible.VisibleWeaponMaterial };
+        }
         return enemy;
     }
 

@@ -230,6 +230,7 @@ public static partial class Scenes
         eye.AddComponent<AudioSource>();
         eye.AddComponent<FovAnimator>();
         eye.AddComponent<DollyZoom>();
+        Obj("Effect", eye.transform);
         group.AddComponent<GroupControls>();
 
         var hud = Canvas("HudCanvas", tools);

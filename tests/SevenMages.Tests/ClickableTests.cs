@@ -666,4 +666,166 @@ public class ClickableTests : GameTest
         Assert.False(trap.IsOpenOrMoved);
         NoErrors();
     }
+
+    [Fact]
+    public void TornadoChargesTheCrystalAndTheCannonShotDissolvesTheStorm()
+    {
+        CrystalCannon cannon = null; StormCloud cloud = null; StormWall wall = null; Tornado tornado = null; Crystal lying = null;
+        var charged = Prefab<Crystal>("crystal_charged");
+        Start(root =>
+        {
+            tornado = Put<Tornado>(root, 11, 11);
+            tornado.ChargedCrystalPrefab = charged.gameObject;
+            lying = Put<Crystal>(root, 11, 11);
+            lying.PersistentData.PrefabPath = "crystal";
+            cloud = Put<StormCloud>(root, 12, 12);
+            cloud.Tornado = tornado.gameObject;
+            wall = Put<StormWall>(root, 11, 12);
+            wall.StormCloud = cloud;
+            wall.WalkThrough = false;
+            cannon = Put<CrystalCannon>(root, 10, 11);
+            cannon.RequiredItem = charged;
+            cannon.StormCloud = cloud;
+            cannon.CrystalProjectilePrefab = new GameObject("crystal_projectile");
+            cannon.CrystalProjectilePrefab.AddComponent<Projectile>();
+        });
+        EngineHost.Frames(10);
+        Assert.False(lying);
+        Assert.Contains(Level.InventoryItems, i => i is Crystal && i.name == "crystal_charged");
+        var held = Hold(charged);
+        Tap(cannon, 300);
+        Assert.False(held);
+        Assert.True(cloud.PersistentStormCloudExtrasData.IsDissolved && tornado.PersistentTornadoExtrasData.IsDissolved);
+        Assert.True(wall.WalkThrough && wall.PersistentStormWallExtrasData.IsDissolved);
+        NoErrors();
+    }
+
+    [Fact]
+    public void SatiationDrainBowlEmptiesThePartysSatiationAndThrowsOutItsItem()
+    {
+        SatiationDrainBowl bowl = null;
+        var ring = Prefab<InventoryItem>("ring");
+        Start(root =>
+        {
+            bowl = Put<SatiationDrainBowl>(root, 10, 11);
+            bowl.HiddenItem = ring;
+        });
+        Assert.True(Level.ActivePlayer.PersistentData.Satiation > 0);
+        Tap(bowl, 60);
+        Assert.True(bowl.IsOpenOrMoved);
+        Assert.Equal(0, Level.ActivePlayer.PersistentData.Satiation);
+        var thrown = Level.InventoryItems.Single(i => i.PersistentData.PrefabPath == "ring");
+        Assert.True(string.IsNullOrEmpty(thrown.PersistentData.OwnerId));
+        Assert.NotNull(Level.GetBlockByCoordinates(thrown.transform.position));
+        NoErrors();
+    }
+
+    [Fact]
+    public void ShotRavensFlyOffAndFreeTheWay()
+    {
+        Ravens ravens = null;
+        Start(root => ravens = Put<Ravens>(root, 11, 11));
+        Assert.False(ravens.IsOpenOrMoved || ravens.WalkThrough);
+        ravens.SetScheduledDamage(Level.ActivePlayer, 1);
+        ravens.HandleScheduledDamage();
+        Assert.True(ravens && ravens.IsOpenOrMoved && ravens.WalkThrough && ravens.ThrowThrough);
+        NoErrors();
+    }
+
+    [Fact]
+    public void BloodFromTheSpikesFillsTheTempleAndMaterializesTheProjectedDoor()
+    {
+        BloodSpikes spikes = null; ProjectedDoor door = null; TempleBlood blood = null; BloodPool pool = null;
+        Start(root =>
+        {
+            spikes = Put<BloodSpikes>(root, 10, 11);
+            spikes.DamageOnImpact = 5;
+            door = Put<ProjectedDoor>(root, 12, 12);
+            Put<DoorProjector>(root, 10, 9).LinkedDoor = door;
+            blood = Put<TempleBlood>(root, 11, 11);
+            pool = Put<BloodPool>(root, 11, 11);
+        });
+        var player = Level.ActivePlayer;
+        var health = player.GetHealth();
+        Assert.False(pool.IsFilled());
+        Assert.Equal(-0.75f, blood.transform.localPosition.y, 2);
+        Go(KeyCode.W);
+        Assert.True(spikes.IsOpenOrMoved && pool.IsFilled());
+        Assert.Equal(health - 5, player.GetHealth());
+        Assert.Equal(5, Level.GetBloodChannelLevel(0));
+        EngineHost.Frames(120);
+        Assert.True(door.PersistentExtras.Materialized && door.IsOpenOrMoved);
+        Assert.Equal(0f, blood.transform.localPosition.y, 2);
+        Go(KeyCode.S);
+        Assert.False(spikes.IsOpenOrMoved);
+        Level.SetBloodLevel(0, 0, false);
+        EngineHost.Frames(30);
+        Assert.False(door.PersistentExtras.Materialized || door.IsOpenOrMoved);
+        NoErrors();
+    }
+
+    [Fact]
+    public void TreasureChestThrowsOutItsContentsOnce()
+    {
+        TreasureChest chest = null;
+        var apple = Prefab<InventoryItem>("apple");
+        Start(root =>
+        {
+            chest = Put<EnvironmentItem>(root, 10, 11).gameObject.AddComponent<TreasureChest>();
+            chest.Contents = new System.Collections.Generic.List<EnvironmentItem> { apple };
+        });
+        var lid = chest.GetComponent<EnvironmentItem>();
+        Tap(chest, 60);
+        Assert.True(lid.IsOpenOrMoved && chest.PersistentData.IsEmpty);
+        var thrown = Level.InventoryItems.Single(i => i.PersistentData.PrefabPath == "apple");
+        Assert.True(string.IsNullOrEmpty(thrown.PersistentData.OwnerId));
+        Assert.NotNull(Level.GetBlockByCoordinates(thrown.transform.position));
+        Tap(chest);
+        Assert.False(lid.IsOpenOrMoved);
+        Tap(chest, 60);
+        Assert.True(lid.IsOpenOrMoved);
+        Assert.Single(Level.InventoryItems, i => i.PersistentData.PrefabPath == "apple");
+        NoErrors();
+    }
+
+    [Fact]
+    public void SmashedBombDealsItsElementalDamageToAllButTheImmune()
+    {
+        BreakableEnvironmentItem bomb = null; Enemy hit = null, immune = null;
+        Start(root =>
+        {
+            bomb = Put<BreakableEnvironmentItem>(root, 14, 14);
+            bomb.DamageOnDestroy = 10;
+            bomb.DamageRange = 1;
+            bomb.DamageElement = Attack.ElementType.Fire;
+            hit = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 15, 14), "npc_undead");
+            immune = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 14, 15), "npc_dog");
+            immune.ElementImmunity.Add(Attack.ElementType.Fire);
+        });
+        bomb.SetScheduledDamage(Level.ActivePlayer, 1);
+        bomb.HandleScheduledDamage();
+        EngineHost.Frames(5);
+        Assert.False(bomb);
+        Assert.Equal(10, hit.GetHealth());
+        Assert.Equal(immune.GetMaxHealth(), immune.GetHealth());
+        NoErrors();
+    }
+
+    [Fact]
+    public void FrozenWallPassesItsHitsToItsBeast()
+    {
+        FrozenWall wall = null; FrozenBeast beast = null;
+        Start(root =>
+        {
+            wall = Put<FrozenWall>(root, 14, 14);
+            beast = Scenes.Enemy<FrozenBeast>(Scenes.Block(root, 0, 14, 15), "npc_frozen_beast", 180);
+            wall.LinkedBeast = beast;
+        });
+        var health = beast.GetHealth();
+        wall.SetScheduledDamage(Level.ActivePlayer, 7);
+        Assert.Equal(0, wall.ScheduledDamage);
+        wall.HandleScheduledDamage();
+        Assert.True(beast.GetHealth() < health);
+        NoErrors();
+    }
 }

@@ -660,4 +660,88 @@ public class ExploreTests : GameTest, IDisposable
         Key(KeyCode.W);
         Assert.Equal(new Vector2(10, 12), Square);
     }
+
+    [Fact]
+    public void WorldTravelIsRefusedWhileThePartyIsSplit()
+    {
+        Register(Town, "town_from_crypt", 0);
+        var hero = Start(root => { if (root.name == Scenes.Crypt) { var exit = Put<Teleport>(root, 0, 10, 10); exit.Type = EnvironmentItem.ItemType.Wall; exit.ExitData = ToTown; } });
+        Recruit(hero);
+        EngineHost.SetButton("Split Group Modifier", true);
+        Key(KeyCode.D, 5);
+        EngineHost.SetButton("Split Group Modifier", false);
+        Level.WorldMapUnlocked = true;
+        GlobalData.Instance.AvailableLevels.Add(Town);
+        Button("Map");
+        Click("Switch");
+        Drop(Level.Map.WorldCanvas.Find(Town).GetComponent<MapWorldSector>().ChildButton.gameObject, 1);
+        Assert.Equal(Level.GetText("map_regroup"), Level.ToastText.text);
+        Assert.False(GlobalData.Instance.IsTransfering);
+    }
+
+    [Fact]
+    public void SleepIsRefusedWithAnEnemyNearAndWhereForbidden()
+    {
+        Enemy beast = null;
+        Start(root => { beast = Scenes.Enemy<FrozenBeast>(Scenes.Block(root, 0, 10, 11), "npc_frozen_beast", 180); beast.PersistentData.Passive = true; });
+        Button("Sleep", 5);
+        Assert.Equal(Level.GetText("cant_sleep_enemy_nearby"), Level.ToastText.text);
+        beast.PersistentData.Hidden = true;
+        new GameObject("Lava").AddComponent<EnvironmentDamage>();
+        EngineHost.Frames(2);
+        Button("Sleep", 5);
+        Assert.Equal(Level.GetText("cant_sleep_here"), Level.ToastText.text);
+        Assert.False(Level.Sleeping);
+    }
+
+    static T PutTapped<T>(Transform root, int floor, int x, int z) where T : Component
+    {
+        var item = Put<T>(root, floor, x, z);
+        item.gameObject.AddComponent<BoxCollider>().center = Vector3.up;
+        return item;
+    }
+
+    // The tree ahead gives the party one lillipad, then none until its leaves regrow.
+    [Fact]
+    public void LillipadTreeGivesOneLillipadUntilItRegrows()
+    {
+        LillipadTree tree = null;
+        var hero = Start(root =>
+        {
+            EngineHost.RegisterPrefab("item_lillipad", () => new GameObject("item_lillipad").AddComponent<MobileBridge>().gameObject);
+            tree = PutTapped<LillipadTree>(root, 0, 10, 11);
+            tree.LillipadPrefab = Resources.Load<MobileBridge>("item_lillipad");
+        });
+        Tap(tree, 90);
+        Assert.Equal(tree.LeafLifespan, tree.PersistentExtras.RoundsToRefill);
+        var all = UnityEngine.Object.FindObjectsOfType<MobileBridge>(); System.IO.File.WriteAllText("/tmp/lil.txt", string.Join("\n", all.Select(b => b.name + "|" + b.PersistentData.PrefabPath + "|" + b.PersistentData.OwnerId + "|" + b.gameObject.activeInHierarchy)) + " hero=" + hero.UniqueObjectId);
+        var lillipad = Level.Inventory.GetPlayerItemIfAvailable(hero, "item_lillipad");
+        Assert.True(lillipad.PersistentData.Expirable);
+        Tap(tree, 90);
+        Assert.Single(Level.Inventory.GetItemsForOwner(hero.UniqueObjectId).OfType<MobileBridge>());
+    }
+
+    // A mobile bridge put down from the hand on the open trap door ahead closes it under the party's way.
+    [Fact]
+    public void MobileBridgePutOnTheChasmIsCrossed()
+    {
+        TrapDoor chasm = null; MobileBridge bridge = null;
+        Start(root =>
+        {
+            Scenes.Block(root, 0, 10, 12);
+            chasm = Put<TrapDoor>(root, 0, 10, 11);
+            chasm.Type = EnvironmentItem.ItemType.Floor;
+            chasm.IsOpenOrMoved = true;
+            bridge = Put<MobileBridge>(root, 0, 9, 9);
+        });
+        Level.HeldItem = bridge;
+        Level.Inventory.PrepareItemToMoveAround(bridge);
+        EngineHost.Frames(5);
+        Tap(Level.GetBlockByAnchor(0, 10, 11).transform.Find("Floor"));
+        Assert.Null(Level.HeldItem);
+        Assert.False(chasm.IsOpenOrMoved);
+        Key(KeyCode.W);
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 12), Square);
+    }
 }

@@ -485,7 +485,7 @@ public class FightTests : GameTest
     }
 
     [Fact]
-    public void AFrozenBeastStruckInItsIceBreaksOutIntoAFightInBulletTime()
+    public void StrikingTheIceStartsAFightInBulletTimeAndTheFrozenBeastBreaksOutOnItsTurn()
     {
         var beast = StartWith<FrozenBeast>("npc_frozen_beast", out var player, b =>
         {
@@ -501,9 +501,32 @@ public class FightTests : GameTest
         Click("ManualFight");
         Click("Maneuver");
         Until(() => Level.FightMode);
-        Assert.False(beast.PersistentData.Hidden);
         Assert.Equal(0.05f, Level.TargetSpeed);
+        Assert.True(beast.GetHealth() < beast.GetMaxHealth());
+        UntilEnemysTurn(() => !beast.PersistentData.Hidden);
         Until(() => beast.GetStateName(beast.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash) == "Unhide");
         Until(() => Level.TargetSpeed >= 1f);
+    }
+
+    [Fact]
+    public void AnInvisibleEnemyDodgesBlowsUntilTrueVisionUncoversIt()
+    {
+        var ghost = StartWith<InvisibleEnemy>("npc_ghost_rider", out var player);
+        Level.Random = new System.Random(3);
+        UntilTurnOf(player);
+        Assert.Same(ghost.InvisibleBodyMaterial, ghost.BodyMesh.sharedMaterials[0]);
+        Assert.Equal(Mathf.RoundToInt(ghost.MinAttack * 1.5f), ghost.GetMinAttack());
+        var health = ghost.GetHealth();
+        Click("Maneuver");
+        UntilTurnOf(player);
+        Assert.Equal(health, ghost.GetHealth());
+        Click("Spell");
+        Click("Mind");
+        var vision = Level.AttackButtons.First(b => b.AssignedAttack is TrueVisionSpell);
+        vision.SendMessage("PointerDown");
+        vision.SendMessage("PointerUp");
+        Until(() => !ghost.IsInvisible());
+        Assert.Same(ghost.VisibleBodyMaterial, ghost.BodyMesh.sharedMaterials[0]);
+        Assert.Equal(ghost.MinAttack, ghost.GetMinAttack());
     }
 }

@@ -9,13 +9,11 @@ public class InventoryTests : GameTest
     static LevelData Level => LevelDataDependent.LevelData;
     static Inventory Bag => Level.Inventory;
 
-    // The Crypt reached by the game's start path, with the job's objects placed in it; what the start logged is the start's own (StartTests).
+    // The Crypt reached by the game's start path, with the job's objects placed in it as the level scene holds them.
     static PlayerCharacter Start(System.Action<Transform> extras = null)
     {
         Scenes.LevelExtras = (level, root) => extras?.Invoke(root);
-        var player = Scenes.StartLevel();
-        EngineHost.Errors.Clear();
-        return player;
+        return Scenes.StartLevel();
     }
 
     // An item given as the game's own spawns give one (a chest, a preset): a new instance with its own id.
@@ -128,7 +126,7 @@ public class InventoryTests : GameTest
         player.Hud.SendMessage("PointerUp");
     }
 
-    static void AssertNoErrors() { System.IO.File.AppendAllLines("/tmp/inv-errors.txt", EngineHost.Errors); Assert.True(EngineHost.Errors.Count == 0, string.Join("\n", EngineHost.Errors.Take(3))); }
+    static void AssertNoErrors() => Assert.True(EngineHost.Errors.Count == 0, string.Join("\n", EngineHost.Errors.Take(3)));
 
     [Fact]
     public void KeyOpensTheInventoryWithTheModelThatTurnsAndThePortraitClosesIt()
@@ -144,7 +142,7 @@ public class InventoryTests : GameTest
         EngineHost.Frames(2);
         EngineHost.SetButton("Turn Left", false);
         Assert.Equal(angle + 10, player.transform.localRotation.eulerAngles.y, 2);
-        player.Hud.SingleClick();
+        Portrait(player);
         Assert.False(Level.InventoryShown);
         Assert.Null(Bag.MovedCharacter);
         AssertNoErrors();

@@ -44,7 +44,6 @@ public class ManeuverTests : GameTest
             Level.Inventory.EquipHandItem(item, _player);
             Level.CloseAll();
         }
-        for (var i = 0; i < 900 && !PlayersTurn(); i++) { EngineHost.Frame(); if (i % 100 == 0) Console.WriteLine("DBG " + Level.FightMode + " " + Level.GetCurrentFighter() + " " + Level.GroupControls.FightButtonsEnabled + " " + Level.AttackInProgress + " " + Level.ActiveWeapon + string.Join(",", EngineHost.Errors)); }
         Until(PlayersTurn);
         EngineHost.Errors.Clear();
         return enemies;
@@ -124,7 +123,6 @@ public class ManeuverTests : GameTest
         Assert.True(Hurt(e[1]) && e[1].IsStunned());
 
         Assert.IsType<SwirlBump>(Use("maneuver_swirl_bump", 0, 180));
-        for (var i = 0; i < 200; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine("DBG " + Level.GroupControls.transform.rotation.eulerAngles.y + " " + string.Join(",", e.Select(x => x.GetHealth() + "@" + Square(x)))); }
         TurnPasses();
         Assert.True(Hurt(e[2]) && Hurt(e[3]));
         Assert.Equal((10, 8), Square(e[2]));
@@ -169,7 +167,6 @@ public class ManeuverTests : GameTest
     {
         var e = Fight("item_halberd", Attack.WeaponType.Bows, (10, 13), (12, 10), (13, 10), (7, 10), (10, 9));
         Assert.IsType<SingleShot>(Use("maneuver_single_shot", 0, 0, Level.SpellsController.GetBowsManeuvers));
-        for (var i = 0; i < 100; i++) { EngineHost.Frame(); if (i % 10 == 0) Console.WriteLine("DBG " + Level.GroupControls.transform.rotation.eulerAngles.y + " " + string.Join(",", e.Select(x => x.GetHealth() + "@" + Square(x))) + " " + Level.AttackInProgress+ " " + Level.GetCurrentFighter() + " " + UnityEngine.Object.FindObjectOfType<Projectile>()?.transform.position); }
         TurnPasses();
         Assert.True(Hurt(e[0]) && !Hurt(e[1]));
 
@@ -185,7 +182,7 @@ public class ManeuverTests : GameTest
         health = e[0].GetHealth();
         Assert.IsType<SwirlShots>(Use("maneuver_swirl_shots", 0, 0));
         TurnPasses();
-        Assert.True(e[0].GetHealth() < health && Hurt(e[3]));
+        Until(() => e[0].GetHealth() < health && Hurt(e[3])); // the last arrow lands after the turn has passed
 
         var healths = e.Select(x => x.GetHealth()).ToArray();
         var wandering = Assert.IsType<WanderingShot>(Use("maneuver_wandering_shot", 0, 0));

@@ -11,6 +11,7 @@ public class SpellTests : GameTest
     {
         for (var i = 0; i < frames && !done(); i++)
             EngineHost.Frame();
+        if (!done()) Console.WriteLine("DBG " + Level.AttackInProgress + " " + Level.GetCurrentFighter() + " " + Level.FightMode + " " + string.Join("\n", EngineHost.Errors));
         Assert.True(done());
     }
 
@@ -29,11 +30,12 @@ public class SpellTests : GameTest
     }, 6000);
 
     // A fight with a harmless undead of 200 health on the square ahead, on the player's turn (seeded).
-    static PlayerCharacter Fight(out Enemy enemy)
+    static PlayerCharacter Fight(out Enemy enemy, Action<Transform> extras = null, Attack.WeaponType held = Attack.WeaponType.None)
     {
         Enemy placed = null;
         Scenes.LevelExtras = (level, root) =>
         {
+            extras?.Invoke(root);
             GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
             Scenes.Block(root, 0, 10, 12);
             placed = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
@@ -41,6 +43,8 @@ public class SpellTests : GameTest
             placed.MinAttack = placed.MaxAttack = 0;
         };
         var player = Scenes.StartLevel();
+        if (held != Attack.WeaponType.None)
+            Hold(player, held == Attack.WeaponType.Bows ? "item_halberd" : "item_sword", held);
         player.PersistentData.Energy = player.GetMaxEnergy();
         Until(() => PlayersTurn(player));
         enemy = placed;
@@ -48,10 +52,12 @@ public class SpellTests : GameTest
     }
 
     // The action menu: Spell, the element, a tap on the spell's button (its highest level the energy allows).
-    static T Cast<T>(Attack.ElementType element) where T : Attack
+    static T Cast<T>(Attack.ElementType element) where T : Attack => Use<T>("Spell", element.ToString());
+
+    static T Use<T>(params string[] buttons) where T : Attack
     {
-        Click("Spell");
-        Click(element.ToString());
+        foreach (var name in buttons)
+            Click(name);
         var button = Level.AttackButtons.First(b => b.AssignedAttack is T);
         Press(button);
         EngineHost.Frame();
@@ -65,6 +71,14 @@ public class SpellTests : GameTest
         var map = UnityEngine.Object.FindObjectOfType<Minimap>().transform;
         Program.Click(map.GetChild(map.childCount - 81 + (x - centre.GridX + Minimap.Distance) * 9 + z - centre.GridZ + Minimap.Distance).gameObject);
         EngineHost.Frame();
+    }
+
+    static void Hold(PlayerCharacter player, string path, Attack.WeaponType type)
+    {
+        var item = UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>(path));
+        item.WeaponType = type;
+        Level.Inventory.EquipHandItem(item, player);
+        Level.CloseAll();
     }
 
     static T Buff<T>() where T : Buff => Assert.Single(Level.Buffs.OfType<T>());
@@ -134,6 +148,11 @@ public class SpellTests : GameTest
         var buff = Buff<ControlBuff>();
         Assert.Equal(control.ValidForRounds[Level.ChosenLevel], buff.PersistentData.RemainingRounds);
         Assert.True(enemy.IsFriendly(player));
+        Until(() => !Level.FightMode);
+        for (var i = 0; i < 40 && buff; i++)
+            { EngineHost.PressKey(i % 2 == 0 ? KeyCode.S : KeyCode.W); EngineHost.Frames(30); }
+        Assert.False(buff);
+        Assert.False(enemy.IsFriendly(player));
     }
 
     [Fact]
@@ -239,5 +258,112 @@ public class SpellTests : GameTest
         Cast<Automapping>(Attack.ElementType.Mind);
         Until(() => !Level.AttackInProgress);
         Assert.True(block.PersistentData.Mapped);
+    }
+
+
+    [Fact]
+    public void SummoningCallsTheLevelsFriendlyEnemyOnTheChosenSquareToFightForThePlayers()
+    {
+        var player = Fight(out var enemy);
+        player.PersistentData.Energy = 100;
+        var summoning = Cast<Summoning>(Attack.ElementType.Earth);
+        Console.WriteLine("DBG " + Level.WaitingForBlockSelection + Level.AttackInProgress + player.GetEnergy());
+        Square(10, 12);
+        Console.WriteLine("DBG " + Level.WaitingForBlockSelection + Level.AttackInProgress + summoning.TargetBlock + Level.ChosenLevel);
+        Until(() => Level.Enemies.Any(e => e.PersistentData.Summoned));
+        var summon = Level.Enemies.Single(e => e.PersistentData.Summoned);
+        Assert.Equal(summoning.SummonPaths[Level.ChosenLevel], summon.PersistentData.PrefabPath);
+        Assert.True(summon.IsFriendly(player));
+        Assert.Contains(Level.FightOrderEntries, f => f.Fighter == summon);
+        Until(() => enemy.GetHealth() < 200, 3000);
+    }
+
+    [Fact]
+    public void CallInBringsTheOtherGroupsMembersToTheCaster()
+    {
+        var player = Scenes.StartLevel();
+        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
+        mage.transform.position = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, 10, 8).position;
+        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
+        mage.OnEnable();
+        Click("ManualFight");
+        player.PersistentData.Energy = 100;
+        Cast<CallIn>(Attack.ElementType.Air);
+        if (Level.WaitingForCharacterSelection) Press(mage.Hud);
+        Until(() => !Level.AttackInProgress);
+        Assert.Equal(player.PersistentData.GroupNumber, mage.PersistentData.GroupNumber);
+        Assert.Equal(player.GetRealPosition(), mage.GetRealPosition());
+    }
+
+    [Fact]
+    public void TrueVisionRevealsTheInvisibleAndTheHelpAreaAndEnemyStatsShowEveryEnemyUntilTheirRoundsRunOut()
+    {
+        InvisibleEnemy ghost = null;
+        var player = Fight(out var enemy, root =>
+        {
+            ghost = Scenes.Enemy<InvisibleEnemy>(Scenes.Block(root, 0, 10, 13), "npc_ghost_rider", 180);
+            ghost.MinAttack = ghost.MaxAttack = 0;
+            ghost.PersistentData.Guard = Enemy.GuardMode.Fixed;
+            var help = Scenes.Block(root, 0, 11, 10).gameObject.AddComponent<HelpArea>();
+            help.DisplayText = "button_end_turn";
+        });
+        Assert.True(ghost.IsInvisible());
+        var vision = Cast<TrueVisionSpell>(Attack.ElementType.Mind);
+        Until(() => Level.Buffs.OfType<TrueVisionBuff>().Any());
+        var buff = Buff<TrueVisionBuff>();
+        Assert.Same(player, buff.AssignedTarget);
+        Assert.Equal(vision.ValidForRounds[Level.ChosenLevel] + player.GetElementBonus(Attack.ElementType.Mind, false), buff.PersistentData.RemainingRounds);
+        Assert.False(ghost.IsInvisible());
+        Assert.Equal(Level.GetText("button_end_turn"), Level.ToastText.text);
+
+        Until(() => PlayersTurn(player));
+        player.PersistentData.Energy = player.GetMaxEnergy();
+        Cast<EnemyStatsSpell>(Attack.ElementType.Air);
+        Until(() => Level.Buffs.OfType<EnemyStatsBuff>().Any());
+        var stats = Buff<EnemyStatsBuff>();
+        Console.WriteLine("DBG " + string.Join("\n", EngineHost.Errors));
+        Assert.Equal(100 + player.GetElementBonus(Attack.ElementType.Air), stats.PersistentData.RemainingRounds);
+        Assert.All(Level.Enemies, e => Assert.Contains(e.EnemyStats, stats.StatsInstances));
+        buff.PersistentData.RemainingRounds = stats.PersistentData.RemainingRounds = 1;
+        Rounds(player, () => !buff && !stats);
+        Assert.True(ghost.IsInvisible());
+        EngineHost.Frames(120);
+        Assert.All(Level.Enemies, e => Assert.False(e.EnemyStats));
+    }
+
+    [Fact]
+    public void HitAndStunWithABluntWeaponStunsTheEnemyForItsTurns()
+    {
+        var player = Fight(out var enemy, held: Attack.WeaponType.Blunt);
+        player.PersistentData.Energy = 100;
+        var hit = Use<HitAndStun>("Maneuver");
+        Assert.Equal(2, Level.ChosenLevel);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var stun = Buff<StunBuff>();
+        Assert.Same(enemy, stun.AssignedTarget);
+        Assert.Equal(hit.StunForTurns, stun.PersistentData.RemainingRounds);
+        Assert.True(enemy.IsStunned());
+        Until(() => PlayersTurn(player));
+        Assert.Equal(hit.StunForTurns - 1, stun.PersistentData.RemainingRounds);
+        Rounds(player, () => !stun);
+        Assert.False(enemy.IsStunned());
+    }
+
+    [Fact]
+    public void FlamingWeaponSetsTheBowsArrowsAflameUntilItsRoundsRunOut()
+    {
+        var player = Fight(out var enemy, held: Attack.WeaponType.Bows);
+        var flaming = Cast<FlamingWeaponSpell>(Attack.ElementType.Fire);
+        Press(player.Hud);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        var buff = Buff<FlamingWeaponBuff>();
+        Assert.Same(Level.ActiveWeapon, buff.AssignedItem);
+        Until(() => PlayersTurn(player));
+        player.PersistentData.Energy = 100;
+        Use<SingleShot>("Maneuver");
+        Until(() => UnityEngine.Object.FindObjectsOfType<Projectile>().Any(p => p.GetComponent<UVTextureAnimator>()), 200);
+        Until(() => Level.GetCurrentFighter() == enemy);
+        Assert.True(enemy.GetHealth() < 200);
+        Rounds(player, () => !buff);
     }
 }

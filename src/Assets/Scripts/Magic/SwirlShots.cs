@@ -35,7 +35,7 @@ public class SwirlShots : Attack
 	                if (!(obstruction is Character) && obstruction.IsAffectedBySpell(this))
 		                AddObstructionIfPossible(newObstructions, obstruction);
 
-	                if (obstruction.Direction == AnchoredItem.CompassDirection.North)
+	                if (obstruction.Direction == AnchoredItem.CompassDirection.Middle)
                         _projectileTargetBlock = projectileBlock;
 
 		            break;
