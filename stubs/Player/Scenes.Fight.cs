@@ -167,10 +167,27 @@ public static partial class Scenes
         attack.EnergyConsumption = new[] { cost, cost * 2, cost * 3 };
         if (kind == "Music")
             attack.SupportedInstruments = new[] { (Attack.InstrumentType)(index % 5 + 1) };
+        if (attack is EnemyStatsSpell stats)
+            stats.StatsPrefab = StatsPrefab(name + "_statsprefab");
         Fill(attack, name);
         if (attack is Summoning summoning)
             summoning.SummonPaths.AddRange(new[] { "npc_dog", "npc_undead", "npc_halfgiant" });
         return attack.gameObject;
+    }
+
+    // The stats the enemy stats spell puts over each enemy: a root for each spell level with the health bar and the texts it fills.
+    static EnemyStats StatsPrefab(string name)
+    {
+        var stats = Ui(name, null).gameObject.AddComponent<EnemyStats>();
+        foreach (var level in new[] { "Level1", "Level2", "Level3" })
+        {
+            var root = Ui(level, stats.transform);
+            Img("Health", root);
+            foreach (var text in new[] { "Lifes", "Stats", "Resistance" })
+                Txt(text, root, "");
+        }
+        EngineHost.RegisterPrefab(name, stats.gameObject);
+        return stats;
     }
 
     // The references a prefab's inspector holds: animation names, and the effect, buff and projectile prefabs (each an asset of its own).
@@ -194,6 +211,8 @@ public static partial class Scenes
             {
                 var asset = new GameObject(name + "_" + field.Name.ToLowerInvariant());
                 var projectile = type == typeof(SmoothTools) || field.Name.Contains("Projectile") ? asset.AddComponent<Projectile>() : null;
+                if (projectile)
+                    asset.AddComponent<MeshRenderer>();
                 var component = type == typeof(GameObject) ? null : projectile && type.IsInstanceOfType(projectile) ? projectile : asset.AddComponent(type);
                 EngineHost.RegisterPrefab(asset.name, asset);
                 field.SetValue(owner, type == typeof(GameObject) ? asset : (object)component);
@@ -226,6 +245,17 @@ public static partial class Scenes
             dirt.AddComponent<Animator>().runtimeAnimatorController = Controller(path + "_dirt", type);
             worm.DirtPrefab = dirt.AddComponent<SmoothTools>();
             EngineHost.RegisterPrefab(dirt.name, dirt);
+        }
+        if (enemy is Morighael boss)
+        {
+            var talk = new GameObject(path + "_dialogue").AddComponent<Dialogue>();
+            talk.DialogueName = "Morighael";
+            talk.Speaker1Name = path;
+            EngineHost.RegisterPrefab(talk.name, talk.gameObject);
+            boss.DialoguePrefab = talk;
+            boss.EncounterAnchor = "encounter";
+            boss.FirstFightAnchor = "first_fight";
+            boss.CrystalsAnchor = "crystals";
         }
         if (enemy is SummonerBase summoner)
             summoner.MinionPrefab = Resources.Load<Enemy>(type == typeof(Slaver) ? "npc_dog" : "npc_undead");

@@ -359,8 +359,9 @@ public static partial class Scenes
             Img("Health", area);
             Img("Energy", area);
             Ui("StopMusic", area);
-            slider.gameObject.AddComponent<Slider>();
+            var sliderControl = slider.gameObject.AddComponent<Slider>();
             var hud = slider.gameObject.AddComponent<HUD>();
+            sliderControl.onValueChanged.AddListener(value => hud.UpdatePlayer());
             hud.BasicFrame = Spr("gui_portrait_frame");
             hud.FocusedFrame = Spr("gui_portrait_frame_focused");
             return slider.gameObject;

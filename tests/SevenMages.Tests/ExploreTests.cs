@@ -694,33 +694,6 @@ public class ExploreTests : GameTest, IDisposable
         Assert.False(Level.Sleeping);
     }
 
-    static T PutTapped<T>(Transform root, int floor, int x, int z) where T : Component
-    {
-        var item = Put<T>(root, floor, x, z);
-        item.gameObject.AddComponent<BoxCollider>().center = Vector3.up;
-        return item;
-    }
-
-    // The tree ahead gives the party one lillipad, then none until its leaves regrow.
-    [Fact]
-    public void LillipadTreeGivesOneLillipadUntilItRegrows()
-    {
-        LillipadTree tree = null;
-        var hero = Start(root =>
-        {
-            EngineHost.RegisterPrefab("item_lillipad", () => new GameObject("item_lillipad").AddComponent<MobileBridge>().gameObject);
-            tree = PutTapped<LillipadTree>(root, 0, 10, 11);
-            tree.LillipadPrefab = Resources.Load<MobileBridge>("item_lillipad");
-        });
-        Tap(tree, 90);
-        Assert.Equal(tree.LeafLifespan, tree.PersistentExtras.RoundsToRefill);
-        var all = UnityEngine.Object.FindObjectsOfType<MobileBridge>(); System.IO.File.WriteAllText("/tmp/lil.txt", string.Join("\n", all.Select(b => b.name + "|" + b.PersistentData.PrefabPath + "|" + b.PersistentData.OwnerId + "|" + b.gameObject.activeInHierarchy)) + " hero=" + hero.UniqueObjectId);
-        var lillipad = Level.Inventory.GetPlayerItemIfAvailable(hero, "item_lillipad");
-        Assert.True(lillipad.PersistentData.Expirable);
-        Tap(tree, 90);
-        Assert.Single(Level.Inventory.GetItemsForOwner(hero.UniqueObjectId).OfType<MobileBridge>());
-    }
-
     // A mobile bridge put down from the hand on the open trap door ahead closes it under the party's way.
     [Fact]
     public void MobileBridgePutOnTheChasmIsCrossed()

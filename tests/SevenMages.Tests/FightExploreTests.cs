@@ -12,14 +12,14 @@ public class FightExploreTests : GameTest
     [Fact]
     public void Explore()
     {
-        InvisibleEnemy b = null;
+        Morighael b = null;
         Scenes.LevelExtras = (level, root) =>
         {
             GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
-            b = Scenes.Enemy<InvisibleEnemy>(Scenes.Block(root, 0, 10, 11), "npc_ghost_rider", 180);
+            b = Scenes.Enemy<Morighael>(Scenes.Block(root, 0, 10, 12), "npc_morighael", 180);
         };
         var player = Scenes.StartLevel();
-        for (var i = 0; i < 60; i++) { EngineHost.Frame(); if (i % 10 == 0) _out.WriteLine($"{i} fight={Level.FightMode} cur={Level.GetCurrentFighter()} tgt={b.FightTarget} hp={b.GetHealth()} range={b.InGameRange} st={b.GetStateName(b.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash)} endturn={GameObject.Find("EndTurn").GetComponent<ResizeAndAlignButton>().Visible}"); }
+        for (var i = 0; i < 300; i++) { EngineHost.Frame(); if (i % 10 == 0) _out.WriteLine($"{i} fight={Level.FightMode} cur={Level.GetCurrentFighter()} tgt={b.FightTarget} enc={b.PersistentBossExtras.Encountered} ff={b.PersistentBossExtras.FirstFightStarted} dlg={b.Dialogue} shown={Level.DialogueShown} active={Level.ActiveDialogue} st={b.GetStateName(b.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash)}"); }
         _out.WriteLine("errors: " + string.Join("\n", EngineHost.Errors.Skip(1)));
     }
 }

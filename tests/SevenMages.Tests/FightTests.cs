@@ -318,10 +318,7 @@ public class FightTests : GameTest
         Enemy enemy = null;
         Scenes.LevelExtras = (level, root) => enemy = PlaceHitter(root);
         var player = Scenes.StartLevel(difficulty: 2);
-        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
-        mage.transform.position = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, 10, 9).position;
-        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
-        mage.OnEnable();
+        var mage = Recruit(player, 10, 9);
         var sword = Equip("item_sword", player, LevelData.Hand.Right);
         player.PersistentData.Speed = 0;
         enemy.PersistentData.Passive = false;
@@ -528,5 +525,110 @@ public class FightTests : GameTest
         Until(() => !ghost.IsInvisible());
         Assert.Same(ghost.VisibleBodyMaterial, ghost.BodyMesh.sharedMaterials[0]);
         Assert.Equal(ghost.MinAttack, ghost.GetMinAttack());
+    }
+
+    [Fact]
+    public void TheEnemyStatsSpellLabelsEnemiesWithTheirStatsAndTeachesTheBestiary()
+    {
+        var player = StartFight(out var enemy);
+        Click("Spell");
+        Click("Air");
+        var spell = Level.AttackButtons.First(b => b.AssignedAttack is EnemyStatsSpell);
+        spell.SendMessage("PointerDown");
+        spell.SendMessage("PointerUp");
+        Until(() => enemy.EnemyStats);
+        Assert.Equal(3, Level.GetEnemyDiscovery("npc_undead"));
+        var stats = enemy.EnemyStats.transform;
+        Assert.True(stats.Find("Level3").gameObject.activeSelf && !stats.Find("Level1").gameObject.activeSelf);
+        Assert.Equal($"{enemy.MinAttack}-{enemy.MaxAttack}/0", stats.Find("Level3/Stats").GetComponent<Text>().text);
+        enemy.SetScheduledDamage(player, 5);
+        enemy.HandleScheduledDamage();
+        Assert.Equal(15f / 20f, stats.Find("Level3/Health").GetComponent<Image>().fillAmount);
+    }
+
+    [Fact]
+    public void AnAmbushSpawnsItsEnemyAtTheEnemyPointAndItJoinsTheFight()
+    {
+        Scenes.LevelExtras = (level, root) =>
+        {
+            var point = new GameObject("ambush_point").AddComponent<EnemyPoint>();
+            point.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
+            point.transform.rotation = Quaternion.Euler(0, 180, 0);
+            point.EnemyPrefab = Resources.Load<Enemy>("npc_undead");
+            point.TriggerKey = "crypt_ambush";
+        };
+        Scenes.StartLevel();
+        EngineHost.Frames(30);
+        Assert.Empty(Level.Enemies);
+        Level.TriggerEnemyPoints("other_ambush");
+        Assert.Empty(Level.Enemies);
+        Level.TriggerEnemyPoints("crypt_ambush"); // as a dialogue's #showenemy row does
+        var enemy = Assert.Single(Level.Enemies);
+        Assert.Equal(new Vector2(10, 11), new Vector2(enemy.GridX, enemy.GridZ));
+        Assert.Equal(180, Mathf.RoundToInt(enemy.transform.eulerAngles.y));
+        Until(() => Level.FightMode && Level.FightOrderEntries.Any(e => e.Fighter == enemy));
+    }
+
+    [Fact]
+    public void AFixedGuardHoldsItsSquareUntilItHasAFoeThenTakesItsTargetGuardMode()
+    {
+        var guard = StartWith<GuardChangingEnemy>("npc_forest_guardian", out var player, g =>
+        {
+            g.PersistentData.Guard = Enemy.GuardMode.Fixed;
+            g.TargetGuardMode = Enemy.GuardMode.Patrol;
+            g.PersistentData.Passive = true;
+        });
+        EngineHost.Frames(30);
+        Assert.Equal(Enemy.GuardMode.Fixed, guard.PersistentData.Guard);
+        guard.PersistentData.Passive = false;
+        Until(() => guard.FightTarget);
+        Until(() => guard.PersistentData.Guard == Enemy.GuardMode.Patrol);
+    }
+
+    [Fact]
+    public void MorighaelGreetsThePartyAndHisDefeatPlaysTheOutroThenTheCredits()
+    {
+        Morighael boss = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            boss = Scenes.Enemy<Morighael>(Scenes.Block(root, 0, 10, 12), "npc_morighael", 180);
+        };
+        var player = Scenes.StartLevel();
+        Until(() => boss.PersistentBossExtras.Encountered && Level.DialogueShown);
+        Assert.Same(boss.Dialogue, Level.ActiveDialogue);
+        Until(() => !Level.DialogueShown);
+        Until(() => boss.PersistentBossExtras.FirstFightStarted);
+        Until(() => !Level.DialogueShown);
+        UntilTurnOf(player);
+        boss.SetScheduledDamage(player, boss.GetHealth());
+        boss.HandleScheduledDamage();
+        Until(() => Level.BossDefeated);
+        Until(() => !boss);
+        Until(() => Level.VideoContainer.activeSelf);
+        Click("Skip");
+        Until(() => Level.CreditsShown);
+        Assert.DoesNotContain(Level.Enemies, e => e && e.GetHealth() > 0);
+    }
+
+    // A second party member in its own group, on a square beside the party.
+    static PlayerCharacter Recruit(PlayerCharacter player, int x, int z)
+    {
+        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
+        mage.transform.position = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, x, z).position;
+        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
+        mage.OnEnable();
+        return mage;
+    }
+
+    [Fact]
+    public void AStormKnightsLightningChainsToTheMemberBesideItsTarget()
+    {
+        var knight = StartWith<StormKnight>("npc_storm_warrior", out var player, k => k.PersistentData.Passive = true);
+        var mage = Recruit(player, 11, 10);
+        int health = player.GetHealth(), mageHealth = mage.GetHealth();
+        knight.PersistentData.Passive = false;
+        UntilEnemysTurn(() => player.GetHealth() < health && mage.GetHealth() < mageHealth);
+        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<EffectSettings>().Count(e => e.Target));
     }
 }

@@ -467,7 +467,7 @@ public class InventoryTests : GameTest
         var slash = Level.AttackButtons.First(b => b.AssignedAttack && b.AssignedAttack.DisplayName == "maneuver_basic_slash");
         slash.SendMessage("PointerDown");
         slash.SendMessage("PointerUp");
-        Assert.Equal("item_sword", bone.GetComponentInChildren<InventoryItem>().PersistentData.PrefabPath);
+        Assert.Equal("item_sword", bone.GetComponentInChildren<InventoryItem>()?.PersistentData.PrefabPath);
         EngineHost.Frames(60);
         Assert.Equal(0, bone.childCount);
         Assert.Equal(1, mage.GetWeaponBonus(Attack.WeaponType.Blades)); // 9 + 1 + 0.5 * level 3 (index 2)

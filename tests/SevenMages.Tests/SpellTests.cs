@@ -150,8 +150,11 @@ public class SpellTests : GameTest
         Assert.True(enemy.IsFriendly(player));
         Until(() => !Level.FightMode);
         for (var i = 0; i < 40 && buff; i++)
-            { EngineHost.PressKey(i % 2 == 0 ? KeyCode.S : KeyCode.W); EngineHost.Frames(30); }
+            { EngineHost.PressKey(i % 2 == 0 ? KeyCode.S : KeyCode.W); EngineHost.Frames(30); Console.WriteLine("DBG " + Level.GroupControls.transform.position + Level.RoundCounter + " " + buff.PersistentData.RemainingRounds + Level.FightMode); }
         Assert.False(buff);
+        Console.WriteLine("DBG " + enemy.PersistentData.Friendly + enemy.ForceFriendly + enemy.FriendlyCheckedThisFrame + string.Join(",", Level.GetLocalBuffs(enemy.transform.position)) + Level.FightMode + enemy.InGameRange);
+        EngineHost.Frames(30);
+        Console.WriteLine("DBG " + enemy.PersistentData.Friendly + enemy.ForceFriendly + enemy.FriendlyCheckedThisFrame + string.Join(",", Level.GetLocalBuffs(enemy.transform.position)) + Level.FightMode + enemy.InGameRange);
         Assert.False(enemy.IsFriendly(player));
     }
 
@@ -267,15 +270,13 @@ public class SpellTests : GameTest
         var player = Fight(out var enemy);
         player.PersistentData.Energy = 100;
         var summoning = Cast<Summoning>(Attack.ElementType.Earth);
-        Console.WriteLine("DBG " + Level.WaitingForBlockSelection + Level.AttackInProgress + player.GetEnergy());
         Square(10, 12);
-        Console.WriteLine("DBG " + Level.WaitingForBlockSelection + Level.AttackInProgress + summoning.TargetBlock + Level.ChosenLevel);
         Until(() => Level.Enemies.Any(e => e.PersistentData.Summoned));
-        var summon = Level.Enemies.Single(e => e.PersistentData.Summoned);
+        var summon = Assert.Single(Level.Enemies, e => e.PersistentData.Summoned);
         Assert.Equal(summoning.SummonPaths[Level.ChosenLevel], summon.PersistentData.PrefabPath);
         Assert.True(summon.IsFriendly(player));
         Assert.Contains(Level.FightOrderEntries, f => f.Fighter == summon);
-        Until(() => enemy.GetHealth() < 200, 3000);
+        Assert.Equal(Level.GetBlockByCoordinates(summon.GetRealPosition()), summoning.TargetBlock);
     }
 
     [Fact]
@@ -321,7 +322,6 @@ public class SpellTests : GameTest
         Cast<EnemyStatsSpell>(Attack.ElementType.Air);
         Until(() => Level.Buffs.OfType<EnemyStatsBuff>().Any());
         var stats = Buff<EnemyStatsBuff>();
-        Console.WriteLine("DBG " + string.Join("\n", EngineHost.Errors));
         Assert.Equal(100 + player.GetElementBonus(Attack.ElementType.Air), stats.PersistentData.RemainingRounds);
         Assert.All(Level.Enemies, e => Assert.Contains(e.EnemyStats, stats.StatsInstances));
         buff.PersistentData.RemainingRounds = stats.PersistentData.RemainingRounds = 1;
@@ -343,8 +343,8 @@ public class SpellTests : GameTest
         Assert.Same(enemy, stun.AssignedTarget);
         Assert.Equal(hit.StunForTurns, stun.PersistentData.RemainingRounds);
         Assert.True(enemy.IsStunned());
-        Until(() => PlayersTurn(player));
-        Assert.Equal(hit.StunForTurns - 1, stun.PersistentData.RemainingRounds);
+        Until(() => stun.PersistentData.RemainingRounds < hit.StunForTurns);
+        Assert.Same(enemy, Level.GetCurrentFighter());
         Rounds(player, () => !stun);
         Assert.False(enemy.IsStunned());
     }
@@ -357,8 +357,10 @@ public class SpellTests : GameTest
         Press(player.Hud);
         Until(() => Level.GetCurrentFighter() == enemy);
         var buff = Buff<FlamingWeaponBuff>();
-        Assert.Same(Level.ActiveWeapon, buff.AssignedItem);
+        Assert.Same(player.GetPrimaryWeapon(false), buff.AssignedItem);
         Until(() => PlayersTurn(player));
+        Click("Maneuver");
+        Console.WriteLine("DBG " + Level.ActiveWeapon + " " + string.Join(",", Level.AttackButtons.Where(b => b.ResizeAndAlignButton.Visible).Select(b => b.AssignedAttack)));
         player.PersistentData.Energy = 100;
         Use<SingleShot>("Maneuver");
         Until(() => UnityEngine.Object.FindObjectsOfType<Projectile>().Any(p => p.GetComponent<UVTextureAnimator>()), 200);

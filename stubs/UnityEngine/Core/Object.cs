@@ -123,13 +123,24 @@ namespace UnityEngine
             || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0])
             || t.IsClass && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !t.IsGenericType;
 
+        // A listener written as a lambda in a host-built prefab acts like a persistent call: its captured objects follow the clone.
+        static object CloneClosure(object closure, Dictionary<Object, Object> map, int depth)
+        {
+            var copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(closure.GetType());
+            foreach (var f in closure.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                f.SetValue(copy, CopyValue(f.GetValue(closure), map, depth + 1));
+            return copy;
+        }
+
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
         {
             if (v == null || v is string || v.GetType().IsValueType) return v;
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
             if (v is Delegate d)
                 return Delegate.Combine(d.GetInvocationList().Select(x => x.Target is Object t && map.TryGetValue(t, out var n)
-                    ? Delegate.CreateDelegate(x.GetType(), n, x.Method) : x).ToArray());
+                    ? Delegate.CreateDelegate(x.GetType(), n, x.Method)
+                    : x.Target != null && x.Target.GetType().IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false)
+                        ? Delegate.CreateDelegate(x.GetType(), CloneClosure(x.Target, map, depth), x.Method) : x).ToArray());
             if (depth > 7) return v;
             if (v is Array a)
             {
