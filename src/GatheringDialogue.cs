@@ -21,6 +21,7 @@ public class GatheringDialogue : Dialogue
 
     private void GatherPlayers()
     {
+        var groupNumber = LevelData.ActivePlayer.PersistentData.GroupNumber + 1;
         for (var i = 0; i < LevelData.Players.Count; i++)
         {
             var player = LevelData.Players[i];
@@ -30,7 +31,7 @@ public class GatheringDialogue : Dialogue
             }
 
             player.PersistentData.Availability = PlayerCharacter.PlayerAvailability.JustVisible;
-            player.PersistentData.GroupNumber = LevelData.ActivePlayer.PersistentData.GroupNumber + 1;
+            player.PersistentData.GroupNumber = groupNumber;
             player.PersistentData.Health = player.GetMaxHealth();
             player.PersistentData.Energy = player.GetMaxEnergy();
             player.PersistentData.Satiation = player.GetMaxSatiation();

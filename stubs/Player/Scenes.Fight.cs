@@ -17,7 +17,7 @@ public static partial class Scenes
         ["Blunt"] = new[] { "maneuver_blunt_hit:BasicPhysicalAttack", "maneuver_bump:Bump", "maneuver_hit_and_stun:HitAndStun", "maneuver_swirl_bump:SwirlBump", "maneuver_unstoppable_attack:UnstoppableAttack" },
         ["Bows"] = new[] { "maneuver_single_shot:SingleShot", "maneuver_multiple_shots:MultipleShots", "maneuver_swirl_shots:SwirlShots", "maneuver_unstoppable_shot:UnstoppableShot", "maneuver_wandering_shot:WanderingShot" },
         ["Pikes"] = new[] { "maneuver_stab:BasicPhysicalAttack", "maneuver_long_stab:LongStab", "maneuver_long_stab_and_pull:LongStabAndPull", "maneuver_swirl_pull:SwirlPull", "maneuver_throw_and_return:ThrowAndReturn" },
-        ["Shields"] = new[] { "maneuver_big_shield:BigShieldManeuver", "maneuver_brawl:Brawl", "maneuver_eye_for_eye:EyeForEye", "maneuver_living_weapon:LivingWeapon", "maneuver_hurricane:Swirl" },
+        ["Shields"] = new[] { "maneuver_big_shield:BigShieldManeuver", "maneuver_brawl:Brawl", "maneuver_eye_for_eye:EyeForEye", "maneuver_living_weapon:LivingWeapon", "maneuver_hurricane:Hurricane" },
         ["Fire"] = new[] { "fire_fireball:Fireball", "fire_ignition:IgnitionSpell", "fire_flaming_weapon:FlamingWeaponSpell", "fire_fireworm:FirewormSpell" },
         ["Water"] = new[] { "water_frozen_attack:FrozenAttack", "water_energy_drain:EnergyDrain", "water_frozen_blood:FrozenBloodSpell", "water_magical_illness:MagicalIllnessSpell" },
         ["Earth"] = new[] { "earth_armor:ArmorSpell", "earth_web_trap:WebTrapSpell", "earth_magical_wall:MagicalWall", "earth_summoning:Summoning" },
@@ -212,7 +212,7 @@ public static partial class Scenes
                 var asset = new GameObject(name + "_" + field.Name.ToLowerInvariant());
                 var projectile = type == typeof(SmoothTools) || field.Name.Contains("Projectile") ? asset.AddComponent<Projectile>() : null;
                 if (projectile)
-                    asset.AddComponent<MeshRenderer>();
+                    asset.AddComponent<MeshRenderer>().sharedMaterials = new[] { Resources.Load<Material>(asset.name) };
                 var component = type == typeof(GameObject) ? null : projectile && type.IsInstanceOfType(projectile) ? projectile : asset.AddComponent(type);
                 EngineHost.RegisterPrefab(asset.name, asset);
                 field.SetValue(owner, type == typeof(GameObject) ? asset : (object)component);

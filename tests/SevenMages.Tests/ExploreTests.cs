@@ -306,6 +306,74 @@ public class ExploreTests : GameTest, IDisposable
         Assert.False(Level.HasMoreGroups());
     }
 
+    // A portrait pressed, dragged one drag threshold sideways over frames and released, as its pointer hooks on the HUD take it.
+    static void DragPortrait(PlayerCharacter player, int direction)
+    {
+        var from = Program.ScreenPoint(player.Hud.Portrait.gameObject);
+        EngineHost.SetMouse(from, true);
+        player.Hud.PointerDown();
+        EngineHost.Frame();
+        EngineHost.SetMouse(from + Vector3.right * direction * LevelData.GlobalDragThreshold, true);
+        EngineHost.Frames(2);
+        EngineHost.SetMouse(from + Vector3.right * direction * LevelData.GlobalDragThreshold, false);
+        player.Hud.PointerUp();
+        EngineHost.Frames(5);
+    }
+
+    [Fact]
+    public void PortraitDraggedSplitsAndRegroupsTheParty()
+    {
+        var hero = Start();
+        var friend = Recruit(hero);
+        DragPortrait(friend, 1);
+        Assert.Equal(hero.PersistentData.GroupNumber + 1, friend.PersistentData.GroupNumber);
+        Assert.True(Level.HasMoreGroups());
+        Key(KeyCode.W);
+        Assert.Equal(new Vector2(10, 11), Square);
+        Assert.Equal(Level.GetBlockByAnchor(0, 10, 10), Level.GetBlockByCoordinates(friend.GetRealPosition()));
+        Key(KeyCode.S);
+        DragPortrait(friend, -1);
+        Assert.Equal(hero.PersistentData.GroupNumber, friend.PersistentData.GroupNumber);
+        Assert.False(Level.HasMoreGroups());
+    }
+
+    // Tapping the lillipad tree ahead hands its leaf to the active player; the bare tree gives no other until it regrows.
+    [Fact]
+    public void LillipadTreeGivesALillipad()
+    {
+        EngineHost.RegisterPrefab("item_lillipad", () => new GameObject("item_lillipad").AddComponent<MobileBridge>().gameObject);
+        LillipadTree tree = null;
+        var hero = Start(root =>
+        {
+            tree = Put<LillipadTree>(root, 0, 10, 11);
+            tree.LillipadPrefab = Resources.Load<MobileBridge>("item_lillipad");
+            tree.gameObject.AddComponent<BoxCollider>().center = Vector3.up;
+        });
+        Tap(tree, 90);
+        var leaf = Level.Inventory.GetItemsForOwner(hero.UniqueObjectId).OfType<MobileBridge>().Single();
+        Assert.True(leaf.PersistentData.Expirable);
+        Tap(tree, 90);
+        Assert.Single(Level.Inventory.GetItemsForOwner(hero.UniqueObjectId).OfType<MobileBridge>());
+    }
+
+    // The gathering dialogue, instantiated as the boss does its dialogue prefab, brings the split party, healed, into one group on its square.
+    [Fact]
+    public void GatheringDialogueRegroupsTheSplitParty()
+    {
+        var hero = Start();
+        var friend = Recruit(hero);
+        EngineHost.SetButton("Split Group Modifier", true);
+        Key(KeyCode.D, 5);
+        EngineHost.SetButton("Split Group Modifier", false);
+        friend.PersistentData.Health = 1;
+        EngineHost.RegisterPrefab("dialogue_gathering", () => new GameObject("dialogue_gathering").AddComponent<GatheringDialogue>().gameObject);
+        UnityEngine.Object.Instantiate(Resources.Load<GatheringDialogue>("dialogue_gathering"), new Vector3(10.5f, 0, 11.5f) * LevelData.SquareSize, Quaternion.identity);
+        EngineHost.Frames(2);
+        Assert.Equal(hero.PersistentData.GroupNumber, friend.PersistentData.GroupNumber);
+        Assert.Equal(friend.GetMaxHealth(), friend.GetHealth());
+        Assert.Equal(Level.GetBlockByAnchor(0, 10, 11), Level.GetBlockByCoordinates(friend.transform.position));
+    }
+
     [Fact]
     public void SleepRestoresTheRestedAndRefusesTheHungry()
     {

@@ -614,21 +614,63 @@ public class FightTests : GameTest
     // A second party member in its own group, on a square beside the party.
     static PlayerCharacter Recruit(PlayerCharacter player, int x, int z)
     {
-        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
-        mage.transform.position = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, x, z).position;
+        var square = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, x, z);
+        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"), square.position, Quaternion.identity);
         mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
         mage.OnEnable();
         return mage;
     }
 
     [Fact]
-    public void AStormKnightsLightningChainsToTheMemberBesideItsTarget()
+    public void AStormKnightsLightningChainsToTheMemberBehindItsTarget()
     {
         var knight = StartWith<StormKnight>("npc_storm_warrior", out var player, k => k.PersistentData.Passive = true);
-        var mage = Recruit(player, 11, 10);
+        var mage = Recruit(player, 10, 9);
         int health = player.GetHealth(), mageHealth = mage.GetHealth();
         knight.PersistentData.Passive = false;
-        UntilEnemysTurn(() => player.GetHealth() < health && mage.GetHealth() < mageHealth);
-        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<EffectSettings>().Count(e => e.Target));
+        UntilEnemysTurn(() => player.GetHealth() < health);
+        Assert.True(mage.GetHealth() < mageHealth);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<EffectSettings>(), e => e.Target == mage.gameObject);
+    }
+
+    [Fact]
+    public void ASlaverOnItsCallPointCallsItsDogsToTheSpawnPoints()
+    {
+        Slaver slaver = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            var call = new GameObject("call_point").AddComponent<CallPoint>();
+            call.transform.SetParent(Scenes.Block(root, 0, 10, 12), false);
+            var spawn = new GameObject("spawn_point").AddComponent<SpawnPoint>();
+            spawn.transform.SetParent(Scenes.Block(root, 0, 11, 11), false);
+            call.AssignedSpawnPoints.Add(spawn);
+            slaver = Scenes.Enemy<Slaver>(Scenes.Block(root, 0, 10, 12), "npc_slaver", 180);
+        };
+        Scenes.StartLevel();
+        UntilEnemysTurn(() => slaver.AttachedMinions.Count > 0 && !slaver.SummonInProgress);
+        var dog = Assert.Single(slaver.AttachedMinions);
+        Assert.Equal("npc_dog", dog.PersistentData.PrefabPath);
+        Assert.Equal(new Vector2(11, 11), new Vector2(Level.GetBlockByCoordinates(dog.transform.position).GridX, Level.GetBlockByCoordinates(dog.transform.position).GridZ));
+        Assert.Equal(new Vector2(10, 12), new Vector2(slaver.GridX, slaver.GridZ));
+    }
+
+    [Fact]
+    public void ANecromancerRaisesItsDeadOnASquareAtTheEdgeFacingInward()
+    {
+        Necromancer necromancer = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            necromancer = Scenes.Enemy<Necromancer>(Scenes.Block(root, 0, 10, 12), "npc_necromancer", 180);
+        };
+        Scenes.StartLevel();
+        UntilEnemysTurn(() => necromancer.AttachedMinions.Count > 0);
+        var dead = necromancer.AttachedMinions[0];
+        var square = Level.GetBlockByCoordinates(dead.transform.position);
+        var outward = new[] { AnchoredItem.CompassDirection.North, AnchoredItem.CompassDirection.East, AnchoredItem.CompassDirection.South, AnchoredItem.CompassDirection.West }
+            .First(d => !square.GetNeighbourByDirection(d));
+        Assert.Equal((Mathf.RoundToInt(Level.DirectionToAngle(outward)) + 180) % 360, Mathf.RoundToInt(dead.transform.eulerAngles.y) % 360);
+        Assert.Equal(Animator.StringToHash("Base Layer.StandUp"), dead.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash);
     }
 }

@@ -11,7 +11,6 @@ public class SpellTests : GameTest
     {
         for (var i = 0; i < frames && !done(); i++)
             EngineHost.Frame();
-        if (!done()) Console.WriteLine("DBG " + Level.AttackInProgress + " " + Level.GetCurrentFighter() + " " + Level.FightMode + " " + string.Join("\n", EngineHost.Errors));
         Assert.True(done());
     }
 
@@ -44,7 +43,12 @@ public class SpellTests : GameTest
         };
         var player = Scenes.StartLevel();
         if (held != Attack.WeaponType.None)
-            Hold(player, held == Attack.WeaponType.Bows ? "item_halberd" : "item_sword", held);
+        {
+            var item = UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>(held == Attack.WeaponType.Bows ? "item_halberd" : "item_sword"));
+            item.WeaponType = held;
+            Level.Inventory.EquipHandItem(item, player);
+            Level.CloseAll();
+        }
         player.PersistentData.Energy = player.GetMaxEnergy();
         Until(() => PlayersTurn(player));
         enemy = placed;
@@ -71,14 +75,6 @@ public class SpellTests : GameTest
         var map = UnityEngine.Object.FindObjectOfType<Minimap>().transform;
         Program.Click(map.GetChild(map.childCount - 81 + (x - centre.GridX + Minimap.Distance) * 9 + z - centre.GridZ + Minimap.Distance).gameObject);
         EngineHost.Frame();
-    }
-
-    static void Hold(PlayerCharacter player, string path, Attack.WeaponType type)
-    {
-        var item = UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>(path));
-        item.WeaponType = type;
-        Level.Inventory.EquipHandItem(item, player);
-        Level.CloseAll();
     }
 
     static T Buff<T>() where T : Buff => Assert.Single(Level.Buffs.OfType<T>());
@@ -125,7 +121,7 @@ public class SpellTests : GameTest
     }
 
     [Fact]
-    public void WebTrapHoldsTheNearestEnemyForItsTurnsAndControlMakesItFriendly()
+    public void WebTrapHoldsTheNearestEnemyForItsTurnsAndControlMakesItFriendlyForItsRounds()
     {
         var player = Fight(out var enemy);
         var web = Cast<WebTrapSpell>(Attack.ElementType.Earth);
@@ -149,12 +145,9 @@ public class SpellTests : GameTest
         Assert.Equal(control.ValidForRounds[Level.ChosenLevel], buff.PersistentData.RemainingRounds);
         Assert.True(enemy.IsFriendly(player));
         Until(() => !Level.FightMode);
-        for (var i = 0; i < 40 && buff; i++)
-            { EngineHost.PressKey(i % 2 == 0 ? KeyCode.S : KeyCode.W); EngineHost.Frames(30); Console.WriteLine("DBG " + Level.GroupControls.transform.position + Level.RoundCounter + " " + buff.PersistentData.RemainingRounds + Level.FightMode); }
+        for (var i = 0; i < 8 && buff; i++)
+            { EngineHost.PressButton("Sleep"); EngineHost.Frames(30); }
         Assert.False(buff);
-        Console.WriteLine("DBG " + enemy.PersistentData.Friendly + enemy.ForceFriendly + enemy.FriendlyCheckedThisFrame + string.Join(",", Level.GetLocalBuffs(enemy.transform.position)) + Level.FightMode + enemy.InGameRange);
-        EngineHost.Frames(30);
-        Console.WriteLine("DBG " + enemy.PersistentData.Friendly + enemy.ForceFriendly + enemy.FriendlyCheckedThisFrame + string.Join(",", Level.GetLocalBuffs(enemy.transform.position)) + Level.FightMode + enemy.InGameRange);
         Assert.False(enemy.IsFriendly(player));
     }
 
@@ -265,7 +258,7 @@ public class SpellTests : GameTest
 
 
     [Fact]
-    public void SummoningCallsTheLevelsFriendlyEnemyOnTheChosenSquareToFightForThePlayers()
+    public void SummoningBringsTheLevelsEnemyAsAFriendlyFighterOnTheChosenSquare()
     {
         var player = Fight(out var enemy);
         player.PersistentData.Energy = 100;
@@ -305,7 +298,8 @@ public class SpellTests : GameTest
             ghost = Scenes.Enemy<InvisibleEnemy>(Scenes.Block(root, 0, 10, 13), "npc_ghost_rider", 180);
             ghost.MinAttack = ghost.MaxAttack = 0;
             ghost.PersistentData.Guard = Enemy.GuardMode.Fixed;
-            var help = Scenes.Block(root, 0, 11, 10).gameObject.AddComponent<HelpArea>();
+            var help = new GameObject("HelpArea").AddComponent<HelpArea>();
+            help.transform.position = Scenes.Block(root, 0, 11, 10).position;
             help.DisplayText = "button_end_turn";
         });
         Assert.True(ghost.IsInvisible());
@@ -353,14 +347,12 @@ public class SpellTests : GameTest
     public void FlamingWeaponSetsTheBowsArrowsAflameUntilItsRoundsRunOut()
     {
         var player = Fight(out var enemy, held: Attack.WeaponType.Bows);
-        var flaming = Cast<FlamingWeaponSpell>(Attack.ElementType.Fire);
+        Cast<FlamingWeaponSpell>(Attack.ElementType.Fire);
         Press(player.Hud);
         Until(() => Level.GetCurrentFighter() == enemy);
         var buff = Buff<FlamingWeaponBuff>();
         Assert.Same(player.GetPrimaryWeapon(false), buff.AssignedItem);
         Until(() => PlayersTurn(player));
-        Click("Maneuver");
-        Console.WriteLine("DBG " + Level.ActiveWeapon + " " + string.Join(",", Level.AttackButtons.Where(b => b.ResizeAndAlignButton.Visible).Select(b => b.AssignedAttack)));
         player.PersistentData.Energy = 100;
         Use<SingleShot>("Maneuver");
         Until(() => UnityEngine.Object.FindObjectsOfType<Projectile>().Any(p => p.GetComponent<UVTextureAnimator>()), 200);
