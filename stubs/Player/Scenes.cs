@@ -328,7 +328,8 @@ public static partial class Scenes
             var align = button.AddComponent<ResizeAndAlignButton>();
             align.Visibility = ResizeAndAlignButton.ButtonVisibility.AttackSelection;
             align.Alignment = ResizeAndAlignButton.ButtonAlignment.BottomRight;
-            button.AddComponent<AttackButton>();
+            var attackButton = button.AddComponent<AttackButton>();
+            Press(button, attackButton.PointerDown, attackButton.PointerUp);
             return button;
         });
         Prefab("attack_level_button", () =>
@@ -362,6 +363,7 @@ public static partial class Scenes
             var sliderControl = slider.gameObject.AddComponent<Slider>();
             var hud = slider.gameObject.AddComponent<HUD>();
             sliderControl.onValueChanged.AddListener(value => hud.UpdatePlayer());
+            Press(portrait.gameObject, hud.PointerDown, hud.PointerUp);
             hud.BasicFrame = Spr("gui_portrait_frame");
             hud.FocusedFrame = Spr("gui_portrait_frame_focused");
             return slider.gameObject;
@@ -395,6 +397,19 @@ public static partial class Scenes
     static readonly List<GameObject> made = new List<GameObject>();
 
     // A scene or prefab as it was saved: the smooth UI elements hold the references their CheckDependencies found in the editor.
+    // A press and a release wired in the inspector through the object's event trigger.
+    static void Press(GameObject go, UnityAction down, UnityAction up)
+    {
+        var trigger = go.AddComponent<EventTrigger>();
+        foreach (var pair in new[] { (EventTriggerType.PointerDown, down), (EventTriggerType.PointerUp, up) })
+        {
+            var entry = new EventTrigger.Entry { eventID = pair.Item1 };
+            var call = pair.Item2;
+            entry.callback.AddListener(data => call());
+            trigger.triggers.Add(entry);
+        }
+    }
+
     static void Load(Action build)
     {
         var outer = made.ToList();

@@ -214,6 +214,16 @@ public class ManeuverTests : GameTest
     }
 
     [Fact]
+    public void HurricaneStrikesAheadLeftAndThenRightButNotBehind()
+    {
+        var e = Fight("item_shield", Attack.WeaponType.Shields, (10, 11), (9, 10), (11, 10), (10, 9));
+        Assert.IsType<Hurricane>(Use("maneuver_hurricane", 1, 0));
+        TurnPasses();
+        Assert.True(Hurt(e[0]) && Hurt(e[1]) && Hurt(e[2]) && !Hurt(e[3]));
+        Assert.Empty(EngineHost.Errors);
+    }
+
+    [Fact]
     public void FrozenAttackFreezesTheFoeAhead()
     {
         var e = Fight(null, Attack.WeaponType.None, (10, 11));

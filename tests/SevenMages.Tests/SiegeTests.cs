@@ -142,5 +142,7 @@ public class SiegeTests : GameTest
         Assert.False(siege.PersistentSiegeExtrasData.IsFinished);
         Assert.Equal(Ld.GetText("game_over"), Ld.FlashMessageText.text);
         Assert.Equal(0, player.GetHealth());
+        EngineHost.Frames(60);
+        Assert.Empty(EngineHost.Errors);
     }
 }

@@ -116,10 +116,10 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1 }
+    public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3 }
 
     // The scene's pointer hooks: each entry's callback runs when its event reaches the object.
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler
     {
         [Serializable] public class TriggerEvent : Events.UnityEvent<BaseEventData> { }
         [Serializable] public class Entry { public EventTriggerType eventID; public TriggerEvent callback = new TriggerEvent(); }
@@ -128,6 +128,8 @@ namespace UnityEngine.EventSystems
         void Execute(EventTriggerType id, BaseEventData eventData) { foreach (var entry in triggers) if (entry.eventID == id) entry.callback.Invoke(eventData); }
         public virtual void OnPointerEnter(PointerEventData eventData) { Execute(EventTriggerType.PointerEnter, eventData); }
         public virtual void OnPointerExit(PointerEventData eventData) { Execute(EventTriggerType.PointerExit, eventData); }
+        public virtual void OnPointerDown(PointerEventData eventData) { Execute(EventTriggerType.PointerDown, eventData); }
+        public virtual void OnPointerUp(PointerEventData eventData) { Execute(EventTriggerType.PointerUp, eventData); }
     }
 
     public abstract class BaseRaycaster : UIBehaviour { }
