@@ -76,7 +76,15 @@ public static partial class Scenes
 
         // The HUD's fight buttons: the action row, the hands and elements, enemy-turn speed, and the pass-all confirmation.
         var hud = tools.Find("HudCanvas");
-        FightButton(Btn("EndTurn", hud, null, null).gameObject, ResizeAndAlignButton.ButtonVisibility.ActiveAndMovingPlayerOnly, 0, "button_end_turn").AddComponent<TurnEndButton>();
+        var end = Img("EndTurn", hud).gameObject; // a tap ends the turn, a long press asks to pass all turns: its pointer events go to the button
+        var turn = end.AddComponent<TurnEndButton>();
+        var trigger = end.AddComponent<EventTrigger>();
+        foreach (var entry in new[] { (EventTriggerType.PointerDown, (Action)turn.PointerDown), (EventTriggerType.PointerUp, turn.PointerUp) })
+        {
+            trigger.triggers.Add(new EventTrigger.Entry { eventID = entry.Item1 });
+            trigger.triggers[trigger.triggers.Count - 1].callback.AddListener(data => entry.Item2());
+        }
+        FightButton(end, ResizeAndAlignButton.ButtonVisibility.ActiveAndMovingPlayerOnly, 0, "button_end_turn");
         FightButton("Move", hud, ResizeAndAlignButton.ButtonVisibility.ActiveRealFighterOnly, 1, "button_move", () => levelData.GroupControls.Move());
         FightButton("Music", hud, ResizeAndAlignButton.ButtonVisibility.ActiveFighterOnly, 2, "button_music", () => levelData.HandSelection((int)LevelData.AttackMode.Music))
             .GetComponent<ResizeAndAlignButton>().AdditionalCondition = ResizeAndAlignButton.InteractibilityCondition.HasInstrument;
@@ -193,7 +201,7 @@ public static partial class Scenes
     // The references a prefab's inspector holds: animation names, and the effect, buff and projectile prefabs (each an asset of its own).
     static void Fill(Component owner, string name)
     {
-        foreach (var field in owner.GetType().GetFields().Where(f => !f.IsStatic && f.GetValue(owner) == null || f.Name == "AnimationNames"))
+        foreach (var field in owner.GetType().GetFields().Where(f => !f.IsStatic && (f.GetValue(owner) == null || f.Name.StartsWith("AnimationName"))))
         {
             var type = field.FieldType;
             if (field.Name == "AnimationName")
@@ -257,6 +265,15 @@ public static partial class Scenes
             boss.FirstFightAnchor = "first_fight";
             boss.CrystalsAnchor = "crystals";
         }
+        if (enemy is EnemyFormation formation)
+            formation.MemberPrefabs = Enumerable.Range(1, 4).Select(i =>
+            {
+                var member = new GameObject(path + "_member" + i);
+                member.AddComponent<Animator>().runtimeAnimatorController = Controller(member.name, typeof(Enemy));
+                member.AddComponent<AudioSource>().playOnAwake = false;
+                EngineHost.RegisterPrefab(member.name, member);
+                return member.AddComponent<EnemyFormationMember>();
+            }).ToList();
         if (enemy is SummonerBase summoner)
             summoner.MinionPrefab = Resources.Load<Enemy>(type == typeof(Slaver) ? "npc_dog" : "npc_undead");
         Fill(enemy, path);
@@ -270,7 +287,7 @@ public static partial class Scenes
 
     // The controller asset of an enemy kind: the states its code triggers and waits for; Walk and the turns carry their root motion,
     // the attacks deal the scheduled damage halfway (DealDamage), Die ends with DestroyEnemy and stays.
-    public static RuntimeAnimatorController Controller(string name, Type type)
+    static RuntimeAnimatorController Controller(string name, Type type)
     {
         var controller = new RuntimeAnimatorController { name = name };
         var flying = typeof(FlyingEnemy).IsAssignableFrom(type) || typeof(HoveringEnemy).IsAssignableFrom(type) || typeof(Mermaid).IsAssignableFrom(type);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -10,8 +11,8 @@ public class FightTests : GameTest
 {
     static LevelData Level => LevelDataDependent.LevelData;
 
-    // An undead as the Crypt holds it: on the block before the party, facing it.
-    static Enemy PlaceEnemy(Transform root) => Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
+    // The level's fight dice, seeded so that the party moves first.
+    static void Seed() => GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
 
     static void Until(Func<bool> done, int frames = 900)
     {
@@ -22,13 +23,7 @@ public class FightTests : GameTest
 
     static void Click(string name) => Program.Click(GameObject.Find(name));
 
-    // The turn button as a tap holds it: pressed and released at once.
-    static void EndTurn()
-    {
-        var button = GameObject.Find("EndTurn");
-        button.SendMessage("PointerDown");
-        button.SendMessage("PointerUp");
-    }
+    static void EndTurn() => Click("EndTurn");
 
     // The player's turn as the HUD shows it: the turn button is up.
     static bool PlayersTurn(PlayerCharacter player) => (player ? Level.GetCurrentFighter() == player : Level.GetCurrentFighter() is PlayerCharacter) && Shows("EndTurn");
@@ -100,7 +95,7 @@ public class FightTests : GameTest
         BreakableEnvironmentItem crate = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            enemy = PlaceEnemy(root);
+            enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
             crate = new GameObject("crate").AddComponent<BreakableEnvironmentItem>();
             crate.transform.SetParent(Scenes.Block(root, 0, 9, 10), false);
             crate.PersistentData.Health = crate.PersistentData.MaxHealth = 5;
@@ -134,21 +129,10 @@ public class FightTests : GameTest
     [Fact]
     public void PlayerPunchesTheAdjacentEnemyInAFightAndTheTurnPasses()
     {
-        Enemy enemy = null;
-        Scenes.LevelExtras = (level, root) =>
-        {
-            var levelData = GameObject.Find("LevelData").GetComponent<LevelData>();
-            levelData.URand = new UnityRandom(1); // with this seed the player opens the fight
-            enemy = PlaceEnemy(root);
-        };
-        var player = Scenes.StartLevel();
-        for (var i = 0; i < 100 && !Level.GroupControls.FightButtonsEnabled; i++)
-            EngineHost.Frame();
-        Assert.True(Level.FightMode);
-        Assert.Same(player, Level.GetCurrentFighter());
+        var player = StartFight(out var enemy);
         int min = player.GetMinAttack(), max = player.GetMaxAttack(), energy = player.GetEnergy();
 
-        Level.HandSelection((int)LevelData.AttackMode.Physical); // the Maneuver button: bare hands pick the hand maneuver at its highest level
+        Click("Maneuver"); // bare hands: the hand maneuver at its highest level
         Assert.IsType<BasicPhysicalAttack>(Level.ChosenAttack);
         Assert.Equal(energy - 3, player.GetEnergy());
         EngineHost.Frames(60);
@@ -159,17 +143,24 @@ public class FightTests : GameTest
     }
 
     // The fighter in a fight with an undead on the square ahead, with the first turn (seeded).
-    static PlayerCharacter StartFight(out Enemy enemy)
+    // An enemy of a kind on the square ahead of the party, facing it; the party moves first (seeded).
+    static T StartWith<T>(string path, out PlayerCharacter player, Action<T> setup = null, int difficulty = 1) where T : Enemy
     {
-        Enemy placed = null;
+        T enemy = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
-            placed = PlaceEnemy(root);
+            Seed();
+            enemy = Scenes.Enemy<T>(Scenes.Block(root, 0, 10, 11), path, 180);
+            setup?.Invoke(enemy);
         };
-        var player = Scenes.StartLevel();
+        player = Scenes.StartLevel(difficulty: difficulty);
+        return enemy;
+    }
+
+    static PlayerCharacter StartFight(out Enemy enemy)
+    {
+        enemy = StartWith<Enemy>("npc_undead", out var player);
         Until(() => PlayersTurn(player));
-        enemy = placed;
         return player;
     }
 
@@ -267,8 +258,8 @@ public class FightTests : GameTest
         Assert.Equal(2, Level.GetCurrentFighterSteps());
         EndTurn(); // a tap while moving keeps the turns left
         Assert.True(PlayersTurn(player) && Shows("Maneuver"));
-        GameObject.Find("EndTurn").SendMessage("PointerDown");
-        EngineHost.Frames(20);
+        ExecuteEvents.Execute(GameObject.Find("EndTurn"), new PointerEventData(EventSystem.current), ExecuteEvents.pointerDownHandler);
+        EngineHost.Frames(20); // held: the long press
         Assert.True(Level.ConfirmingPassAllTurns && Shows("PassAllTurns"));
         Click("PassAllTurns");
         Until(() => Level.GetCurrentFighter() == enemy);
@@ -278,14 +269,7 @@ public class FightTests : GameTest
     [Fact]
     public void ManualFightPunchWakesAPassiveEnemyAndFastForwardHoldsForEnemyTurns()
     {
-        Enemy enemy = null;
-        Scenes.LevelExtras = (level, root) =>
-        {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
-            enemy = PlaceEnemy(root);
-            enemy.PersistentData.Passive = true;
-        };
-        var player = Scenes.StartLevel();
+        var enemy = StartWith<Enemy>("npc_undead", out var player, e => e.PersistentData.Passive = true);
         EngineHost.Frames(30);
         Assert.False(Level.FightMode);
         Click("ManualFight");
@@ -303,21 +287,16 @@ public class FightTests : GameTest
     }
 
     // An undead that hits for 10, waiting until the party is ready.
-    static Enemy PlaceHitter(Transform root)
+    static void Hitter(Enemy enemy)
     {
-        GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
-        var enemy = PlaceEnemy(root);
         enemy.MinAttack = enemy.MaxAttack = 10;
         enemy.PersistentData.Passive = true;
-        return enemy;
     }
 
     [Fact]
     public void HardEnemiesHitTwiceAsHardAndAFallenMemberDropsItsItemsForTheOtherGroupToTakeOver()
     {
-        Enemy enemy = null;
-        Scenes.LevelExtras = (level, root) => enemy = PlaceHitter(root);
-        var player = Scenes.StartLevel(difficulty: 2);
+        var enemy = StartWith<Enemy>("npc_undead", out var player, Hitter, 2);
         var mage = Recruit(player, 10, 9);
         var sword = Equip("item_sword", player, LevelData.Hand.Right);
         player.PersistentData.Speed = 0;
@@ -337,9 +316,7 @@ public class FightTests : GameTest
     [Fact]
     public void TheLastMemberFallingIsGameOverAndLoadingTheAutosaveUndoesIt()
     {
-        Enemy enemy = null;
-        Scenes.LevelExtras = (level, root) => enemy = PlaceHitter(root);
-        var player = Scenes.StartLevel();
+        var enemy = StartWith<Enemy>("npc_undead", out var player, Hitter);
         Until(() => File.Exists(SaveFile));
         player.PersistentData.Health = 1;
         enemy.PersistentData.Passive = false;
@@ -362,13 +339,11 @@ public class FightTests : GameTest
     [Fact]
     public void TheFoeSeenInAFightEntersTheBestiaryAndItsDeathSharesItsExperienceAndThrowsItsLoot()
     {
-        Enemy enemy = null;
-        Scenes.LevelExtras = (level, root) =>
+        var enemy = StartWith<Enemy>("npc_undead", out var player, e =>
         {
-            enemy = PlaceHitter(root);
-            enemy.ItemDrops = new List<EnvironmentItem> { Resources.Load<InventoryItem>("item_bread") };
-        };
-        var player = Scenes.StartLevel();
+            Hitter(e);
+            e.ItemDrops = new List<EnvironmentItem> { Resources.Load<InventoryItem>("item_bread") };
+        });
         var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
         mage.transform.position = player.GetRealPosition();
         mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber;
@@ -393,7 +368,7 @@ public class FightTests : GameTest
         Enemy enemy = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Seed();
             enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 11, 11), "npc_undead", 270);
         };
         var player = Scenes.StartLevel();
@@ -402,20 +377,6 @@ public class FightTests : GameTest
         var square = Level.GetBlockByCoordinates(enemy.transform.position);
         Assert.True(square.GridX == 10 && square.GridZ == 11 || square.GridX == 11 && square.GridZ == 10);
         Assert.Equal(Level.TargetAngleOf(enemy, player), Mathf.RoundToInt(enemy.transform.eulerAngles.y) % 360);
-    }
-
-    // An enemy of a kind on the square ahead of the party, facing it; the party moves first (seeded).
-    static T StartWith<T>(string path, out PlayerCharacter player, Action<T> setup = null) where T : Enemy
-    {
-        T enemy = null;
-        Scenes.LevelExtras = (level, root) =>
-        {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
-            enemy = Scenes.Enemy<T>(Scenes.Block(root, 0, 10, 11), path, 180);
-            setup?.Invoke(enemy);
-        };
-        player = Scenes.StartLevel();
-        return enemy;
     }
 
     [Fact]
@@ -452,7 +413,7 @@ public class FightTests : GameTest
         GenericSummoner summoner = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Seed();
             summoner = Scenes.Enemy<GenericSummoner>(Scenes.Block(root, 0, 10, 12), "npc_summoner", 180);
         };
         Scenes.StartLevel();
@@ -585,32 +546,6 @@ public class FightTests : GameTest
         Until(() => guard.PersistentData.Guard == Enemy.GuardMode.Patrol);
     }
 
-    [Fact]
-    public void MorighaelGreetsThePartyAndHisDefeatPlaysTheOutroThenTheCredits()
-    {
-        Morighael boss = null;
-        Scenes.LevelExtras = (level, root) =>
-        {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
-            boss = Scenes.Enemy<Morighael>(Scenes.Block(root, 0, 10, 12), "npc_morighael", 180);
-        };
-        var player = Scenes.StartLevel();
-        Until(() => boss.PersistentBossExtras.Encountered && Level.DialogueShown);
-        Assert.Same(boss.Dialogue, Level.ActiveDialogue);
-        Until(() => !Level.DialogueShown);
-        Until(() => boss.PersistentBossExtras.FirstFightStarted);
-        Until(() => !Level.DialogueShown);
-        UntilTurnOf(player);
-        boss.SetScheduledDamage(player, boss.GetHealth());
-        boss.HandleScheduledDamage();
-        Until(() => Level.BossDefeated);
-        Until(() => !boss);
-        Until(() => Level.VideoContainer.activeSelf);
-        Click("Skip");
-        Until(() => Level.CreditsShown);
-        Assert.DoesNotContain(Level.Enemies, e => e && e.GetHealth() > 0);
-    }
-
     // A second party member in its own group, on a square beside the party.
     static PlayerCharacter Recruit(PlayerCharacter player, int x, int z)
     {
@@ -639,7 +574,7 @@ public class FightTests : GameTest
         Slaver slaver = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Seed();
             var call = new GameObject("call_point").AddComponent<CallPoint>();
             call.transform.SetParent(Scenes.Block(root, 0, 10, 12), false);
             var spawn = new GameObject("spawn_point").AddComponent<SpawnPoint>();
@@ -661,7 +596,7 @@ public class FightTests : GameTest
         Necromancer necromancer = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Seed();
             necromancer = Scenes.Enemy<Necromancer>(Scenes.Block(root, 0, 10, 12), "npc_necromancer", 180);
         };
         Scenes.StartLevel();
@@ -672,5 +607,114 @@ public class FightTests : GameTest
             .First(d => !square.GetNeighbourByDirection(d));
         Assert.Equal((Mathf.RoundToInt(Level.DirectionToAngle(outward)) + 180) % 360, Mathf.RoundToInt(dead.transform.eulerAngles.y) % 360);
         Assert.Equal(Animator.StringToHash("Base Layer.StandUp"), dead.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash);
+    }
+
+    static string State(Enemy enemy) => enemy.GetStateName(enemy.EnemyAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash);
+
+    [Fact]
+    public void ALavaWormCrawlsOutWithItsDirtToStrike()
+    {
+        var worm = StartWith<LavaWorm>("npc_lava_worm", out var player);
+        var dirt = UnityEngine.Object.FindObjectsOfType<SmoothTools>().Single(s => s.name.StartsWith("npc_lava_worm_dirt")).GetComponent<Animator>();
+        var health = player.GetHealth();
+        UntilEnemysTurn(() => State(worm) == "CrawlOut");
+        Assert.Equal(Animator.StringToHash("Base Layer.CrawlOut"), dirt.GetCurrentAnimatorStateInfo(0).fullPathHash);
+        Until(() => player.GetHealth() < health);
+        Assert.True(worm.IsGroundBound);
+    }
+
+    [Fact]
+    public void AFlyingEnemyLandsBesideAWallAndFightsOnTheGround()
+    {
+        FlyingEnemy gargoyle = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            Seed();
+            var wall = new GameObject("wall").AddComponent<EnvironmentItem>();
+            wall.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
+            wall.transform.rotation = Quaternion.Euler(0, 0, 0);
+            wall.Type = EnvironmentItem.ItemType.Wall;
+            wall.WalkThrough = wall.ThrowThrough = false;
+            gargoyle = Scenes.Enemy<FlyingEnemy>(Scenes.Block(root, 0, 10, 12), "npc_gargoyle", 180);
+        };
+        var player = Scenes.StartLevel();
+        Assert.Equal(gargoyle.TurnsInAir, gargoyle.GetTurns());
+        var health = player.GetHealth();
+        UntilEnemysTurn(() => gargoyle.IsGroundBound && player.GetHealth() < health);
+        Assert.StartsWith("Ground", State(gargoyle));
+        Assert.Equal(new Vector2(10, 11), new Vector2(gargoyle.GridX, gargoyle.GridZ));
+        Assert.Equal(gargoyle.Turns, gargoyle.GetTurns());
+    }
+
+    [Fact]
+    public void StrikingMedusaBackfiresTwiceOnTheStrikerAndLeavesHerUnhurt()
+    {
+        var medusa = StartWith<Medusa>("npc_medusa", out var player);
+        EngineHost.Frames(30);
+        int health = player.GetHealth(), medusaHealth = medusa.GetHealth();
+        Click("ManualFight");
+        Click("Maneuver");
+        Until(() => player.GetHealth() < health);
+        Assert.Equal(medusaHealth, medusa.GetHealth());
+        Assert.Equal(0, (health - player.GetHealth()) % 2);
+        Assert.DoesNotContain(EngineHost.Errors, e => e.Contains("Medusa"));
+    }
+
+    [Fact]
+    public void AFormationLosesItsWarriorsAndItsStrengthAsItsHealthFalls()
+    {
+        var formation = StartWith<EnemyFormation>("npc_terracotta_warriors", out var player);
+        Assert.Equal(4, formation.GetComponentsInChildren<EnemyFormationMember>().Length);
+        Assert.Equal(formation.MinAttack, formation.GetMinAttack());
+        formation.SetScheduledDamage(player, formation.GetMaxHealth() / 2);
+        formation.HandleScheduledDamage();
+        EngineHost.Frames(2);
+        Assert.Equal(2, formation.GetComponentsInChildren<EnemyFormationMember>().Length);
+        Assert.Equal(Mathf.RoundToInt(formation.MinAttack / 2f), formation.GetMinAttack());
+        var member = formation.GetComponentInChildren<EnemyFormationMember>();
+        UntilEnemysTurn(() => member.Animator.GetCurrentAnimatorStateInfo(0).IsName("Attack"));
+        Assert.True(formation.EnemyAnimator.GetCurrentAnimatorStateInfo(0).IsName("Attack"));
+    }
+
+    [Fact]
+    public void AMermaidAcrossTheWaterSingsThePartyOneSquareTowardsHer()
+    {
+        Mermaid mermaid = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            Seed();
+            GameObject.Find("LevelData").GetComponent<LevelData>().Random = new System.Random(1);
+            new GameObject("water").AddComponent<TrapDoor>().transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
+            mermaid = Scenes.Enemy<Mermaid>(Scenes.Block(root, 0, 10, 12), "npc_mermaid", 180);
+        };
+        var player = Scenes.StartLevel();
+        UntilEnemysTurn(() => State(mermaid) == "Sing");
+        Until(() => SquareZ(player) == 11);
+    }
+
+    [Fact]
+    public void MorighaelGreetsThePartyAndHisDefeatPlaysTheOutroThenTheCredits()
+    {
+        Morighael boss = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            Seed();
+            boss = Scenes.Enemy<Morighael>(Scenes.Block(root, 0, 10, 12), "npc_morighael", 180);
+        };
+        var player = Scenes.StartLevel();
+        Until(() => boss.PersistentBossExtras.Encountered && Level.DialogueShown);
+        Assert.Same(boss.Dialogue, Level.ActiveDialogue);
+        Until(() => !Level.DialogueShown);
+        Until(() => boss.PersistentBossExtras.FirstFightStarted);
+        Until(() => !Level.DialogueShown);
+        UntilTurnOf(player);
+        boss.SetScheduledDamage(player, boss.GetHealth());
+        boss.HandleScheduledDamage();
+        Until(() => Level.BossDefeated);
+        Until(() => !boss);
+        Until(() => Level.VideoContainer.activeSelf);
+        Click("Skip");
+        Until(() => Level.CreditsShown);
+        Assert.DoesNotContain(Level.Enemies, e => e && e.GetHealth() > 0);
     }
 }

@@ -41,6 +41,7 @@ public class ManeuverTests : GameTest
         {
             var item = UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>(weapon));
             item.WeaponType = type;
+            _player.PersistentData.Strength = Mathf.Max(_player.PersistentData.Strength, item.RequiredStrength);
             Level.Inventory.EquipHandItem(item, _player);
             Level.CloseAll();
         }
