@@ -46,6 +46,7 @@ public class SpellTests : GameTest
         {
             var item = UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>(held == Attack.WeaponType.Bows ? "item_halberd" : "item_sword"));
             item.WeaponType = held;
+            player.PersistentData.Strength = Mathf.Max(player.PersistentData.Strength, item.RequiredStrength);
             Level.Inventory.EquipHandItem(item, player);
             Level.CloseAll();
         }
