@@ -20,13 +20,13 @@ public static partial class Scenes
         ["Shields"] = new[] { "maneuver_big_shield:BigShieldManeuver", "maneuver_brawl:Brawl", "maneuver_eye_for_eye:EyeForEye", "maneuver_living_weapon:LivingWeapon", "maneuver_hurricane:Hurricane" },
         ["Fire"] = new[] { "fire_fireball:Fireball", "fire_ignition:IgnitionSpell", "fire_flaming_weapon:FlamingWeaponSpell", "fire_fireworm:FirewormSpell" },
         ["Water"] = new[] { "water_frozen_attack:FrozenAttack", "water_energy_drain:EnergyDrain", "water_frozen_blood:FrozenBloodSpell", "water_magical_illness:MagicalIllnessSpell" },
-        ["Earth"] = new[] { "earth_armor:ArmorSpell", "earth_web_trap:WebTrapSpell", "earth_magical_wall:MagicalWall", "earth_summoning:Summoning" },
+        ["Earth"] = new[] { "earth_armor:ArmorSpell", "earth_web_trap:WebTrapSpell", "earth_magical_wall:MagicalWall", "earth_summoning:Summoning", "earth_werewolf:WerewolfSpell" },
         ["Air"] = new[] { "air_enemy_stats:EnemyStatsSpell", "air_storm:Storm", "air_invisibility:InvisibilitySpell", "air_call_in:CallIn" },
         ["Mind"] = new[] { "mind_magical_shot:MagicalShot", "mind_true_vision:TrueVisionSpell", "mind_automapping:Automapping", "mind_control:ControlSpell" },
         ["Music"] = new[] { "music_heal:Heal", "music_protection:Protection", "music_speed_up:SpeedUp", "music_rush:Rush", "music_recovery:Recovery", "music_song_of_fear:SongOfFear",
             "music_undermining:Undermining", "music_magic_defense:MagicDefense", "music_berserk:Berserk", "music_looter:Looter", "music_genius:Genius", "music_fight_order:FightOrder",
             "music_cornucopia:Cornucopia", "music_angel_wings:AngelWings", "music_moses:Moses", "music_resurrection:Resurrection" },
-        ["Hand"] = new[] { "maneuver_punch:BasicPhysicalAttack" },
+        ["Hand"] = new[] { "maneuver_werewolf_claws:WerewolfClaws" }, // the hand's maneuver, first of the maneuvers LevelData learns from the start
     };
 
     // The enemies the level code, the summoners and the saves load by path: class, health, attack min-max, turns, experience.
@@ -153,6 +153,15 @@ public static partial class Scenes
                 var index = i;
                 Prefab(parts[0], () => AttackPrefab(parts[0], GameType(parts[1]), kind, index));
             }
+        // The werewolf's body and the claws over the camera (blank art): WerewolfSpell.InitPrefabs loads them.
+        Prefab("player_werewolf", () => { var body = Obj("player_werewolf", null); body.AddComponent<MeshRenderer>().sharedMaterials = new[] { Resources.Load<Material>("player_werewolf_skin") }; return body; });
+        Prefab("gfx_werewolf_claws", () =>
+        {
+            var claws = Obj("gfx_werewolf_claws", null).AddComponent<Animation>();
+            foreach (var clip in new[] { "Start", "Attack" })
+                claws.AddClip(new AnimationClip { name = clip, length = 1f }, clip);
+            return claws.gameObject;
+        });
         foreach (var kind in EnemyKinds)
         {
             var values = kind.Split(' ');
@@ -175,6 +184,7 @@ public static partial class Scenes
         attack.EnergyConsumption = new[] { cost, cost * 2, cost * 3 };
         if (kind == "Music")
             attack.SupportedInstruments = new[] { (Attack.InstrumentType)(index % 5 + 1) };
+        attack.FriendlyFire = attack is WerewolfSpell; // the werewolf's bite is for the party's own members too
         if (attack is EnemyStatsSpell stats)
             stats.StatsPrefab = StatsPrefab(name + "_statsprefab");
         Fill(attack, name);

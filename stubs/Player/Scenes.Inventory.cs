@@ -76,6 +76,7 @@ public static partial class Scenes
         Item<InventoryItem>("item_bread", InventoryItem.Wearability.NotWearable, 2, i => { i.Consumable = true; i.Satiation = 30; }, "item_food_small");
         Item<InventoryItem>("item_healing_potion", InventoryItem.Wearability.NotWearable, 10, i => { i.Consumable = true; i.Health = 20; }, "item_potion_health");
         Item<InventoryItem>("item_antidote", InventoryItem.Wearability.NotWearable, 15, i => { i.Consumable = true; i.Healing = InventoryItem.HealingAbility.Poison; });
+        Item<InventoryItem>("item_werewolf_serum", InventoryItem.Wearability.NotWearable, 30, i => { i.Consumable = true; i.Healing = InventoryItem.HealingAbility.Werewolf; });
         Item<InventoryItem>("item_sign_board", InventoryItem.Wearability.NotWearable, 5, null, "item_guidepost_detatched");
         Item<SpellRune>("item_rune_ignition", InventoryItem.Wearability.NotWearable, 80, i => i.AttachedSpell = Resources.Load<Attack>("fire_ignition"), "item_spell");
         Item<SlaverHorn>("item_slaver_horn", InventoryItem.Wearability.NotWearable, 100, i =>

@@ -133,7 +133,7 @@ public class FightTests : GameTest
         int min = player.GetMinAttack(), max = player.GetMaxAttack(), energy = player.GetEnergy();
 
         Click("Maneuver"); // bare hands: the hand maneuver at its highest level
-        Assert.IsType<BasicPhysicalAttack>(Level.ChosenAttack);
+        Assert.IsType<WerewolfClaws>(Level.ChosenAttack);
         Assert.Equal(energy - 3, player.GetEnergy());
         EngineHost.Frames(60);
         Assert.InRange(20 - enemy.GetHealth(), Mathf.RoundToInt(min * 2f), Mathf.RoundToInt(max * 2f));

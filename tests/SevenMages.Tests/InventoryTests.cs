@@ -200,16 +200,19 @@ public class InventoryTests : GameTest
     }
 
     [Fact]
-    public void EatingDrinkingAndAnAntidoteRestoreTheEatersStatsAndCureThePoison()
+    public void EatingDrinkingAndAnAntidoteRestoreTheEatersStatsAndCureThePoisonAndTheSerumTheWerewolf()
     {
         var player = Start();
         player.PersistentData.Satiation = 5;
         player.PersistentData.Health = 5;
         var illness = new GameObject("buff_magical_illness").AddComponent<MagicalIllnessBuff>();
         illness.AssignedTarget = player;
+        var werewolf = new GameObject("buff_werewolf").AddComponent<WerewolfBuff>();
+        werewolf.AssignedTarget = player;
         var bread = Give("item_bread", player);
         Give("item_healing_potion", player);
         Give("item_antidote", player);
+        Give("item_werewolf_serum", player);
         Portrait(player);
         Drag(Cell(0, 0), Body());
         Assert.Equal(35, player.GetSatiation());
@@ -219,6 +222,10 @@ public class InventoryTests : GameTest
         Drag(Cell(2, 0), Body());
         EngineHost.Frame();
         Assert.False(illness);
+        Assert.True(player.IsWerewolf());
+        Drag(Cell(3, 0), Body());
+        EngineHost.Frame();
+        Assert.False(player.IsWerewolf());
         Assert.Empty(Bag.GetItemsForOwner(player.UniqueObjectId));
         AssertNoErrors();
     }

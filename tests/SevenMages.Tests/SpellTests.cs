@@ -361,4 +361,34 @@ public class SpellTests : GameTest
         Assert.True(enemy.GetHealth() < 200);
         Rounds(player, () => !buff);
     }
+    [Fact]
+    public void WerewolfSpellTurnsTheFrontOfTheCrowdAheadIntoAWerewolfThatFightsWithItsClaws()
+    {
+        var player = Scenes.StartLevel();
+        var ahead = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, 10, 11).position;
+        var crowd = Enumerable.Range(0, 5).Select(i => // only a crowd of more than four stops what is thrown at a square
+        {
+            var member = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
+            member.transform.position = ahead;
+            member.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
+            member.PersistentData.Energy = 100;
+            member.OnEnable();
+            return member;
+        }).ToList();
+        Click("ManualFight");
+        player.PersistentData.Energy = 100;
+        var spell = Cast<WerewolfSpell>(Attack.ElementType.Earth);
+        Until(() => !Level.AttackInProgress);
+        var wolf = crowd.Single(m => m.IsWerewolf());
+        Assert.Same(spell.Portrait, wolf.AlternativePortrait);
+        Assert.Equal(Mathf.Floor(wolf.GetStrength() / 10f) * spell.AttackNumberMultiplier, wolf.GetMinAttack());
+        Press(wolf.Hud);
+        Click("ManualFight");
+        Assert.False(GameObject.Find("Spell").GetComponent<UnityEngine.UI.Button>().interactable);
+        var energy = wolf.PersistentData.Energy;
+        Click("Maneuver");
+        Assert.IsType<WerewolfClaws>(Level.ChosenAttack);
+        Assert.True(wolf.PersistentData.Energy < energy);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<Animation>(), a => a.name.StartsWith("gfx_werewolf_claws") && a.IsPlaying("Attack"));
+    }
 }
