@@ -257,6 +257,8 @@ public static partial class Scenes
         enemy.MaxAttack = int.Parse(values[4]);
         enemy.Turns = int.Parse(values[5]);
         enemy.ExperienceDrop = int.Parse(values[6]);
+        if (enemy is WildMageBlock)
+            enemy.AttackDistance = 3; // casts onto its target's square from afar
         if (enemy is LavaWorm worm)
         {
             var dirt = new GameObject(path + "_dirt");

@@ -692,6 +692,61 @@ public class FightTests : GameTest
         Until(() => SquareZ(player) == 11);
     }
 
+    // A water square as the levels lay it: an abyss block whose floor is an open trap door (the water's surface).
+    static void Water(Transform root, int x, int z)
+    {
+        var square = Scenes.Block(root, 0, x, z);
+        square.GetComponent<BuildingBlock>().IsAbbys = true;
+        var water = new GameObject("water").AddComponent<TrapDoor>();
+        water.transform.SetParent(square, false);
+        water.Type = EnvironmentItem.ItemType.Floor;
+        water.IsOpenOrMoved = true;
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AHoveringEnemyCrossesTheWaterToStrikeWhereAWalkerCannot(bool hovers)
+    {
+        Enemy enemy = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            Seed();
+            Water(root, 10, 11);
+            var square = Scenes.Block(root, 0, 10, 12);
+            enemy = hovers ? Scenes.Enemy<HoveringEnemy>(square, "npc_fire_elemental", 180) : Scenes.Enemy<Enemy>(square, "npc_undead", 180);
+        };
+        var player = Scenes.StartLevel();
+        var health = player.GetHealth();
+        if (hovers)
+            UntilEnemysTurn(() => player.GetHealth() < health);
+        else
+            EngineHost.Frames(300);
+        Assert.Equal(hovers, Level.FightMode);
+        Assert.Equal(hovers ? 11 : 12, enemy.GridZ);
+        Assert.Equal(hovers, player.GetHealth() < health);
+    }
+
+    [Fact]
+    public void AnEarthMageStrikesFromAfarOverItsAllysHeadWithItsEffectOnThePartysSquare()
+    {
+        WildMageBlock mage = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            Seed();
+            Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
+            mage = Scenes.Enemy<WildMageBlock>(Scenes.Block(root, 0, 10, 12), "npc_wild_mage_earth", 180);
+        };
+        var player = Scenes.StartLevel();
+        UntilEnemysTurn(() => Level.GetCurrentFighter() == mage);
+        var health = player.GetHealth();
+        Until(() => player.GetHealth() < health);
+        Assert.Same(mage, Level.GetCurrentFighter());
+        Assert.Equal(12, mage.GridZ);
+        var fx = UnityEngine.Object.FindObjectsOfType<ParticleSystemAutoDestroy>().Where(f => f.name.StartsWith("npc_wild_mage_earth_fxprefab"));
+        Assert.Contains(Level.GetBlockByCoordinates(player.GetRealPosition()), fx.Select(f => Level.GetBlockByCoordinates(f.transform.position)));
+    }
+
     [Fact]
     public void MorighaelGreetsThePartyAndHisDefeatPlaysTheOutroThenTheCredits()
     {
