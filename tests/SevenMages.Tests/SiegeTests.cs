@@ -39,13 +39,6 @@ public class SiegeTests : GameTest
     // for the second wave, an exit, the elder whose talk starts the siege (or it starts by itself), his thanks at the end, the HUD's siege canvas.
     static PlayerCharacter Village(bool startsByItself)
     {
-        EngineHost.RegisterPrefab("gui_enemy_blood", () =>
-        {
-            var blood = new GameObject("gui_enemy_blood", typeof(RectTransform), typeof(SmoothToolsUi));
-            new GameObject("Image", typeof(RectTransform), typeof(Image)).transform.SetParent(blood.transform, false);
-            new GameObject("Text", typeof(RectTransform), typeof(Text)).transform.SetParent(blood.transform, false);
-            return blood;
-        });
         Body<Villager>("villager", true);
         Body<Enemy>("raider", false);
         Scenes.LevelExtras = (level, root) =>
