@@ -546,16 +546,6 @@ public class FightTests : GameTest
         Until(() => guard.PersistentData.Guard == Enemy.GuardMode.Patrol);
     }
 
-    // A second party member in its own group, on a square beside the party.
-    static PlayerCharacter Recruit(PlayerCharacter player, int x, int z)
-    {
-        var square = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, x, z);
-        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"), square.position, Quaternion.identity);
-        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
-        mage.OnEnable();
-        return mage;
-    }
-
     [Fact]
     public void AStormKnightsLightningChainsToTheMemberBehindItsTarget()
     {

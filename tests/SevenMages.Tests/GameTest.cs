@@ -17,6 +17,16 @@ public abstract class GameTest : IDisposable
         Scenes.LevelExtras = null;
     }
 
+    // A party member in the next group, on a square of the Crypt.
+    protected static PlayerCharacter Recruit(PlayerCharacter player, int x, int z)
+    {
+        var square = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, x, z);
+        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"), square.position, Quaternion.identity);
+        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
+        mage.OnEnable();
+        return mage;
+    }
+
     public void Dispose()
     {
         EngineHost.ResetAll();

@@ -277,10 +277,7 @@ public class SpellTests : GameTest
     public void CallInBringsTheOtherGroupsMembersToTheCaster()
     {
         var player = Scenes.StartLevel();
-        var mage = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
-        mage.transform.position = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, 10, 8).position;
-        mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
-        mage.OnEnable();
+        var mage = Recruit(player, 10, 8);
         Click("ManualFight");
         player.PersistentData.Energy = 100;
         Cast<CallIn>(Attack.ElementType.Air);
@@ -361,20 +358,12 @@ public class SpellTests : GameTest
         Assert.True(enemy.GetHealth() < 200);
         Rounds(player, () => !buff);
     }
+
     [Fact]
     public void WerewolfSpellTurnsTheFrontOfTheCrowdAheadIntoAWerewolfThatFightsWithItsClaws()
     {
         var player = Scenes.StartLevel();
-        var ahead = Scenes.Block(GameObject.Find(Scenes.Crypt).transform, 0, 10, 11).position;
-        var crowd = Enumerable.Range(0, 5).Select(i => // only a crowd of more than four stops what is thrown at a square
-        {
-            var member = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_female_player"));
-            member.transform.position = ahead;
-            member.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
-            member.PersistentData.Energy = 100;
-            member.OnEnable();
-            return member;
-        }).ToList();
+        var crowd = Enumerable.Range(0, 5).Select(i => Recruit(player, 10, 11)).ToList(); // only a crowd of more than four stops what is thrown at a square
         Click("ManualFight");
         player.PersistentData.Energy = 100;
         var spell = Cast<WerewolfSpell>(Attack.ElementType.Earth);
@@ -382,6 +371,7 @@ public class SpellTests : GameTest
         var wolf = crowd.Single(m => m.IsWerewolf());
         Assert.Same(spell.Portrait, wolf.AlternativePortrait);
         Assert.Equal(Mathf.Floor(wolf.GetStrength() / 10f) * spell.AttackNumberMultiplier, wolf.GetMinAttack());
+        wolf.PersistentData.Energy = 100;
         Press(wolf.Hud);
         Click("ManualFight");
         Assert.False(GameObject.Find("Spell").GetComponent<UnityEngine.UI.Button>().interactable);
