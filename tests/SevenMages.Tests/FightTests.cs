@@ -651,6 +651,34 @@ public class FightTests : GameTest
     }
 
     [Fact]
+    public void MedusaOutsideAFightSeeksTheLitSpearBeyondHerPatrolRangeAsFarAsTheGameDistance()
+    {
+        Medusa medusa = null;
+        GlowingSphereSpear spear = null;
+        Scenes.LevelExtras = (level, root) =>
+        {
+            for (var z = 12; z <= 19; z++)
+                Scenes.Block(root, 0, 10, z);
+            medusa = Scenes.Enemy<Medusa>(Scenes.Block(root, 0, 10, 12), "npc_medusa");
+            spear = new GameObject("spear").AddComponent<GlowingSphereSpear>();
+            spear.transform.SetParent(Scenes.Block(root, 0, 10, 19), false);
+            spear.InnerSphere = new GameObject("Sphere");
+            spear.IsOpenOrMoved = true;
+        };
+        Scenes.StartLevel();
+        spear.FeedingBlock = Level.GetBlockByAnchor(0, 10, 18);
+        Assert.True(medusa.GameDistance >= 6 && Math.Max(medusa.SightDistance + 1, medusa.PatrolRange) < 6);
+        // Outside a fight an enemy steps as the party steps: the party follows her, in its game range.
+        for (var i = 0; i < 10 && medusa.GridZ != 18; i++)
+        {
+            EngineHost.PressKey(KeyCode.W);
+            EngineHost.Frames(30);
+        }
+        Assert.Equal(18, medusa.GridZ);
+        Assert.False(Level.FightMode);
+    }
+
+    [Fact]
     public void AFormationLosesItsWarriorsAndItsStrengthAsItsHealthFalls()
     {
         var formation = StartWith<EnemyFormation>("npc_terracotta_warriors", out var player);

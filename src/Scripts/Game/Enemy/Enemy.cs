@@ -142,7 +142,7 @@ public class Enemy : Character
         get
         {
             if (LevelData.FightMode && !LevelData.ManualFightMode ||
-                (LevelData is Medusa || LevelData is Civillian)) return GameDistance;
+                (this is Medusa || this is Civillian)) return GameDistance;
             return Mathf.Max(SightDistance + 1, PatrolRange);
         }
     }
