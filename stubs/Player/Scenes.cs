@@ -1,6 +1,7 @@
 // Stand-in for the Unity player: the scenes and Resources prefabs the code loads, with just the objects, components and inspector values the scripts look up.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -10,7 +11,7 @@ using UnityEngine.UI;
 public static partial class Scenes
 {
     public const string Starter = "Starter", Menu = "MainMenu", Preloader = "Preloader", Crypt = "Crypt";
-    public const float FloorDistance = 100f;
+    public const float FloorDistance = 100f, VideoLength = 5f;
 
     // The levels the player builds: the name of their entry point and its square (floor, x, z), floor blocks around it.
     public static readonly Dictionary<string, KeyValuePair<string, int[]>> Levels = new Dictionary<string, KeyValuePair<string, int[]>>
@@ -284,7 +285,7 @@ public static partial class Scenes
         var video = Canvas("FullscreenVideo", tools);
         var player = Full(Img("VideoManager", video)).gameObject;
         player.GetComponent<Image>().color = Color.black;
-        player.AddComponent<MediaPlayerCtrl>();
+        player.AddComponent<MediaPlayerCtrl>().m_fLength = VideoLength;
         video.gameObject.AddComponent<MediaPlayerFullScreenCtrl>().m_objVideo = player;
         Btn("Skip", video, null, levelData.HideVideo);
         Stretch(Txt("Subtitles", video, "").rectTransform, 0, 0, 1, 0.2f);
@@ -375,9 +376,11 @@ public static partial class Scenes
                 field.SetValue(icon, Spr("gui_icon_" + field.Name.Replace("Icon", "").ToLowerInvariant()));
             return icon.gameObject;
         });
-        foreach (var male in new[] { true, false })
+        // The two heroes, and the companions a dialogue's #addchar recruits (named by their row of the text sheet).
+        foreach (var path in new[] { "player_male_player", "player_female_player", "player_female_glenead", "player_female_lucias",
+            "player_female_styn", "player_male_dog", "player_male_grim", "player_male_hoyt" })
         {
-            var path = male ? "player_male_player" : "player_female_player";
+            var male = path.StartsWith("player_male_");
             Prefab(path, () =>
             {
                 var body = Obj(path, null);
@@ -385,10 +388,18 @@ public static partial class Scenes
                 Obj("Bip001 L Hand", body.transform);
                 var player = body.AddComponent<PlayerCharacter>();
                 player.PersistentData.PrefabPath = path;
+                if (!path.EndsWith("_player"))
+                    player.PersistentData.DisplayName = path;
                 player.Gender = male ? PlayerCharacter.CharacterGender.Male : PlayerCharacter.CharacterGender.Female;
                 player.Portrait = Spr("portrait_" + path);
                 return body;
             });
+        }
+        // A silent voice-over as long as the video for each one that has subtitles (intro_<language>_<gender>.srt).
+        foreach (var subtitles in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Resources"), "*.srt"))
+        {
+            var voiceover = Path.GetFileNameWithoutExtension(subtitles);
+            EngineHost.RegisterResource(voiceover, () => new AudioClip { name = voiceover, length = VideoLength });
         }
     }
 

@@ -256,28 +256,11 @@ public class ExploreTests : GameTest, IDisposable
         Arrive(Town);
     }
 
-    // A companion as a dialogue recruits one: its prefab at the active player's square and group.
-    static PlayerCharacter Recruit(PlayerCharacter player)
-    {
-        EngineHost.RegisterPrefab("player_mage", () =>
-        {
-            var mage = new GameObject("player_mage").AddComponent<PlayerCharacter>();
-            mage.PersistentData.PrefabPath = mage.PersistentData.DisplayName = "player_mage";
-            return mage.gameObject;
-        });
-        var friend = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>("player_mage"));
-        friend.transform.position = player.GetRealPosition();
-        friend.transform.rotation = player.GetRealRotation();
-        friend.OnEnable();
-        EngineHost.Frames(2);
-        return friend;
-    }
-
     [Fact]
     public void ActiveMemberIsSwitchedByKeysAndPortraits()
     {
         var hero = Start();
-        var friend = Recruit(hero);
+        var friend = Recruit("player_female_lucias");
         Button("Next Character", 5);
         Assert.Equal(friend, Level.ActivePlayer);
         Button("Previous Character", 5);
@@ -291,7 +274,7 @@ public class ExploreTests : GameTest, IDisposable
     public void PartySplitsAndRegroups()
     {
         var hero = Start();
-        var friend = Recruit(hero);
+        var friend = Recruit("player_female_lucias");
         EngineHost.SetButton("Split Group Modifier", true);
         Key(KeyCode.D, 5);
         EngineHost.SetButton("Split Group Modifier", false);
@@ -324,7 +307,7 @@ public class ExploreTests : GameTest, IDisposable
     public void PortraitDraggedSplitsAndRegroupsTheParty()
     {
         var hero = Start();
-        var friend = Recruit(hero);
+        var friend = Recruit("player_female_lucias");
         DragPortrait(friend, 1);
         Assert.Equal(hero.PersistentData.GroupNumber + 1, friend.PersistentData.GroupNumber);
         Assert.True(Level.HasMoreGroups());
@@ -361,7 +344,7 @@ public class ExploreTests : GameTest, IDisposable
     public void GatheringDialogueRegroupsTheSplitParty()
     {
         var hero = Start();
-        var friend = Recruit(hero);
+        var friend = Recruit("player_female_lucias");
         EngineHost.SetButton("Split Group Modifier", true);
         Key(KeyCode.D, 5);
         EngineHost.SetButton("Split Group Modifier", false);
@@ -734,7 +717,7 @@ public class ExploreTests : GameTest, IDisposable
     {
         Register(Town, "town_from_crypt", 0);
         var hero = Start(root => { if (root.name == Scenes.Crypt) { var exit = Put<Teleport>(root, 0, 10, 10); exit.Type = EnvironmentItem.ItemType.Wall; exit.ExitData = ToTown; } });
-        Recruit(hero);
+        Recruit("player_female_lucias");
         EngineHost.SetButton("Split Group Modifier", true);
         Key(KeyCode.D, 5);
         EngineHost.SetButton("Split Group Modifier", false);

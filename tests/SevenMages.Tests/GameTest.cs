@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -25,6 +26,20 @@ public abstract class GameTest : IDisposable
         mage.PersistentData.GroupNumber = player.PersistentData.GroupNumber + 1;
         mage.OnEnable();
         return mage;
+    }
+
+    // A companion as a dialogue's #addchar recruits one: its prefab at the active player's square and group, with the equipment it comes with.
+    protected static PlayerCharacter Recruit(string path, params string[] equipment)
+    {
+        var active = LevelDataDependent.LevelData.ActivePlayer;
+        var recruit = UnityEngine.Object.Instantiate(Resources.Load<PlayerCharacter>(path));
+        recruit.PresetEquipment.AddRange(equipment.Select(Resources.Load<InventoryItem>));
+        recruit.transform.position = active.GetRealPosition();
+        recruit.transform.rotation = active.GetRealRotation();
+        recruit.PersistentData.GroupNumber = active.PersistentData.GroupNumber;
+        recruit.OnEnable();
+        EngineHost.Frames(3);
+        return recruit;
     }
 
     public void Dispose()

@@ -25,28 +25,6 @@ public class InventoryTests : GameTest
         return item;
     }
 
-    // A party member as a dialogue's #addchar recruits one: the prefab (with its hand bones) at the active player's square and group.
-    static PlayerCharacter Recruit(string path, params string[] equipment)
-    {
-        EngineHost.RegisterPrefab(path, () =>
-        {
-            var body = new GameObject(path);
-            foreach (var bone in new[] { "Bip001 R Hand", "Bip001 L Hand" })
-                new GameObject(bone).transform.SetParent(body.transform, false);
-            var mage = body.AddComponent<PlayerCharacter>();
-            mage.PersistentData.PrefabPath = mage.PersistentData.DisplayName = path;
-            mage.PresetEquipment.AddRange(equipment.Select(Resources.Load<InventoryItem>));
-            return body;
-        });
-        var recruit = Object.Instantiate(Resources.Load<PlayerCharacter>(path));
-        recruit.transform.position = Level.ActivePlayer.GetRealPosition();
-        recruit.transform.rotation = Level.ActivePlayer.GetRealRotation();
-        recruit.PersistentData.GroupNumber = Level.ActivePlayer.PersistentData.GroupNumber;
-        recruit.OnEnable();
-        EngineHost.Frames(3);
-        return recruit;
-    }
-
     // A drag as Inventory.ManualUpdate reads it: pressed on one point, moved past the threshold, released on the other.
     static void Drag(Vector2 from, Vector2 to)
     {

@@ -147,8 +147,6 @@ public class PurchaseTests : GameTest
     [Fact]
     public void IntroShowsTheSubtitlesOfItsSrtAtTheirTimes()
     {
-        // The intro's voiceover (the subtitles follow its time), as long as the stand-in video.
-        EngineHost.RegisterResource("intro_en_male", () => new AudioClip { length = 5f });
         var menu = Scenes.Start();
         menu.ChooseDifficulty();
         menu.NewGame(1);

@@ -7,14 +7,14 @@ public class StoryTests : GameTest
 {
     static LevelData Level => LevelDataDependent.LevelData;
 
-    // The innkeeper stands on the square in front of the Crypt's entry: walking into him starts the talk.
-    static void Innkeeper(Transform root)
+    // The innkeeper (or another speaker) stands on the square in front of the Crypt's entry: walking into him starts the talk.
+    static void Innkeeper(Transform root, string dialogueName = "InnkeeperIn", string speakerName = "speaker_inkeeper")
     {
-        var body = new GameObject("innkeeper", typeof(BoxCollider));
+        var body = new GameObject(speakerName, typeof(BoxCollider));
         body.transform.SetParent(Scenes.Block(root, 0, 10, 11), false);
         var dialogue = body.AddComponent<Dialogue>();
-        dialogue.DialogueName = "InnkeeperIn";
-        dialogue.Speaker1Name = "speaker_inkeeper";
+        dialogue.DialogueName = dialogueName;
+        dialogue.Speaker1Name = speakerName;
         dialogue.WalkThrough = false;
     }
 
@@ -70,6 +70,22 @@ public class StoryTests : GameTest
         foreach (var line in new[] { "Welcome to my inn", "Here are 50 gold, I will stay.", "You gave away 50 gold.", "Take this old map too", "Your room is ready." })
             Assert.Contains(line, shown);
         Assert.Equal(30, Level.Money);
+        Assert.Empty(EngineHost.Errors);
+    }
+
+    [Fact]
+    public void AddcharInATalkBringsTheCompanionIntoTheActivePlayersGroup()
+    {
+        EngineHost.RegisterResource("Glenead/Glenead", () => new TextAsset("[" +
+            "{\"RowId\":\"row002\",\"Anchor\":\"\",\"Command\":\"#npc\",\"Variable1\":\"\",\"Variable2\":\"\",\"Variable3\":\"\",\"TextKey\":\"gen_glenead_row002\"}," +
+            "{\"RowId\":\"row003\",\"Anchor\":\"\",\"Command\":\"#addchar\",\"Variable1\":\"player_female_glenead\",\"Variable2\":\"\",\"Variable3\":\"\",\"TextKey\":\"\"}]"));
+        Scenes.LevelExtras = (level, root) => Innkeeper(root, "Glenead", "speaker_glenead");
+        var hero = Scenes.StartLevel();
+        Talk();
+        var glenead = Assert.Single(Level.Players, p => p.PersistentData.PrefabPath == "player_female_glenead");
+        Assert.Equal(hero.PersistentData.GroupNumber, glenead.PersistentData.GroupNumber);
+        Assert.Equal(hero.GetRealPosition(), glenead.GetRealPosition());
+        Assert.Contains(string.Format(Level.GetText("dialogue_new_member"), Level.GetText("player_female_glenead")), Shown());
         Assert.Empty(EngineHost.Errors);
     }
 
