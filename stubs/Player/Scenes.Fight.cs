@@ -1,6 +1,6 @@
 // Stand-in for the Unity player: the fight part of the level's tools set (the spells controller naming every maneuver, spell and
-// melody, the maneuver animators under the group, the HUD's fight buttons) and the fight prefabs the scripts load: the attacks with
-// the buffs, projectiles and effects they hold, gui_enemy_blood, and the enemies (each with its animator controller).
+// melody, the maneuver animators under the group, the HUD's fight buttons and siege texts) and the fight prefabs the scripts load:
+// the attacks with the buffs, projectiles and effects they hold, gui_enemy_blood, and the enemies (each with its animator controller).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -109,6 +109,12 @@ public static partial class Scenes
         FightButton("StandardSpeed", hud, ResizeAndAlignButton.ButtonVisibility.FastEnemyTurnOnly, 0, null, () => levelData.StandardSpeed(true));
         FightButton("PassAllTurns", hud.Find("ContainedButtons"), ResizeAndAlignButton.ButtonVisibility.PassAllTurnsConfirmation, 0, null, levelData.PassAllTurns)
             .GetComponent<ResizeAndAlignButton>().Alignment = ResizeAndAlignButton.ButtonAlignment.Contained;
+
+        // The siege's texts (a level's Siege finds them and shows them while it runs).
+        var siege = Ui("SiegeCanvas", hud);
+        siege.gameObject.AddComponent<SiegeHudResize>();
+        Txt("VillagersLeft", siege, "");
+        Txt("RoundsUntilNextWave", siege, "");
     }
 
     static GameObject FightButton(string name, Transform parent, ResizeAndAlignButton.ButtonVisibility visibility, int order, string text, UnityEngine.Events.UnityAction onClick) =>
@@ -257,12 +263,17 @@ public static partial class Scenes
         enemy.MaxAttack = int.Parse(values[4]);
         enemy.Turns = int.Parse(values[5]);
         enemy.ExperienceDrop = int.Parse(values[6]);
+        if (enemy is Villager)
+            enemy.PersistentData.Friendly = true; // the villagers a siege spawns are on the party's side
         if (enemy is WildMageBlock)
             enemy.AttackDistance = 3; // casts onto its target's square from afar
         if (enemy is LavaWorm worm)
         {
             var dirt = new GameObject(path + "_dirt");
-            dirt.AddComponent<Animator>().runtimeAnimatorController = Controller(path + "_dirt", type);
+            var controller = Controller(path + "_dirt", type); // the worm's states without their events: the dirt has no script to receive them
+            foreach (var state in controller.States)
+                state.Events = new AnimationEvent[0];
+            dirt.AddComponent<Animator>().runtimeAnimatorController = controller;
             worm.DirtPrefab = dirt.AddComponent<SmoothTools>();
             EngineHost.RegisterPrefab(dirt.name, dirt);
         }

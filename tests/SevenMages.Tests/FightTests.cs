@@ -611,6 +611,7 @@ public class FightTests : GameTest
         Assert.Equal(Animator.StringToHash("Base Layer.CrawlOut"), dirt.GetCurrentAnimatorStateInfo(0).fullPathHash);
         Until(() => player.GetHealth() < health);
         Assert.True(worm.IsGroundBound);
+        Assert.Empty(EngineHost.Errors);
     }
 
     [Fact]

@@ -64,14 +64,9 @@ public class HazardTests : GameTest
         return Resources.Load<GameObject>(path);
     }
 
-    // The village siege that switches the wave's hazards on, started at the given wave; its texts sit in the HUD.
+    // The village siege that switches the wave's hazards on, started at the given wave.
     static Siege Siege(Transform root, int wave)
     {
-        var canvas = new GameObject("SiegeCanvas", typeof(RectTransform));
-        canvas.transform.SetParent(GameObject.Find("HudCanvas").transform, false);
-        canvas.AddComponent<SiegeHudResize>();
-        foreach (var name in new[] { "VillagersLeft", "RoundsUntilNextWave" })
-            new GameObject(name, typeof(RectTransform), typeof(UnityEngine.UI.Text)).transform.SetParent(canvas.transform, false);
         var siege = Put<Siege>(root, 12, 12);
         siege.StartingWave = wave;
         siege.SpawnVillagersAtStart = false;

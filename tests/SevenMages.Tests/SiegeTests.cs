@@ -7,18 +7,6 @@ public class SiegeTests : GameTest
 {
     static LevelData Ld => LevelDataDependent.LevelData;
 
-    // A body the spawn points send, as its prefab holds it: an animated enemy of 10 health.
-    static void Body<T>(string path, bool friendly) where T : Enemy => EngineHost.RegisterPrefab(path, () =>
-    {
-        var body = new GameObject(path);
-        body.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { name = path };
-        var enemy = body.AddComponent<T>();
-        enemy.PersistentData.PrefabPath = path;
-        enemy.PersistentData.Friendly = friendly;
-        enemy.PersistentData.Health = enemy.PersistentData.MaxHealth = 10;
-        return body;
-    });
-
     static T Put<T>(Transform root, string name, int x, int z) where T : Component
     {
         var go = new GameObject(name);
@@ -36,18 +24,12 @@ public class SiegeTests : GameTest
     }
 
     // The village: two villagers (two needed), a raider in each of two waves with two rounds between them, a mana-drain crystal
-    // for the second wave, an exit, the elder whose talk starts the siege (or it starts by itself), his thanks at the end, the HUD's siege canvas.
+    // for the second wave, an exit, the elder whose talk starts the siege (or it starts by itself), his thanks at the end.
     static PlayerCharacter Village(bool startsByItself)
     {
-        Body<Villager>("villager", true);
-        Body<Enemy>("raider", false);
         Scenes.LevelExtras = (level, root) =>
         {
-            var canvas = new GameObject("SiegeCanvas", typeof(RectTransform), typeof(SiegeHudResize)).transform;
-            canvas.SetParent(GameObject.Find("HudCanvas").transform, false);
-            foreach (var name in new[] { "VillagersLeft", "RoundsUntilNextWave" })
-                new GameObject(name, typeof(RectTransform), typeof(Text)).transform.SetParent(canvas, false);
-            foreach (var (prefab, wave, z) in new[] { ("villager", 1, 10), ("villager", 1, 11), ("raider", 1, 13), ("raider", 2, 13) })
+            foreach (var (prefab, wave, z) in new[] { ("npc_gnom", 1, 10), ("npc_gnom", 1, 11), ("npc_undead", 1, 13), ("npc_undead", 2, 13) })
             {
                 var point = Put<VillageSpawnPoint>(root, prefab + wave, 12, z);
                 point.EnemyPrefab = Resources.Load<Enemy>(prefab);
@@ -101,6 +83,7 @@ public class SiegeTests : GameTest
         Assert.StartsWith("2 ", Hud(siege.VillagersLeftText));
 
         Hit(Raider(), player);
+        Assert.All(Ld.Enemies.OfType<Villager>(), villager => Assert.True(villager.IsFriendly(player)));
         Assert.StartsWith("2 ", Hud(siege.RoundsUntilNextWaveText));
         Step(1);
         Assert.StartsWith("1 ", Hud(siege.RoundsUntilNextWaveText));
