@@ -75,6 +75,12 @@ public static class Program
             case "tap":
                 Act(all.Trim('"'), go =>
                 {
+                    // A HUD element is held down for a frame, as a finger rests on it.
+                    if (go.transform is RectTransform)
+                    {
+                        Click(go, 1);
+                        return;
+                    }
                     // The pointer over the level's background, not over the HUD, as a person taps the world.
                     var point = ScreenPoint(go);
                     var background = GameObject.Find("HudCanvas/Background");
@@ -126,11 +132,12 @@ public static class Program
 
     static PointerEventData Pointer(GameObject go) => new PointerEventData(EventSystem.current) { position = ScreenPoint(go), button = PointerEventData.InputButton.Left };
 
-    // A press and release on the object, as the event system routes them to its handlers (or its parents').
-    public static void Click(GameObject go)
+    // A press and release on the object, as the event system routes them to its handlers (or its parents'); the press held for the frames given.
+    public static void Click(GameObject go, int held = 0)
     {
         var data = Pointer(go);
         ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
+        EngineHost.Frames(held);
         ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerUpHandler);
         ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerClickHandler);
     }

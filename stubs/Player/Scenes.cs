@@ -231,7 +231,7 @@ public static partial class Scenes
         eye.AddComponent<FovAnimator>();
         eye.AddComponent<DollyZoom>();
         Obj("Effect", eye.transform);
-        group.AddComponent<GroupControls>();
+        var controls = group.AddComponent<GroupControls>();
 
         var hud = Canvas("HudCanvas", tools);
         hud.gameObject.AddComponent<Image>().color = Color.black;
@@ -250,7 +250,15 @@ public static partial class Scenes
         Smooth(highlight);
         highlight.AddComponent<ButtonHighlight>();
         Ui("ContainedButtons", hud);
-        Ui("ControlArrows", hud).gameObject.AddComponent<GridLayoutGroup>();
+        var arrows = Ui("ControlArrows", hud);
+        arrows.gameObject.AddComponent<GridLayoutGroup>();
+        // The arrows in the grid's order (turn left, forward, turn right / strafe left, back, strafe right): a press keeps the party going, a release stops it.
+        Press(Img("TurnLeft", arrows).gameObject, () => controls.TurnLeft(true), controls.CancelLeftTurn);
+        Press(Img("GoForward", arrows).gameObject, () => controls.GoForward(true), controls.CancelForward);
+        Press(Img("TurnRight", arrows).gameObject, () => controls.TurnRight(true), controls.CancelRightTurn);
+        Press(Img("StrafeLeft", arrows).gameObject, () => controls.StrafeLeft(true), controls.CancelLeftStrafe);
+        Press(Img("GoBack", arrows).gameObject, () => controls.GoBack(true), controls.CancelBack);
+        Press(Img("StrafeRight", arrows).gameObject, () => controls.StrafeRight(true), controls.CancelRightStrafe);
         Img("Symbol", Ui("RightHandButton", hud));
         Img("Symbol", Ui("LeftHandButton", hud));
         Btn("MenuButton", hud, null, levelData.ShowMenu);

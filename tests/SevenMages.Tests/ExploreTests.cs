@@ -48,6 +48,23 @@ public class ExploreTests : GameTest, IDisposable
     }
 
     [Fact]
+    public void ArrowsChosenInTheSettingsMoveAndTurnThePartyAStepATap()
+    {
+        Start();
+        Click("MenuButton");
+        Click("Buttons/Settings");
+        Click("ArrowsToggle");
+        Click("CloseButton");
+        Tap("ControlArrows/GoForward");
+        Assert.Equal(new Vector2(10, 11), Square);
+        Tap("ControlArrows/TurnRight");
+        Assert.Equal(90f, Group.transform.eulerAngles.y, 1);
+        Tap("ControlArrows/StrafeRight");
+        Assert.Equal(new Vector2(10, 10), Square);
+        Assert.Empty(EngineHost.Errors);
+    }
+
+    [Fact]
     public void LeanLooksDownAndBack()
     {
         Start();
@@ -65,6 +82,8 @@ public class ExploreTests : GameTest, IDisposable
     static void Pointer<T>(GameObject go, ExecuteEvents.EventFunction<T> handler) where T : IEventSystemHandler =>
         ExecuteEvents.ExecuteHierarchy(go, new PointerEventData(EventSystem.current) { position = go.transform.position }, handler);
     static void Click(string name) { Program.Click(GameObject.Find(name)); EngineHost.Frames(5); }
+    // A HUD element tapped: held down for a frame, as a finger rests on it.
+    static void Tap(string name) { Program.Click(GameObject.Find(name), 1); EngineHost.Frames(30); }
     static MapSquare MapSquareAt(int x, int z) => Level.Map.SquaresCanvas.GetComponentsInChildren<MapSquare>().Single(s => s.AssignedBlock.GridX == x && s.AssignedBlock.GridZ == z);
 
     // The group draggable dropped on a map square or a world sector.
