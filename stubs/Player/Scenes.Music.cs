@@ -10,7 +10,10 @@ public static partial class Scenes
     {
         RegisterMusicPrefabs(tools.Find("SpellsController").GetComponent<SpellsController>());
         var hud = tools.Find("HudCanvas");
-        FightButton(Btn("KeepPlaying", hud, null, null).gameObject, ResizeAndAlignButton.ButtonVisibility.ActiveFightingMusicianOnly, 2, "button_keep_playing").AddComponent<KeepPlayingButton>();
+        // A tap keeps the melody, a long press asks to keep all: its pointer events go to the button, as EndTurn's do.
+        var keep = Img("KeepPlaying", hud).gameObject.AddComponent<KeepPlayingButton>();
+        Press(keep.gameObject, keep.PointerDown, keep.PointerUp);
+        FightButton(keep.gameObject, ResizeAndAlignButton.ButtonVisibility.ActiveFightingMusicianOnly, 2, "button_keep_playing");
         FightButton("KeepPlayingAll", hud.Find("ContainedButtons"), ResizeAndAlignButton.ButtonVisibility.KeepPlayingConfirmation, 0, null, levelData.KeepPlayingAll)
             .GetComponent<ResizeAndAlignButton>().Alignment = ResizeAndAlignButton.ButtonAlignment.Contained;
         FightButton("PauseMusic", hud, ResizeAndAlignButton.ButtonVisibility.CanPauseMusic, 0, null, levelData.PauseOrResumeMusic);

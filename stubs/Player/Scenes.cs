@@ -367,11 +367,12 @@ public static partial class Scenes
             Img("Drop", portrait);
             Img("Health", area);
             Img("Energy", area);
-            Ui("StopMusic", area);
+            var stopMusic = Img("StopMusic", area).gameObject.AddComponent<Button>();
             var sliderControl = slider.gameObject.AddComponent<Slider>();
             var hud = slider.gameObject.AddComponent<HUD>();
             sliderControl.onValueChanged.AddListener(value => hud.UpdatePlayer());
             Press(portrait.gameObject, hud.PointerDown, hud.PointerUp);
+            stopMusic.onClick.AddListener(hud.StopAssignedPlayerMusic);
             hud.BasicFrame = Spr("gui_portrait_frame");
             hud.FocusedFrame = Spr("gui_portrait_frame_focused");
             return slider.gameObject;

@@ -12,7 +12,7 @@ public class MusicTests : GameTest
 
     static void Click(string name) { Program.Click(GameObject.Find(name)); EngineHost.Frame(); }
 
-    static void Tap(Component button) { button.SendMessage("PointerDown"); button.SendMessage("PointerUp"); EngineHost.Frame(); }
+    static void Tap(Component button) { Program.Click(button.gameObject); EngineHost.Frame(); }
 
     static PlayerCharacter Start(Action<Transform> extras = null)
     {
@@ -79,8 +79,7 @@ public class MusicTests : GameTest
         music = Level.GetMusicPlayerOfCharacter(player);
         Assert.True(music.FadeVolume.AudioSource.isPlaying);
         Assert.Equal(energy - 36, player.GetEnergy());
-        player.Hud.SendMessage("StopAssignedPlayerMusic");
-        EngineHost.Frame();
+        Click("StopMusic");
         Assert.False(music);
         Assert.Empty(Level.MusicPlayers);
         Assert.Empty(EngineHost.Errors);
@@ -112,8 +111,7 @@ public class MusicTests : GameTest
         Assert.Equal(energy - Cost(music), player.GetEnergy());
         Assert.False(music.PersistentData.WillStop);
         Until(() => PlayersTurn(player) && music.PersistentData.WillStop);
-        keep.SendMessage("PointerDown");
-        EngineHost.Frames(30);
+        Program.Click(keep.gameObject, 30); // held: the long press
         Assert.True(Level.ConfirmingKeepPlayingAll);
         Click("KeepPlayingAll");
         Assert.Equal(energy - 2 * Cost(music), player.GetEnergy());
@@ -239,7 +237,7 @@ public class MusicTests : GameTest
         var player = Start();
         Play(player, "music_protection");
         Assert.False(Level.FightOrderText.gameObject.activeSelf);
-        player.Hud.SendMessage("StopAssignedPlayerMusic");
+        Click("StopMusic");
         Play(player, "music_fight_order");
         Assert.True(Level.FightOrderText.gameObject.activeSelf);
         Assert.Empty(EngineHost.Errors);
