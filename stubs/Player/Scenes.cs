@@ -262,7 +262,6 @@ public static partial class Scenes
         Img("Symbol", Ui("RightHandButton", hud));
         Img("Symbol", Ui("LeftHandButton", hud));
         Btn("MenuButton", hud, null, levelData.ShowMenu);
-        Btn("CloseButton", hud, null, levelData.CloseAll);
         Btn("ResumeMusic", hud, null, levelData.ResumeMusic);
         var money = Ui("MoneyBox", hud);
         Full(Img("Icon", money));
@@ -274,6 +273,8 @@ public static partial class Scenes
         var flash = Fading(Img("FlashMessageFrame", top));
         flash.SyncedItems.Add(Fading(Txt("Text", flash.transform, "")));
         Full(Txt("Text", Full(Img("AutoSaveIndicator", top)).rectTransform, ""));
+        // The overlays' close button, drawn over them: the HUD is off while the main menu's settings or credits show after a close.
+        Btn("CloseButton", top, null, levelData.CloseAll);
 
         var background = Canvas("BackgroundCanvas", tools);
         foreach (var side in new[] { "Left", "Right", "Top", "Bottom" })

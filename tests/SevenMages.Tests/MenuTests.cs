@@ -82,6 +82,8 @@ public class MenuTests : GameTest
     public void CreditsScrollUntilInterruptedAndHideWhenClosedOrAtTheirEnd()
     {
         Scenes.Start();
+        Click("Settings");
+        Click("CloseButton"); // a visit to the settings first: the HUD is off when the credits show
         Click("Credits");
         Assert.True(Shown("Seven Mages") && Shown("Thank you for playing!"));
         var content = (RectTransform)GameObject.Find("Scroller/Content").transform;
