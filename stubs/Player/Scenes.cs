@@ -232,7 +232,7 @@ public static partial class Scenes
         eye.AddComponent<FovAnimator>();
         eye.AddComponent<DollyZoom>();
         Obj("Effect", eye.transform);
-        group.AddComponent<GroupControls>();
+        var controls = group.AddComponent<GroupControls>();
 
         var hud = Canvas("HudCanvas", tools);
         hud.gameObject.AddComponent<Image>().color = Color.black;
@@ -251,11 +251,18 @@ public static partial class Scenes
         Smooth(highlight);
         highlight.AddComponent<ButtonHighlight>();
         Ui("ContainedButtons", hud);
-        Ui("ControlArrows", hud).gameObject.AddComponent<GridLayoutGroup>();
+        var arrows = Ui("ControlArrows", hud);
+        arrows.gameObject.AddComponent<GridLayoutGroup>();
+        // The arrows in the grid's order (turn left, forward, turn right / strafe left, back, strafe right): a press keeps the party going, a release stops it.
+        Press(Img("TurnLeft", arrows).gameObject, () => controls.TurnLeft(true), controls.CancelLeftTurn);
+        Press(Img("GoForward", arrows).gameObject, () => controls.GoForward(true), controls.CancelForward);
+        Press(Img("TurnRight", arrows).gameObject, () => controls.TurnRight(true), controls.CancelRightTurn);
+        Press(Img("StrafeLeft", arrows).gameObject, () => controls.StrafeLeft(true), controls.CancelLeftStrafe);
+        Press(Img("GoBack", arrows).gameObject, () => controls.GoBack(true), controls.CancelBack);
+        Press(Img("StrafeRight", arrows).gameObject, () => controls.StrafeRight(true), controls.CancelRightStrafe);
         Img("Symbol", Ui("RightHandButton", hud));
         Img("Symbol", Ui("LeftHandButton", hud));
         Btn("MenuButton", hud, null, levelData.ShowMenu);
-        Btn("CloseButton", hud, null, levelData.CloseAll);
         Btn("ResumeMusic", hud, null, levelData.ResumeMusic);
         var money = Ui("MoneyBox", hud);
         Full(Img("Icon", money));
@@ -267,6 +274,8 @@ public static partial class Scenes
         var flash = Fading(Img("FlashMessageFrame", top));
         flash.SyncedItems.Add(Fading(Txt("Text", flash.transform, "")));
         Full(Txt("Text", Full(Img("AutoSaveIndicator", top)).rectTransform, ""));
+        // The overlays' close button, drawn over them: the HUD is off while the main menu's settings or credits show after a close.
+        Btn("CloseButton", top, null, levelData.CloseAll);
 
         var background = Canvas("BackgroundCanvas", tools);
         foreach (var side in new[] { "Left", "Right", "Top", "Bottom" })
@@ -360,11 +369,12 @@ public static partial class Scenes
             Img("Drop", portrait);
             Img("Health", area);
             Img("Energy", area);
-            Ui("StopMusic", area);
+            var stopMusic = Img("StopMusic", area).gameObject.AddComponent<Button>();
             var sliderControl = slider.gameObject.AddComponent<Slider>();
             var hud = slider.gameObject.AddComponent<HUD>();
             sliderControl.onValueChanged.AddListener(value => hud.UpdatePlayer());
             Press(portrait.gameObject, hud.PointerDown, hud.PointerUp);
+            stopMusic.onClick.AddListener(hud.StopAssignedPlayerMusic);
             hud.BasicFrame = Spr("gui_portrait_frame");
             hud.FocusedFrame = Spr("gui_portrait_frame_focused");
             return slider.gameObject;
