@@ -380,7 +380,11 @@ public class InventoryTests : GameTest
     public void AMerchantSellsAndBuysAtCharismaPricesWithConfirmationAndPagesAndKeepsItsStock()
     {
         Merchant merchant = null;
-        var player = Start(root => merchant = PlaceMerchant(root));
+        var player = Start(root =>
+        {
+            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1); // the bread's stock, rolled as the merchant wakes: two for the two purchases
+            merchant = PlaceMerchant(root);
+        });
         player.PersistentData.Charisma = 10;
         Level.Money = 60;
         Tap(Program.ScreenPoint(merchant.gameObject));
