@@ -419,7 +419,8 @@ public class ClickableTests : GameTest
         });
         var before = Level.Money;
         var label = money.GetComponentInChildren<UnityEngine.UI.Text>();
-        Assert.Equal(string.Format(Level.GetText("money_template"), 50), label.text);
+        Assert.Equal(string.Format(RowText("money_template"), 50), label.text);
+        Assert.Contains("50", label.text);
         Tap(money);
         Assert.Equal(before + 50, Level.Money);
         Assert.False(money);

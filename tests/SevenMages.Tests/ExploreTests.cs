@@ -167,7 +167,7 @@ public class ExploreTests : GameTest, IDisposable
         Key(KeyCode.S);
         Button("Map");
         Drop(MapSquareAt(11, 11).gameObject);
-        Assert.Equal(Level.GetText("map_block_not_visited"), Level.ToastText.text);
+        Assert.Equal(RowText("map_block_not_visited"), Level.ToastText.text);
         Drop(MapSquareAt(10, 11).gameObject);
         Assert.False(Level.MapShown);
         Assert.Equal(new Vector2(10, 11), Square);
@@ -743,7 +743,7 @@ public class ExploreTests : GameTest, IDisposable
         Button("Map");
         Click("Switch");
         Drop(Level.Map.WorldCanvas.Find(Town).GetComponent<MapWorldSector>().ChildButton.gameObject, 1);
-        Assert.Equal(Level.GetText("map_regroup"), Level.ToastText.text);
+        Assert.Equal(RowText("map_regroup"), Level.ToastText.text);
         Assert.False(GlobalData.Instance.IsTransfering);
     }
 

@@ -505,6 +505,10 @@ public class FightTests : GameTest
         enemy.SetScheduledDamage(player, 5);
         enemy.HandleScheduledDamage();
         Assert.Equal(15f / 20f, stats.Find("Level3/Health").GetComponent<Image>().fillAmount);
+        var lifes = stats.Find("Level3/Lifes").GetComponent<Text>().text;
+        Assert.Equal(string.Format(RowText("enemy_lifes_template"), 15, 20), lifes);
+        Assert.True(lifes.Contains("15") && lifes.Contains("20"), lifes);
+        Assert.Equal(string.Format(RowText("enemy_resistance_template"), Level.GetText("none")), stats.Find("Level3/Resistance").GetComponent<Text>().text);
     }
 
     [Fact]

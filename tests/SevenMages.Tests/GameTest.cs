@@ -27,6 +27,14 @@ public abstract class GameTest : IDisposable
         return mage;
     }
 
+    // The text of a key's row in the sheet: a key without a row would be shown as the key itself.
+    protected static string RowText(string key)
+    {
+        var text = LevelDataDependent.LevelData.GetText(key);
+        Assert.NotEqual(key, text);
+        return text;
+    }
+
     public void Dispose()
     {
         EngineHost.ResetAll();

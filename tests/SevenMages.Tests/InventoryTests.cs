@@ -180,6 +180,8 @@ public class InventoryTests : GameTest
         Drag(Cell(0, 0), Body());
         Assert.False(halberd.PersistentData.Equipped);
         Assert.Same(halberd, Bag.GetItemByCell(0, 0));
+        Drag(Cell(0, 0), Cell(0, 0)); // a tap selects it: its info says why it is refused
+        Assert.Equal("Attack: 5-9 (Strength: 12)", GameObject.Find("InfoPanel/Characteristics").GetComponent<Text>().text);
         Click("CharacterOverlay/ToggleOverlaysButton");
         Assert.False(armor.InventoryIconInstance.gameObject.activeSelf);
         Assert.True(backpack.InventoryIconInstance.gameObject.activeSelf);
@@ -239,7 +241,7 @@ public class InventoryTests : GameTest
         Assert.DoesNotContain("fire_ignition", Level.LearnedSpells);
         Drag(Cell(0, 0), Body());
         Assert.Contains("fire_ignition", Level.LearnedSpells);
-        Assert.Contains(Level.GetText("fire_ignition"), Level.ToastText.text);
+        Assert.Contains(RowText("fire_ignition"), Level.ToastText.text);
         Assert.False(rune);
         AssertNoErrors();
     }
@@ -499,6 +501,7 @@ public class InventoryTests : GameTest
         var talents = player.PersistentData.Talents;
         player.AddExperience(60);
         Assert.Equal(2, player.PersistentData.Level);
+        Assert.Equal(RowText("level_up"), Level.ToastText.text);
         Assert.Equal(talents + 5, player.PersistentData.Talents);
         int strength = player.GetStrength(), speed = player.GetSpeed(), magic = player.GetMagic(), charisma = player.GetCharisma();
         int health = player.GetMaxHealth();

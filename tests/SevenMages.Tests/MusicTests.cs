@@ -146,7 +146,7 @@ public class MusicTests : GameTest
         Level.LearnedSpells.Add("music_protection");
         var text = new BookArticle { SpellDisplayName = "music_protection", DescriptionKey = "music_protection" };
         text.LoadSpell(Level);
-        Assert.EndsWith(Level.GetText("instruments") + ": " + Level.GetText("instrument_string"), text.GetText(Level));
+        Assert.EndsWith(RowText("instruments") + ": " + RowText("instrument_string"), text.GetText(Level));
         Assert.Empty(EngineHost.Errors);
     }
 

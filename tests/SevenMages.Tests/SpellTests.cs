@@ -161,7 +161,7 @@ public class SpellTests : GameTest
         Cast<WebTrapSpell>(Attack.ElementType.Earth);
         Square(10, 11);
         EngineHost.Frames(5);
-        Assert.Equal(Level.GetText("dialogue_spell_failed"), Level.ToastText.text);
+        Assert.Equal(RowText("dialogue_spell_failed"), Level.ToastText.text);
         Assert.Empty(Level.Buffs);
 
         EngineHost.Frames(120);
