@@ -28,7 +28,7 @@ public class BuffTests : GameTest
         Enemy enemy = null;
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1); // the player opens the fight
+            Seed(); // the player opens the fight
             enemy = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
         };
         var player = Scenes.StartLevel();

@@ -18,6 +18,9 @@ public abstract class GameTest : IDisposable
         Scenes.LevelExtras = null;
     }
 
+    // The level's dice (LevelData.URand), seeded as the level is built: the same rolls each run (the party moves first in a fight).
+    protected static void Seed() => GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+
     // A party member in the next group, on a square of the Crypt.
     protected static PlayerCharacter Recruit(PlayerCharacter player, int x, int z)
     {
@@ -40,6 +43,14 @@ public abstract class GameTest : IDisposable
         recruit.OnEnable();
         EngineHost.Frames(3);
         return recruit;
+    }
+
+    // The text of a key's row in the sheet: a key without a row would be shown as the key itself.
+    protected static string RowText(string key)
+    {
+        var text = LevelDataDependent.LevelData.GetText(key);
+        Assert.NotEqual(key, text);
+        return text;
     }
 
     public void Dispose()

@@ -158,6 +158,8 @@ public class InventoryTests : GameTest
         Drag(Cell(0, 0), Body());
         Assert.False(halberd.PersistentData.Equipped);
         Assert.Same(halberd, Bag.GetItemByCell(0, 0));
+        Drag(Cell(0, 0), Cell(0, 0)); // a tap selects it: its info says why it is refused
+        Assert.Equal("Attack: 5-9 (Strength: 12)", GameObject.Find("InfoPanel/Characteristics").GetComponent<Text>().text);
         Click("CharacterOverlay/ToggleOverlaysButton");
         Assert.False(armor.InventoryIconInstance.gameObject.activeSelf);
         Assert.True(backpack.InventoryIconInstance.gameObject.activeSelf);
@@ -217,7 +219,7 @@ public class InventoryTests : GameTest
         Assert.DoesNotContain("fire_ignition", Level.LearnedSpells);
         Drag(Cell(0, 0), Body());
         Assert.Contains("fire_ignition", Level.LearnedSpells);
-        Assert.Contains(Level.GetText("fire_ignition"), Level.ToastText.text);
+        Assert.Contains(RowText("fire_ignition"), Level.ToastText.text);
         Assert.False(rune);
         AssertNoErrors();
     }
@@ -360,7 +362,7 @@ public class InventoryTests : GameTest
         Merchant merchant = null;
         var player = Start(root =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1); // the bread's stock, rolled as the merchant wakes: two for the two purchases
+            Seed(); // the bread's stock, rolled as the merchant wakes: two for the two purchases
             merchant = PlaceMerchant(root);
         });
         player.PersistentData.Charisma = 10;
@@ -481,6 +483,7 @@ public class InventoryTests : GameTest
         var talents = player.PersistentData.Talents;
         player.AddExperience(60);
         Assert.Equal(2, player.PersistentData.Level);
+        Assert.Equal(RowText("level_up"), Level.ToastText.text);
         Assert.Equal(talents + 5, player.PersistentData.Talents);
         int strength = player.GetStrength(), speed = player.GetSpeed(), magic = player.GetMagic(), charisma = player.GetCharisma();
         int health = player.GetMaxHealth();

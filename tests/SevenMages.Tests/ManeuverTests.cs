@@ -25,7 +25,7 @@ public class ManeuverTests : GameTest
         var enemies = new Enemy[squares.Length];
         Scenes.LevelExtras = (level, root) =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Seed();
             for (var x = 7; x <= 14; x++) Scenes.Block(root, 0, x, 10);
             for (var z = 7; z <= 14; z++) Scenes.Block(root, 0, 10, z);
             for (var i = 0; i < squares.Length; i++)

@@ -99,7 +99,7 @@ public class MusicTests : GameTest
     {
         var player = Start(root =>
         {
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1); // the player opens the fight
+            Seed(); // the player opens the fight
             Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
         });
         Until(() => PlayersTurn(player));
@@ -144,7 +144,7 @@ public class MusicTests : GameTest
         Level.LearnedSpells.Add("music_protection");
         var text = new BookArticle { SpellDisplayName = "music_protection", DescriptionKey = "music_protection" };
         text.LoadSpell(Level);
-        Assert.EndsWith(Level.GetText("instruments") + ": " + Level.GetText("instrument_string"), text.GetText(Level));
+        Assert.EndsWith(RowText("instruments") + ": " + RowText("instrument_string"), text.GetText(Level));
         Assert.Empty(EngineHost.Errors);
     }
 

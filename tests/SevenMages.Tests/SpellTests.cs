@@ -35,7 +35,7 @@ public class SpellTests : GameTest
         Scenes.LevelExtras = (level, root) =>
         {
             extras?.Invoke(root);
-            GameObject.Find("LevelData").GetComponent<LevelData>().URand = new UnityRandom(1);
+            Seed();
             Scenes.Block(root, 0, 10, 12);
             placed = Scenes.Enemy<Enemy>(Scenes.Block(root, 0, 10, 11), "npc_undead", 180);
             placed.PersistentData.Health = placed.PersistentData.MaxHealth = 200;
@@ -161,7 +161,7 @@ public class SpellTests : GameTest
         Cast<WebTrapSpell>(Attack.ElementType.Earth);
         Square(10, 11);
         EngineHost.Frames(5);
-        Assert.Equal(Level.GetText("dialogue_spell_failed"), Level.ToastText.text);
+        Assert.Equal(RowText("dialogue_spell_failed"), Level.ToastText.text);
         Assert.Empty(Level.Buffs);
 
         EngineHost.Frames(120);

@@ -85,7 +85,7 @@ public class StoryTests : GameTest
         var glenead = Assert.Single(Level.Players, p => p.PersistentData.PrefabPath == "player_female_glenead");
         Assert.Equal(hero.PersistentData.GroupNumber, glenead.PersistentData.GroupNumber);
         Assert.Equal(hero.GetRealPosition(), glenead.GetRealPosition());
-        Assert.Contains(string.Format(Level.GetText("dialogue_new_member"), Level.GetText("player_female_glenead")), Shown());
+        Assert.Contains(string.Format(RowText("dialogue_new_member"), RowText("player_female_glenead")), Shown());
         Assert.Empty(EngineHost.Errors);
     }
 
