@@ -161,7 +161,7 @@ public class SmoothToolsUi : LevelDataDependent
         }
         if (AnimatePosition)
         {
-            float animSpeed = Time.deltaTime / Time.timeScale / (AnimationSpeed / MovementSpeedCoefficient) / (100.0f / Screen.height);
+            float animSpeed = Time.unscaledDeltaTime / (AnimationSpeed / MovementSpeedCoefficient) / (100.0f / Screen.height);
             if (OvershootInProgress)
             {
                 animSpeed *= 1.5f;
@@ -174,13 +174,13 @@ public class SmoothToolsUi : LevelDataDependent
         }
         if (AnimateScale)
         {
-            RectTransform.localScale = Vector3.MoveTowards(RectTransform.localScale, TargetScale, Time.deltaTime / Time.timeScale / (AnimationSpeed / ScaleSpeedCoefficient));
+            RectTransform.localScale = Vector3.MoveTowards(RectTransform.localScale, TargetScale, Time.unscaledDeltaTime / (AnimationSpeed / ScaleSpeedCoefficient));
         }
     }
 
     public void UpdateFade()
     {
-        CurrentFade = Mathf.Lerp(CurrentFade, TargetFade, Time.deltaTime / Time.timeScale / (AnimationSpeed / FadeSpeedCoefficient));
+        CurrentFade = Mathf.Lerp(CurrentFade, TargetFade, Time.unscaledDeltaTime / (AnimationSpeed / FadeSpeedCoefficient));
         if (Mathf.Abs(TargetFade - CurrentFade) < FadeThreshold)
         {
             CurrentFade = TargetFade;
@@ -329,6 +329,7 @@ public class SmoothToolsUi : LevelDataDependent
         }
         if (Mathf.Abs(RectTransform.localScale.x - targetScale.x) < ScaleThreshold)
         {
+            TargetScale = targetScale;
             return;
         }
         TargetScale = targetScale;
