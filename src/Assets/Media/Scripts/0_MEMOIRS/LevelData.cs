@@ -706,16 +706,18 @@ public partial class LevelData : MonoBehaviour {
 		if (mode == PathFindingMode.BalancedRoute) {
 			pathMap.HeuristicsFinished = false;
 			StartCoroutine(ScoreNeighboursAsync(pathMap.StartingBlock, null, pathMap, PathFindingMode.BalancedRoute, true));
-			
-			pathMap.BlockCounter = 0;
-			
-			pathMap.ExcludedBlocks.Clear();
 		} else {
 			pathMap.HeuristicsFinished = true;
 		}
 		
 		while (!pathMap.HeuristicsFinished) {
 			yield return new WaitForEndOfFrame();
+		}
+		
+		if (mode == PathFindingMode.BalancedRoute) {
+			pathMap.BlockCounter = 0;
+			
+			pathMap.ExcludedBlocks.Clear();
 		}
 		
 		StartCoroutine(ScoreNeighboursAsync(pathMap.StartingBlock, null, pathMap, mode, false));
