@@ -660,6 +660,7 @@ public class BuildingBlock : AnchoredItem
                         if (!request.ThrowingObstructions || request.WalkingObstructions || blockCharacters.Count > 4)
                         {
                             _cachedObstruction = player;
+                            _obstructionCachedForRequest = request;
                             return _cachedObstruction;
                         }
                     }
@@ -1105,6 +1106,10 @@ public class BuildingBlock : AnchoredItem
                 antiCloneInteger = 3;
                 break;
         }
+        if (WallPrefabs == null || WallPrefabs.Count == 0)
+        {
+            return null;
+        }
         int wallPrefabIndex = (gridX + gridZ + antiCloneInteger) % WallPrefabs.Count;
         GameObject wallPrefab = WallPrefabs[wallPrefabIndex];
         return wallPrefab;
@@ -1387,7 +1392,7 @@ public class BuildingBlock : AnchoredItem
             }
             if (request.AvoidDrySpots)
             {
-                if (LevelDataDependent.LevelData.IsInDrySpot(GetCenterPosition(false, null)))
+                if (LevelDataDependent.LevelData.IsInDrySpot(block.GetCenterPosition(false, null)))
                 {
                     toReturn.RemoveAt(i);
                     continue;
