@@ -318,7 +318,7 @@ public class ConfiguratorCanvas : LevelDataDependent
 	private void OnTextSubmit(string text)
 	{
 		LevelData.PlayerName = text;
-		_nameSet = true;
+		_nameSet = !string.IsNullOrEmpty(text);
 	}
 
 	// Switch to main menu canvas
