@@ -171,7 +171,8 @@ public class Bell : ClickableEnvironmentItem
         for (int i = 0; i < LevelDataDependent.LevelData.Characters.Count; i++)
         {
             Character character = LevelDataDependent.LevelData.Characters[i];
-            if ((LevelDataDependent.LevelData.GetBlockByCoordinates(character.transform.position).transform.position - transform.position).magnitude <= Radius * 2.5f) // a piece of level geometry is around 2.5 m large
+            var block = LevelDataDependent.LevelData.GetBlockByCoordinates(character.transform.position);
+            if (block != null && (block.transform.position - transform.position).magnitude <= Radius * 2.5f) // a piece of level geometry is around 2.5 m large
             {
                 character.MoveUpsideDown(Duration);
             }
