@@ -25,6 +25,6 @@ public class BloodPool : EnvironmentItem
 
     public bool IsFilled()
     {
-        return LevelDataDependent.LevelData.GetBloodChannelLevel(0) > 0;
+        return LevelDataDependent.LevelData.GetBloodChannelLevel(Group) > 0;
     }
 }
