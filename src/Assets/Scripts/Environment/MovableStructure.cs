@@ -100,10 +100,12 @@ public class MovableStructure : LevelDataDependent
         var dragDestinationTransformed = EnvironmentItem.TargetTransform.TransformPoint (dragDestination / 5f * 12.5f);
         EnvironmentItem.TargetTransform.rotation = transform.rotation;
         EnvironmentItem.SetTargetPosition (dragDestinationTransformed);
-        EnvironmentItem.ParentBlock.AllChildren.Remove (EnvironmentItem);
-        EnvironmentItem.ParentBlock.ClearCache ();
+        if (EnvironmentItem.ParentBlock) {
+            EnvironmentItem.ParentBlock.AllChildren.Remove (EnvironmentItem);
+            EnvironmentItem.ParentBlock.ClearCache ();
+        }
 
-        var targetBlock = LevelData.GetBlockByCoordinates (EnvironmentItem.ParentBlock.transform.TransformPoint (dragDestination / 5f * 12.5f));
+        var targetBlock = LevelData.GetBlockByCoordinates (EnvironmentItem.ParentBlock ? EnvironmentItem.ParentBlock.transform.TransformPoint (dragDestination / 5f * 12.5f) : dragDestinationTransformed);
         if (targetBlock) {
             EnvironmentItem.transform.SetParent (targetBlock.transform);
             EnvironmentItem.SyncParents ();
