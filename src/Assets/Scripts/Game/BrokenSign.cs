@@ -105,6 +105,10 @@ public class BrokenSign : ClickableEnvironmentItem
 		for ( int i = 0; i < ItemsToBreak.Count; i++ )
 		{
 			BreakableEnvironmentItem item = ItemsToBreak[i];
+			if ( item == null )
+			{
+				continue;
+			}
 
 			PersistentExtras.IdsToBreak.Add( item.UniqueObjectId );
 		}
