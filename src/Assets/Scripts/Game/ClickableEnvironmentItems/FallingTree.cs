@@ -75,7 +75,7 @@ public class FallingTree : ClickableEnvironmentItem
 
     IEnumerator MakeWalkableLater()
     {
-        while (Animation.isPlaying)
+        while (Animation != null && Animation.isPlaying)
         {
             yield return new WaitForEndOfFrame();
         }
