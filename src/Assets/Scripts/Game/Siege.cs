@@ -540,6 +540,11 @@ public class Siege : EnvironmentItem
         {
             PersistentSiegeExtrasData.RemainingEnemies = 0; // safety
 
+            if (PersistentSiegeExtrasData.IsPaused || PersistentSiegeExtrasData.IsFinished)
+            {
+                return;
+            }
+
             if (PersistentSiegeExtrasData.VillagersLeft > 0 && LevelData && LevelData.GetLivingPlayersCount() > 0)
             {
                 OnWaveChanged(PersistentSiegeExtrasData.CurrentWave, false);
