@@ -216,6 +216,10 @@ public class Inventory :
 		_merchantOverlay.anchoredPosition = _characterOverlay.anchoredPosition;
 		_merchantOverlay.sizeDelta = _characterOverlay.sizeDelta;
 
+		_cellSize = new Vector2(
+			InventoryBounds.width / MaxCellCountX,
+			InventoryBounds.height / MaxCellCountY);
+
 		SetPercentageBounds(ref _characterArea, OverlayBounds, 0.055f, 0.065f, 0.77f, 0.92f);
 		SetPercentageBounds(ref _fullBodyArea, _characterArea, 0.2775f, 0.395f, 0f, 0f);
 		_fullBodyArea.width = _cellSize.x;
@@ -400,10 +404,6 @@ public class Inventory :
 		_playerCellsOverlay.GetComponent<RectTransform>().anchoredPosition3D = new Vector3(0, 0, -550);
 		
 		// Other.
-		_cellSize = new Vector2(
-			InventoryBounds.width / MaxCellCountX,
-			InventoryBounds.height / MaxCellCountY);
-		
 		_cellsPadding = new Vector2(0, 0);
 
 		// Reserving two icon sizes to be shown above the icons list.
