@@ -723,6 +723,7 @@ public class InventoryItem : EnvironmentItem
             {
                 if (!OnPick(LevelData.GetBlockByCoordinates(transform.position)))
                 {
+                    LevelData.TogglePlayerColliders(true);
                     return;
                 }
 
@@ -770,16 +771,19 @@ public class InventoryItem : EnvironmentItem
                     || recentBlock == null
                     || !recentBlock.IsSafeToDrop(this))
                 {
+                    LevelData.TogglePlayerColliders(true);
                     return;
                 }
 
                 if (Vector3.Distance(LevelData.GroupControls.transform.position, hit.point) > 3.75f)
                 {
+                    LevelData.TogglePlayerColliders(true);
                     return;
                 }
 
                 if (!OnPut(recentBlock))
                 {
+                    LevelData.TogglePlayerColliders(true);
                     return;
                 }
 
