@@ -151,9 +151,7 @@ public class SwirlShots : Attack
 
         LevelDataDependent.LevelData.GroupControls.DisableUserInput = false;
 
-        if (LevelDataDependent.LevelData.CastedInFightMode)
-            LevelDataDependent.LevelData.FinishTurn();
-        else
+        if (!LevelDataDependent.LevelData.CastedInFightMode)
             LevelDataDependent.LevelData.AttackInProgress = null;
 	}
 
@@ -183,7 +181,10 @@ public class SwirlShots : Attack
             if (!_finishOnImpact)
                 return;
 
-            LevelData.FinishTurn();
+            if (LevelData.CastedInFightMode)
+                LevelData.FinishTurn();
+            else
+                LevelData.AttackInProgress = null;
         }
     }
 }
