@@ -82,7 +82,7 @@ public class Elevator : Teleport
     public override void InvokeClosedOrReturnedFrame()
     {
         // Inherit function
-        base.InvokeOpenOrMovedFrame();
+        base.InvokeClosedOrReturnedFrame();
 
         // Check dependencies
         CheckDependencies();
@@ -121,7 +121,7 @@ public class Elevator : Teleport
 
         // Sync animation positions when already playing
         float startTime = 0f;
-        if (Animation.isPlaying)
+        if (Animation && Animation.isPlaying)
         {
             string animName = GetCurrentPlayingAnimationClipName(Animation);
             AnimationState reverseState = Animation[animName];
@@ -149,7 +149,7 @@ public class Elevator : Teleport
 
         // Sync animation positions while playing
         float startTime = 0f;
-        if (Animation.isPlaying)
+        if (Animation && Animation.isPlaying)
         {
             string animName = GetCurrentPlayingAnimationClipName(Animation);
             AnimationState reverseState = Animation[animName];
@@ -203,7 +203,7 @@ public class Elevator : Teleport
         CheckDependencies();
 
         // Gather dudes
-        AnimationState leaveAnimationState = Animation["leave"];
+        AnimationState leaveAnimationState = Animation == null ? null : Animation["leave"];
         IsOpenOrMoved = true;
         WalkThrough = false;
 
@@ -289,9 +289,9 @@ public class Elevator : Teleport
         Transform attachmentParent = RootBone;
         bool attachingToThis = FloorNumber == LevelData.GroupControls.FloorNumber;
 
-        Vector3 linkedOffset = new Vector3(transform.position.x - LinkedElevator.transform.position.x, 0f, transform.position.z - LinkedElevator.transform.position.z);
+        Vector3 linkedOffset = LinkedElevator ? new Vector3(transform.position.x - LinkedElevator.transform.position.x, 0f, transform.position.z - LinkedElevator.transform.position.z) : Vector3.zero;
 
-        if (!attachingToThis)
+        if (!attachingToThis && LinkedElevator)
         {
             attachmentParent = LinkedElevator.RootBone;
         }
@@ -375,7 +375,7 @@ public class Elevator : Teleport
         CheckDependencies();
 
         // Play "return" animation
-        AnimationState returnAnimationState = Animation["return"];
+        AnimationState returnAnimationState = Animation == null ? null : Animation["return"];
         IsOpenOrMoved = false;
 
         if (returnAnimationState == null)
@@ -408,7 +408,7 @@ public class Elevator : Teleport
         }
 
         // Open the elevator door when it's finished
-        StartCoroutine(WaitForWalkthrough(LeavingAnimation.ReverseAnimation ? returnAnimationState.time : returnAnimationState.length - returnAnimationState.time));
+        StartCoroutine(WaitForWalkthrough(ReturningAnimation.ReverseAnimation ? returnAnimationState.time : returnAnimationState.length - returnAnimationState.time));
     }
     
 
@@ -445,7 +445,7 @@ public class Elevator : Teleport
         }
         
         // Cancel attachments            
-        if (!Animation.isPlaying && IsOpenOrMoved)
+        if ((!Animation || !Animation.isPlaying) && IsOpenOrMoved)
         {
             // Parent members back to their parents
             TeleportPlayersNow(players, moveGroupControl);
