@@ -131,11 +131,7 @@ public class MultipleShots : Attack
       yield return new WaitForSeconds(0.1f);
     }
 
-    if (LevelData.CastedInFightMode)
-    {
-      LevelData.FinishTurn(1);
-    }
-    else
+    if (!LevelData.CastedInFightMode)
     {
       LevelData.AttackInProgress = null;
     }
