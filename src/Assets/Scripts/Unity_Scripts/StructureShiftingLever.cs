@@ -56,7 +56,7 @@ public class StructureShiftingLever : ClickableEnvironmentItem
 		}
 		
 		if (!string.IsNullOrEmpty(RequiredStoryEvent) && !LevelData.StoryEvents.Contains(RequiredStoryEvent)) {
-			AnimationState stuckState = Animation["stuck"];
+			AnimationState stuckState = Animation == null ? null : Animation["stuck"];
 			if (stuckState) {
 				stuckState.speed = StuckAnimation.ReverseAnimation ? -1 : 1;
 				stuckState.time = StuckAnimation.ReverseAnimation ? stuckState.length : 0f;
@@ -78,7 +78,7 @@ public class StructureShiftingLever : ClickableEnvironmentItem
 		}
 		
 		if (LevelData.HasMoreGroups()) {
-			AnimationState stuckState = Animation["stuck"];
+			AnimationState stuckState = Animation == null ? null : Animation["stuck"];
 			if (stuckState) {
 				stuckState.speed = StuckAnimation.ReverseAnimation ? -1 : 1;
 				stuckState.time = StuckAnimation.ReverseAnimation ? stuckState.length : 0f;
@@ -105,6 +105,10 @@ public class StructureShiftingLever : ClickableEnvironmentItem
 		}
 		
 		AnimationState pullState = Animation["pull"];
+		if (!pullState) {
+			StartCoroutine(ActuallyMoveLater(0f));
+			return;
+		}
 		pullState.speed = PullAnimation.ReverseAnimation ? -1 : 1;
 		pullState.time = PullAnimation.ReverseAnimation ? pullState.length : 0f;
 		
