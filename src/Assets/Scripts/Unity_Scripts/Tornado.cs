@@ -155,7 +155,7 @@ public class Tornado : EnvironmentItem
 			if (Path && Path.Waypoints.Count > 0) {
 				PersistentTornadoExtrasData.CurrentPointIndex++;
 				
-				if (PersistentTornadoExtrasData.CurrentPointIndex >= Path.Waypoints.Count - 1) {
+				if (PersistentTornadoExtrasData.CurrentPointIndex >= Path.Waypoints.Count) {
 					PersistentTornadoExtrasData.CurrentPointIndex = 0;
 				}
 				
