@@ -68,7 +68,7 @@ public class SaveSlot : LevelDataDependent {
 		}
 
 		_title.text            = name;
-		DateTime timestamp     = DateTime.FromFileTimeUtc(GameSaveMeta.Timestamp);
+		DateTime timestamp     = DateTime.FromFileTimeUtc(GameSaveMeta.Timestamp).ToLocalTime();
 		_date.text             = timestamp.ToShortDateString();
 		_time.text             = timestamp.ToShortTimeString();
 
