@@ -50,6 +50,8 @@ public class Brawl : BasicPhysicalAttack
             for (var j = 0; j < newTargets.Count; j++)
             {
                 var target = newTargets[j];
+                if (!_hitList.Add(target))
+                    continue;
 
                 target.SetScheduledDamage(LevelDataDependent.LevelData.ActivePlayer,
                                           Mathf.RoundToInt(GetDamageForTarget(target)*WaveMultipliers[i - 1]));
