@@ -113,7 +113,7 @@ public class HitAndStun : Attack
 
         yield return new WaitForSeconds(0.3f);
 
-        LevelDataDependent.LevelData.GroupControls.CameraSmoothTools.MovementSpeedCoefficient = 1f;
+        LevelDataDependent.LevelData.GroupControls.CameraSmoothTools.RotationSpeedCoefficient = 1f;
         LevelDataDependent.LevelData.GroupControls.SwitchHeadState(GroupControls.HeadState.Straight, true);
 
         if (LevelDataDependent.LevelData.CastedInFightMode)
