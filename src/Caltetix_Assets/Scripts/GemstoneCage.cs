@@ -195,9 +195,12 @@ public class GemstoneCage : ClickableEnvironmentItem
         }
 
         AnimationState clip = Animation["pick"];
-        clip.speed = PickAnimation.ReverseAnimation ? -1 : 1;
-        clip.time = PickAnimation.ReverseAnimation ? clip.length : 0.0f;
-        Animation.Play("pick");
+        if (clip)
+        {
+            clip.speed = PickAnimation.ReverseAnimation ? -1 : 1;
+            clip.time = PickAnimation.ReverseAnimation ? clip.length : 0.0f;
+            Animation.Play("pick");
+        }
 
         // play sound, but only if the audio source is active
         if (PickAnimation.Sound && AudioSource && AudioSource.isActiveAndEnabled)
