@@ -27,6 +27,9 @@ public class Graves : ClickableEnvironmentItem
     [System.NonSerialized]
     private bool _dependenciesChecked = false;
 
+    [System.NonSerialized]
+    private bool _forwardingClick = false;
+
     /// <summary>
     /// Don't translate nor rotate this item.
     /// </summary>
@@ -99,7 +102,7 @@ public class Graves : ClickableEnvironmentItem
         CheckDependencies();
         
         // if all animated items are done, play current animation entry
-        if (Animation && Animation.isPlaying)
+        if (_forwardingClick || (Animation && Animation.isPlaying))
         {
             return;
         }
@@ -107,7 +110,9 @@ public class Graves : ClickableEnvironmentItem
         // forward the click action to the linked object, too
         if (LinkedGraves)
         {
+            _forwardingClick = true;
             LinkedGraves.OnItemClicked();
+            _forwardingClick = false;
         }
         
         // look for currently selected index
