@@ -270,6 +270,10 @@ public class Carousel : ClickableEnvironmentItem
         for (int i = 0; i < LinkedItems.Count; i++)
         {
             EnvironmentItem item = LinkedItems[i];
+            if (item == null)
+            {
+                continue;
+            }
             if (LevelData.IsOnSideOfMe(transform, item.transform.position, vector))
             {
                 if (animate)
