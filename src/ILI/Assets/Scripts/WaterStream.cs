@@ -31,7 +31,7 @@ public class WaterStream : DirectionalStream
             for (int i = 0; i < _particles.Count; i++)
             {
                 ParticleSystem ps = _particles[i];
-                ps.transform.position = new Vector3(ps.transform.position.x, ps.transform.position.y, value ? -1.25f : 1.25f);
+                ps.transform.localPosition = new Vector3(ps.transform.localPosition.x, ps.transform.localPosition.y, value ? -1.25f : 1.25f);
                 ps.transform.rotation = Quaternion.Euler(ps.transform.rotation.eulerAngles.x, value ? 180f : 0f, ps.transform.rotation.eulerAngles.z);
             }
         }
