@@ -761,7 +761,7 @@ public partial class LevelData : MonoBehaviour
 					HandChosenAutomatically = true;
 					AttackSelection(2);
 
-					break;
+					return;
 				}
 				if (inventoryItem6.Wearable == InventoryItem.Wearability.InOneHand)
 				{
