@@ -1872,9 +1872,9 @@ public class PlayerCharacter : Character
     public void RemoveEquipment(InventoryItem.Wearability type, LevelData.Hand hand, ref InventoryItem whereToPutIt)
     {
         RemoveEquipment(SelectEquipment(type, hand), ref whereToPutIt);
-        MusicPlayer musicPlayerOfCharacter          = LevelDataDependent.LevelData.GetMusicPlayerOfCharacter(LevelDataDependent.LevelData.ActivePlayer);
+        MusicPlayer musicPlayerOfCharacter          = LevelDataDependent.LevelData.GetMusicPlayerOfCharacter(this);
         
-        if (musicPlayerOfCharacter)
+        if (musicPlayerOfCharacter && whereToPutIt && whereToPutIt.InstrumentType != Attack.InstrumentType.None)
         {
             musicPlayerOfCharacter.PersistentData.WillStop              = true;
             LevelDataDependent.LevelData.HandleMusicRound();
@@ -1896,6 +1896,8 @@ public class PlayerCharacter : Character
 	/// </remarks>
     public void RemoveEquipment(InventoryItem specificItem, ref InventoryItem whereToPutIt)
     {
+        whereToPutIt = null;
+        
         if (!specificItem)
         {
             return;
