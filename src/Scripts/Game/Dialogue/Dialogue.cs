@@ -196,7 +196,7 @@ public class Dialogue : ClickableEnvironmentItem {
                 break;
             }
 
-            if(row.Command.Contains("jump")) {
+            if(!string.IsNullOrEmpty(row.Command) && row.Command.Contains("jump")) {
                 if (EvaluateJump(row)) {
                     continue;
                 } // jump didn't work
@@ -205,7 +205,7 @@ public class Dialogue : ClickableEnvironmentItem {
                 LevelDataDependent.LevelData.DialogueCanvas.DisableCloseIfNeeded(row);
             }
 
-            if(row.Command == "#player" || row.Command == "#learn" || row.Command.StartsWith("#exit")) {
+            if(row.Command == "#player" || row.Command == "#learn" || (row.Command != null && row.Command.StartsWith("#exit"))) {
                 break;
             }
         }
@@ -262,7 +262,12 @@ public class Dialogue : ClickableEnvironmentItem {
     }
 
     public bool JumpToAnchor(string anchor) {
-        return _anchors.TryGetValue(anchor, out PersistentData.CurrentIndex);
+        int index;
+        if (!_anchors.TryGetValue(anchor, out index)) {
+            return false;
+        }
+        PersistentData.CurrentIndex = index;
+        return true;
     }
 
     public void StartFromAnchor(string anchor) {
