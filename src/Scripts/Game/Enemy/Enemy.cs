@@ -1535,6 +1535,7 @@ public class Enemy : Character
                 else
                 {
                     SkipThoseAttackables.Add(potentialTarget);
+                    SwitchCollider(true);
                     return;
                 }
             }
@@ -2526,7 +2527,7 @@ public class Enemy : Character
         ActionInProgress = true;
         TriggerAnimator("Unhide");
 
-        if (!FightTarget && LastAttacker.IsFriendly(this) != IsFriendly(this))
+        if (!FightTarget && LastAttacker && LastAttacker.IsFriendly(this) != IsFriendly(this))
         {
             FightTarget = LastAttacker;
         }
