@@ -424,7 +424,7 @@ public class GlobalData : MonoBehaviour
 	public void SaveMetaDataTo(GameSave.Meta gameSaveMeta, bool isAuto)
 	{
 		gameSaveMeta.LevelName = Application.loadedLevelName;
-		gameSaveMeta.RawFloorNumber = LevelData.ActivePlayer.FloorNumber;
+		gameSaveMeta.RawFloorNumber = LevelData.ActivePlayer ? LevelData.ActivePlayer.FloorNumber : 0;
 		gameSaveMeta.AdjustedFloorNumber = LevelData.GetAdjustedFloor(Application.loadedLevelName,
 		                                                              LevelData.ActivePlayer ? LevelData.ActivePlayer.FloorNumber : 0);
 		gameSaveMeta.Timestamp = DateTime.Now.ToFileTimeUtc();
