@@ -278,7 +278,7 @@ public class Tutorial : LevelDataDependent
 				ManualShown = true;
 				if (myRow.Timeout > 0)
 				{
-					StartCoroutine(DismissLater(myRow.Timeout));
+					StartCoroutine(DismissLater(myRow, myRow.Timeout));
 				}
 			}
 			else
@@ -407,10 +407,13 @@ public class Tutorial : LevelDataDependent
 		}
 	}
 
-	private IEnumerator DismissLater(float timeout)
+	private IEnumerator DismissLater(TutorialRow row, float timeout)
 	{
 		yield return StartCoroutine(LevelData.RealtimeWaitForSeconds(timeout));
-		FireEvent("manual");
+		if (_waitingRows.Count > 0 && _waitingRows[0] == row)
+		{
+			FireEvent("manual");
+		}
 	}
 
 	public override void CheckDependencies()
