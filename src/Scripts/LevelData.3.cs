@@ -319,8 +319,12 @@ public partial class LevelData : MonoBehaviour
         {
             _renderTexture = new RenderTexture(targetWidth, targetHeight, 24);
         }
-        if (!_fullScreenshot)
+        if (!_fullScreenshot || _fullScreenshot.width != targetWidth || _fullScreenshot.height != targetHeight)
         {
+            if (_fullScreenshot)
+            {
+                Destroy(_fullScreenshot);
+            }
             _fullScreenshot = new Texture2D(targetWidth, targetHeight, TextureFormat.RGB24, false);
         }
         GC.Collect();
