@@ -251,7 +251,7 @@ public partial class LevelData : MonoBehaviour {
 			{
 				var musicEntry = PausedMusicPlayers[index];
 				var attack = SpellsController.GetAttackByName(musicEntry.AttackName);
-				if (attack)
+				if (attack && ResumeMusicButton)
 				{
 					ResumeMusicButton.image.sprite = attack.Icon;
 					break;
