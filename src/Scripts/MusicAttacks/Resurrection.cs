@@ -34,7 +34,7 @@ public class Resurrection : MusicAttack
                 var players = GetAllMusicPlayersInRange(player.GetRealPosition());
                 if (players.Count <= 0)
                 {
-                    return;
+                    continue;
                 }
 
                 int level = -1;
