@@ -166,6 +166,11 @@ public class Projectile : AnchoredItem
 
                 if (ft == null)
                 {
+                    if (ImpactSound && AudioSource && AudioSource.isActiveAndEnabled)
+                    {
+                        PlayDetachedImpactSound();
+                    }
+
                     DestroyImmediate(gameObject);
                 }
                 else
@@ -194,6 +199,24 @@ public class Projectile : AnchoredItem
     {
         yield return new WaitForEndOfFrame();
         _hitTriggered = false;
+    }
+
+    /// <summary>
+    /// Plays the impact sound from a temporary object that outlives this one.
+    /// </summary>
+    private void PlayDetachedImpactSound()
+    {
+        var go = new GameObject("ImpactSound");
+        go.transform.position = transform.position;
+        var source = go.AddComponent<AudioSource>();
+        source.clip = ImpactSound;
+        source.outputAudioMixerGroup = AudioSource.outputAudioMixerGroup;
+        source.volume = AudioSource.volume;
+        source.pitch = AudioSource.pitch;
+        source.spatialBlend = AudioSource.spatialBlend;
+        source.dopplerLevel = 0f;
+        source.Play();
+        Destroy(go, ImpactSound.length);
     }
 
     /// <summary>
