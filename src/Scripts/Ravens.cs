@@ -133,9 +133,12 @@ public class Ravens : BreakableEnvironmentItem
         }
 
         var shotAnimationState = Animation["shot"];
-        shotAnimationState.speed = ShotAnimation.ReverseAnimation ? -1 : 1;
-        shotAnimationState.time = ShotAnimation.ReverseAnimation ? shotAnimationState.length : 0;
-        Animation.Play("shot");
+        if (shotAnimationState)
+        {
+            shotAnimationState.speed = ShotAnimation.ReverseAnimation ? -1 : 1;
+            shotAnimationState.time = ShotAnimation.ReverseAnimation ? shotAnimationState.length : 0;
+            Animation.Play("shot");
+        }
 
         if (ShotAnimation.Sound && AudioSource && AudioSource.isActiveAndEnabled)
         {
