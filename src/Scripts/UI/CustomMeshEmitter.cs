@@ -70,7 +70,7 @@ public class CustomMeshEmitter : MonoBehaviour
 
         // we assume that mesh count won't change during the lifetime of application
         _shapeIndex += (EmissionShapeSwitchSpeed * Time.deltaTime);
-        if (_shapeIndex > EmissionShapes.Length - 1)
+        if (_shapeIndex >= EmissionShapes.Length)
         {
             _shapeIndex = 0;
         }
