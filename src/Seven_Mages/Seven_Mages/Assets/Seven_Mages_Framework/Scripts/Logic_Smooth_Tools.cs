@@ -226,7 +226,7 @@ public class SmoothTools : LevelDataDependent
             {
                 transform.position += PositionVelocity * Time.deltaTime + 0.5f * Physics.gravity * Time.deltaTime * Time.deltaTime;
                 PositionVelocity += Physics.gravity * Time.deltaTime;
-                if (transform.position.y < TargetTransform.position.y)
+                if (PositionVelocity.y < 0 && transform.position.y < TargetTransform.position.y)
                 {
                     transform.position = new Vector3(transform.position.x, TargetTransform.position.y, transform.position.z);
                     BallisticMode = false;
