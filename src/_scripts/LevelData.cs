@@ -615,7 +615,7 @@ public partial class LevelData : MonoBehaviour
 			if (!buff)
 			{
 				Buffs.RemoveAt(i);
-				return;
+				continue;
 			}
 
 			if (!(buff is WebTrapBuff) && !(buff is StunBuff) && !buff.PersistentData.Permanent)
@@ -636,6 +636,11 @@ public partial class LevelData : MonoBehaviour
 		for (int i = InventoryItems.Count - 1; i >= 0; i--)
 		{
 			InventoryItem inventoryItem = InventoryItems[i];
+
+			if (!inventoryItem)
+			{
+				continue;
+			}
 
 			if (inventoryItem && inventoryItem.PersistentData.Expirable)
 			{
