@@ -1591,7 +1591,7 @@ public class GlobalData : MonoBehaviour
 		{
 			var entry = LevelData.PausedMusicPlayers[i];
 			var music = LevelData.SpellsController.GetAttackByName(entry.AttackName);
-			if (music)
+			if (music && LevelData.ResumeMusicButton)
 			{
 				LevelData.ResumeMusicButton.image.sprite = music.Icon;
 				break;

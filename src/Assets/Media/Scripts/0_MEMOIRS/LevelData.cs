@@ -247,7 +247,9 @@ public partial class LevelData : MonoBehaviour {
 					Level = musicPlayer.PersistentData.Level
 				});
                 musicPlayer.PersistentData.WillStop = true;
-				ResumeMusicButton.image.sprite = musicPlayer.Attack.Icon;
+				if (ResumeMusicButton) {
+					ResumeMusicButton.image.sprite = musicPlayer.Attack.Icon;
+				}
 			}
 		}
 		
