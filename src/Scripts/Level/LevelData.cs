@@ -459,7 +459,7 @@ public partial class LevelData : MonoBehaviour
 	{
 		if (!_fadeOk && Fade)
 		{
-			Fade.color = new Color(Fade.color.r, Fade.color.g, Fade.color.b, Mathf.Lerp(Fade.color.a, _targetFade, Time.deltaTime / Time.timeScale * FadeSpeed));
+			Fade.color = new Color(Fade.color.r, Fade.color.g, Fade.color.b, Mathf.Lerp(Fade.color.a, _targetFade, Time.unscaledDeltaTime * FadeSpeed));
 			_fadeOk = Mathf.Abs(Fade.color.a - _targetFade) < 0.01f;
 			if (_fadeOk)
 			{
@@ -469,7 +469,7 @@ public partial class LevelData : MonoBehaviour
 
 		if (!_ambientOk)
 		{
-			RenderSettings.ambientIntensity = Mathf.Lerp(RenderSettings.ambientIntensity, _targetAmbient, Time.deltaTime / Time.timeScale * 5);
+			RenderSettings.ambientIntensity = Mathf.Lerp(RenderSettings.ambientIntensity, _targetAmbient, Time.unscaledDeltaTime * 5);
 			_ambientOk = Mathf.Abs(RenderSettings.ambientIntensity - _targetAmbient) < 0.01f;
 			if (_ambientOk)
 			{
@@ -479,7 +479,7 @@ public partial class LevelData : MonoBehaviour
 
 		if (!_speedOk)
 		{
-			SpeedMultiplier = Mathf.Lerp(SpeedMultiplier, TargetSpeed, Time.deltaTime / Time.timeScale * 5);
+			SpeedMultiplier = Mathf.Lerp(SpeedMultiplier, TargetSpeed, Time.unscaledDeltaTime * 5);
 			_speedOk = Mathf.Abs(SpeedMultiplier - TargetSpeed) < 0.01f;
 			if (_speedOk)
 				SpeedMultiplier = TargetSpeed;
@@ -489,7 +489,7 @@ public partial class LevelData : MonoBehaviour
 
 		if (!_toastAlphaOk && ToastText)
 		{
-			ToastText.color = new Color(ToastText.color.r, ToastText.color.g, ToastText.color.b, Mathf.Lerp(ToastText.color.a, _targetToastAlpha, Time.deltaTime / Time.timeScale * 10));
+			ToastText.color = new Color(ToastText.color.r, ToastText.color.g, ToastText.color.b, Mathf.Lerp(ToastText.color.a, _targetToastAlpha, Time.unscaledDeltaTime * 10));
 			_toastAlphaOk = Mathf.Abs(ToastText.color.a - _targetToastAlpha) < 0.01f;
 			if (_toastAlphaOk)
 			{
@@ -507,7 +507,7 @@ public partial class LevelData : MonoBehaviour
 			}
 			else
 			{
-				_toastRemainingTime -= Time.deltaTime / Time.timeScale;
+				_toastRemainingTime -= Time.unscaledDeltaTime;
 			}
 		}
 
@@ -525,7 +525,7 @@ public partial class LevelData : MonoBehaviour
 			}
 			else
 			{
-				_flashMessageRemainingTime -= Time.deltaTime / Time.timeScale;
+				_flashMessageRemainingTime -= Time.unscaledDeltaTime;
 			}
 		}
 
