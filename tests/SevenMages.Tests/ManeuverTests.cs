@@ -183,7 +183,7 @@ public class ManeuverTests : GameTest
         health = e[0].GetHealth();
         Assert.IsType<SwirlShots>(Use("maneuver_swirl_shots", 0, 0));
         TurnPasses();
-        Until(() => e[0].GetHealth() < health && Hurt(e[3])); // the last arrow lands after the turn has passed
+        Assert.True(e[0].GetHealth() < health && Hurt(e[3])); // the turn passes as the last arrow lands
 
         var healths = e.Select(x => x.GetHealth()).ToArray();
         var wandering = Assert.IsType<WanderingShot>(Use("maneuver_wandering_shot", 0, 0));

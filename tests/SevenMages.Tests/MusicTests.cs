@@ -121,10 +121,11 @@ public class MusicTests : GameTest
     }
 
     [Fact]
-    public void RecoveryGivesEnergyEachRound()
+    public void RecoveryGivesEnergyEachRoundAndASwordTakenInTheFreeHandKeepsItPlaying()
     {
         var player = Start();
         var music = Play(player, "music_recovery");
+        Level.Inventory.EquipHandItem(UnityEngine.Object.Instantiate(Resources.Load<InventoryItem>("item_sword")), player); // into the hand the flute leaves free
         var energy = player.GetEnergy();
         Step();
         Assert.Equal(energy - Cost(music) + 2, player.GetEnergy());

@@ -79,6 +79,7 @@ public class SiegeTests : GameTest
         var siege = Object.FindObjectOfType<Siege>();
         var exit = Object.FindObjectOfType<Stairs>().PersistentTeleportExtrasData;
         var crystal = Object.FindObjectOfType<ManaDrainCrystal>();
+        siege.RequiredVillagers = 1;
         Assert.False(exit.IsEnabled);
         Assert.StartsWith("2 ", Hud(siege.VillagersLeftText));
 
@@ -87,6 +88,9 @@ public class SiegeTests : GameTest
         Assert.StartsWith("2 ", Hud(siege.RoundsUntilNextWaveText));
         Step(1);
         Assert.StartsWith("1 ", Hud(siege.RoundsUntilNextWaveText));
+        Hit(Ld.Enemies.OfType<Villager>().First(), null); // a villager falls in the pause: the pause goes on
+        Assert.StartsWith("1 ", Hud(siege.RoundsUntilNextWaveText));
+        Assert.StartsWith("1 ", Hud(siege.VillagersLeftText));
         Assert.Empty(Ld.Enemies.Where(e => !(e is Villager)));
         Assert.False(crystal.PersistentEnvironmentData.IsOpenOrMoved);
         Step(-1);
