@@ -80,7 +80,7 @@ public partial class LevelData : MonoBehaviour
             Tutorial.FireEvent("manual");
             return;
         }
-        if ((bool)ActiveEnvironmentDamage && ActiveEnvironmentDamage.BlocksSleep)
+        if (ActiveEnvironmentDamage && ActiveEnvironmentDamage.BlocksSleep)
         {
             ShowToast(GetText("cant_sleep_here"), 2);
             return;

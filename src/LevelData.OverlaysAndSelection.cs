@@ -62,7 +62,7 @@ public partial class LevelData : MonoBehaviour
 		}
 		TogglePlayerRenderers();
 		Inventory.UpdateInventory();
-		if ((bool)Tutorial)
+		if (Tutorial)
 		{
 			Tutorial.UpdateMessage();
 		}
@@ -76,13 +76,13 @@ public partial class LevelData : MonoBehaviour
 		{
 			BackgroundCanvas.gameObject.SetActive(false);
 		}
-		if ((bool)Inventory)
+		if (Inventory)
 		{
 			Inventory.ClearMerchantInventory();
 		}
 		InventoryShown = false;
 		InventoryShownBySystem = false;
-		if ((bool)Tutorial)
+		if (Tutorial)
 		{
 			Tutorial.UpdateMessage();
 		}
@@ -154,7 +154,7 @@ public partial class LevelData : MonoBehaviour
 			UpdateHUD(true);
 			UpdateButtons(false);
 			TogglePlayerRenderers();
-			if ((bool)Tutorial)
+			if (Tutorial)
 			{
 				Tutorial.UpdateMessage();
 			}
@@ -188,7 +188,7 @@ public partial class LevelData : MonoBehaviour
 		{
 			Tutorial.FireEvent("enough_map_shown");
 		}
-		if ((bool)Tutorial)
+		if (Tutorial)
 		{
 			Tutorial.UpdateMessage();
 		}
@@ -214,12 +214,12 @@ public partial class LevelData : MonoBehaviour
 			HideGui();
 			HudCanvas.gameObject.SetActive(false);
 		}
-		if (!MainMenuCanvas && GroupControls && (bool)GroupControls.CameraAudioSource && (bool)CreditsCanvas.Music)
+		if (!MainMenuCanvas && GroupControls && GroupControls.CameraAudioSource && CreditsCanvas.Music)
 		{
 			GroupControls.CameraAudioSource.loop = true;
 			GroupControls.CameraAudioSource.clip = CreditsCanvas.Music;
 			GroupControls.CameraAudioSource.time = 0.0f;
-			if ((bool)CreditsCanvas.FadeVolume)
+			if (CreditsCanvas.FadeVolume)
 			{
 				CreditsCanvas.FadeVolume.AudioSource = GroupControls.CameraAudioSource;
 				CreditsCanvas.FadeVolume.StopOnZeroSkip = true;
@@ -233,7 +233,7 @@ public partial class LevelData : MonoBehaviour
 			}
 			GroupControls.CameraAudioSource.Play();
 		}
-		if ((bool)Tutorial)
+		if (Tutorial)
 		{
 			Tutorial.UpdateMessage();
 		}
@@ -253,7 +253,7 @@ public partial class LevelData : MonoBehaviour
 		Compass.gameObject.SetActive(true);
 		UpdateHUD(true);
 		UpdateButtons(false);
-		if ((bool)MainMenuCanvas)
+		if (MainMenuCanvas)
 		{
 			MainMenuCanvas.gameObject.SetActive(true);
 		}
@@ -265,14 +265,14 @@ public partial class LevelData : MonoBehaviour
 		else
 		{
 			ShowGui();
-			if ((bool)HudCanvas)
+			if (HudCanvas)
 			{
 				HudCanvas.gameObject.SetActive(true);
 			}
 		}
-		if ((bool)GroupControls && (bool)GroupControls.CameraAudioSource)
+		if (GroupControls && GroupControls.CameraAudioSource)
 		{
-			if ((bool)CreditsCanvas.FadeVolume)
+			if (CreditsCanvas.FadeVolume)
 			{
 				CreditsCanvas.FadeVolume.StopOnZeroSkip = true;
 				CreditsCanvas.FadeVolume.SetTargetVolume(0f);
@@ -310,7 +310,7 @@ public partial class LevelData : MonoBehaviour
 		UpdateHUD(true);
 		UpdateButtons(false);
 		TogglePlayerRenderers();
-		if ((bool)Tutorial)
+		if (Tutorial)
 		{
 			Tutorial.UpdateMessage();
 		}
@@ -330,18 +330,18 @@ public partial class LevelData : MonoBehaviour
 		Compass.gameObject.SetActive(true);
 		UpdateHUD(true);
 		UpdateButtons(false);
-		if ((bool)MainMenuCanvas)
+		if (MainMenuCanvas)
 		{
 			MainMenuCanvas.gameObject.SetActive(true);
 			MainMenuCanvas.FixPositions();
 		}
 		GlobalData.Instance.CtaLevelExitData = null;
 		GlobalData.Instance.CtaTransferPack = null;
-		if ((bool)GroupControls)
+		if (GroupControls)
 		{
 			GroupControls.DisableUserInput = false;
 		}
-		if ((bool)PurchaseCanvas.LoadedSprite)
+		if (PurchaseCanvas.LoadedSprite)
 		{
 			Resources.UnloadAsset(PurchaseCanvas.LoadedSprite);
 			PurchaseCanvas.LevelArt.sprite = null;
@@ -351,7 +351,7 @@ public partial class LevelData : MonoBehaviour
     }
     public void HideDialogue()
 	{
-		if ((bool)ActiveDialogue)
+		if (ActiveDialogue)
 		{
 			ActiveDialogue.PersistentData.NotFirst = true;
 		}
@@ -365,11 +365,11 @@ public partial class LevelData : MonoBehaviour
 		DialogueCanvas.gameObject.SetActive(false);
 		Minimap.gameObject.SetActive(true);
 		Compass.gameObject.SetActive(true);
-		if ((bool)DialogueCanvas.BackgroundImage && (bool)DialogueCanvas.BackgroundImage.mainTexture)
+		if (DialogueCanvas.BackgroundImage && DialogueCanvas.BackgroundImage.mainTexture)
 		{
 			Resources.UnloadAsset(DialogueCanvas.BackgroundImage.mainTexture);
 		}
-		if ((bool)DialogueCanvas.CoverImage && (bool)DialogueCanvas.CoverImage.mainTexture)
+		if (DialogueCanvas.CoverImage && DialogueCanvas.CoverImage.mainTexture)
 		{
 			Resources.UnloadAsset(DialogueCanvas.CoverImage.mainTexture);
 		}
@@ -407,7 +407,7 @@ public partial class LevelData : MonoBehaviour
 
 	public void ShowLibrary()
 	{
-		if ((bool)Tutorial && Tutorial.ManualShown)
+		if (Tutorial && Tutorial.ManualShown)
 		{
 			Tutorial.FireEvent("manual");
 		}
@@ -429,7 +429,7 @@ public partial class LevelData : MonoBehaviour
 			{
 				RulesBook.OnClick();
 			}
-			if ((bool)ConfiguratorCanvas)
+			if (ConfiguratorCanvas)
 			{
 				ConfiguratorCanvas.gameObject.SetActive(false);
 			}
@@ -437,7 +437,7 @@ public partial class LevelData : MonoBehaviour
 			{
 				Tutorial.FireEvent("show_library_after_spell");
 			}
-			if ((bool)Tutorial)
+			if (Tutorial)
 			{
 				Tutorial.UpdateMessage();
 			}
@@ -459,14 +459,14 @@ public partial class LevelData : MonoBehaviour
 		UpdateHUD(true);
 		UpdateButtons(false);
 		ActivatePlayer(ActivePlayer);
-		if ((bool)Library.BackgroundImage && (bool)Library.BackgroundImage.mainTexture)
+		if (Library.BackgroundImage && Library.BackgroundImage.mainTexture)
 		{
 			Resources.UnloadAsset(Library.BackgroundImage.mainTexture);
 		}
 		Library.HighlightEnabled = false;
-		if ((bool)ConfiguratorCanvas)
+		if (ConfiguratorCanvas)
 		{
-			if ((bool)HudCanvas)
+			if (HudCanvas)
 			{
 				HudCanvas.gameObject.SetActive(false);
 			}
@@ -514,7 +514,7 @@ public partial class LevelData : MonoBehaviour
 		SettingsCanvas.gameObject.SetActive(false);
 		Minimap.gameObject.SetActive(true);
 		Compass.gameObject.SetActive(true);
-		if ((bool)SettingsCanvas.BackgroundImage && (bool)SettingsCanvas.BackgroundImage.mainTexture)
+		if (SettingsCanvas.BackgroundImage && SettingsCanvas.BackgroundImage.mainTexture)
 		{
 			Resources.UnloadAsset(SettingsCanvas.BackgroundImage.mainTexture);
 		}
@@ -522,7 +522,7 @@ public partial class LevelData : MonoBehaviour
 		UpdateButtons(false);
 		ActivatePlayer(ActivePlayer);
 		SettingsCanvas.ApplyQuality();
-		if ((bool)MainMenuCanvas)
+		if (MainMenuCanvas)
 		{
 			MainMenuCanvas.gameObject.SetActive(true);
 		}
@@ -571,14 +571,14 @@ public partial class LevelData : MonoBehaviour
 		SaveLoadCanvas.gameObject.SetActive(false);
 		Minimap.gameObject.SetActive(true);
 		Compass.gameObject.SetActive(true);
-		if ((bool)SaveLoadCanvas.BackgroundImage && (bool)SaveLoadCanvas.BackgroundImage.mainTexture)
+		if (SaveLoadCanvas.BackgroundImage && SaveLoadCanvas.BackgroundImage.mainTexture)
 		{
 			Resources.UnloadAsset(SaveLoadCanvas.BackgroundImage.mainTexture);
 		}
 		UpdateHUD(true);
 		UpdateButtons();
 		ActivatePlayer(ActivePlayer);
-		if ((bool)MainMenuCanvas)
+		if (MainMenuCanvas)
 		{
 			MainMenuCanvas.gameObject.SetActive(true);
 		}
@@ -623,7 +623,7 @@ public partial class LevelData : MonoBehaviour
 		IngameMenu.gameObject.SetActive(true);
 		IngameMenu.UpdateSaveButton();
 		HideFlashMessage();
-		if ((bool)Tutorial)
+		if (Tutorial)
 		{
 			Tutorial.UpdateMessage();
 		}
@@ -634,7 +634,7 @@ public partial class LevelData : MonoBehaviour
 		MenuShown = false;
 		IngameMenu.gameObject.SetActive(false);
 		UpdateButtons();
-		if ((bool)IngameMenu.BackgroundImage && (bool)IngameMenu.BackgroundImage.mainTexture)
+		if (IngameMenu.BackgroundImage && IngameMenu.BackgroundImage.mainTexture)
 		{
 			Resources.UnloadAsset(IngameMenu.BackgroundImage.mainTexture);
 		}
@@ -656,7 +656,7 @@ public partial class LevelData : MonoBehaviour
 		ConfirmingKeepPlayingAll = false;
 		ConfirmingPassAllTurns = false;
 		UpdateButtons();
-		if ((bool)ButtonHighlight && ButtonHighlight.gameObject.activeSelf)
+		if (ButtonHighlight && ButtonHighlight.gameObject.activeSelf)
 		{
 			ButtonHighlight.Default();
 		}
@@ -711,12 +711,12 @@ public partial class LevelData : MonoBehaviour
 					continue;
 				}
 			}
-			if ((bool)inventoryItem && !inventoryItem2)
+			if (inventoryItem && !inventoryItem2)
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(0);
 			}
-			if ((bool)inventoryItem2 && !inventoryItem)
+			if (inventoryItem2 && !inventoryItem)
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(1);
@@ -776,13 +776,13 @@ public partial class LevelData : MonoBehaviour
 				}
 			}
 			
-			if ((bool)inventoryItem4 && inventoryItem4.WeaponType != Attack.WeaponType.None
+			if (inventoryItem4 && inventoryItem4.WeaponType != Attack.WeaponType.None
 				&& (!inventoryItem5 || inventoryItem5.WeaponType == Attack.WeaponType.None))
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(0);
 			}
-			else if ((bool)inventoryItem5 && inventoryItem5.WeaponType != Attack.WeaponType.None
+			else if (inventoryItem5 && inventoryItem5.WeaponType != Attack.WeaponType.None
 				&& (!inventoryItem4 || inventoryItem4.WeaponType == Attack.WeaponType.None))
 			{
 				HandChosenAutomatically = true;
@@ -807,7 +807,7 @@ public partial class LevelData : MonoBehaviour
 			}
 		}
 		UpdateButtons();
-		if ((bool)ButtonHighlight && ButtonHighlight.gameObject.activeSelf)
+		if (ButtonHighlight && ButtonHighlight.gameObject.activeSelf)
 		{
 			ButtonHighlight.Default();
 		}
@@ -822,7 +822,7 @@ public partial class LevelData : MonoBehaviour
 		ConfirmingKeepPlayingAll = false;
 		ConfirmingPassAllTurns = false;
 		UpdateButtons();
-		if ((bool)ButtonHighlight && ButtonHighlight.gameObject.activeSelf)
+		if (ButtonHighlight && ButtonHighlight.gameObject.activeSelf)
 		{
 			ButtonHighlight.Default();
 		}
