@@ -8,7 +8,7 @@ public partial class LevelData : MonoBehaviour
 	{
 		if (player == null) return;
 		MusicAttack localMusicAttack = GetLocalMusicAttack(player.GetRealPosition());
-		int num = FindMusicSyncPoint(localMusicAttack);
+		int syncPoint = FindMusicSyncPoint(localMusicAttack);
 		for (int i = MusicPlayers.Count - 1; i >= 0; i--)
 		{
 			MusicPlayer musicPlayer = MusicPlayers[i];
@@ -25,7 +25,7 @@ public partial class LevelData : MonoBehaviour
 				if (musicPlayer.FadeVolume.AudioSource.clip != trackForInstrument || !musicPlayer.FadeVolume.AudioSource.isPlaying)
 				{
 					musicPlayer.FadeVolume.AudioSource.clip = trackForInstrument;
-					musicPlayer.FadeVolume.AudioSource.timeSamples = num;
+					musicPlayer.FadeVolume.AudioSource.timeSamples = syncPoint;
 					musicPlayer.FadeVolume.AudioSource.Play();
 				}
 			}
@@ -682,46 +682,46 @@ public partial class LevelData : MonoBehaviour
 		ActivePlayer.UpdateEquipment();
 		if (ActiveAttackMode == AttackMode.Music)
 		{
-			InventoryItem inventoryItem = null;
-			InventoryItem inventoryItem2 = null;
+			InventoryItem rightInstrument = null;
+			InventoryItem leftInstrument = null;
 			for (int i = 0; i < ActivePlayer.EquippedItems.Length; i++)
 			{
-				InventoryItem inventoryItem3 = ActivePlayer.EquippedItems[i];
-				if (!inventoryItem3 
-					|| inventoryItem3.InstrumentType == Attack.InstrumentType.None)
+				InventoryItem instrument = ActivePlayer.EquippedItems[i];
+				if (!instrument 
+					|| instrument.InstrumentType == Attack.InstrumentType.None)
 				{
 					continue;
 				}
-				if (inventoryItem3.Wearable == InventoryItem.Wearability.InBothHands)
+				if (instrument.Wearable == InventoryItem.Wearability.InBothHands)
 				{
 					HandChosenAutomatically = true;
 					AttackSelection(2);
 					return;
 				}
-				if (inventoryItem3.Wearable == InventoryItem.Wearability.InOneHand)
+				if (instrument.Wearable == InventoryItem.Wearability.InOneHand)
 				{
-					if (inventoryItem3.PersistentData.InHand == Hand.Left)
+					if (instrument.PersistentData.InHand == Hand.Left)
 					{
-						inventoryItem2 = inventoryItem3;
+						leftInstrument = instrument;
 					}
-					if (inventoryItem3.PersistentData.InHand == Hand.Right)
+					if (instrument.PersistentData.InHand == Hand.Right)
 					{
-						inventoryItem = inventoryItem3;
+						rightInstrument = instrument;
 					}
 					continue;
 				}
 			}
-			if (inventoryItem && !inventoryItem2)
+			if (rightInstrument && !leftInstrument)
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(0);
 			}
-			if (inventoryItem2 && !inventoryItem)
+			if (leftInstrument && !rightInstrument)
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(1);
 			}
-			if (!inventoryItem && !inventoryItem2)
+			if (!rightInstrument && !leftInstrument)
 			{
 				ActionSelection();
 			}
@@ -741,18 +741,18 @@ public partial class LevelData : MonoBehaviour
 				}
 				return;
 			}
-			InventoryItem inventoryItem4 = null;
-			InventoryItem inventoryItem5 = null;
+			InventoryItem rightItem = null;
+			InventoryItem leftItem = null;
 			for (int j = 0; j < ActivePlayer.EquippedItems.Length; j++)
 			{
-				InventoryItem inventoryItem6 = ActivePlayer.EquippedItems[j];
-				if (!inventoryItem6)
+				InventoryItem item = ActivePlayer.EquippedItems[j];
+				if (!item)
 				{
 					continue;
 				}
-				if (inventoryItem6.Wearable == InventoryItem.Wearability.InBothHands)
+				if (item.Wearable == InventoryItem.Wearability.InBothHands)
 				{
-					if (inventoryItem6.WeaponType == Attack.WeaponType.None)
+					if (item.WeaponType == Attack.WeaponType.None)
 					{
 						ActionSelection();
 
@@ -763,39 +763,39 @@ public partial class LevelData : MonoBehaviour
 
 					return;
 				}
-				if (inventoryItem6.Wearable == InventoryItem.Wearability.InOneHand)
+				if (item.Wearable == InventoryItem.Wearability.InOneHand)
 				{
-					if (inventoryItem6.PersistentData.InHand == Hand.Left)
+					if (item.PersistentData.InHand == Hand.Left)
 					{
-						inventoryItem5 = inventoryItem6;
+						leftItem = item;
 					}
-					else if (inventoryItem6.PersistentData.InHand == Hand.Right)
+					else if (item.PersistentData.InHand == Hand.Right)
 					{
-						inventoryItem4 = inventoryItem6;
+						rightItem = item;
 					}
 				}
 			}
 			
-			if (inventoryItem4 && inventoryItem4.WeaponType != Attack.WeaponType.None
-				&& (!inventoryItem5 || inventoryItem5.WeaponType == Attack.WeaponType.None))
+			if (rightItem && rightItem.WeaponType != Attack.WeaponType.None
+				&& (!leftItem || leftItem.WeaponType == Attack.WeaponType.None))
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(0);
 			}
-			else if (inventoryItem5 && inventoryItem5.WeaponType != Attack.WeaponType.None
-				&& (!inventoryItem4 || inventoryItem4.WeaponType == Attack.WeaponType.None))
+			else if (leftItem && leftItem.WeaponType != Attack.WeaponType.None
+				&& (!rightItem || rightItem.WeaponType == Attack.WeaponType.None))
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(1);
 			}
-			else if (!inventoryItem4
-				&& (!inventoryItem5 || inventoryItem5.WeaponType == Attack.WeaponType.None))
+			else if (!rightItem
+				&& (!leftItem || leftItem.WeaponType == Attack.WeaponType.None))
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(0);
 			}
-			else if (!inventoryItem5
-				&& (!inventoryItem4 || inventoryItem4.WeaponType == Attack.WeaponType.None))
+			else if (!leftItem
+				&& (!rightItem || rightItem.WeaponType == Attack.WeaponType.None))
 			{
 				HandChosenAutomatically = true;
 				AttackSelection(1);
