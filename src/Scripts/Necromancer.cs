@@ -78,11 +78,11 @@ public class Necromancer : SummonerBase
 			return (distance1).CompareTo(distance2); 
 		});
 		
-		TargetEntry result2 = (result.Count > 0) ? result[0] : null;
-		if (result2 != null)
-			result.Remove(result2);
+		TargetEntry nearest = (result.Count > 0) ? result[0] : null;
+		if (nearest != null)
+			result.Remove(nearest);
 		
-		return result2;
+		return nearest;
 	}
 	
 	protected override IEnumerator SummonLater()

@@ -57,29 +57,29 @@ public class SongOfFear : MusicAttack
         }
 
         // this is the matching level
-        List<string> list2 = null;
+        List<string> immuneEnemies = null;
         switch (maxLevel)
         {
             case 0:
-                list2 = L1ImmuneEnemies;
+                immuneEnemies = L1ImmuneEnemies;
                 break;
             case 1:
-                list2 = L2ImmuneEnemies;
+                immuneEnemies = L2ImmuneEnemies;
                 break;
             case 2:
-                list2 = L3ImmuneEnemies;
+                immuneEnemies = L3ImmuneEnemies;
                 break;
         }
 
-        if (list2 == null || list2.Count <= 0)
+        if (immuneEnemies == null || immuneEnemies.Count <= 0)
         {
             // no protected enemies
             return true;
         }
 
-        for (int i = 0; i < list2.Count; i++)
+        for (int i = 0; i < immuneEnemies.Count; i++)
         {
-            string s = list2[i];
+            string s = immuneEnemies[i];
 
             if (string.IsNullOrEmpty(s))
             {
