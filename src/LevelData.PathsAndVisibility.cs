@@ -17,7 +17,6 @@ public partial class LevelData : MonoBehaviour
         HashSet<EnvironmentItem> myExcludeList = new HashSet<EnvironmentItem>();
         myExcludeList.Add(pathMap.Owner);
         myExcludeList.Add(pathMap.LookingFor as EnvironmentItem);
-        HashSet<EnvironmentItem> myExludeList = myExcludeList;
 
         if (pathMap.Owner is Enemy)
         {
@@ -25,7 +24,7 @@ public partial class LevelData : MonoBehaviour
             for (int i = 0; i < alliedMembers.Count; i++)
             {
                 Character character = alliedMembers[i];
-                myExludeList.Add(character);
+                myExcludeList.Add(character);
             }
         }
         else
@@ -33,11 +32,11 @@ public partial class LevelData : MonoBehaviour
             for (int i = 0; i < Players.Count; i++)
             {
                 PlayerCharacter character = Players[i];
-                myExludeList.Add(character);
+                myExcludeList.Add(character);
             }
         }
 
-        pathMap.Request.ItemsToExclude = myExludeList;
+        pathMap.Request.ItemsToExclude = myExcludeList;
 
         if (mode == PathFindingMode.BalancedRoute)
         {
