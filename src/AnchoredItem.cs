@@ -66,15 +66,15 @@ public class AnchoredItem : SmoothTools
 			return new Anchor
 			{
 				FloorNumber = Mathf.RoundToInt(position.y/LevelData.FloorDistance),
-				GridX = (int) (position.x/2.5f),
-				GridZ = (int) (position.z/2.5f)
+				GridX = (int) (position.x/LevelData.SquareSize),
+				GridZ = (int) (position.z/LevelData.SquareSize)
 			};
 		}
 
 		public static Vector3 AnchorToPosition(Anchor anchor)
 		{
-			return new Vector3(anchor.GridX*2.5f, anchor.FloorNumber*(LevelData ? LevelData.FloorDistance : 100f),
-				anchor.GridZ*2.5f);
+			return new Vector3(anchor.GridX*LevelData.SquareSize, anchor.FloorNumber*(LevelData ? LevelData.FloorDistance : 100f),
+				anchor.GridZ*LevelData.SquareSize);
 		}
 
 		public bool IsEmpty()
@@ -183,8 +183,8 @@ public class AnchoredItem : SmoothTools
 		if (!this) return;
 
 		FloorNumber = Mathf.RoundToInt(transform.position.y/LevelData.FloorDistance);
-		GridX = (int) (transform.position.x/2.5f);
-		GridZ = (int) (transform.position.z/2.5f);
+		GridX = (int) (transform.position.x/LevelData.SquareSize);
+		GridZ = (int) (transform.position.z/LevelData.SquareSize);
 	}
 
 	public virtual void UpdateFutureCoordinates() {
@@ -194,8 +194,8 @@ public class AnchoredItem : SmoothTools
 		}
 
 		FloorNumber = Mathf.RoundToInt(TargetTransform.position.y/LevelData.FloorDistance);
-		GridX = (int)(TargetTransform.position.x / 2.5f);
-		GridZ = (int)(TargetTransform.position.z / 2.5f);
+		GridX = (int)(TargetTransform.position.x / LevelData.SquareSize);
+		GridZ = (int)(TargetTransform.position.z / LevelData.SquareSize);
 	}
 
 

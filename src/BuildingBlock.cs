@@ -1064,9 +1064,9 @@ public class BuildingBlock : AnchoredItem
                 yPos = LowerFloorCollider.bounds.max.y;
             }
         }
-        return new Vector3((GridX + 0.5f) * 2.5f,
+        return new Vector3((GridX + 0.5f) * LevelData.SquareSize,
                             yPos,
-                            (GridZ + 0.5f) * 2.5f);
+                            (GridZ + 0.5f) * LevelData.SquareSize);
     }
 
     public bool HasWallPrefab()

@@ -18,7 +18,7 @@ public class EnergyDrain : Attack
         
         for (int i = 1; i <= 10; i++)
         {
-            BuildingBlock ahead = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * 2.5f));
+            BuildingBlock ahead = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
             if (ahead)
             {
                 EnvironmentItem obstruction = ahead.GetObstructionFrom(_projectileSourceBlock, new BuildingBlock.ObstructionRequest {

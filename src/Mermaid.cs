@@ -102,7 +102,7 @@ public class Mermaid : Enemy {
     for (var i = 0; i < LevelDataDependent.LevelData.Trapdoors.Count; i++) {
       var trapdoor = LevelDataDependent.LevelData.Trapdoors[i];
       if (FightTarget.FloorNumber != standingPosition.FloorNumber || trapdoor.FloorNumber != standingPosition.FloorNumber) continue;
-      if (Vector3.Distance(trapdoor.transform.position, transform.position) > SightDistance * 2.5f) continue;
+      if (Vector3.Distance(trapdoor.transform.position, transform.position) > SightDistance * LevelData.SquareSize) continue;
       var minX = Mathf.Min(FightTarget.GridX, standingPosition.GridX);
       var maxX = Mathf.Max(FightTarget.GridX, standingPosition.GridX);
       var minZ = Mathf.Min(FightTarget.GridZ, standingPosition.GridZ);

@@ -23,7 +23,7 @@ public class MountainPig : Enemy {
       targets.Add(FightTarget);
     }
 
-    var destinationBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(targets[0].transform.TransformPoint(Vector3.back * 2.5f));
+    var destinationBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(targets[0].transform.TransformPoint(Vector3.back * LevelData.SquareSize));
     if (!destinationBlock || destinationBlock.GetObstructionFrom(_currentBlock, new BuildingBlock.ObstructionRequest { Requester = this, WalkingObstructions = true, UseClaims = true, IncludeEnemies = true, IncludePlayers = !containsPlayer })) {
       return;
     }

@@ -2531,8 +2531,8 @@ public class PlayerCharacter : Character
         Vector3 realPos   = GetRealPosition();
         
         FloorNumber       = Mathf.RoundToInt(realPos.y / LevelDataDependent.LevelData.FloorDistance);
-        GridX             = (int) (realPos.x / 2.5f);
-        GridZ             = (int) (realPos.z / 2.5f);
+        GridX             = (int) (realPos.x / LevelData.SquareSize);
+        GridZ             = (int) (realPos.z / LevelData.SquareSize);
     }
     
     /// <summary>

@@ -21,7 +21,7 @@ public class BasicPhysicalAttack : Attack
 
         var thrown =
             LevelData.GetBlockByCoordinates(
-                LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+                LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 
         var obstruction = thrown
             ? thrown.GetObstructionFrom(

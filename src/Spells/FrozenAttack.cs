@@ -13,7 +13,7 @@ public class FrozenAttack : Attack
     {
         List<Attackable> result = new List<Attackable>();
         BuildingBlock currentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
-        _targetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+        _targetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
         if (_targetBlock != null)
         {
             EnvironmentItem obstruction = _targetBlock.GetObstructionFrom(currentBlock, new BuildingBlock.ObstructionRequest()

@@ -30,7 +30,7 @@ public class WerewolfSpell : Attack
 
         var thrown =
             LevelData.GetBlockByCoordinates(
-                LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+                LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 
         if (thrown)
         {

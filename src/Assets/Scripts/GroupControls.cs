@@ -192,7 +192,7 @@ public class GroupControls : EnvironmentItem
 			return;
 		}
 		
-		Vector3 targetPosition = TargetTransform.TransformPoint(movementVector * 2.5f);
+		Vector3 targetPosition = TargetTransform.TransformPoint(movementVector * LevelData.SquareSize);
 		BuildingBlock currentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(transform.position);
 		BuildingBlock targetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(targetPosition);
 		
@@ -228,7 +228,7 @@ public class GroupControls : EnvironmentItem
 						);
 					}
 					SwitchHeadState(HeadState.Straight, true);
-					SetTargetPosition(transform.TransformPoint(movementVector * 0.1f * 2.5f));
+					SetTargetPosition(transform.TransformPoint(movementVector * 0.1f * LevelData.SquareSize));
 					return;
 				}
 			}
@@ -353,7 +353,7 @@ public class GroupControls : EnvironmentItem
 			if (_pullBackMode)
 			{
 				SwitchHeadState(HeadState.Straight, true);
-				SetTargetPosition(transform.TransformPoint(movementVector * 0.1f * 2.5f));
+				SetTargetPosition(transform.TransformPoint(movementVector * 0.1f * LevelData.SquareSize));
 			}
 		}
 		
@@ -404,7 +404,7 @@ public class GroupControls : EnvironmentItem
 		_pullBackMode = true;
 		_pullBackPosition = transform.position;
 		SwitchHeadState(HeadState.Straight, true);
-		SetTargetPosition(transform.position + direction * 0.1f * 2.5f);
+		SetTargetPosition(transform.position + direction * 0.1f * LevelData.SquareSize);
 	}
 
 	public void DoBounceRotationEffect(bool right)

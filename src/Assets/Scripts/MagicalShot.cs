@@ -34,7 +34,7 @@ public class MagicalShot : Attack
     Projectile.transform.rotation = LevelData.GroupControls.transform.rotation;
     for (int i = 1; i <= 10; i++) // search along the direction the projectile would travel
     {
-      BuildingBlock targetBlock = LevelData.GetBlockByCoordinates(Projectile.transform.TransformPoint(Vector3.forward * i * 2.5f));
+      BuildingBlock targetBlock = LevelData.GetBlockByCoordinates(Projectile.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
       if (targetBlock)
       {
         EnvironmentItem item = targetBlock.GetObstructionFrom(_projectileTargetBlock, new BuildingBlock.ObstructionRequest { Requester = this, ThrowingObstructions = true, IncludeEnemies = true, IncludePlayers = FriendlyFire, DelayBasicObstructions = true });

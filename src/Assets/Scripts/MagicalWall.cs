@@ -60,7 +60,7 @@ public class MagicalWall : Attack
     yield return new WaitForSeconds(actionDelay);
 
     BuildingBlock currentBlock = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.position);
-    BuildingBlock neighbourBlock = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+    BuildingBlock neighbourBlock = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
     if (currentBlock && neighbourBlock)
     {
       if (!neighbourBlock.GetObstructionFrom(currentBlock, new BuildingBlock.ObstructionRequest { Requester = this, WalkingObstructions = true })) // ask in the direction the group controls are facing

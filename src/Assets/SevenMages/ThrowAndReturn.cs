@@ -18,7 +18,7 @@ public class ThrowAndReturn : Attack {
 
         _projectileTargetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
         for (int i = 1; i <= 10; ++i) {
-            BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * 2.5f));
+            BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
             if (frontBlock) {
                 EnvironmentItem obstruction = frontBlock.GetObstructionFrom(_projectileTargetBlock, new BuildingBlock.ObstructionRequest {
                     Requester = this,

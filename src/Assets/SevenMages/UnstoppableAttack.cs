@@ -17,7 +17,7 @@ public class UnstoppableAttack : Attack {
         List<Attackable> result = new List<Attackable>();
 
         BuildingBlock positionBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
-        BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+        BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
         if (frontBlock) {
             EnvironmentItem obstruction = frontBlock.GetObstructionFrom(positionBlock, new BuildingBlock.ObstructionRequest {
                 Requester = this,
@@ -146,7 +146,7 @@ public class UnstoppableAttack : Attack {
         bool success = false;
         _blocksToAttack = 0;
         for(int i = 1; i <= 10; ++i) {
-            BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * 2.5f));
+            BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
             if (frontBlock) {
                 EnvironmentItem obstruction = frontBlock.GetObstructionFrom(lastBlock, new BuildingBlock.ObstructionRequest {
                     Requester = this,

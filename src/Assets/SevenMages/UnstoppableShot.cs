@@ -26,7 +26,7 @@ public class UnstoppableShot : Attack {
         Quaternion originalProjectileRotation = Projectile.transform.rotation;
         Projectile.transform.rotation = LevelDataDependent.LevelData.GroupControls.transform.rotation;
         for (int i = 1; i <= 10; ++i) {
-            BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(Projectile.transform.TransformPoint(Vector3.forward * i * 2.5f));
+            BuildingBlock frontBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(Projectile.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
             if (frontBlock) {
                 EnvironmentItem obstruction = frontBlock.GetObstructionFrom(_projectileTargetBlock, new BuildingBlock.ObstructionRequest {
                     Requester = this,

@@ -70,7 +70,7 @@ public class GlowingSphereSpear : ClickableEnvironmentItem
 		if (!FeedingBlock)
 		{
             // the block that is used if not assigned by hand
-			FeedingBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * 2.5f));
+			FeedingBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * LevelData.SquareSize));
 		}
 	}
 

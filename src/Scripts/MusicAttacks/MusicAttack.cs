@@ -136,7 +136,7 @@ public abstract class MusicAttack : Attack
         float distance = Vector3.Distance(character is PlayerCharacter ? ((PlayerCharacter)character).GetRealPosition() : character.transform.position, musicPlayer.Player.GetRealPosition());
         
         // making the decision easier
-        int dis = Mathf.RoundToInt(distance / 2.5f);
+        int dis = Mathf.RoundToInt(distance / LevelData.SquareSize);
 
         switch (dis)
         {

@@ -17,7 +17,7 @@ public class FirewormSpell : Attack
         _projectileTargetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
         for (int seekIndex = 1; seekIndex <= 10; seekIndex++)
         {
-            BuildingBlock seekedBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * seekIndex * 2.5f));
+            BuildingBlock seekedBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * seekIndex * LevelData.SquareSize));
             if (seekedBlock == null)
             {
                 break;

@@ -63,7 +63,7 @@ public class MovableTomb : EnvironmentItem
             transform.SetParent (targetBlock.transform);
             TargetTransform.SetParent (transform.parent);
             currentBlock.AllChildren.Remove (this);
-            SetTargetPosition (new Vector3 (targetBlock.GridX * 2.5f + 1.25f, targetBlock.FloorNumber * LevelData.FloorDistance, targetBlock.GridZ * 2.5f + 1.25f));
+            SetTargetPosition (new Vector3 (targetBlock.GridX * LevelData.SquareSize + 1.25f, targetBlock.FloorNumber * LevelData.FloorDistance, targetBlock.GridZ * LevelData.SquareSize + 1.25f));
 
             if (AudioSource && AudioSource.isActiveAndEnabled && PushSound) {
                 AudioSource.clip = PushSound;

@@ -22,7 +22,7 @@ public class ManaDrainCrystal:BreakableEnvironmentItem
 			for (int i = 0; i < LevelDataDependent.LevelData.Players.Count; i++)
 			{
 				PlayerCharacter player = LevelDataDependent.LevelData.Players[i];
-				float distance = Mathf.Floor((LevelDataDependent.LevelData.GetBlockByCoordinates(player.transform.position).GetCenterPosition(false, this) - transform.position).magnitude / 2.5f);
+				float distance = Mathf.Floor((LevelDataDependent.LevelData.GetBlockByCoordinates(player.transform.position).GetCenterPosition(false, this) - transform.position).magnitude / LevelData.SquareSize);
 				if (distance <= DrainRadius)
 				{
 					GameObject energyDrainer = Instantiate(EnergyDrainProjectilePrefab, player.GetHitPosition(), player.GetRealRotation()) as GameObject;

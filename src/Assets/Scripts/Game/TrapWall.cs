@@ -98,7 +98,7 @@ public class TrapWall : EnvironmentItem
     /// </summary>
     public IEnumerator PushBy(Vector3 movementVector)
     {
-        Vector3 targetPosition = TargetTransform.TransformPoint(movementVector * 2.5f);
+        Vector3 targetPosition = TargetTransform.TransformPoint(movementVector * LevelData.SquareSize);
         BuildingBlock targetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(targetPosition);
 
         // Our target block does not exist in this floor.
@@ -143,7 +143,7 @@ public class TrapWall : EnvironmentItem
             }
 
             // Moves this trap wall to the target block.
-            SetTargetPosition(new Vector3(targetBlock.GridX * 2.5f + 1.25f, targetBlock.FloorNumber * LevelDataDependent.LevelData.FloorDistance, targetBlock.GridZ * 2.5f + 1.25f));
+            SetTargetPosition(new Vector3(targetBlock.GridX * LevelData.SquareSize + 1.25f, targetBlock.FloorNumber * LevelDataDependent.LevelData.FloorDistance, targetBlock.GridZ * LevelData.SquareSize + 1.25f));
             transform.SetParent(targetBlock.transform);
             TargetTransform.SetParent(transform.parent);
 
@@ -225,7 +225,7 @@ public class TrapWall : EnvironmentItem
         currentBlock.AllChildren.Remove(this);
 
         // Pushes the trap wall away.
-        SetTargetPosition(new Vector3(targetBlock.GridX * 2.5f + 1.25f, targetBlock.FloorNumber * LevelDataDependent.LevelData.FloorDistance, targetBlock.GridZ * 2.5f + 1.25f));
+        SetTargetPosition(new Vector3(targetBlock.GridX * LevelData.SquareSize + 1.25f, targetBlock.FloorNumber * LevelDataDependent.LevelData.FloorDistance, targetBlock.GridZ * LevelData.SquareSize + 1.25f));
     }
 
 

@@ -76,16 +76,16 @@ public class DirectionalStream : EnvironmentItem
 
     public virtual BuildingBlock GetTargetBlock()
     {
-        return LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * 2.5f));
+        return LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
     }
 
     public virtual void OnDrawGizmos()
     {
         Gizmos.color = Color.yellow;
-        Vector3 pointA = transform.TransformPoint(Vector3.back * 2.5f / 3 + Vector3.up);
-        Vector3 pointB = transform.TransformPoint(Vector3.forward * 2.5f / 3 + Vector3.up);
-        Vector3 pointC = transform.TransformPoint(Vector3.forward * 2.5f / 6 + Vector3.left * 2.5f / 6 + Vector3.up);
-        Vector3 pointD = transform.TransformPoint(Vector3.forward * 2.5f / 6 + Vector3.right * 2.5f / 6 + Vector3.up);
+        Vector3 pointA = transform.TransformPoint(Vector3.back * LevelData.SquareSize / 3 + Vector3.up);
+        Vector3 pointB = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 3 + Vector3.up);
+        Vector3 pointC = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 6 + Vector3.left * LevelData.SquareSize / 6 + Vector3.up);
+        Vector3 pointD = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 6 + Vector3.right * LevelData.SquareSize / 6 + Vector3.up);
         Gizmos.DrawLine(pointA, pointB);
         Gizmos.DrawLine(pointB, pointC);
         Gizmos.DrawLine(pointB, pointD);

@@ -17,7 +17,7 @@ public class SingleShot : Attack
 
 	    for (int i = 1; i <= 10; i++)
 	    {
-	        BuildingBlock projectileBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * 2.5f));
+	        BuildingBlock projectileBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
 
             if (projectileBlock)
 	        {

@@ -14,7 +14,7 @@ public class Swirl : Attack
         List<Attackable> newObstructions = new List<Attackable>();
         
         BuildingBlock targetBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
-        BuildingBlock projectileBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+        BuildingBlock projectileBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 
         EnvironmentItem obstruction = projectileBlock ? projectileBlock.GetObstructionFrom(targetBlock, new BuildingBlock.ObstructionRequest
         {

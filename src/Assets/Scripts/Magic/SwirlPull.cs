@@ -20,7 +20,7 @@ public class SwirlPull : Attack
 
 	    for (int i = 1; i <= 2; i++)
 	    {
-		    BuildingBlock projectileBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * 2.5f));
+		    BuildingBlock projectileBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * i * LevelData.SquareSize));
 
 		    if (projectileBlock)
 		    {
@@ -146,12 +146,12 @@ public class SwirlPull : Attack
 
         for (int i = 0; i <= LevelDataDependent.LevelData.ChosenLevel + 1; i++)
         {
-            Vector3 forwardPosition = LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f);
+            Vector3 forwardPosition = LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize);
 			BuildingBlock nextBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(forwardPosition);
 			
 			LevelDataDependent.LevelData.GroupControls.DollyZoom.DoDollyZoom(nextBlock == null ? forwardPosition : nextBlock.GetCenterPosition(true, LevelDataDependent.LevelData.ActivePlayer));
 			
-			LevelDataDependent.LevelData.GroupControls.CameraSmoothTools.SetTargetPosition(LevelDataDependent.LevelData.GroupControls.CameraSmoothTools.TargetTransform.TransformPoint(Vector3.forward * 2.5f));
+			LevelDataDependent.LevelData.GroupControls.CameraSmoothTools.SetTargetPosition(LevelDataDependent.LevelData.GroupControls.CameraSmoothTools.TargetTransform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 
 			float realActionDelay = 0f;
 

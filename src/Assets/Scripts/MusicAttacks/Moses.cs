@@ -265,7 +265,7 @@ public class Moses : MusicAttack
 				{
 					continue;
 				}
-				result.Add(new Vector3(blockPosition.x + i * 2.5f, blockPosition.y, blockPosition.z + j * 2.5f));
+				result.Add(new Vector3(blockPosition.x + i * LevelData.SquareSize, blockPosition.y, blockPosition.z + j * LevelData.SquareSize));
 			}
 		}
 		

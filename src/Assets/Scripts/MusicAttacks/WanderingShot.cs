@@ -38,7 +38,7 @@ public class WanderingShot : Attack
 		{
 			// Something between corridors and rooms, so that we have a decent pathfinding for displaced players.
 			// Since we test ahead of time, it shouldn't really matter.
-			nextBlock = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+			nextBlock = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 		}
 		// Then, get based on the target we identified.
 		else
@@ -147,7 +147,7 @@ public class WanderingShot : Attack
 			}
 			_sortedEnemies.Add(enemy);
 		}
-		var forwardCoordinates = LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f);
+		var forwardCoordinates = LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize);
 		_sortedEnemies.Sort((c1, c2) => {
 			if (c1 == null || c2 == null)
 			{
@@ -199,7 +199,7 @@ public class WanderingShot : Attack
 			// Stuff already hit can be considered as empty, we don't display any special effect for it.
 			if (_firstTarget)
 			{
-				blockPosition = LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f) + Vector3.up;
+				blockPosition = LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize) + Vector3.up;
 			}
 			// Show where the projectile actually hits, if nothing else it's hit and nothing special is related to it then.
 			else

@@ -17,7 +17,7 @@ public class LongStab : Attack
 
     for (int distanceMultiplier = 1; distanceMultiplier <= 2; ++distanceMultiplier)
     {
-      BuildingBlock blockInDirection = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * distanceMultiplier * 2.5f));
+      BuildingBlock blockInDirection = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * distanceMultiplier * LevelData.SquareSize));
       if (blockInDirection)
       {
         EnvironmentItem obstructingItem = blockInDirection.GetObstructionFrom(lastBlock, new BuildingBlock.ObstructionRequest {Requester = this, WalkingObstructions = true, ThrowingObstructions = true, IncludeEnemies = true, IncludePlayers = true, DelayBasicObstructions = true});
@@ -106,10 +106,10 @@ public class LongStab : Attack
       LevelData.ManeuverAnimator.DetachWeapons();
     }
 
-    Vector3 forwardPosition = LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f);
+    Vector3 forwardPosition = LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize);
     BuildingBlock nextBlock = LevelData.GetBlockByCoordinates(forwardPosition);
     LevelData.GroupControls.DollyZoom.DoDollyZoom(nextBlock == null ? forwardPosition : nextBlock.GetCenterPosition(true, LevelData.ActivePlayer));
-    LevelData.GroupControls.CameraSmoothTools.SetTargetPosition(LevelData.GroupControls.CameraSmoothTools.TargetTransform.TransformPoint(Vector3.forward * 2.5f));
+    LevelData.GroupControls.CameraSmoothTools.SetTargetPosition(LevelData.GroupControls.CameraSmoothTools.TargetTransform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 
     float realActionDelay = 0f;
     if (LevelData.ManeuverAnimator && LevelData.ActiveWeapon)

@@ -17,7 +17,7 @@ public class MultipleShots : Attack
 
     for (int distanceMultiplier = 1; distanceMultiplier <= 10; ++distanceMultiplier)
     {
-      BuildingBlock blockInDirection = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * distanceMultiplier * 2.5f));
+      BuildingBlock blockInDirection = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * distanceMultiplier * LevelData.SquareSize));
       if (blockInDirection)
       {
         EnvironmentItem obstructingItem = blockInDirection.GetObstructionFrom(_projectileTargetBlock, new BuildingBlock.ObstructionRequest {Requester = this, ThrowingObstructions = true, IncludeEnemies = true, IncludePlayers = true, DelayBasicObstructions = true});

@@ -14,7 +14,7 @@ public class MultipleSlashes : Attack
     List<Attackable> allTargets = new List<Attackable>();
 
     BuildingBlock lastBlock = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.position);
-    BuildingBlock blockInDirection = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+    BuildingBlock blockInDirection = LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
     EnvironmentItem obstructingItem = blockInDirection ? blockInDirection.GetObstructionFrom(lastBlock, new BuildingBlock.ObstructionRequest {Requester = this, ThrowingObstructions = true, IncludeEnemies = true, IncludePlayers = true, DelayBasicObstructions = true}) : lastBlock.CheckWallItems(LevelData.AngleToDirection(LevelData.GroupControls.transform.rotation.eulerAngles.y), new BuildingBlock.ObstructionRequest {Requester = this, WalkingObstructions = true, ThrowingObstructions = true, DelayBasicObstructions = true});
     if (obstructingItem && obstructingItem.IsAffectedBySpell(this))
     {

@@ -1135,7 +1135,7 @@ public class Map : LevelDataDependent
 				if(!enemyBlock)
 					continue;
 
-				if (Vector3.Distance(nextBlock.transform.position, enemyBlock.transform.position) <= (2.5f) * (currentEnemy.FightStartDistance + 0.15f) && currentEnemy.CanWalkToBlock(nextBlock, currentEnemy.FightStartDistance))
+				if (Vector3.Distance(nextBlock.transform.position, enemyBlock.transform.position) <= LevelData.SquareSize * (currentEnemy.FightStartDistance + 0.15f) && currentEnemy.CanWalkToBlock(nextBlock, currentEnemy.FightStartDistance))
 				{
 					enterFightMode = true;
 					return firstBlock;

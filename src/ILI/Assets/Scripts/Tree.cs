@@ -42,7 +42,7 @@ public class TreeWithHoles : ClickableEnvironmentItem
             instance.SetActive(i < PersistentExtras.PolesInserted);
         }
 
-        BuildingBlock block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * 2.5f));
+        BuildingBlock block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * LevelData.SquareSize));
         if (block && block.GetChildOfType<TrapDoor>())
             block.GetChildOfType<TrapDoor>().IsOpenOrMoved = PersistentExtras.PolesInserted < InsertedPoles.Count;
     }

@@ -83,9 +83,9 @@ public class UnderwaterEffect : EnvironmentItem
         }
 
         bool newActive = LevelData.ActiveEnvironmentDamage && LevelData.ActiveEnvironmentDamage.IsUnderwater && 
-                            distanceFromTarget <= 2.5f * 5f;
+                            distanceFromTarget <= LevelData.SquareSize * 5f;
         if (newActive)
-            newActive = distanceFromTarget <= 2.5f * 1.5f || LevelData.IsInFrontOfMe(LevelData.GroupControls.TargetTransform, 
+            newActive = distanceFromTarget <= LevelData.SquareSize * 1.5f || LevelData.IsInFrontOfMe(LevelData.GroupControls.TargetTransform, 
                                                                                 playerTransformPosition, true);
         if(newActive)
             newActive = !LevelData.IsInDrySpot(transform.position);

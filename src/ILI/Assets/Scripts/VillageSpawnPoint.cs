@@ -63,29 +63,29 @@ public class VillageSpawnPoint : EnemyPoint
                 Gizmos.DrawCube(transform.TransformPoint(Vector3.up), Vector3.one * 2f);
 
             Gizmos.color = Color.yellow;
-            Vector3 leftmost = transform.TransformPoint(Vector3.back * 2.5f / 6f + Vector3.up);
-            Vector3 rightmost = transform.TransformPoint(Vector3.forward * 2.5f / 6f + Vector3.up);
-            Vector3 middleLeft = transform.TransformPoint(Vector3.forward * 2.5f / 12f +
-                                Vector3.left * 2.5f / 12f + Vector3.up);
-            Vector3 middleRight = transform.TransformPoint(Vector3.forward * 2.5f / 12f + 
-                                Vector3.right * 2.5f / 12f + Vector3.up);
+            Vector3 leftmost = transform.TransformPoint(Vector3.back * LevelData.SquareSize / 6f + Vector3.up);
+            Vector3 rightmost = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 6f + Vector3.up);
+            Vector3 middleLeft = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 12f +
+                                Vector3.left * LevelData.SquareSize / 12f + Vector3.up);
+            Vector3 middleRight = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 12f + 
+                                Vector3.right * LevelData.SquareSize / 12f + Vector3.up);
             if (GetComponent<Waterfall>())
             {
-                leftmost = transform.TransformPoint(Vector3.left * 2.5f / 6f + Vector3.up);
-                rightmost = transform.TransformPoint(Vector3.right * 2.5f / 6f + Vector3.up);
-                middleLeft = transform.TransformPoint(Vector3.right * 2.5f / 12f + 
-                                Vector3.forward * 2.5f / 12f + Vector3.up);
-                middleRight = transform.TransformPoint(Vector3.right * 2.5f / 12f + 
-                                Vector3.back * 2.5f / 12f + Vector3.up);
+                leftmost = transform.TransformPoint(Vector3.left * LevelData.SquareSize / 6f + Vector3.up);
+                rightmost = transform.TransformPoint(Vector3.right * LevelData.SquareSize / 6f + Vector3.up);
+                middleLeft = transform.TransformPoint(Vector3.right * LevelData.SquareSize / 12f + 
+                                Vector3.forward * LevelData.SquareSize / 12f + Vector3.up);
+                middleRight = transform.TransformPoint(Vector3.right * LevelData.SquareSize / 12f + 
+                                Vector3.back * LevelData.SquareSize / 12f + Vector3.up);
             }
             if (GetComponent<FishFountain>() && GetComponent<FishFountain>().Mode == FishFountain.FountainMode.ReversingFirth)
             {
-                leftmost = transform.TransformPoint(Vector3.forward * 2.5f / 6f + Vector3.up);
-                rightmost = transform.TransformPoint(Vector3.back * 2.5f / 6f + Vector3.up);
-                middleLeft = transform.TransformPoint(Vector3.back * 2.5f / 12f + 
-                                Vector3.right * 2.5f / 12f + Vector3.up);
-                middleRight = transform.TransformPoint(Vector3.back * 2.5f / 12f + 
-                                Vector3.left * 2.5f / 12f + Vector3.up);
+                leftmost = transform.TransformPoint(Vector3.forward * LevelData.SquareSize / 6f + Vector3.up);
+                rightmost = transform.TransformPoint(Vector3.back * LevelData.SquareSize / 6f + Vector3.up);
+                middleLeft = transform.TransformPoint(Vector3.back * LevelData.SquareSize / 12f + 
+                                Vector3.right * LevelData.SquareSize / 12f + Vector3.up);
+                middleRight = transform.TransformPoint(Vector3.back * LevelData.SquareSize / 12f + 
+                                Vector3.left * LevelData.SquareSize / 12f + Vector3.up);
             }
 
             Gizmos.DrawLine(leftmost, rightmost);

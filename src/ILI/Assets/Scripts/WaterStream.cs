@@ -54,7 +54,7 @@ public class WaterStream : DirectionalStream
         if (newFlowing)
         {
             BuildingBlock block = LevelData.GetBlockByCoordinates(transform.TransformPoint(
-                                                                (Reversed ? Vector3.forward : Vector3.back) * 2.5f));
+                                                                (Reversed ? Vector3.forward : Vector3.back) * LevelData.SquareSize));
             if (block)
             {
                 List<WaterStream> waterStreams = block.GetChildrenOfType<WaterStream>();
@@ -79,7 +79,7 @@ public class WaterStream : DirectionalStream
 
     public override BuildingBlock GetTargetBlock()
     {
-        return LevelData.GetBlockByCoordinates(transform.TransformPoint((Reversed ? Vector3.back : Vector3.forward) * 2.5f));
+        return LevelData.GetBlockByCoordinates(transform.TransformPoint((Reversed ? Vector3.back : Vector3.forward) * LevelData.SquareSize));
     }
 
     public override string CreateExtras()

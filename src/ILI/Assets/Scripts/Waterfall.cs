@@ -32,8 +32,8 @@ public class Waterfall : TrapDoor
         yield return new WaitForEndOfFrame();
         yield return new WaitForEndOfFrame();
 
-        TargetBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * 2.5f * 0.75f));
-        SafeBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * 2.5f * 1.25f));
+        TargetBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.left * LevelData.SquareSize * 0.75f));
+        SafeBlock = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.right * LevelData.SquareSize * 1.25f));
 
         if (TargetBlock)
             Target = TargetBlock.FindItemWithType(ItemType.Floor);

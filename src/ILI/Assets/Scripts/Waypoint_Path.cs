@@ -27,23 +27,23 @@ public class WaypointPath : LevelDataDependent
             else
                 newPosition = AnchoredItem.Anchor.AnchorToPosition(waypoint);
 
-            newPosition += new Vector3(2.5f / 2f, 0f, 2.5f / 2f);
+            newPosition += new Vector3(LevelData.SquareSize / 2f, 0f, LevelData.SquareSize / 2f);
 
             Color c = Color.green;
             c.a = 0.8f;
             Gizmos.color = c;
-            Gizmos.DrawSphere(newPosition, 2.5f / 8f);
+            Gizmos.DrawSphere(newPosition, LevelData.SquareSize / 8f);
 
             if (previousWaypoint == Vector3.zero)
             {
                 previousWaypoint = AnchoredItem.Anchor.AnchorToPosition(Waypoints[Waypoints.Count - 1]) +
-                                new Vector3(2.5f / 2f, 0f, 2.5f / 2f);
+                                new Vector3(LevelData.SquareSize / 2f, 0f, LevelData.SquareSize / 2f);
                 c = Color.blue;
             }
 
             c.a = 1f;
             Gizmos.color = c;
-            Gizmos.DrawLine(previousWaypoint + Vector3.up * 2.5f / 8f, newPosition + Vector3.up * 2.5f / 8f);
+            Gizmos.DrawLine(previousWaypoint + Vector3.up * LevelData.SquareSize / 8f, newPosition + Vector3.up * LevelData.SquareSize / 8f);
             previousWaypoint = newPosition;
         }
     }

@@ -639,7 +639,7 @@ public class Enemy : Character
                                 {
                                     _nextBlock =
                                         LevelData.GetBlockByCoordinates(
-                                            transform.TransformPoint(Vector3.forward * 2.5f));
+                                            transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
                                     if (CanStepToNextBlock(_nextBlock))
                                     {
                                         var isLandingOrTakingOff =
@@ -791,7 +791,7 @@ public class Enemy : Character
                 if ((AvoidsCloseAttack() && character.IsFriendly(this) != IsFriendly(this)) ||
                     character.IsFearedBy(this))
                 {
-                    if (Vector3.Distance(centerPosition, character.GetRealPosition()) < 2.5f * 1.25f)
+                    if (Vector3.Distance(centerPosition, character.GetRealPosition()) < LevelData.SquareSize * 1.25f)
                         return false;
                 }
             }
@@ -1254,13 +1254,13 @@ public class Enemy : Character
             PlayerCharacter playerController = LevelData.Players[index];
             if (!playerController || playerController.FloorNumber != FloorNumber || playerController.GetHealth() <= 0 ||
                 !(Vector3.Distance(playerController.GetRealPosition(),
-                      transform.position) < 2.5f * (GameDistance + 0.5f)))
+                      transform.position) < LevelData.SquareSize * (GameDistance + 0.5f)))
             {
                 continue;
             }
 
             if (strict && (Vector3.Distance(playerController.GetRealPosition(),
-                               transform.position) < 2.5f * (AttackDistance + 0.5f)))
+                               transform.position) < LevelData.SquareSize * (AttackDistance + 0.5f)))
             {
                 strict = false;
             }
@@ -1333,7 +1333,7 @@ public class Enemy : Character
             }
 
             var realDistance = Vector3.Distance(transform.position, FightTarget.transform.position);
-            if (realDistance <= 2.5f * (FightStartDistance + 0.15f)
+            if (realDistance <= LevelData.SquareSize * (FightStartDistance + 0.15f)
                 && CanWalkToTheTarget(FightTarget, false, FightStartDistance))
             {
                 if (LevelData.ManualFightMode)
@@ -1477,7 +1477,7 @@ public class Enemy : Character
             if (FitsLoggingRequirements()) Debug.Log(this.name + ": " + potentialTarget + "'s realDistance: " +
                                                      realDistance);
             // search sight first
-            if (FightTarget == null && realDistance < (SightDistance + 0.5f) * 2.5f)
+            if (FightTarget == null && realDistance < (SightDistance + 0.5f) * LevelData.SquareSize)
             {
                 var position = transform.position;
                 var from = new Vector3(position.x, position.y + 1f, position.z);
@@ -1488,7 +1488,7 @@ public class Enemy : Character
                 potentialTarget.SwitchCollider(true);
 
                 RaycastHit hit;
-                if (Physics.Raycast(from, fromTo, out hit, SightDistance * 2.5f) &&
+                if (Physics.Raycast(from, fromTo, out hit, SightDistance * LevelData.SquareSize) &&
                     hit.transform == potentialTarget.transform)
                 {
                     float angle = Vector3.Angle(fromTo, transform.forward);
@@ -1503,7 +1503,7 @@ public class Enemy : Character
                 potentialTarget.SwitchCollider(false);
             }
 
-            if (FightTarget == null && realDistance <= (HearingDistance + 1) * 2.5f)
+            if (FightTarget == null && realDistance <= (HearingDistance + 1) * LevelData.SquareSize)
             {
                 var attackableRealPosition = potentialTarget is PlayerCharacter
                     ? ((PlayerCharacter) potentialTarget).GetRealPosition()
@@ -1591,7 +1591,7 @@ public class Enemy : Character
             return false;
         }
 
-        if (Vector3.Distance(attackable.GetRealPosition(), GetRealPosition()) > 2.5f * (maxDistance + 0.5f))
+        if (Vector3.Distance(attackable.GetRealPosition(), GetRealPosition()) > LevelData.SquareSize * (maxDistance + 0.5f))
         {
             return false;
         }
@@ -1872,7 +1872,7 @@ public class Enemy : Character
 
         if (!LevelData.FightMode || LevelData.ManualFightMode)
         {
-            if (Vector3.Distance(fightTarget.GetRealPosition(), GetRealPosition()) > 2.5f * (FightStartDistance + 0.5f))
+            if (Vector3.Distance(fightTarget.GetRealPosition(), GetRealPosition()) > LevelData.SquareSize * (FightStartDistance + 0.5f))
             {
                 if (FitsLoggingRequirements()) Debug.Log("Returning original block in this time of peace");
                 return originalBlock;
@@ -1926,18 +1926,18 @@ public class Enemy : Character
             var firstTotalDistance = Vector3.Distance(firstPosition, fightTarget.transform.position) +
                                      Vector3.Distance(firstPosition, transform.position);
             if (AttackDistance > 1 && !(this is Slaver) && !(this is Morighael) && !(this is WildMageBlock)
-                && (Vector3.Distance(firstPosition, fightTarget.transform.position) < 2.5f * 1.5f))
+                && (Vector3.Distance(firstPosition, fightTarget.transform.position) < LevelData.SquareSize * 1.5f))
             {
-                firstTotalDistance += 2.5f * 2.5f;
+                firstTotalDistance += LevelData.SquareSize * LevelData.SquareSize;
             }
 
             var secondPosition = c2.transform.position;
             var secondTotalDistance = Vector3.Distance(secondPosition, fightTarget.transform.position) +
                                       Vector3.Distance(secondPosition, transform.position);
             if (AttackDistance > 1 && !(this is Slaver) && !(this is Morighael) && !(this is WildMageBlock)
-                && (Vector3.Distance(secondPosition, fightTarget.transform.position) < 2.5f * 1.5f))
+                && (Vector3.Distance(secondPosition, fightTarget.transform.position) < LevelData.SquareSize * 1.5f))
             {
-                secondTotalDistance += 2.5f * 2.5f;
+                secondTotalDistance += LevelData.SquareSize * LevelData.SquareSize;
             }
 
             return firstTotalDistance.CompareTo(secondTotalDistance);
@@ -2164,7 +2164,7 @@ public class Enemy : Character
                 continue;
             }
 
-            if(Vector3.Distance(blockCenter, character.GetRealPosition()) >= 2.5f * 1.25f)
+            if(Vector3.Distance(blockCenter, character.GetRealPosition()) >= LevelData.SquareSize * 1.25f)
             {
                 continue;
             }
@@ -2867,9 +2867,9 @@ public class Enemy : Character
 
         if (this is Morighael && IsTargetDistant(target) || this is WildMageBlock) requireFacing = false;
         var realDistance = Vector3.Distance(transform.position, target.GetRealPosition());
-        if (realDistance > 2.5f * (AttackDistance + 0.25f) ||
+        if (realDistance > LevelData.SquareSize * (AttackDistance + 0.25f) ||
             ((!LevelData.FightMode || LevelData.ManualFightMode) &&
-             realDistance > 2.5f * (FightStartDistance + 0.25f)))
+             realDistance > LevelData.SquareSize * (FightStartDistance + 0.25f)))
         {
             if (FitsLoggingRequirements()) Debug.Log(this.name + ": D Can't hit " + target);
             return false;

@@ -172,7 +172,7 @@ public class Bell : ClickableEnvironmentItem
         {
             Character character = LevelDataDependent.LevelData.Characters[i];
             var block = LevelDataDependent.LevelData.GetBlockByCoordinates(character.transform.position);
-            if (block != null && (block.transform.position - transform.position).magnitude <= Radius * 2.5f) // a piece of level geometry is around 2.5 m large
+            if (block != null && (block.transform.position - transform.position).magnitude <= Radius * LevelData.SquareSize) // a piece of level geometry is around 2.5 m large
             {
                 character.MoveUpsideDown(Duration);
             }

@@ -27,7 +27,7 @@ public class FallingTree : ClickableEnvironmentItem
         //See if a player is on the other side of the tree
         if (!BypassPartyCheck)
         {
-            if (LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.position) != LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * 2.5f)))
+            if (LevelData.GetBlockByCoordinates(LevelData.GroupControls.transform.position) != LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.back * LevelData.SquareSize)))
             {
                 return;
             }
@@ -130,7 +130,7 @@ public class FallingTree : ClickableEnvironmentItem
                 break;
         }
 
-        BuildingBlock block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * 2.5f));
+        BuildingBlock block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
         if (block)
         {
             block.LowerAxisRestriction = open ? 0 : restriction;
@@ -141,7 +141,7 @@ public class FallingTree : ClickableEnvironmentItem
             }
         }
 
-        block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * 2.5f * 2f));
+        block = LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * LevelData.SquareSize * 2f));
         if (block)
         {
             block.LowerAxisRestriction = open ? 0 : restriction;

@@ -131,7 +131,7 @@ public class EnvironmentEffect : LevelDataDependent
         float distance = float.MaxValue;
 
         // Max distance
-        float maxDistance = 2.5f * MaxSquareDistance;
+        float maxDistance = LevelData.SquareSize * MaxSquareDistance;
 
         if (LevelData.IsComputer())
         {
@@ -168,7 +168,7 @@ public class EnvironmentEffect : LevelDataDependent
         
         if(isActive)
         {
-            isActive = (distance <= (2.5f * 1.5f) || LevelData.IsInFrontOfMe(LevelData.GroupControls.TargetTransform, myPosition, true));
+            isActive = (distance <= (LevelData.SquareSize * 1.5f) || LevelData.IsInFrontOfMe(LevelData.GroupControls.TargetTransform, myPosition, true));
         }
 
         //check whether water infeed is active

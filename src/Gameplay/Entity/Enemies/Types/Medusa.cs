@@ -206,7 +206,7 @@ public class Medusa : Enemy
 		for (int i = 0; i < LevelData.Spears.Count; i++)
 		{
 			GlowingSphereSpear spear = LevelData.Spears[i];
-			if (!spear || !spear.IsOpenOrMoved || Vector3.Distance(transform.position, spear.transform.position) > (SpearsRange + 0.5f) * 2.5f)
+			if (!spear || !spear.IsOpenOrMoved || Vector3.Distance(transform.position, spear.transform.position) > (SpearsRange + 0.5f) * LevelData.SquareSize)
 			{
 				continue;
 			}

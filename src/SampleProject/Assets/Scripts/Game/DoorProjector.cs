@@ -76,7 +76,7 @@ public class DoorProjector : EnvironmentItem
 					}
 	
 					float distance = Vector3.Distance(player.GetRealPosition(), transform.position);
-					if (distance < (shackles.Range + 0.5f) * 2.5f)
+					if (distance < (shackles.Range + 0.5f) * LevelData.SquareSize)
 					{
 						projecting = true;
 						break;

@@ -94,7 +94,7 @@ public class DragonGate : EnvironmentItem
         float distance = Vector3.Distance(LevelData.GroupControls.TargetTransform.position, transform.position);
 		if(distance < PersistentExtras.LastDistance)
 		{
-			int midDistance = Mathf.RoundToInt(distance / 2.5f);
+			int midDistance = Mathf.RoundToInt(distance / LevelData.SquareSize);
 			if(midDistance <= (TextWarnings.Count + 2))
             {
 				List<InventoryItem> items = new List<InventoryItem>();
@@ -196,8 +196,8 @@ public class DragonGate : EnvironmentItem
 		yield return new WaitForSeconds(KillDelay);
 		List<BuildingBlock> targetBlocks = new List<BuildingBlock>();
 		targetBlocks.Add(LevelData.GetBlockByCoordinates(transform.position));
-		targetBlocks.Add(LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * 2.5f)));
-		targetBlocks.Add(LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * 2.5f * 2)));
+		targetBlocks.Add(LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * LevelData.SquareSize)));
+		targetBlocks.Add(LevelData.GetBlockByCoordinates(transform.TransformPoint(Vector3.forward * LevelData.SquareSize * 2)));
 		for(int i = 0; i < targetBlocks.Count; i ++)
 		{
 			BuildingBlock block = targetBlocks[i];

@@ -83,7 +83,7 @@ public class ExtendedDoor : Door
 		{
 			for (var i = 1; i < Mathf.Abs(DoorLength); i++)
 			{
-				var wayVector = Vector3.right * 2.5f * (i + 0.5f);
+				var wayVector = Vector3.right * LevelData.SquareSize * (i + 0.5f);
 				if (DoorLength < 0)
 				{
 					wayVector *= -1;

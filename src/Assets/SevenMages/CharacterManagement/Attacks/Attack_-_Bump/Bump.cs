@@ -29,7 +29,7 @@ public class Bump : Attack
         #region Find whether there are any walls or characters to Attack
 
         var currentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
-        var adjacentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * 2.5f));
+        var adjacentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward * LevelData.SquareSize));
 
         // Check if there's an obstacle in front
         if (adjacentBlock)
@@ -67,7 +67,7 @@ public class Bump : Attack
             currentBlock = adjacentBlock;
             for (var i = 2; i <= LevelDataDependent.LevelData.ChosenLevel + 2; i++)
             {
-                adjacentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward*i*2.5f));
+                adjacentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward*i*LevelData.SquareSize));
                 if (adjacentBlock)
                 {
                     obstruction = adjacentBlock.GetObstructionFrom(currentBlock, new BuildingBlock.ObstructionRequest

@@ -19,7 +19,7 @@ public class EyeForEye : Attack
         var objectsToDamage = new List<Attackable>();
 
         var currentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.position);
-        var adjacentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward*2.5f));
+        var adjacentBlock = LevelDataDependent.LevelData.GetBlockByCoordinates(LevelDataDependent.LevelData.GroupControls.transform.TransformPoint(Vector3.forward*LevelData.SquareSize));
 
         var obstruction = adjacentBlock ? adjacentBlock.GetObstructionFrom(currentBlock, new BuildingBlock.ObstructionRequest
             {
