@@ -50,7 +50,7 @@ public class Minimap : LevelDataDependent
 		this.UpdateMap();
 		UnityEngine.Object original = Resources.Load("minimap_square");
 		this.RectTransform = base.GetComponent<RectTransform>();
-		float num = (float)Screen.height * 0.2f;
+		float mapSize = Screen.height * 0.2f;
 		if (Minimap.LevelData.IsMobile())
 		{
 			this.RectTransform.anchorMin = new Vector2(0.5f, 1f);
@@ -63,11 +63,11 @@ public class Minimap : LevelDataDependent
 			this.RectTransform.anchorMin = new Vector2(1f, 1f);
 			this.RectTransform.anchorMax = new Vector2(1f, 1f);
 			this.RectTransform.pivot = new Vector2(1f, 0f);
-			this.SmoothTools.SetTargetPosition(new Vector2(-num * 0.05f, -num * 0.05f));
+			this.SmoothTools.SetTargetPosition(new Vector2(-mapSize * 0.05f, -mapSize * 0.05f));
 		}
-		this.RectTransform.sizeDelta = new Vector2(num, num);
+		this.RectTransform.sizeDelta = new Vector2(mapSize, mapSize);
 		this.SmoothTools.Skip();
-		Vector2 size = new Vector2(num / (float)((Minimap.Distance * 2 + 1)), num / (float)((Minimap.Distance * 2 + 1)));
+		Vector2 size = new Vector2(mapSize / (Minimap.Distance * 2 + 1), mapSize / (Minimap.Distance * 2 + 1));
 		for (int i = this.RectTransform.childCount - 1; i >= 0; i--)
 		{
 			GameObject.Destroy(this.RectTransform.GetChild(i).gameObject);
@@ -78,22 +78,22 @@ public class Minimap : LevelDataDependent
 			{
 				GameObject gameObject = (GameObject)UnityEngine.Object.Instantiate(original);
 				gameObject.transform.SetParent(base.transform);
-				RectTransform component = gameObject.GetComponent<RectTransform>();
-				Image component2 = gameObject.GetComponent<Image>();
-				component.localScale = new Vector3(1f, 1f, 1f);
-				component.sizeDelta = size;
-				component.anchoredPosition3D = new Vector3(((float)j + 0.5f) * size.x, -((float)k + 0.5f) * size.y, 0f);
-				component.pivot = new Vector2(0.5f, 0.5f);
-				Button component3 = component2.GetComponent<Button>();
+				RectTransform squareTransform = gameObject.GetComponent<RectTransform>();
+				Image squareImage = gameObject.GetComponent<Image>();
+				squareTransform.localScale = new Vector3(1f, 1f, 1f);
+				squareTransform.sizeDelta = size;
+				squareTransform.anchoredPosition3D = new Vector3((j + 0.5f) * size.x, -(k + 0.5f) * size.y, 0f);
+				squareTransform.pivot = new Vector2(0.5f, 0.5f);
+				Button squareButton = squareImage.GetComponent<Button>();
 				int currentX = j;
 				int currentY = k;
-				component3.onClick.AddListener(delegate()
+				squareButton.onClick.AddListener(delegate()
 				{
 					this.OnSquareClicked(currentX, currentY);
 				});
-				component3.interactable = Minimap.LevelData.WaitingForBlockSelection;
-				component3.image.raycastTarget = component3.interactable;
-				this._mapSquares[j, k] = component2;
+				squareButton.interactable = Minimap.LevelData.WaitingForBlockSelection;
+				squareButton.image.raycastTarget = squareButton.interactable;
+				this._mapSquares[j, k] = squareImage;
 			}
 		}
 		if (!this.ManualUpdateReceiverAdded)
@@ -128,9 +128,9 @@ public class Minimap : LevelDataDependent
 			for (int j = 0; j < this._mapSquares.GetLength(1); j++)
 			{
 				Image image = this._mapSquares[i, j];
-				Button component = image.GetComponent<Button>();
-				component.interactable = Minimap.LevelData.WaitingForBlockSelection;
-				image.raycastTarget = component.interactable;
+				Button button = image.GetComponent<Button>();
+				button.interactable = Minimap.LevelData.WaitingForBlockSelection;
+				image.raycastTarget = button.interactable;
 			}
 		}
 	}
@@ -159,7 +159,7 @@ public class Minimap : LevelDataDependent
 		}
 		int startingGridX = blockByCoordinates.GridX - Minimap.Distance;
 		int startingGridZ = blockByCoordinates.GridZ - Minimap.Distance;
-		List<Enemy> list = new List<Enemy>();
+		List<Enemy> shownEnemies = new List<Enemy>();
 		for (int i = 0; i < Minimap.LevelData.Enemies.Count; i++)
 		{
 			Enemy enemy = Minimap.LevelData.Enemies[i];
@@ -169,7 +169,7 @@ public class Minimap : LevelDataDependent
 				{
 					if (Minimap.LevelData.IsOnMinimap(enemy))
 					{
-						list.Add(enemy);
+						shownEnemies.Add(enemy);
 					}
 				}
 			}
@@ -189,26 +189,26 @@ public class Minimap : LevelDataDependent
 					}
 					else
 					{
-						bool flag = blockByAnchor.PersistentData.Mapped && !blockByAnchor.IsOpenAbbys();
+						bool mapped = blockByAnchor.PersistentData.Mapped && !blockByAnchor.IsOpenAbbys();
 						if (blockByAnchor == blockByCoordinates)
 						{
-							float num = Minimap.LevelData.GroupControls.transform.rotation.eulerAngles.y;
-							num = Mathf.RoundToInt(num / 90f) * 90f;
-							while (num < 0f)
+							float heading = Minimap.LevelData.GroupControls.transform.rotation.eulerAngles.y;
+							heading = Mathf.RoundToInt(heading / 90f) * 90f;
+							while (heading < 0f)
 							{
-								num += 360f;
+								heading += 360f;
 							}
-							num %= 360f;
+							heading %= 360f;
 							float z;
-							if (num < 45f)
+							if (heading < 45f)
 							{
 								z = 0f;
 							}
-							else if (num < 135f)
+							else if (heading < 135f)
 							{
 								z = 270f;
 							}
-							else if (num < 225f)
+							else if (heading < 225f)
 							{
 								z = 180f;
 							}
@@ -216,7 +216,7 @@ public class Minimap : LevelDataDependent
 							{
 								z = 90f;
 							}
-							this.SetSpriteIfDifferent(image, (!flag) ? this.GroupArrowNoBackground : this.GroupArrow);
+							this.SetSpriteIfDifferent(image, (!mapped) ? this.GroupArrowNoBackground : this.GroupArrow);
 							image.rectTransform.rotation = Quaternion.Euler(0f, 0f, z);
 						}
 						else
@@ -226,15 +226,15 @@ public class Minimap : LevelDataDependent
 							{
 								if (!obstruction.SharesBlockWith(blockByAnchor))
 								{
-									this.SetSpriteIfDifferent(image, (!flag) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
+									this.SetSpriteIfDifferent(image, (!mapped) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
 								}
 								else if ((obstruction as Enemy).IsFriendly(Minimap.LevelData.ActivePlayer))
 								{
-									this.SetSpriteIfDifferent(image, (!flag) ? this.FriendlyCharacterNoBackground : this.FriendlyCharacter);
+									this.SetSpriteIfDifferent(image, (!mapped) ? this.FriendlyCharacterNoBackground : this.FriendlyCharacter);
 								}
 								else
 								{
-									this.SetSpriteIfDifferent(image, (!flag) ? this.EnemyCharacterNoBackground : this.EnemyCharacter);
+									this.SetSpriteIfDifferent(image, (!mapped) ? this.EnemyCharacterNoBackground : this.EnemyCharacter);
 								}
 							}
 							else if (obstruction is PlayerCharacter)
@@ -244,49 +244,49 @@ public class Minimap : LevelDataDependent
 								{
 									if (playerCharacter.PersistentData.GroupNumber != Minimap.LevelData.ActivePlayer.PersistentData.GroupNumber)
 									{
-										this.SetSpriteIfDifferent(image, (!flag) ? this.FriendlyCharacterNoBackground : this.FriendlyCharacter);
+										this.SetSpriteIfDifferent(image, (!mapped) ? this.FriendlyCharacterNoBackground : this.FriendlyCharacter);
 									}
 									else
 									{
-										this.SetSpriteIfDifferent(image, (!flag) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
+										this.SetSpriteIfDifferent(image, (!mapped) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
 									}
 								}
 								else
 								{
-									this.SetSpriteIfDifferent(image, (!flag) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
+									this.SetSpriteIfDifferent(image, (!mapped) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
 								}
 							}
 							else if (obstruction && !(obstruction is Civillian))
 							{
 								color = Color.gray;
-								this.SetSpriteIfDifferent(image, (!flag) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
+								this.SetSpriteIfDifferent(image, (!mapped) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
 							}
 							else
 							{
-								bool flag2 = false;
-								for (int l = list.Count - 1; l >= 0; l--)
+								bool enemyShown = false;
+								for (int l = shownEnemies.Count - 1; l >= 0; l--)
 								{
-									Enemy enemy2 = list[l];
+									Enemy enemy2 = shownEnemies[l];
 									if (enemy2.SharesBlockWith(blockByAnchor))
 									{
 										if (enemy2.IsFriendly(Minimap.LevelData.ActivePlayer))
 										{
-											this.SetSpriteIfDifferent(image, (!flag) ? this.FriendlyCharacterNoBackground : this.FriendlyCharacter);
-											flag2 = true;
-											list.RemoveAt(l);
+											this.SetSpriteIfDifferent(image, (!mapped) ? this.FriendlyCharacterNoBackground : this.FriendlyCharacter);
+											enemyShown = true;
+											shownEnemies.RemoveAt(l);
 										}
 										else
 										{
-											this.SetSpriteIfDifferent(image, (!flag) ? this.EnemyCharacterNoBackground : this.EnemyCharacter);
-											flag2 = true;
-											list.RemoveAt(l);
+											this.SetSpriteIfDifferent(image, (!mapped) ? this.EnemyCharacterNoBackground : this.EnemyCharacter);
+											enemyShown = true;
+											shownEnemies.RemoveAt(l);
 										}
 										break;
 									}
 								}
-								if (!flag2)
+								if (!enemyShown)
 								{
-									this.SetSpriteIfDifferent(image, (!flag) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
+									this.SetSpriteIfDifferent(image, (!mapped) ? Minimap.LevelData.EmptySprite : this.EmptySquare);
 								}
 							}
 						}
