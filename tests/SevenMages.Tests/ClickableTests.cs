@@ -455,6 +455,30 @@ public class ClickableTests : GameTest
     }
 
     [Fact]
+    public void AFountainWithoutASwitcherOfItsOwnSwitchesBackOnlyWhenItsFishsRoundsRunOut()
+    {
+        FishFountain fountain = null;
+        var fish = Prefab<InventoryItem>("fish");
+        Start(root =>
+        {
+            fountain = Put<FishFountain>(root, 10, 11);
+            fountain.RequiredItem = fish;
+            fountain.Mode = FishFountain.FountainMode.OriginalSource;
+            fountain.SwitchBackInRounds = 1;
+        });
+        Go(KeyCode.S);
+        Go(KeyCode.W);
+        Assert.DoesNotContain(0, Level.ReversedWatercourses);
+        var held = Hold(fish);
+        Tap(fountain, 90);
+        Assert.False(held);
+        Assert.DoesNotContain(0, Level.ReversedWatercourses);
+        Go(KeyCode.S);
+        Assert.Contains(0, Level.ReversedWatercourses);
+        NoErrors();
+    }
+
+    [Fact]
     public void MirrorOnItsHookTurnsTheProjectorsLightToTheOtherDoor()
     {
         MirrorHook hook = null; ProjectedDoor direct = null, reflected = null;

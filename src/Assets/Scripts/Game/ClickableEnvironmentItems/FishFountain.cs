@@ -45,7 +45,7 @@ public class FishFountain : ClickableEnvironmentItem
 
     public override void DoRoundAction()
     {
-        if (SwitchBackInRounds <= 0)
+        if (SwitchBackInRounds <= 0 || PersistentExtras.RemainingRounds <= 0)
         {
             return;
         }
@@ -151,7 +151,7 @@ public class FishFountain : ClickableEnvironmentItem
         }
 
         //Play the insert sound only when water changes direction
-        if (LevelData.ReversedWatercourses.Contains(_watercourseSwitcher.Group) != newEmptyState && AudioSource && AudioSource.isActiveAndEnabled && FishInsertedSound)
+        if (LevelData.ReversedWatercourses.Contains(_watercourseSwitcher != null ? _watercourseSwitcher.Group : 0) != newEmptyState && AudioSource && AudioSource.isActiveAndEnabled && FishInsertedSound)
         {
             AudioSource.clip = FishInsertedSound;
             AudioSource.time = 0;
